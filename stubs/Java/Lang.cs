@@ -4,7 +4,7 @@ using Android.Runtime;
 
 namespace Java.Lang
 {
-    public class Object : IJavaObject
+    public partial class Object : IJavaObject
     {
         public Object() { }
         public Object(IntPtr handle, JniHandleOwnership transfer) { Handle = handle; }
