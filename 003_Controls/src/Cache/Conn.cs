@@ -202,7 +202,7 @@ namespace Cache {
 			}
 		}
 
-		public void SetLicense(string license_name, int license_version, int client_id, bool barcode) {
+		public void SetLicense(string license_name, int license_version, int client_id, bool barcode = false) {
 			LicenseName = license_name;
 			LicenseVersion = license_version;
 			LicenseClientId = client_id;
@@ -262,7 +262,7 @@ namespace Cache {
 
 				XmlComm server = new XmlComm();
 				task.Comm = server;
-				task.Subtitle = Res.MsgConnectTo + ServerName;
+				task.Subtitle = Res.MsgConnectTo0.Fmt(ServerName);
 				server.ConnectAndLoad(ServerName, DispatchModule, true);
 
 				XmlNode login = new XmlNode("LOGIN");
@@ -487,7 +487,7 @@ namespace Cache {
 		}
 
 
-		public string InsertValues(string input, bool formatted, bool url_encoded = false, bool ignore_errors = false) {
+		public string InsertValues(string input, bool formatted = true, bool url_encoded = false, bool ignore_errors = false) {
 			if (input == null) {
 				return null;
 			}

@@ -275,7 +275,7 @@ namespace Cache
         /// <param name="newtype">to convert the value to if not null or the default type for the field if null</param>
         /// <param name="convert_null">if set to <c>true</c>, convert any null values to the default type</param>
         /// <returns></returns>
-        public static object Convert(object obj, Type newtype, bool convert_null)
+        public static object Convert(object obj, Type newtype, bool convert_null = true)
         {
             object converted_obj = null;
 

@@ -124,7 +124,8 @@ namespace Cache {
 			MODIFIED,
 			MODIFIED_ERROR,
 			SUCCESS,
-			WARNING
+			WARNING,
+			ADDED
 		}
 
 		public bool NeedInsert {
@@ -1493,14 +1494,14 @@ namespace Cache {
 			return ret;
 		}
 
-		public string InsertValues(string input, bool formatted, bool url_encoded = false, bool ignore_errors = false) {
+		public string InsertValues(string input, bool formatted = true, bool url_encoded = false, bool ignore_errors = false) {
 			if(input == null) {
 				return null;
 			}
 			return InsertValues(input, FindMapping, formatted, url_encoded, ignore_errors);
 		}
 
-		public static string InsertValues(string input, MapperDelegate mapper, bool formatted, bool url_encoded = false, bool ignore_errors = false) {
+		public static string InsertValues(string input, MapperDelegate mapper, bool formatted = true, bool url_encoded = false, bool ignore_errors = false) {
 #region Addition
 			#region Declaring Variables
 			bool languagemodified = false;

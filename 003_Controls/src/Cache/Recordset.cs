@@ -7,8 +7,6 @@ using SQLite;
 using Lanlavo;
 using Lanlavo.Locale;
 using Common;
-using Shared;
-using Dialog;
 using XmlLib;
 
 namespace Cache
@@ -36,7 +34,7 @@ namespace Cache
         public SQLiteConnection Database { get { return Table.Conn.Database; } }
         public Record this[string key] { get { return GetRecord(key, DefaultFields); } }
         public int Count { get { return Records.Count; } }
-        public Recordset(Table table, string groupname, string query, bool persistent)
+        public Recordset(Table table, string groupname, string query, bool persistent = false)
         {
             Table = table;
             GroupName = groupname;
@@ -872,7 +870,7 @@ namespace Cache
                     GetRecord(key, fields);
         }
 
-        public void Sort(SortClause sort, bool use_db, bool no_modified = false)
+        public void Sort(SortClause sort, bool use_db = true, bool no_modified = false)
         {
             if (sort == null) return;
 
@@ -976,7 +974,7 @@ namespace Cache
         // Group the recordset according to the groups SortClause, and then sort each grouped
         // recordset using the supplied sort.  The date_format allows the group titles to
         // display the date value with a friendly date format.
-        public Recordset[] Group(SortClause groups, SortClause sort, bool use_db, string date_format = GROUP_DEFAULT_DATE_FORMAT, bool no_modified = false)
+        public Recordset[] Group(SortClause groups, SortClause sort, bool use_db = true, string date_format = GROUP_DEFAULT_DATE_FORMAT, bool no_modified = false)
         {
             List<string> newkeys;
 
@@ -1059,7 +1057,7 @@ namespace Cache
                     // If this is the first entrylist in the results list, create the Modified group
                     if (result.Count == 0 || !result[0].GroupName.Equals(TopGroupName))
                     {
-                        result.Insert(0, Table.GetRecordset(TopGroupName, null, persistent: false, temporary: false));
+                        result.Insert(0, Table.GetRecordset(TopGroupName, null, persistent: false));
                         result[0]._sorted_keys = new List<string>();
                         result[0]._sort_criteria = _sort_criteria;
                         result[0]._sort_use_db = _sort_use_db;
@@ -1104,7 +1102,7 @@ namespace Cache
 
                         if (name.Length == 0) name = "(Empty)";
 
-                        group = Table.GetRecordset(name, null, persistent: false, temporary: false);
+                        group = Table.GetRecordset(name, null, persistent: false);
                         group._sorted_keys = new List<string>();
                         group._sort_criteria = _sort_criteria;
                         group._sort_use_db = _sort_use_db;
@@ -1150,7 +1148,7 @@ namespace Cache
             return 0;
         }
 
-        public Recordset Search(TestClause search, Record rec, bool use_db, string recordsetname = null)
+        public Recordset Search(TestClause search, Record rec = null, bool use_db = true, string recordsetname = null)
         {
             if (recordsetname == null) recordsetname = "Search_" + GroupName;
 
@@ -1182,7 +1180,7 @@ namespace Cache
 
         // This function allows the user to do a custom database type query (note that this is NOT
         // searchable in any way.
-        public Recordset Search(string query, Record rec, string recordsetname = null)
+        public Recordset Search(string query, Record rec = null, string recordsetname = null)
         {
             if (recordsetname == null) recordsetname = "Search_" + GroupName;
             Recordset r = Table.GetRecordset(recordsetname, null, false, true);

@@ -14,7 +14,6 @@ using Global;
 using UI;
 using XmlLib;
 
-using Lanlavo.Resource;
 
 namespace Common
 {

@@ -7,7 +7,6 @@ using Android.Graphics;
 using Android.Views;
 using Android.Widget;
 using Global;
-using Lanlavo.Resource;
 using UI;
 
 namespace Common

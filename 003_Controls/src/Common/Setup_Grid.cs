@@ -61,7 +61,7 @@ namespace Common
 				// Width defaults to the height just read, so a single iconheight gives a square
 				// icon.
 				IconWidth = xml.Int(Tags.AttrIconWidth, IconHeight);
-				TabletScale = xml.Real(Tags.AttrTabletScale, 1.5f);
+				TabletScale = (float)xml.Real(Tags.AttrTabletScale, 1.5f);
 
 				string color = xml.Str(Tags.AttrTableBackgroundColor);
 

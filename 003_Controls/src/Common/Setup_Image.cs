@@ -3,7 +3,6 @@ using System.Reflection;
 using XmlLib;
 using UI;
 using Global;
-using Lanlavo.Resource;
 using System.IO;
 
 namespace Common

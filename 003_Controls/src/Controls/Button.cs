@@ -18,7 +18,7 @@ using Common;
 
 using UI;
 
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Controls
 {

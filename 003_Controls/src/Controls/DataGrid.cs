@@ -7,7 +7,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Global;
-using Listview.LScript;
+using static Listview.LScript;
 using Cache;
 using Syncfusion.SfDataGrid;
 using UI;
@@ -22,7 +22,7 @@ namespace Controls
 	/// <summary>
 	/// Flexible datagrid.
 	/// </summary>
-	public partial class DataGrid<Cell, CellLayout, DataType> : ControlBase, ICellParent<DataType>, UI.DrabelioFragment.IFragNotify
+	public partial class DataGrid<Cell, CellLayout, DataType> : ControlBase, Common.ICellParent<DataType>, UI.DrabelioFragment.IFragNotify
 		where Cell : Android.Views.ViewGroup, Common.ICell<CellLayout, DataType>, new()
 		where CellLayout : Common.CellLayoutBase
 		where DataType : Common.DataTypeBase
@@ -390,6 +390,7 @@ namespace Controls
 		public event SelectDelegate OnClick;
 		public event SelectDelegate OnLongClick;
 
+		public void DoOnClick(int section, int row, DataType data) => DoOnClick(section, row, data, true);
 		/// <summary>
 		/// A subscribed OnClick handler replaces the default behaviour. Only without a handler, and
 		/// only when enabled, is the row selected.

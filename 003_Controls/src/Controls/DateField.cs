@@ -8,7 +8,7 @@ using Android.App;
 using Android.Views;
 using Android.Text;
 using Android.Graphics;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Controls
 {

@@ -4,7 +4,7 @@ using Android.Graphics;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
-using Recview.RScript;
+using static Recview.RScript;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -10,7 +10,7 @@ using Android.Views;
 
 using Global;
 using UI;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Controls
 {

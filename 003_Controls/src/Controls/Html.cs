@@ -8,7 +8,7 @@ using Android.Webkit;
 using Android.Widget;
 using Common;
 using Global;
-using Recview.RScript;
+using static Recview.RScript;
 
 using UI;
 

@@ -21,7 +21,7 @@ using UI;
 using Common;
 using Global;
 using Lanlavo.Locale;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Controls
 {

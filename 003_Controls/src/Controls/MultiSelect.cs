@@ -8,7 +8,7 @@ using Android.Graphics;
 using Android.Util;
 using Android.Text;
 using Global;
-using Recview.RScript;
+using static Recview.RScript;
 using Recview;
 using Util;
 using Common;

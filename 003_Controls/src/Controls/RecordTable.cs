@@ -12,7 +12,7 @@ using Common.Setup;
 using UI;
 using Cache;
 using Listview;
-using Listview.LScript;
+using static Listview.LScript;
 
 namespace Controls
 {

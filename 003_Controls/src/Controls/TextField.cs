@@ -8,7 +8,7 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using Common;
 using Global;
-using Recview.RScript;
+using static Recview.RScript;
 using Lanlavo.Locale;
 using System;
 using System.Globalization;

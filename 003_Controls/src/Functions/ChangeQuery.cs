@@ -1,8 +1,8 @@
 using System;
 using XmlLib;
-using Listview.LScript;
+using static Listview.LScript;
 using Cache;
-using Recview.RScript;
+using static Recview.RScript;
 using MessageBox = UI.MessageBox;
 using Recview;
 
@@ -18,7 +18,7 @@ namespace Functions
 		private string Name;
 		private string Option;
 		
-		public ChangeQuery(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, ListviewObj listview_obj, Listview.LScript.LScript listview)
+		public ChangeQuery(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			Form = xml.Str("form");

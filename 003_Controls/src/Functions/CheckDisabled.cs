@@ -1,8 +1,8 @@
 using System;
 using Cache;
-using Listview.LScript;
+using static Listview.LScript;
 using XmlLib;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -11,7 +11,7 @@ namespace Functions
 	/// </summary>
 	public class CheckDisabled : FunctionBase
 	{
-		public CheckDisabled(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, ListviewObj listview_obj, Listview.LScript.LScript listview)
+		public CheckDisabled(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 		}

@@ -1,10 +1,10 @@
 using System;
 using Cache;
-using Listview.LScript;
+using static Listview.LScript;
 using XmlLib;
 using Locale = Lanlavo.Locale;
 using MessageBox = UI.MessageBox;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -14,7 +14,7 @@ namespace Functions
 	/// </summary>
 	public class CheckRequired : FunctionBase
 	{
-		public CheckRequired(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, ListviewObj listview_obj, Listview.LScript.LScript listview)
+		public CheckRequired(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 		}

@@ -12,8 +12,8 @@ namespace Functions
         bool NoCloseMsg;
 
         public Close (XmlLib.XmlNode xml, Recview.RScript.RecviewObj control,
-            Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj,
-            Listview.LScript.Listview listview)
+            Recview.RScript recview, Listview.LScript.ListviewObj listview_obj,
+            Listview.LScript listview)
             : base (xml, control, recview, listview_obj, listview)
         {
             NoCloseMsg = xml.Bool("noclosemsg");

@@ -7,8 +7,8 @@ using Common;
 
 using Android.Content;
 
-using Listview.LScript;
-using Recview;
+using static Listview.LScript;
+using IRecviewParent = Recview.IRecviewParent;
 
 namespace Functions
 {
@@ -24,7 +24,7 @@ namespace Functions
         Recordset Rset;
         QBEString Query;
 
-        public EditQBE(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.Listview listview)
+        public EditQBE(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             UpdateAll = xml.Bool("updateall");

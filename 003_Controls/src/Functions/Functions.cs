@@ -7,8 +7,8 @@ using Cache;
 using XmlLib;
 using Dialogs;
 using UI;
-using Recview.RScript;
-using Listview.LScript;
+using static Recview.RScript;
+using static Listview.LScript;
 
 namespace Functions
 {
@@ -19,7 +19,7 @@ public class AddRecord : FunctionBase
 
     public FunctionList OnInsert { get; private set; }
 
-    public AddRecord(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public AddRecord(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         Formname = xml["form"];
@@ -61,7 +61,7 @@ public class FindRecord : FunctionBase
     public FunctionList Found { get; private set; }
     public FunctionList NotFound { get; private set; }
 
-    public FindRecord(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public FindRecord(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         Formname = xml["form"];
@@ -101,7 +101,7 @@ public class FindRecord : FunctionBase
             RelatedList found_rlist = null;
             foreach (RelatedList rl in rlist)
             {
-                if (rl.DisableState() != DisableStateEnum.NORMAL && Recview.SkipDisabled) continue;
+                if (rl.DisableState() != DisableEnum.Enabled && Recview.SkipDisabled) continue;
                 if (rl.RecordsetName != Relatedname && rl.RelatedName != Relatedname) continue;
                 // When several related lists match by recordset name or related name, the first
                 // one found wins. Disabled lists are skipped only when the recview is set to skip
@@ -170,7 +170,7 @@ public class SelectRelatedList : FunctionBase
 
     public FunctionList NotFound { get; private set; }
 
-    public SelectRelatedList(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public SelectRelatedList(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         Relatedname = xml["related"];
@@ -185,7 +185,7 @@ public class SelectRelatedList : FunctionBase
         RelatedList found_rlist = null;
         foreach (RelatedList rl in rlist)
         {
-            if (rl.DisableState() != DisableStateEnum.NORMAL && Recview.SkipDisabled) continue;
+            if (rl.DisableState() != DisableEnum.Enabled && Recview.SkipDisabled) continue;
             if (rl.RecordsetName != Relatedname && rl.RelatedName != Relatedname) continue;
             if (found_rlist == null) found_rlist = rl;
         }
@@ -236,7 +236,7 @@ public class GetLocation : FunctionBase
     public FunctionList Success { get; private set; }
     public FunctionList Failure { get; private set; }
 
-    public GetLocation(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public GetLocation(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         LocationName = xml["location"];
@@ -380,7 +380,7 @@ public class GetRoute : FunctionBase
     public FunctionList Success { get; private set; }
     public FunctionList Failure { get; private set; }
 
-    public GetRoute(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public GetRoute(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         StartLocation = xml["startlocation"];
@@ -567,7 +567,7 @@ public class ShowMap : FunctionBase
     string GeocodeList;
     bool Route;
 
-    public ShowMap(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public ShowMap(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         LocationName = xml["location"];
@@ -622,7 +622,7 @@ public class SendEmail : FunctionBase
     string Message;
     string AttachedFile;
 
-    public SendEmail(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public SendEmail(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         To = xml["to"];
@@ -679,7 +679,7 @@ public class FileEdit : FunctionBase
 
     public FunctionList OnComplete { get; private set; }
 
-    public FileEdit(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public FileEdit(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         FileName = xml["filename"];
@@ -743,7 +743,7 @@ public class ShowUrl : FunctionBase
     string Url;
     bool NoEncode;
 
-    public ShowUrl(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public ShowUrl(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         Url = xml["url"];
@@ -776,7 +776,7 @@ public class RunScript : FunctionBase
     string TabName;
     StringMap Values;
 
-    public RunScript(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+    public RunScript(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
     : base(xml, control, recview, listview_obj, listview)
     {
         Script = xml["script"];

@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 using UI;
 using Common;
 using XmlLib;
-using Recview.RScript;
-using Listview.LScript;
+using static Recview.RScript;
+using static Listview.LScript;
 using Global;
 using Lanlavo.Locale;
 
@@ -24,7 +24,7 @@ namespace Functions
 		/// </summary>
 		private const string DataFormat = "####.#####";
 
-		public ImageGetGPS(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+		public ImageGetGPS(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			ImageName = xml["name"];
@@ -127,7 +127,7 @@ namespace Functions
 		private double OldLatitude;
 		private double OldLongitude;
 
-		public ImageSetGPS(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+		public ImageSetGPS(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			ImageName = xml["name"];

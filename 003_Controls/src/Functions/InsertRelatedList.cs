@@ -3,7 +3,7 @@ using Cache;
 using Common;
 using MessageBox = UI.MessageBox;
 using XmlLib;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -15,7 +15,7 @@ namespace Functions
 		private string relatedname;
 		private bool NoShow;
 		public FunctionList OnInsert { get; private set; }
-		public InsertRelatedList(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.LScript listview)
+		public InsertRelatedList(XmlNode xml, RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			relatedname = xml["related"];

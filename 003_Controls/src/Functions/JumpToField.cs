@@ -53,14 +53,14 @@ namespace Functions
 			var Findings = new List<Recview.RScript.RecviewField>(Recview.FindAllFields().Where(f => f.Field.Name.Equals(Name)));
 			if (Findings.Count > 0)
 			{
-				// The scan target is chosen only for scan fields that are in the BLACK disable
-				// state, or when readonly is ignored; any other field is merely scrolled into
+				// The scan target is chosen only for scan fields that are enabled,
+				// or when readonly is ignored; any other field is merely scrolled into
 				// view.
 				var f = Findings[0];
 
 				//when jumping to an 'AcceptScan' field, we want to try SetScanTarget() instead of SHowField()
 				//this allows the tech to continue scanning even after jumping.
-				if (f.AcceptScan && (f.DisableState() == global::Recview.RScript.RecviewField.DisableStateEnum.BLACK || Recview.IgnoreReadonly))
+				if (f.AcceptScan && (f.DisableState() == Common.DisableEnum.Enabled || Recview.IgnoreReadonly))
 					Recview.SetScanTarget(f);
 				else
 					Recview.ShowField(f);

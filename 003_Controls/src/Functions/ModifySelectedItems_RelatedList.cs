@@ -5,9 +5,9 @@ using System.Xml;
 using Cache;
 using Common;
 using Listview;
-using Listview.LScript;
+using static Listview.LScript;
 using Recview;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -22,8 +22,8 @@ namespace Functions
         private List<ModifyItem> ModifyList = new List<ModifyItem>();
         private FunctionList OnComplete;
 
-        public ModifySelectedItems_RelatedList(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript.Recview recview,
-            Listview.LScript.ListviewObj listview_obj, Listview.LScript.Listview listview)
+        public ModifySelectedItems_RelatedList(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript recview,
+            Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             RelatedName = xml["related"];

@@ -1,8 +1,8 @@
 using System;
 
 using Cache;
-using Recview.RScript;
-using Listview.LScript;
+using static Recview.RScript;
+using static Listview.LScript;
 
 using static UI.MessageBox;
 using Lanlavo.Locale;
@@ -15,7 +15,7 @@ namespace Functions
     /// </summary>
     public class MoveToNextRecord : FunctionBase
     {
-        public MoveToNextRecord(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.Listview listview)
+        public MoveToNextRecord(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         { }
 

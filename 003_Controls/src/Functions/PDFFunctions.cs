@@ -6,8 +6,8 @@ using System.IO;
 using Cache;
 using Common;
 using Global;
-using Listview.LScript;
-using Recview.RScript;
+using static Listview.LScript;
+using static Recview.RScript;
 using XmlLib;
 
 using Syncfusion.Drawing;
@@ -146,7 +146,7 @@ namespace Functions
 		private Dictionary<string, string> SigFields = new Dictionary<string, string>();
 		private FunctionList OnComplete;
 
-		public PDFForm(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+		public PDFForm(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			Template = xml.Str("template");
@@ -424,7 +424,7 @@ namespace Functions
 		private Dictionary<string, string> NamedFields = new Dictionary<string, string>();
 		private FunctionList OnComplete;
 
-		public PDFReset(XmlNode xml, RecviewObj control, Recview recview, ListviewObj listview_obj, Listview listview)
+		public PDFReset(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			AttachedFile = xml.Str("attachedfile");

@@ -1,8 +1,8 @@
 using System;
-using Listview.LScript;
+using static Listview.LScript;
 using UI;
 using Cache;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -11,7 +11,7 @@ namespace Functions
 	/// </summary>
 	public class Refresh : FunctionBase
 	{
-		public Refresh(XmlLib.XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, ListviewObj listview_obj, Listview.LScript.LScript listview)
+		public Refresh(XmlLib.XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 		}

@@ -27,8 +27,8 @@ namespace Functions
         FunctionList OnComplete;
 
         public Save(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control,
-            Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj,
-            Listview.LScript.Listview listview)
+            Recview.RScript recview, Listview.LScript.ListviewObj listview_obj,
+            Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             update = xml.Bool("update");

@@ -4,9 +4,9 @@ using System.Text.RegularExpressions;
 using XmlLib;
 using Cache;
 using Common;
-using Listview.LScript;
+using static Listview.LScript;
 using Locale = Lanlavo.Locale;
-using Recview.RScript;
+using static Recview.RScript;
 using MessageBox = UI.MessageBox;
 using Preferences = UI.Preferences;
 using System.Linq;
@@ -90,7 +90,7 @@ namespace Functions
     
 		#region "Constructor/Destructor"
     
-			public Search(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, ListviewObj listview_obj, Listview.LScript.LScript listview)
+			public Search(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 				: base(xml, control, recview, listview_obj, listview)
 			{
 				AutoSelect = xml.Bool("auto");

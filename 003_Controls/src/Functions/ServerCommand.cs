@@ -2,8 +2,8 @@ using System;
 using XmlLib;
 using Locale = Lanlavo.Locale;
 using MessageBox = UI.MessageBox;
-using Recview.RScript;
-using Listview.LScript;
+using static Recview.RScript;
+using static Listview.LScript;
 using Cache;
 
 namespace Functions
@@ -21,7 +21,7 @@ namespace Functions
 		private FunctionList OnFailure;
 		private FunctionList OnComplete;
 		
-		public ServerCommand(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, ListviewObj listview_obj, Listview.LScript.LScript listview)
+		public ServerCommand(XmlNode xml, RecviewObj control, Recview.RScript recview, ListviewObj listview_obj, Listview.LScript listview)
 			: base(xml, control, recview, listview_obj, listview)
 		{
 			Command = xml.Str("command");

@@ -15,7 +15,7 @@ namespace Functions
     {
         List<FieldNode> Fields = new List<FieldNode>();
 
-        public SetFieldReadOnly(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.Listview listview)
+        public SetFieldReadOnly(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             foreach (XmlLib.XmlNode node in xml.GetChildren("READONLY"))

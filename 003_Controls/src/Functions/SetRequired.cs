@@ -15,8 +15,8 @@ namespace Functions
         string[] fieldlist;
 
         public SetRequired(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control,
-            Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj,
-            Listview.LScript.Listview listview)
+            Recview.RScript recview, Listview.LScript.ListviewObj listview_obj,
+            Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             new_state = xml.Bool("required");

@@ -16,8 +16,8 @@ namespace Functions
         string[] fieldlist;
 
         public SetStatus(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control,
-            Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj,
-            Listview.LScript.Listview listview)
+            Recview.RScript recview, Listview.LScript.ListviewObj listview_obj,
+            Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             // Accepts enabled/enable, disabled/disable and hidden/hide in any case; any other

@@ -3,7 +3,7 @@ using System.Xml;
 
 using Cache;
 using Common;
-using Recview;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -15,8 +15,8 @@ namespace Functions
         RelatedList Related;
 
         public ShowSelection(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control,
-            Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj,
-            Listview.LScript.Listview listview)
+            Recview.RScript recview, Listview.LScript.ListviewObj listview_obj,
+            Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             // The action must be defined on a related list, and this is checked when the script

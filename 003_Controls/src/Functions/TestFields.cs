@@ -3,7 +3,7 @@ using System.Xml;
 
 using Cache;
 using Common;
-using Recview.RScript;
+using static Recview.RScript;
 
 namespace Functions
 {
@@ -16,7 +16,7 @@ namespace Functions
         FunctionList OnThen;
         FunctionList OnElse;
 
-		public TestFields(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.Listview listview)
+		public TestFields(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
 		{
             Test = xml.Child("IF");

@@ -23,7 +23,7 @@ namespace Functions
         FunctionList OnThen;
         FunctionList OnElse;
 
-		public TestOnline(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript.Recview recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.Listview listview)
+		public TestOnline(XmlLib.XmlNode xml, Recview.RScript.RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
 		{
             PingGateway = Xml.BoolYesNo("pinggateway", false);

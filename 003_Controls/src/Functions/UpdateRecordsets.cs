@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Cache;
 using MessageBox = UI.MessageBox;
 using XmlLib;
-using Recview.RScript;
+using static Recview.RScript;
 using Preferences = UI.Preferences;
 
 namespace Functions
@@ -28,7 +28,7 @@ namespace Functions
                 Name = xml["name"];
             }
         }
-        public UpdateRecordsets(XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.LScript listview)
+        public UpdateRecordsets(XmlNode xml, RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             All = xml.Bool("all");

@@ -1,6 +1,6 @@
 using UI;
 using Cache;
-using Recview.RScript;
+using static Recview.RScript;
 using Recview;
 using System.Collections.Generic;
 
@@ -17,7 +17,7 @@ namespace Functions
         private bool SuccessTone;
         private string AudioFile;
 
-        public ValidateRecord(XmlLib.XmlNode xml, RecviewObj control, Recview.RScript.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript.LScript listview)
+        public ValidateRecord(XmlLib.XmlNode xml, RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
             : base(xml, control, recview, listview_obj, listview)
         {
             RuleName = xml["name"];

@@ -1877,11 +1877,11 @@ namespace Listview
                 // place of the XML one, so queries changed at runtime survive a restart.
                 if (defn.Table.HasRecordset(defn.Name))
                 {
-                    defn.Recordset = defn.Table.GetRecordset(defn.Name, null, with_details: true, redefine_ok:true);
+                    defn.Recordset = defn.Table.GetRecordset(defn.Name, null);
                     defn.Sql = defn.Recordset.Query;
                 }
                 else
-                    defn.Recordset = defn.Table.GetRecordset(defn.Name, defn.Sql, with_details: true, redefine_ok:true);
+                    defn.Recordset = defn.Table.GetRecordset(defn.Name, defn.Sql);
 
                 if (upd.Contains(defn.Name.ToLower())) initupd.Add(defn.Recordset);
             }
@@ -1889,11 +1889,11 @@ namespace Listview
             {
                 if (defn.Table.Table.HasRecordset(defn.Name))
                 {
-                    defn.Recordset = defn.Table.Table.GetRecordset(defn.Name, null, with_details: true, redefine_ok: true);
+                    defn.Recordset = defn.Table.Table.GetRecordset(defn.Name, null);
                     defn.Sql = defn.Recordset.Query;
                 }
                 else
-                    defn.Recordset = defn.Table.Table.GetRecordset(defn.Name, defn.Sql, with_details: true, redefine_ok: true);
+                    defn.Recordset = defn.Table.Table.GetRecordset(defn.Name, defn.Sql);
                 if (upd.Contains(defn.Name.ToLower())) initupd.Add(defn.Recordset);
             }
             // The tabs are saved back right away, so the stored list matches any tabs that were

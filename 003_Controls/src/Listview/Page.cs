@@ -13,7 +13,7 @@ using Common;
 using Cache;
 using UI;
 using Controls;
-using LScript;
+using static Listview.LScript;
 using Android.Widget;
 
 namespace Listview

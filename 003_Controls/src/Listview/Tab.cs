@@ -13,7 +13,7 @@ using XmlLib;
 
 using Drabelio = UI.DrabelioActivity;
 using Interfaces = Common;
-using LData = LScript;
+using LData = Listview.LScript;
 using Recordset = Cache.Recordset;
 using Record = Cache.Record;
 using RecordTable = Controls.RecordTable;

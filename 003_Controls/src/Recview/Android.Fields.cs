@@ -8,11 +8,11 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using UI;
-using Recview.Controls;
+using Controls;
 using Common;
 using Global;
 using Lanlavo.Locale;
-using RScript.RecviewField;
+using static Recview.RScript.RecviewField;
 using Functions;
 
 namespace Recview
@@ -23,7 +23,7 @@ namespace Recview
     public class TextBox : FieldBase
     {
         // Special variables for diaries
-        GroupBox DiaryBlock;
+        Controls.GroupBox DiaryBlock;
 
         public TextBox(RScript.Textbox script_obj, Tab tab) : base(script_obj, tab)
         {
@@ -62,7 +62,7 @@ namespace Recview
                 else
                 {
                     // Create databox for diaries
-                    DiaryBlock = GroupBox.Col(tab.Context);
+                    DiaryBlock = Controls.GroupBox.Col(tab.Context);
                     // For diaries the registered control is the group box that holds both text
                     // fields, not either text field.
                     Control = DiaryBlock;
@@ -117,7 +117,7 @@ namespace Recview
     {
         public Integer(RScript.Integer script_obj, Tab tab) : base(script_obj, tab)
         {
-            Control = new Controls.SliderField(tab.Context, script_obj, script_obj.Min, script_obj.Max);
+            Control = new Controls.SliderField(tab.Context, script_obj, script_obj.Min, script_obj.Max, 0);
             ScriptObj.SetControl(this);
         }
     }
@@ -470,7 +470,7 @@ namespace Recview
     {
         Window Recview;
         Search Search;
-        GroupBox Top;
+        Controls.GroupBox Top;
         RecordTable Table;
 
         PopupFieldSelector Selector;
@@ -487,7 +487,7 @@ namespace Recview
             SetTitleText(Search.Title);
         
             // Create top block
-            Top = GroupBox.Col(recview.Activity);
+            Top = Controls.GroupBox.Col(recview.Activity);
             Top.SetPadding(Global.Constants.Margin, Global.Constants.Margin, Global.Constants.Margin, Global.Constants.Margin);
 
             // Menu options

@@ -43,12 +43,12 @@ namespace Recview
     /// <summary>
     /// Raised when the edit mode menu item is clicked.
     /// </summary>
-    public event UI.Controls.ControlBase.EditModeHandler EditMode_Click;
+    public event Controls.ControlBase.EditModeHandler EditMode_Click;
 
     /// <summary>
     /// The active field; also passed on to the script as its active field.
     /// </summary>
-    public override UI.Controls.FieldBase ActiveField
+    public override Controls.FieldBase ActiveField
     {
       get { return base.ActiveField; }
       set
@@ -219,7 +219,7 @@ namespace Recview
         // Each delegate is removed one by one, so a later Activate starts from an empty invocation
         // list.
         foreach (var subscriber in EditMode_Click?.GetInvocationList())
-          EditMode_Click -= (UI.Controls.ControlBase.EditModeHandler)subscriber;
+          EditMode_Click -= (Controls.ControlBase.EditModeHandler)subscriber;
       }
     }
 
@@ -338,7 +338,7 @@ namespace Recview
     public ErrorTab(Window parent, RScript script) 
       : base(parent, Locale.Res.TabErrorInfo)
     {
-      UI.Controls.GroupBox gbox_error = UI.Controls.GroupBox.Box(parent.Activity, null);
+      Controls.GroupBox gbox_error = Controls.GroupBox.Box(parent.Activity, null);
       TopControl.AddControl(gbox_error);
 
       // Create some labels since we don't want to create any real field objects.
@@ -356,14 +356,14 @@ namespace Recview
 
       // The field data is kept in members so it stays referenced while the text fields display it.
       status = new Common.StaticFieldData(type, "Status");
-      UI.Controls.TextField error_text = new UI.Controls.TextField(parent.Activity, status, 1, false, false);
+      Controls.TextField error_text = new Controls.TextField(parent.Activity, status, 1, false, false);
       gbox_error.AddControl(error_text);
 
       error_msg = new Common.StaticFieldData(script.Rec.ErrorMsg, "Message");
       error_msg.LabelAbove = true;
       // The message gets 10 lines with its label above it, because it can be long; the status uses
       // a single line.
-      error_text = new UI.Controls.TextField(parent.Activity, error_msg, 10, false, false, false);
+      error_text = new Controls.TextField(parent.Activity, error_msg, 10, false, false, false);
       gbox_error.AddControl(error_text);
     }
 
@@ -402,7 +402,7 @@ namespace Recview
     /// <summary>
     /// The UI control abstracted by the derived object.
     /// </summary>
-    public UI.Controls.ControlBase Control { get; protected set; }
+    public Controls.ControlBase Control { get; protected set; }
     public bool IsEnabled { get { return Control == null ? true : Control.IsEnabled; } }
     public bool ScanTarget { set { if (Control != null) Control.ScanTarget = value; } }
 
@@ -531,7 +531,7 @@ namespace Recview
     /// This hides the base property; the stored control is expected to be a GroupBox, otherwise the
     /// cast throws.
     /// </summary>
-    new public UI.Controls.GroupBox Control { get { return (UI.Controls.GroupBox)base.Control; } set { base.Control = value; } }
+    new public Controls.GroupBox Control { get { return (Controls.GroupBox)base.Control; } set { base.Control = value; } }
     /// <summary>
     /// The script object must be a container type.
     /// </summary>
@@ -669,7 +669,7 @@ namespace Recview
     public Row(RScript.Row script_obj, Tab tab)
       : base(script_obj, tab)
     {
-      UI.Controls.GroupBox ctrl = UI.Controls.GroupBox.Row(tab.Context, script_obj, script_obj.Widths);
+      Controls.GroupBox ctrl = Controls.GroupBox.Row(tab.Context, script_obj, script_obj.Widths);
       ctrl.NoStretch = script_obj.NoStretch;
       Control = ctrl;
     }
@@ -684,7 +684,7 @@ namespace Recview
     public Col(RScript.Col script_obj, Tab tab)
       : base(script_obj, tab)
     {
-      UI.Controls.GroupBox gb = UI.Controls.GroupBox.Col(tab.Context, script_obj);
+      Controls.GroupBox gb = Controls.GroupBox.Col(tab.Context, script_obj);
       gb.NoStretch = script_obj.NoStretch;
       Control = gb;
     }
@@ -699,7 +699,7 @@ namespace Recview
     public GroupBox(RScript.GroupBox script_obj, Tab tab)
       : base(script_obj, tab)
     {
-      UI.Controls.GroupBox gb = new UI.Controls.GroupBox(tab.Context, script_obj);
+      Controls.GroupBox gb = new Controls.GroupBox(tab.Context, script_obj);
       gb.NoStretch = script_obj.NoStretch;
       Control = gb;
     }
@@ -716,7 +716,7 @@ namespace Recview
       // A label is shown only when the script gives non-empty text, and centering applies only
       // when there is no label.
       bool label = !string.IsNullOrEmpty(script_obj.GetLabel());
-      UI.Controls.StaticTextField sfield = new UI.Controls.StaticTextField(tab.Context,
+      Controls.StaticTextField sfield = new Controls.StaticTextField(tab.Context,
         script_obj, label, !label && script_obj.Center);
       Control = sfield;
     }
@@ -730,7 +730,7 @@ namespace Recview
     public Image(RScript.Image script_obj, Tab tab)
       : base(script_obj, tab)
     {
-      UI.Controls.StaticImageField sfield = new UI.Controls.StaticImageField(this.Tab.Context,
+      Controls.StaticImageField sfield = new Controls.StaticImageField(this.Tab.Context,
         script_obj);
       this.Control = sfield;
     }
@@ -744,7 +744,7 @@ namespace Recview
     public Space(RScript.Space script_obj, Tab tab)
       : base(script_obj, tab)
     {
-      UI.Controls.StaticSpace space = new UI.Controls.StaticSpace(this.Tab.Context,
+      Controls.StaticSpace space = new Controls.StaticSpace(this.Tab.Context,
         script_obj.Height, script_obj.NoStretch);
       this.Control = space;
     }
@@ -759,10 +759,10 @@ namespace Recview
     /// <summary>
     /// Cast to a field-type control only when is is a field type, otherwise return null.
     /// </summary>
-    public UI.Controls.FieldBase FieldControl 
+    public Controls.FieldBase FieldControl 
     { 
       // Returns null unless the control is a UI field, so non-field controls are never cast.
-      get { return Control == null || !(Control is UI.Controls.FieldBase) ? null : (UI.Controls.FieldBase)Control; } 
+      get { return Control == null || !(Control is Controls.FieldBase) ? null : (Controls.FieldBase)Control; } 
       set { Control = value; } 
     }
     /// <summary>

@@ -1,5 +1,4 @@
 using Common;
-using DataWedge;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -19,10 +19,10 @@ using Android.App;
 using Java.Net;
 using Runnable = Java.Lang.Runnable;
 using ExceptionExtensions = Common.ExceptionExtensions;
-using Resource = Lanlavo.Locale.Res;
 
 namespace UI
 {
+    using Resource = Lanlavo.Locale.Res;
     public class DrabelioActivity : FragmentActivity
     {
 

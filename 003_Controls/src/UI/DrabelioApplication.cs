@@ -12,6 +12,7 @@ using Android.Views;
 using Common;
 using Symbol.XamarinEMDK;
 using Symbol.XamarinEMDK.Barcode;
+using EmdkScanner = Symbol.XamarinEMDK.Barcode.Scanner;
 using XmlLib;
 using SocketMobileHelper;
 using Com.ElriZo.ScanAPI;
@@ -345,7 +346,7 @@ namespace UI
 
 			private EMDKManager _EMDKManager;
 			private BarcodeManager _EMDKBarcodeManager;
-			private Scanner _EMDKScanner;
+			private EmdkScanner _EMDKScanner;
 			private string _EMDKStatus;
 
 			public string EMDKStatus
@@ -395,7 +396,7 @@ namespace UI
 				_EMDKManager = null;
 			}
 
-			void DataListenerEvent(object sender, Scanner.DataEventArgs e)
+			void DataListenerEvent(object sender, EmdkScanner.DataEventArgs e)
 			{
 
 				try
@@ -429,7 +430,7 @@ namespace UI
 				}
 			}
 
-			void StatusListenerEvent(object sender, Scanner.StatusEventArgs e)
+			void StatusListenerEvent(object sender, EmdkScanner.StatusEventArgs e)
 			{
 				try
 				{
@@ -639,7 +640,7 @@ namespace UI
 				}
 				if (_EMDKScanner != null)
 				{
-					_EMDKScanner.TriggerType = Scanner.TriggerTypes.Hard;
+					_EMDKScanner.TriggerType = EmdkScanner.TriggerTypes.Hard;
 				}
 			}
 

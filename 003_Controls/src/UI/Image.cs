@@ -8,7 +8,7 @@ using Android.Nfc;
 
 using Common;
 using Global;
-using Recview.RScript.Signature;
+using static Recview.RScript.Signature;
 using Point = Android.Graphics.Point;
 
 namespace UI

@@ -16,7 +16,6 @@ using Common;
 using Android.Telephony;
 using Android.Views.InputMethods;
 using Android.Graphics;
-using SocketMobile.BarcodeAPI;
 using Android.Net;
 
 namespace UI

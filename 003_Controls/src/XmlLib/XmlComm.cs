@@ -100,7 +100,7 @@ namespace XmlLib
             socket.Connect(remote_host, ref announce);
         }
 
-        public void ConnectAndLoad(string remote_host, string module_name, bool encrypted)
+        public void ConnectAndLoad(string remote_host, string module_name, bool encrypted = true)
         {
 			try
 			{
@@ -276,7 +276,7 @@ namespace XmlLib
 
 		public void WriteLog(byte[] data, int count=0)
         {
-            if (LogFile != null)
+            if (LogFile != null && LogActive)
             {
 				if (count == 0)
 				{

@@ -1,0 +1,52 @@
+namespace SQLite.SQLite3
+{
+	/// <summary>
+	/// SQLite's result codes, as the native calls return them.
+	/// </summary>
+	public enum Result : int
+	{
+		OK = 0,
+		Error = 1,
+		Internal = 2,
+		Perm = 3,
+		Abort = 4,
+		Busy = 5,
+		Locked = 6,
+		NoMem = 7,
+		ReadOnly = 8,
+		Interrupt = 9,
+		IOError = 10,
+		Corrupt = 11,
+		NotFound = 12,
+		Full = 13,
+		CannotOpen = 14,
+		LockErr = 15,
+		Empty = 16,
+		SchemaChngd = 17,
+		TooBig = 18,
+		Constraint = 19,
+		Mismatch = 20,
+		Misuse = 21,
+		NotImplementedLFS = 22,
+		AccessDenied = 23,
+		Format = 24,
+		Range = 25,
+		NonDBFile = 26,
+		Notice = 27,
+		Warning = 28,
+		Row = 100,
+		Done = 101
+	}
+
+	/// <summary>
+	/// The storage class of a column value in a result row.
+	/// </summary>
+	public enum ColType : int
+	{
+		Integer = 1,
+		Float = 2,
+		Text = 3,
+		Blob = 4,
+		Null = 5
+	}
+}

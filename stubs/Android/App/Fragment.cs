@@ -1,0 +1,95 @@
+// Stand-in for the framework's fragments (Android.App Fragment, FragmentManager, FragmentTransaction),
+// run by the shared fragment machinery (FragmentCore).
+using System;
+using Android.Content;
+using Android.OS;
+using Android.Views;
+
+namespace Android.App
+{
+    public partial class Fragment : Java.Lang.Object, IFragmentPeer
+    {
+        public Fragment() { }
+        protected Fragment(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        public Activity Activity { get; private set; }
+        public Context Context => Activity;
+        public View View { get; private set; }
+        public string Tag { get; private set; }
+        public int Id { get; private set; }
+        public bool IsAdded => Activity != null && ((IFragmentPeer)this).State > FragmentCore.State.Initialized;
+        public bool IsHidden { get; private set; }
+        public FragmentManager FragmentManager => Activity?.FragmentManager;
+
+        public virtual void OnAttach(Context context) { }
+        public virtual void OnCreate(Bundle savedInstanceState) { }
+        public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
+        public virtual void OnActivityCreated(Bundle savedInstanceState) { }
+        public virtual void OnStart() { }
+        public virtual void OnResume() { }
+        public virtual void OnPause() { }
+        public virtual void OnStop() { }
+        public virtual void OnDestroyView() { }
+        public virtual void OnDestroy() { }
+        public virtual void OnDetach() { }
+
+        FragmentCore.State IFragmentPeer.State { get; set; }
+        int IFragmentPeer.ContainerId { get => Id; set => Id = value; }
+        string IFragmentPeer.Tag { get => Tag; set => Tag = value; }
+        bool IFragmentPeer.Hidden { get => IsHidden; set => IsHidden = value; }
+        void IFragmentPeer.PerformAttach(Activity activity, FragmentCore manager) { Activity = activity; OnAttach(activity); }
+        void IFragmentPeer.PerformCreate() => OnCreate(null);
+        View IFragmentPeer.PerformCreateView(ViewGroup container) => View = OnCreateView(LayoutInflater.From(Activity), container, null);
+        void IFragmentPeer.PerformActivityCreated() => OnActivityCreated(null);
+        void IFragmentPeer.PerformStart() => OnStart();
+        void IFragmentPeer.PerformResume() => OnResume();
+        void IFragmentPeer.PerformPause() => OnPause();
+        void IFragmentPeer.PerformStop() => OnStop();
+        void IFragmentPeer.PerformDestroyView() { OnDestroyView(); View = null; }
+        void IFragmentPeer.PerformDestroy() => OnDestroy();
+        void IFragmentPeer.PerformDetach() { OnDetach(); Activity = null; }
+    }
+
+    public partial class FragmentManager : Java.Lang.Object
+    {
+        internal readonly FragmentCore Core;
+        internal FragmentManager(Activity activity) { Core = new FragmentCore(activity); }
+
+        public FragmentTransaction BeginTransaction() => new FragmentTransaction(Core);
+        public int BackStackEntryCount => Core.BackStack.Count;
+        public IBackStackEntry GetBackStackEntryAt(int index) => new BackStackEntry(Core.BackStack[index]);
+        public void PopBackStack() => Core.PopBackStack();
+
+        public partial interface IBackStackEntry : Android.Runtime.IJavaObject
+        {
+            string Name { get; }
+        }
+
+        private sealed class BackStackEntry : Java.Lang.Object, IBackStackEntry
+        {
+            private readonly FragmentCore.Record record;
+            public BackStackEntry(FragmentCore.Record record) { this.record = record; }
+            public string Name => record.Name;
+        }
+    }
+
+    public partial class FragmentTransaction : Java.Lang.Object
+    {
+        private readonly FragmentCore core;
+        private readonly FragmentCore.Record record = new FragmentCore.Record();
+        internal FragmentTransaction(FragmentCore core) { this.core = core; }
+
+        private FragmentTransaction Op(FragmentCore.OpKind kind, int containerId, Fragment f, string tag)
+        {
+            record.Ops.Add(new FragmentCore.Op { Kind = kind, ContainerId = containerId, Fragment = f, Tag = tag });
+            return this;
+        }
+
+        public bool IsEmpty => record.Ops.Count == 0;
+        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment, null);
+        public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Op(FragmentCore.OpKind.Add, containerViewId, fragment, tag);
+        public FragmentTransaction Show(Fragment fragment) => Op(FragmentCore.OpKind.Show, 0, fragment, null);
+        public FragmentTransaction AddToBackStack(string name) { record.AddToBackStack = true; record.Name = name; return this; }
+        public int Commit() { core.Commit(record); return 0; }
+    }
+}

@@ -1,0 +1,257 @@
+// The fragment machinery shared by the framework's fragments (Android.App.Fragment) and AndroidX's:
+// a manager per activity keeps the added fragments with their containers and a back stack of
+// committed transactions; each fragment follows its activity's lifecycle state.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.OS;
+using Android.Views;
+
+namespace Android.App
+{
+    // What the manager needs of a fragment.
+    internal interface IFragmentPeer
+    {
+        FragmentCore.State State { get; set; }
+        int ContainerId { get; set; }
+        string Tag { get; set; }
+        bool Hidden { get; set; }
+        View View { get; }
+        void PerformAttach(Activity activity, FragmentCore manager);
+        void PerformCreate();
+        View PerformCreateView(ViewGroup container);
+        void PerformActivityCreated();
+        void PerformStart();
+        void PerformResume();
+        void PerformPause();
+        void PerformStop();
+        void PerformDestroyView();
+        void PerformDestroy();
+        void PerformDetach();
+    }
+
+    internal sealed class FragmentCore
+    {
+        public enum State { Initialized, Created, ViewCreated, Started, Resumed }
+        public enum OpKind { Add, Replace, Remove, Show, Hide }
+
+        public sealed class Op
+        {
+            public OpKind Kind;
+            public int ContainerId;
+            public IFragmentPeer Fragment;
+            public string Tag;
+            public List<IFragmentPeer> Removed = new List<IFragmentPeer>();
+        }
+
+        public sealed class Record
+        {
+            public readonly List<Op> Ops = new List<Op>();
+            public bool AddToBackStack;
+            public string Name;
+        }
+
+        private readonly Activity activity;
+        private readonly List<IFragmentPeer> added = new List<IFragmentPeer>();
+        public readonly List<Record> BackStack = new List<Record>();
+
+        public FragmentCore(Activity activity) { this.activity = activity; }
+
+        public IReadOnlyList<IFragmentPeer> Added => added;
+
+        // The state the fragments are brought to: the activity's.
+        private State Target
+        {
+            get
+            {
+                switch (activity.LifecycleState)
+                {
+                    case Activity.State.Initialized: return State.Initialized;
+                    case Activity.State.Created: return State.ViewCreated;
+                    case Activity.State.Started: case Activity.State.Paused: return State.Started;
+                    case Activity.State.Resumed: return State.Resumed;
+                    default: return State.Created;
+                }
+            }
+        }
+
+        public void Commit(Record r)
+        {
+            new Handler(Looper.MainLooper).Post(() => Execute(r));
+        }
+
+        public void Execute(Record r)
+        {
+            foreach (var op in r.Ops)
+            {
+                switch (op.Kind)
+                {
+                    case OpKind.Add:
+                        AddFragment(op.Fragment, op.ContainerId, op.Tag);
+                        break;
+                    case OpKind.Replace:
+                        op.Removed.Clear();
+                        foreach (var f in added.Where(f => f.ContainerId == op.ContainerId && f != op.Fragment).ToList())
+                        {
+                            op.Removed.Add(f);
+                            RemoveFragment(f, r.AddToBackStack);
+                        }
+                        AddFragment(op.Fragment, op.ContainerId, op.Tag);
+                        break;
+                    case OpKind.Remove:
+                        RemoveFragment(op.Fragment, r.AddToBackStack);
+                        break;
+                    case OpKind.Show:
+                        SetHidden(op.Fragment, false);
+                        break;
+                    case OpKind.Hide:
+                        SetHidden(op.Fragment, true);
+                        break;
+                }
+            }
+            if (r.AddToBackStack) BackStack.Add(r);
+        }
+
+        // Undoes the last back stack entry; false when there is none.
+        public bool PopNow()
+        {
+            if (BackStack.Count == 0) return false;
+            var r = BackStack[BackStack.Count - 1];
+            BackStack.RemoveAt(BackStack.Count - 1);
+            for (var i = r.Ops.Count - 1; i >= 0; i--)
+            {
+                var op = r.Ops[i];
+                switch (op.Kind)
+                {
+                    case OpKind.Add:
+                        RemoveFragment(op.Fragment, false);
+                        break;
+                    case OpKind.Replace:
+                        RemoveFragment(op.Fragment, false);
+                        foreach (var f in op.Removed) AddFragment(f, op.ContainerId, f.Tag);
+                        break;
+                    case OpKind.Remove:
+                        AddFragment(op.Fragment, op.Fragment.ContainerId, op.Fragment.Tag);
+                        break;
+                    case OpKind.Show:
+                        SetHidden(op.Fragment, true);
+                        break;
+                    case OpKind.Hide:
+                        SetHidden(op.Fragment, false);
+                        break;
+                }
+            }
+            return true;
+        }
+
+        public void PopBackStack() => new Handler(Looper.MainLooper).Post(() => PopNow());
+
+        private ViewGroup Container(int id)
+        {
+            if (id == 0) return null;
+            var v = activity.FindViewById(id) as ViewGroup;
+            if (v == null) throw new Java.Lang.IllegalArgumentException("No view found for id 0x" + id.ToString("x") + " for fragment");
+            return v;
+        }
+
+        private void AddFragment(IFragmentPeer f, int containerId, string tag)
+        {
+            if (added.Contains(f)) return;
+            f.ContainerId = containerId;
+            if (tag != null) f.Tag = tag;
+            added.Add(f);
+            MoveTo(f, Target);
+        }
+
+        // A fragment kept on the back stack only loses its view; otherwise it goes altogether.
+        private void RemoveFragment(IFragmentPeer f, bool keep)
+        {
+            if (!added.Remove(f)) return;
+            MoveTo(f, keep ? State.Created : State.Initialized);
+            if (!keep) f.PerformDetach();
+        }
+
+        private void SetHidden(IFragmentPeer f, bool hidden)
+        {
+            f.Hidden = hidden;
+            if (f.View != null) f.View.Visibility = hidden ? ViewStates.Gone : ViewStates.Visible;
+        }
+
+        // Brings every added fragment to the activity's state.
+        public void Dispatch()
+        {
+            var target = Target;
+            foreach (var f in added.ToList()) MoveTo(f, target);
+        }
+
+        public void DispatchDestroy()
+        {
+            foreach (var f in added.ToList())
+            {
+                MoveTo(f, State.Initialized);
+                f.PerformDetach();
+            }
+            added.Clear();
+            BackStack.Clear();
+        }
+
+        private void MoveTo(IFragmentPeer f, State target)
+        {
+            while (f.State < target)
+            {
+                switch (f.State)
+                {
+                    case State.Initialized:
+                        f.PerformAttach(activity, this);
+                        f.PerformCreate();
+                        f.State = State.Created;
+                        break;
+                    case State.Created:
+                        var container = Container(f.ContainerId);
+                        var view = f.PerformCreateView(container);
+                        if (view != null && container != null)
+                        {
+                            (view.Parent as ViewGroup)?.RemoveView(view);
+                            container.AddView(view);
+                            if (f.Hidden) view.Visibility = ViewStates.Gone;
+                        }
+                        f.PerformActivityCreated();
+                        f.State = State.ViewCreated;
+                        break;
+                    case State.ViewCreated:
+                        f.PerformStart();
+                        f.State = State.Started;
+                        break;
+                    case State.Started:
+                        f.PerformResume();
+                        f.State = State.Resumed;
+                        break;
+                }
+            }
+            while (f.State > target)
+            {
+                switch (f.State)
+                {
+                    case State.Resumed:
+                        f.PerformPause();
+                        f.State = State.Started;
+                        break;
+                    case State.Started:
+                        f.PerformStop();
+                        f.State = State.ViewCreated;
+                        break;
+                    case State.ViewCreated:
+                        var view = f.View;
+                        f.PerformDestroyView();
+                        (view?.Parent as ViewGroup)?.RemoveView(view);
+                        f.State = State.Created;
+                        break;
+                    case State.Created:
+                        f.PerformDestroy();
+                        f.State = State.Initialized;
+                        break;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,254 @@
+// Stand-in for Mono.Android's Android.Widget FrameLayout and LinearLayout: children stacked on each other or
+// in a row/column, measured and placed by their layout parameters (margins, weight, gravity); nothing is drawn.
+using System;
+using Android.Content;
+using Android.Graphics.Drawables;
+using Android.Runtime;
+using Android.Util;
+using Android.Views;
+
+namespace Android.Widget
+{
+    public enum Orientation { Horizontal = 0, Vertical = 1 }
+
+    internal static class LayoutHelper
+    {
+        internal static int Margin(ViewGroup.LayoutParams p, bool left)
+        {
+            var m = p as ViewGroup.MarginLayoutParams;
+            return m == null ? 0 : (left ? m.LeftMargin : m.TopMargin);
+        }
+
+        internal static int MarginsH(ViewGroup.LayoutParams p)
+        {
+            var m = p as ViewGroup.MarginLayoutParams;
+            return m == null ? 0 : m.LeftMargin + m.RightMargin;
+        }
+
+        internal static int MarginsV(ViewGroup.LayoutParams p)
+        {
+            var m = p as ViewGroup.MarginLayoutParams;
+            return m == null ? 0 : m.TopMargin + m.BottomMargin;
+        }
+
+        // The size a view takes for a spec when it wants `size`.
+        internal static int Resolve(int size, int spec)
+        {
+            int specSize = View.MeasureSpec.GetSize(spec);
+            switch (View.MeasureSpec.GetMode(spec))
+            {
+                case MeasureSpecMode.Exactly: return specSize;
+                case MeasureSpecMode.AtMost: return Math.Min(size, specSize);
+            }
+            return size;
+        }
+
+        // The offset of a child of `size` in `room` for the horizontal or vertical part of `gravity`.
+        internal static int Place(GravityFlags gravity, int room, int size, bool horizontal)
+        {
+            int g = (int)gravity & (horizontal ? 0x07 : 0x70);
+            if (horizontal)
+            {
+                if (g == (int)GravityFlags.CenterHorizontal) return (room - size) / 2;
+                if (g == (int)GravityFlags.Right) return room - size;
+            }
+            else
+            {
+                if (g == (int)GravityFlags.CenterVertical) return (room - size) / 2;
+                if (g == (int)GravityFlags.Bottom) return room - size;
+            }
+            return 0;
+        }
+    }
+
+    public partial class FrameLayout
+    {
+        public FrameLayout(Context context) : base(context) { }
+        protected FrameLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        public new partial class LayoutParams : MarginLayoutParams
+        {
+            public LayoutParams(int width, int height) : base(width, height) { }
+            public LayoutParams(ViewGroup.LayoutParams source) : base(source)
+            {
+                if (source is LayoutParams f) Gravity = f.Gravity;
+            }
+            public GravityFlags Gravity { get; set; } = (GravityFlags)(-1);
+        }
+
+        internal override ViewGroup.LayoutParams GenerateDefaultLayoutParams()
+        {
+            return new LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+        }
+
+        internal override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p)
+        {
+            return p as LayoutParams ?? new LayoutParams(p);
+        }
+
+        // Whether gone children count when measuring; they are left out either way here.
+        public void SetMeasureAllChildren(bool measureAll) { }
+
+        // Drawn over the children; kept as given.
+        public Drawable Foreground { get; set; }
+
+        protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
+        {
+            int w = 0, h = 0;
+            for (int i = 0; i < ChildCount; i++)
+            {
+                var c = GetChildAt(i);
+                if (c.Visibility == ViewStates.Gone) continue;
+                var lp = c.LayoutParameters;
+                c.Measure(GetChildMeasureSpec(widthMeasureSpec, PaddingLeft + PaddingRight + LayoutHelper.MarginsH(lp), lp.Width),
+                          GetChildMeasureSpec(heightMeasureSpec, PaddingTop + PaddingBottom + LayoutHelper.MarginsV(lp), lp.Height));
+                w = Math.Max(w, c.MeasuredWidth + LayoutHelper.MarginsH(lp));
+                h = Math.Max(h, c.MeasuredHeight + LayoutHelper.MarginsV(lp));
+            }
+            w += PaddingLeft + PaddingRight;
+            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
+            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+        }
+
+        protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
+        {
+            int roomW = right - left - PaddingLeft - PaddingRight;
+            int roomH = bottom - top - PaddingTop - PaddingBottom;
+            for (int i = 0; i < ChildCount; i++)
+            {
+                var c = GetChildAt(i);
+                if (c.Visibility == ViewStates.Gone) continue;
+                var lp = c.LayoutParameters;
+                var g = (lp as LayoutParams)?.Gravity ?? (GravityFlags)(-1);
+                if ((int)g == -1) g = GravityFlags.Top | GravityFlags.Left;
+                int x = PaddingLeft + LayoutHelper.Margin(lp, true) + LayoutHelper.Place(g, roomW - LayoutHelper.MarginsH(lp), c.MeasuredWidth, true);
+                int y = PaddingTop + LayoutHelper.Margin(lp, false) + LayoutHelper.Place(g, roomH - LayoutHelper.MarginsV(lp), c.MeasuredHeight, false);
+                c.Layout(x, y, x + c.MeasuredWidth, y + c.MeasuredHeight);
+            }
+        }
+    }
+
+    public partial class LinearLayout
+    {
+        public LinearLayout(Context context) : base(context) { }
+        protected LinearLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        public new partial class LayoutParams : MarginLayoutParams
+        {
+            public LayoutParams(int width, int height) : base(width, height) { }
+            public LayoutParams(ViewGroup.LayoutParams source) : base(source)
+            {
+                if (source is LayoutParams l) { Weight = l.Weight; Gravity = l.Gravity; }
+            }
+            public float Weight { get; set; }
+            public GravityFlags Gravity { get; set; } = (GravityFlags)(-1);
+        }
+
+        private Orientation _Orientation = Orientation.Horizontal;
+        public Orientation Orientation
+        {
+            get { return _Orientation; }
+            set { _Orientation = value; RequestLayout(); }
+        }
+
+        public float WeightSum { get; set; } = -1f;
+        public bool BaselineAligned { get; set; } = true;
+
+        internal override ViewGroup.LayoutParams GenerateDefaultLayoutParams()
+        {
+            return _Orientation == Orientation.Horizontal
+                ? new LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent)
+                : new LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+        }
+
+        internal override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p)
+        {
+            return p as LayoutParams ?? new LayoutParams(p);
+        }
+
+        // Children one after the other along the orientation; the room left goes to the weighted ones.
+        protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
+        {
+            bool vertical = _Orientation == Orientation.Vertical;
+            int mainSpec = vertical ? heightMeasureSpec : widthMeasureSpec;
+            int crossSpec = vertical ? widthMeasureSpec : heightMeasureSpec;
+            int mainPad = vertical ? PaddingTop + PaddingBottom : PaddingLeft + PaddingRight;
+            int crossPad = vertical ? PaddingLeft + PaddingRight : PaddingTop + PaddingBottom;
+
+            int used = 0, cross = 0;
+            float totalWeight = 0;
+            for (int i = 0; i < ChildCount; i++)
+            {
+                var c = GetChildAt(i);
+                if (c.Visibility == ViewStates.Gone) continue;
+                var lp = c.LayoutParameters as LayoutParams ?? new LayoutParams(c.LayoutParameters);
+                int mainMargins = vertical ? LayoutHelper.MarginsV(lp) : LayoutHelper.MarginsH(lp);
+                int crossMargins = vertical ? LayoutHelper.MarginsH(lp) : LayoutHelper.MarginsV(lp);
+                int mainWish = vertical ? lp.Height : lp.Width;
+                int crossWish = vertical ? lp.Width : lp.Height;
+                totalWeight += lp.Weight;
+                int ms = GetChildMeasureSpec(View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified), 0, mainWish);
+                if (mainWish == ViewGroup.LayoutParams.MatchParent || View.MeasureSpec.GetMode(mainSpec) != MeasureSpecMode.Unspecified && mainWish < 0)
+                    ms = GetChildMeasureSpec(mainSpec, mainPad + mainMargins + used, mainWish);
+                int cs = GetChildMeasureSpec(crossSpec, crossPad + crossMargins, crossWish);
+                if (vertical) c.Measure(cs, ms); else c.Measure(ms, cs);
+                used += (vertical ? c.MeasuredHeight : c.MeasuredWidth) + mainMargins;
+                cross = Math.Max(cross, (vertical ? c.MeasuredWidth : c.MeasuredHeight) + crossMargins);
+            }
+
+            var mainMode = View.MeasureSpec.GetMode(mainSpec);
+            int mainSize = LayoutHelper.Resolve(used + mainPad, mainSpec);
+            if (totalWeight > 0 && mainMode != MeasureSpecMode.Unspecified)
+            {
+                int extra = View.MeasureSpec.GetSize(mainSpec) - mainPad - used;
+                float weightSum = WeightSum > 0 ? WeightSum : totalWeight;
+                for (int i = 0; i < ChildCount && extra != 0; i++)
+                {
+                    var c = GetChildAt(i);
+                    var lp = c.LayoutParameters as LayoutParams;
+                    if (c.Visibility == ViewStates.Gone || lp == null || lp.Weight <= 0) continue;
+                    int share = (int)(extra * lp.Weight / weightSum);
+                    int size = Math.Max(0, (vertical ? c.MeasuredHeight : c.MeasuredWidth) + share);
+                    int crossMargins = vertical ? LayoutHelper.MarginsH(lp) : LayoutHelper.MarginsV(lp);
+                    int cs = GetChildMeasureSpec(crossSpec, crossPad + crossMargins, vertical ? lp.Width : lp.Height);
+                    int ms = View.MeasureSpec.MakeMeasureSpec(size, MeasureSpecMode.Exactly);
+                    if (vertical) c.Measure(cs, ms); else c.Measure(ms, cs);
+                }
+                mainSize = View.MeasureSpec.GetSize(mainSpec);
+            }
+
+            int crossSize = LayoutHelper.Resolve(cross + crossPad, crossSpec);
+            if (vertical) SetMeasuredDimension(crossSize, Math.Max(mainSize, SuggestedMinimumHeight));
+            else SetMeasuredDimension(mainSize, LayoutHelper.Resolve(Math.Max(cross + crossPad, SuggestedMinimumHeight), crossSpec));
+        }
+
+        protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
+        {
+            bool vertical = _Orientation == Orientation.Vertical;
+            int pos = vertical ? PaddingTop : PaddingLeft;
+            int room = vertical ? right - left - PaddingLeft - PaddingRight : bottom - top - PaddingTop - PaddingBottom;
+            for (int i = 0; i < ChildCount; i++)
+            {
+                var c = GetChildAt(i);
+                if (c.Visibility == ViewStates.Gone) continue;
+                var lp = c.LayoutParameters;
+                var g = (lp as LayoutParams)?.Gravity ?? (GravityFlags)(-1);
+                if ((int)g == -1) g = GravityFlags.Top | GravityFlags.Left;
+                if (vertical)
+                {
+                    pos += LayoutHelper.Margin(lp, false);
+                    int x = PaddingLeft + LayoutHelper.Margin(lp, true) + LayoutHelper.Place(g, room - LayoutHelper.MarginsH(lp), c.MeasuredWidth, true);
+                    c.Layout(x, pos, x + c.MeasuredWidth, pos + c.MeasuredHeight);
+                    pos += c.MeasuredHeight + LayoutHelper.MarginsV(lp) - LayoutHelper.Margin(lp, false);
+                }
+                else
+                {
+                    pos += LayoutHelper.Margin(lp, true);
+                    int y = PaddingTop + LayoutHelper.Margin(lp, false) + LayoutHelper.Place(g, room - LayoutHelper.MarginsV(lp), c.MeasuredHeight, false);
+                    c.Layout(pos, y, pos + c.MeasuredWidth, y + c.MeasuredHeight);
+                    pos += c.MeasuredWidth + LayoutHelper.MarginsH(lp) - LayoutHelper.Margin(lp, true);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,111 @@
+// Stand-in for AndroidX.Fragment.App: FragmentActivity (whose lifecycle carries its fragments along),
+// Fragment, FragmentManager and FragmentTransaction, run by the shared fragment machinery.
+using System;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Views;
+
+namespace AndroidX.Fragment.App
+{
+    public partial class FragmentActivity
+    {
+        public FragmentActivity() { }
+        protected FragmentActivity(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        private FragmentManager supportFragmentManager;
+        public FragmentManager SupportFragmentManager => supportFragmentManager ??= new FragmentManager(this);
+
+        protected override void OnStart() { base.OnStart(); SupportFragmentManager.Core.Dispatch(); }
+        protected override void OnPostResume() { base.OnPostResume(); SupportFragmentManager.Core.Dispatch(); }
+        protected override void OnPause() { base.OnPause(); SupportFragmentManager.Core.Dispatch(); }
+        protected override void OnStop() { base.OnStop(); SupportFragmentManager.Core.Dispatch(); }
+        protected override void OnDestroy() { base.OnDestroy(); SupportFragmentManager.Core.DispatchDestroy(); }
+    }
+
+    public partial class Fragment : IFragmentPeer
+    {
+        public Fragment() { }
+        protected Fragment(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        public FragmentActivity Activity { get; private set; }
+        public Context Context => Activity;
+        public View View { get; private set; }
+        public string Tag { get; private set; }
+        public int Id { get; private set; }
+        public bool HasOptionsMenu { get; set; }
+        public bool IsAdded => Activity != null && ((IFragmentPeer)this).State > FragmentCore.State.Initialized;
+        public bool IsHidden { get; private set; }
+        public bool IsResumed => ((IFragmentPeer)this).State == FragmentCore.State.Resumed;
+
+        public virtual void OnAttach(Context context) { }
+        public virtual void OnCreate(Bundle savedInstanceState) { }
+        public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
+        public virtual void OnActivityCreated(Bundle savedInstanceState) { }
+        public virtual void OnStart() { }
+        public virtual void OnResume() { }
+        public virtual void OnPause() { }
+        public virtual void OnStop() { }
+        public virtual void OnDestroyView() { }
+        public virtual void OnDestroy() { }
+        public virtual void OnDetach() { }
+        public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater) { }
+        public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
+        public virtual bool OnContextItemSelected(IMenuItem item) => false;
+
+        FragmentCore.State IFragmentPeer.State { get; set; }
+        int IFragmentPeer.ContainerId { get => Id; set => Id = value; }
+        string IFragmentPeer.Tag { get => Tag; set => Tag = value; }
+        bool IFragmentPeer.Hidden { get => IsHidden; set => IsHidden = value; }
+        void IFragmentPeer.PerformAttach(Activity activity, FragmentCore manager) { Activity = (FragmentActivity)activity; OnAttach(activity); }
+        void IFragmentPeer.PerformCreate() => OnCreate(null);
+        View IFragmentPeer.PerformCreateView(ViewGroup container) => View = OnCreateView(LayoutInflater.From(Activity), container, null);
+        void IFragmentPeer.PerformActivityCreated() => OnActivityCreated(null);
+        void IFragmentPeer.PerformStart() => OnStart();
+        void IFragmentPeer.PerformResume() => OnResume();
+        void IFragmentPeer.PerformPause() => OnPause();
+        void IFragmentPeer.PerformStop() => OnStop();
+        void IFragmentPeer.PerformDestroyView() { OnDestroyView(); View = null; }
+        void IFragmentPeer.PerformDestroy() => OnDestroy();
+        void IFragmentPeer.PerformDetach() { OnDetach(); Activity = null; }
+    }
+
+    public partial class FragmentManager
+    {
+        internal readonly FragmentCore Core;
+        internal FragmentManager(FragmentActivity activity) { Core = new FragmentCore(activity); }
+
+        // The fragments added, in the order they were added.
+        public System.Collections.Generic.IEnumerable<Fragment> Fragments
+        {
+            get { foreach (var f in Core.Added) if (f is Fragment x) yield return x; }
+        }
+
+        public FragmentTransaction BeginTransaction() => new BackStackRecord(Core);
+        public int BackStackEntryCount => Core.BackStack.Count;
+        public void PopBackStack() => Core.PopBackStack();
+    }
+
+    public abstract partial class FragmentTransaction
+    {
+        internal readonly FragmentCore.Record Record = new FragmentCore.Record();
+
+        private FragmentTransaction Op(FragmentCore.OpKind kind, int containerId, Fragment f, string tag)
+        {
+            Record.Ops.Add(new FragmentCore.Op { Kind = kind, ContainerId = containerId, Fragment = f, Tag = tag });
+            return this;
+        }
+
+        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment, null);
+        public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Replace, containerViewId, fragment, null);
+        public FragmentTransaction AddToBackStack(string name) { Record.AddToBackStack = true; Record.Name = name; return this; }
+        public abstract int Commit();
+    }
+
+    internal sealed class BackStackRecord : FragmentTransaction
+    {
+        private readonly FragmentCore core;
+        public BackStackRecord(FragmentCore core) { this.core = core; }
+        public override int Commit() { core.Commit(Record); return 0; }
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in for Mono.Android's Java.IO: a file path.
+using System;
+
+namespace Java.IO
+{
+    public partial class File : Java.Lang.Object
+    {
+        public File(string pathname) { Path = pathname ?? ""; }
+        public File(File parent, string child) { Path = parent == null ? child : System.IO.Path.Combine(parent.Path, child); }
+        public File(string parent, string child) { Path = parent == null ? child : System.IO.Path.Combine(parent, child); }
+
+        public string Path { get; }
+        public string AbsolutePath => System.IO.Path.GetFullPath(Path);
+        public string Name => System.IO.Path.GetFileName(Path);
+        public File ParentFile => System.IO.Path.GetDirectoryName(AbsolutePath) is string p ? new File(p) : null;
+        public bool Exists() => System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path);
+        public bool IsDirectory => System.IO.Directory.Exists(Path);
+        public bool Mkdirs()
+        {
+            if (System.IO.Directory.Exists(Path)) return false;
+            System.IO.Directory.CreateDirectory(Path);
+            return true;
+        }
+        public override string ToString() => Path;
+    }
+
+    public partial class IOException : Java.Lang.Exception
+    {
+        public IOException(string message) : base(message) { }
+    }
+
+    public partial class FileNotFoundException : IOException
+    {
+        public FileNotFoundException(string message) : base(message) { }
+    }
+
+    // An open file as a descriptor: the stand-in keeps its path.
+    public sealed partial class FileDescriptor : Java.Lang.Object
+    {
+        public FileDescriptor(string path) { Path = path; }
+        public string Path { get; }
+    }
+}
