@@ -29,45 +29,38 @@ namespace AndroidX.Fragment.App
         protected Fragment(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public FragmentActivity Activity { get; private set; }
-        public Context Context => Activity;
         public View View { get; private set; }
-        public string Tag { get; private set; }
-        public int Id { get; private set; }
         public bool HasOptionsMenu { get; set; }
-        public bool IsAdded => Activity != null && ((IFragmentPeer)this).State > FragmentCore.State.Initialized;
-        public bool IsHidden { get; private set; }
-        public bool IsResumed => ((IFragmentPeer)this).State == FragmentCore.State.Resumed;
+        internal bool IsHidden { get; private set; }
 
-        public virtual void OnAttach(Context context) { }
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
-        public virtual void OnActivityCreated(Bundle savedInstanceState) { }
         public virtual void OnStart() { }
         public virtual void OnResume() { }
         public virtual void OnPause() { }
         public virtual void OnStop() { }
-        public virtual void OnDestroyView() { }
         public virtual void OnDestroy() { }
-        public virtual void OnDetach() { }
         public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater) { }
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public virtual bool OnContextItemSelected(IMenuItem item) => false;
 
+        private int containerId;
+        private string tag;
         FragmentCore.State IFragmentPeer.State { get; set; }
-        int IFragmentPeer.ContainerId { get => Id; set => Id = value; }
-        string IFragmentPeer.Tag { get => Tag; set => Tag = value; }
+        int IFragmentPeer.ContainerId { get => containerId; set => containerId = value; }
+        string IFragmentPeer.Tag { get => tag; set => tag = value; }
         bool IFragmentPeer.Hidden { get => IsHidden; set => IsHidden = value; }
-        void IFragmentPeer.PerformAttach(Activity activity, FragmentCore manager) { Activity = (FragmentActivity)activity; OnAttach(activity); }
+        void IFragmentPeer.PerformAttach(Activity activity, FragmentCore manager) { Activity = (FragmentActivity)activity; }
         void IFragmentPeer.PerformCreate() => OnCreate(null);
         View IFragmentPeer.PerformCreateView(ViewGroup container) => View = OnCreateView(LayoutInflater.From(Activity), container, null);
-        void IFragmentPeer.PerformActivityCreated() => OnActivityCreated(null);
+        void IFragmentPeer.PerformActivityCreated() { }
         void IFragmentPeer.PerformStart() => OnStart();
         void IFragmentPeer.PerformResume() => OnResume();
         void IFragmentPeer.PerformPause() => OnPause();
         void IFragmentPeer.PerformStop() => OnStop();
-        void IFragmentPeer.PerformDestroyView() { OnDestroyView(); View = null; }
+        void IFragmentPeer.PerformDestroyView() { View = null; }
         void IFragmentPeer.PerformDestroy() => OnDestroy();
-        void IFragmentPeer.PerformDetach() { OnDetach(); Activity = null; }
+        void IFragmentPeer.PerformDetach() { Activity = null; }
     }
 
     public partial class FragmentManager

@@ -12,15 +12,6 @@ namespace Java.IO
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
         public string Name => System.IO.Path.GetFileName(Path);
-        public File ParentFile => System.IO.Path.GetDirectoryName(AbsolutePath) is string p ? new File(p) : null;
-        public bool Exists() => System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path);
-        public bool IsDirectory => System.IO.Directory.Exists(Path);
-        public bool Mkdirs()
-        {
-            if (System.IO.Directory.Exists(Path)) return false;
-            System.IO.Directory.CreateDirectory(Path);
-            return true;
-        }
         public override string ToString() => Path;
     }
 

@@ -44,7 +44,6 @@ namespace Java.Lang
 
         public static implicit operator Object(bool value) => new Boolean(value);
         public static implicit operator Object(int value) => new Integer(value);
-        public static implicit operator Object(string value) => value == null ? null : new String(value);
         public static explicit operator int(Object value) =>
             value is Integer i ? i.IntValue() : throw new InvalidCastException("Unable to convert instance of type '" + value?.GetType().FullName + "' to type 'java.lang.Integer'.");
     }
@@ -112,25 +111,18 @@ namespace Java.Lang
         // The host hands an exception that nothing caught on a thread to this handler.
         public static IUncaughtExceptionHandler DefaultUncaughtExceptionHandler { get; set; }
 
-        private readonly Action action;
         public Thread() { }
-        public Thread(Action runHandler) { action = runHandler; }
-        public virtual void Run() { action?.Invoke(); }
-        public void Start() { new System.Threading.Thread(Run) { IsBackground = true }.Start(); }
+        public virtual void Run() { }
     }
 
     public partial interface ICharSequence : IJavaObject, IEnumerable<char>
     {
-        int Length();
-        char CharAt(int index);
     }
 
     public partial class String
     {
         private readonly string value;
         public String(string value) { this.value = value ?? ""; }
-        public int Length() => value.Length;
-        public char CharAt(int index) => value[index];
         public IEnumerator<char> GetEnumerator() => value.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => value.GetEnumerator();
         public override string ToString() => value;
@@ -155,7 +147,6 @@ namespace Java.Lang
         public Boolean(bool value) { this.value = value; }
         // The class object of the primitive boolean, as Java reflection names it.
         public static Class Type => Class.ForType(typeof(bool));
-        public bool BooleanValue() => value;
         public override string ToString() => value ? "true" : "false";
         public static explicit operator bool(Boolean value) => value.value;
     }
@@ -172,13 +163,6 @@ namespace Java.Lang
         public static double Max(double a, double b) => System.Math.Max(a, b);
         public static double Ceil(double a) => System.Math.Ceiling(a);
         public static double Floor(double a) => System.Math.Floor(a);
-        public static int Abs(int a) => System.Math.Abs(a);
-        public static float Abs(float a) => System.Math.Abs(a);
-        public static double Abs(double a) => System.Math.Abs(a);
-        public static int Round(float a) => (int)System.Math.Floor(a + 0.5f);
-        public static long Round(double a) => (long)System.Math.Floor(a + 0.5d);
-        public static double Sqrt(double a) => System.Math.Sqrt(a);
-        public static double Pow(double a, double b) => System.Math.Pow(a, b);
     }
 
     // Java reflection over the managed class: fields and methods are found by their Java names

@@ -148,7 +148,7 @@ namespace Controls
                     var selection = _Parent.Items.FindDisplay(text);
                     if (selection == null)
                     {
-                        selection = new OptionList.OptionValue(text, text);
+                        selection = new OptionList.OptionValue(text, text, null, null);
                     }
 
                     return selection;
@@ -267,7 +267,7 @@ namespace Controls
                     var ret = _Parent.Items.FindDisplay(item);
                     if (ret == null)
                     {
-                        ret = new OptionList.OptionValue(item, item);
+                        ret = new OptionList.OptionValue(item, item, null, null);
                     }
 
                     return ret;
@@ -490,7 +490,7 @@ namespace Controls
             var val = FieldData.Str(true);
             if (string.IsNullOrEmpty(val))
             {
-                Selection = new OptionList.OptionValue("", "");
+                Selection = new OptionList.OptionValue("", "", null, null);
                 isnew = true;
             }
             else
@@ -508,11 +508,11 @@ namespace Controls
                     // than shown as custom text.
                     if (obj == null)
                     {
-                        Selection = new OptionList.OptionValue("", "");
+                        Selection = new OptionList.OptionValue("", "", null, null);
                     }
                     else
                     {
-                        Selection = new OptionList.OptionValue(val, val);
+                        Selection = new OptionList.OptionValue(val, val, null, null);
                     }
                     isnew = true;
                 }
@@ -553,7 +553,7 @@ namespace Controls
 
             if (Selection == null)
             {
-                Selection = new OptionList.OptionValue("", "");
+                Selection = new OptionList.OptionValue("", "", null, null);
             }
 
             if (selection.Display != Selection.Display)

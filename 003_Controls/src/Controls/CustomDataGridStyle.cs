@@ -123,11 +123,11 @@ namespace Controls
         }
 
         /// <summary>
-        /// Only NONE hides the lines; every other setting shows both horizontal and vertical lines.
+        /// Only No hides the lines; every other setting shows both horizontal and vertical lines.
         /// </summary>
         public override GridLinesVisibility GetGridLinesVisibility()
         {
-            if (Setup.Instance.DataGridOptions.ShowGridLines == Setup.ShowGridLinesEnum.NONE)
+            if (Setup.Instance.DataGridOptions.ShowGridLines == Setup.DataGrid.YesNoType.No)
             {
                 return GridLinesVisibility.None;
             }

@@ -2,6 +2,7 @@ using System;
 using UI;
 using Common;
 using Lanlavo;
+using Locale = Lanlavo.Locale;
 using Android.Content;
 using Android.Widget;
 using Android.App;

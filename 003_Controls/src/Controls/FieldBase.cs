@@ -9,6 +9,7 @@ using Common;
 using Android.Views.InputMethods;
 using Android.Content.Res;
 using Lanlavo.Locale;
+using UI;
 
 namespace Controls
 {

@@ -8,11 +8,12 @@ using Android.Graphics.Drawables;
 using Android.Views;
 using Android.Widget;
 using Common;
-using Common.Setup;
+using static Common.Setup;
 using UI;
 using Cache;
 using Listview;
 using static Listview.LScript;
+using Color = Android.Graphics.Color;
 
 namespace Controls
 {
@@ -26,11 +27,11 @@ namespace Controls
 		private Drawable IconMissing;
 		private Drawable IconBlank;
 
-		private Font TopFont = Setup.Instance.TableLargeFont;
-		private int TopFontHeight = Setup.Instance.TableLargeFont.TextViewHeight(1);
+		private Setup.Font TopFont = Setup.Instance.TableLargeFont;
+		private int TopFontHeight = Setup.Instance.TableLargeFont.TextViewHeight(1, 0);
 
-		private Font DataFont = Setup.Instance.TableSmallFont;
-		private int DataFontHeight = Setup.Instance.TableSmallFont.TextViewHeight(1);
+		private Setup.Font DataFont = Setup.Instance.TableSmallFont;
+		private int DataFontHeight = Setup.Instance.TableSmallFont.TextViewHeight(1, 0);
 
 		public RecordTable(Context context, IRecordTable data, MenuItem[] items, bool add_group_box = true)
 			: base(context, data, items, add_group_box)

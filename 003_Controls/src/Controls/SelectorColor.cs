@@ -8,13 +8,14 @@ using Android.Runtime;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using Common.Setup;
-using Common.Setup.Image;
+using static Common.Setup;
+using static Common.Setup.Image;
 using Lanlavo.Locale;
 using System;
 using System.Drawing;
 using UI;
 using Color = Android.Graphics.Color;
+using Bitmap = Android.Graphics.Bitmap;
 
 namespace Controls
 	{

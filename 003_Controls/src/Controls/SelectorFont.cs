@@ -1,4 +1,4 @@
-using Common.Setup.Image;
+using static Common.Setup.Image;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -14,7 +14,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Common;
-using Common.Setup;
+using static Common.Setup;
 using UI;
 using Color = Android.Graphics.Color;
 using Size = System.Drawing.Size;

@@ -1,4 +1,4 @@
-using Common.Setup.Image;
+using static Common.Setup.Image;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
-using Common.Setup;
-using Common.Setup.Image;
+using static Common.Setup;
+using static Common.Setup.Image;
 using Lanlavo.Locale;
 using System;
 using System.Drawing;

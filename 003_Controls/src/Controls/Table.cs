@@ -39,7 +39,7 @@ namespace Controls {
 
 		protected Color HeaderTextColor;
 
-		protected Font HeaderTextFont;
+		protected Setup.Font HeaderTextFont;
 
 		protected override int SuggestedMinimumHeight {
 			get { 
@@ -58,7 +58,7 @@ namespace Controls {
 			IsStretchable = data.CanStretch ();
 			NoAutoLabelWidth = true;
 			Orientation = Orientation.Vertical;
-			HeaderBackground = ControlBase.CreateGradient (Constants.TableBarColor, 0.6f, false, false);
+			HeaderBackground = ControlBase.CreateGradient (Constants.TableBarColor, 0.6f, false, false, false);
 			HeaderTextColor = Color.ReallyDarkGray;
 			HeaderTextFont = Setup.Instance.FieldLabelFont;
 			string label = Data.GetLabel ();
@@ -68,7 +68,7 @@ namespace Controls {
 				Label.SetTextColor((Android.Graphics.Color)Setup.Instance.FieldLabelFont.Color);
 				// The label uses the group-box font size when wrapped in a group box, and the
 				// field-label font otherwise.
-				Font label_font = add_group_box ? Setup.Instance.GroupboxFont : Setup.Instance.FieldLabelFont;
+				Setup.Font label_font = add_group_box ? Setup.Instance.GroupboxFont : Setup.Instance.FieldLabelFont;
 				Label.SetTextSize (ComplexUnitType.Sip, (float)label_font.Size);
 				Label.SetTypeface (label_font, label_font);
 				AddView (Label, -2, -2);

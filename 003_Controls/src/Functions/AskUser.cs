@@ -6,7 +6,7 @@ using System.Linq;
 
 using Android.Content;
 using Android.Util;
-using Android.Os;
+using Android.OS;
 using Android.App;
 using Android.Webkit;
 using Android.Widget;

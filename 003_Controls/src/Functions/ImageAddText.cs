@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Common.Setup;
+using static Common.Setup;
 using XmlLib;
 using Common;
 using Cache;

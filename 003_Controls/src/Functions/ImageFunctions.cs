@@ -2,6 +2,7 @@ using Cache;
 using System;
 using System.Threading.Tasks;
 using UI;
+using Image = UI.Image;
 using Common;
 using XmlLib;
 using static Recview.RScript;

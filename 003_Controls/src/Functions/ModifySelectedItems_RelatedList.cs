@@ -6,7 +6,7 @@ using Cache;
 using Common;
 using Listview;
 using static Listview.LScript;
-using Recview;
+using RelatedList = Recview.RScript.RelatedList;
 using static Recview.RScript;
 
 namespace Functions

@@ -8,7 +8,7 @@ using static Listview.LScript;
 using Locale = Lanlavo.Locale;
 using static Recview.RScript;
 using MessageBox = UI.MessageBox;
-using Preferences = UI.Preferences;
+using Preferences = Common.Preferences;
 using System.Linq;
 
 namespace Functions

@@ -5,6 +5,7 @@ using MessageBox = UI.MessageBox;
 using static Recview.RScript;
 using static Listview.LScript;
 using Cache;
+using Common;
 
 namespace Functions
 {

@@ -3,7 +3,7 @@ using System.Web;
 
 using Android.Content;
 using Android.Util;
-using Android.Os;
+using Android.OS;
 using Android.App;
 using Android.Webkit;
 using Android.Widget;

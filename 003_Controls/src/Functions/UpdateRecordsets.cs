@@ -4,7 +4,7 @@ using Cache;
 using MessageBox = UI.MessageBox;
 using XmlLib;
 using static Recview.RScript;
-using Preferences = UI.Preferences;
+using Preferences = Common.Preferences;
 
 namespace Functions
 {

@@ -2015,7 +2015,7 @@ namespace Listview
         }
 
         [Android.Runtime.Preserve]
-        public object Update(TaskInstance task, Cache.Recordset[] sets, string[] write_keys, string[] read_keys)
+        public object Update(TaskInstance task, Cache.Recordset[] sets, string[] write_keys = null, string[] read_keys = null)
         {
             // With no sets given, every persistent or orphan recordset of every table and
             // recordset definition is updated once each. Duplicates are removed.

@@ -240,7 +240,7 @@ namespace Listview
             );
         }
 
-        public void Update(Recordset[] sets, string[] write_keys, string[] read_keys, Action action = null) {
+        public void Update(Recordset[] sets, string[] write_keys = null, string[] read_keys = null, Action action = null) {
 
             Manager.Start(t => Script.Update(t, sets, write_keys, read_keys),
                           t => {

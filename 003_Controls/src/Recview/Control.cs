@@ -13,6 +13,7 @@ using Android.Widget;
 using Android.App;
 
 using Lanlavo;
+using Locale = Lanlavo.Locale;
 using Common;
 using UI;
 

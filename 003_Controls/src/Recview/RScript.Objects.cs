@@ -271,7 +271,7 @@ namespace Recview
                 Height = xml.Int(LTags.AttrHeight);
                 // Images do not stretch unless asked to, unlike the other controls.
                 NoStretch = !xml.Bool(LTags.AttrStretch);
-                ImageData = new Setup.Image(Setup.Instance, xml);
+                ImageData = new Setup.Image(Setup.Instance, xml, null);
             }
 
             public override void Dispose()

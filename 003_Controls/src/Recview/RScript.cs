@@ -34,7 +34,7 @@ namespace Recview
         public bool IsInsert { get; set; }          // opened for a record not saved yet
         public bool Cached { get; private set; }    // saving writes the record to the cache
 
-        public string Label { get; private set; }                 // attribute
+        public string TitleFormat { get; private set; }           // label attribute
         public bool SkipDisabled { get; private set; }            // attribute
         public bool IgnoreReadonly { get; private set; }          // attribute
         public bool Allow2d { get; private set; }                 // attribute
@@ -152,7 +152,7 @@ namespace Recview
             IsInsert = oninsert;
             Cached = cached;
 
-            Label = xml.Str(LTags.AttrLabel);
+            TitleFormat = xml.Str(LTags.AttrLabel);
             SkipDisabled = xml.Bool(Tags.AttrSkipDisabled);
             IgnoreReadonly = xml.Bool(Tags.AttrIgnoreReadonly);
             Allow2d = xml.Bool(LTags.AttrAllow2d);
@@ -321,8 +321,10 @@ namespace Recview
         /// </summary>
         public void Save()
         {
+            // A record outside the cached recordsets (found on the server, or made in a list of
+            // such records) goes with the orphan records, so it is still sent.
             if (Cached)
-                Rec.Save(true, false);
+                Rec.Save(true, Rset == null || !Rset.Persistent);
             IsInsert = false;
         }
 

@@ -217,7 +217,7 @@ namespace UI
 
         public override void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)
         {
-            if (Activity is UI.Listview.Activity)
+            if (Activity is global::Listview.Activity)
             {
                 var win = Activity.FragmentStack.LastOrDefault();
                 if (win is Listview.Window)

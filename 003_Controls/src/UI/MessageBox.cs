@@ -424,7 +424,7 @@ namespace UI
         /// Runs the delegate and shows any exception in a message box. Cleanup runs only on failure
         /// and after the message is queued, not after the user closes it.
         /// </summary>
-        public static void Catch(this SimpleDelegate d, SimpleDelegate cleanup)
+        public static void Catch(SimpleDelegate d, SimpleDelegate cleanup)
         {
             try
             {
@@ -437,9 +437,9 @@ namespace UI
                     cleanup();
             }
         }
-        public static void Catch(this SimpleDelegate d)
+        public static void Catch(SimpleDelegate d)
         {
-            d.Catch(null);
+            Catch(d, null);
         }
 
         public delegate void AskDelegate(int button);

@@ -112,7 +112,7 @@ namespace XmlLib
 					throw new Exception("Can't resolve hostname '" + hostname + "' using (" + (Socket.OSSupportsIPv4 ? "IPv4" : "") + "," + (Socket.OSSupportsIPv6 ? "IPv6" : "") + ")");
                 }
 
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+                socket.LingerState = new LingerOption(false, 0);
 
                 PendingConnect.Reset();
                 socket.BeginConnect(hostname, port, new AsyncCallback(EndConnect), socket);

@@ -61,8 +61,8 @@ namespace ObleMex.Rfid.AsciiProtocol.Extensions
 
             usbManager = (UsbManager)androidContext.ApplicationContext.GetSystemService(Context.UsbService);
 
-            // No flags are given to the permission intent.
-            PendingIntentFlags pendingIntentFlag = 0;
+            // Android 12 and later refuse a pending intent that is neither immutable nor mutable.
+            PendingIntentFlags pendingIntentFlag = PendingIntentFlags.Immutable;
 
             mPermissionIntent = PendingIntent.GetBroadcast(androidContext, 0, new Intent(ACTION_USB_PERMISSION), pendingIntentFlag);
             IntentFilter usbDeviceStateFilter = new IntentFilter();

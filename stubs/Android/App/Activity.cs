@@ -30,7 +30,6 @@ namespace Android.App
         public Intent Intent { get => intent; set => intent = value; }
 
         public bool IsFinishing { get; internal set; }
-        public bool IsDestroyed => LifecycleState == State.Destroyed;
         public bool IsTaskRoot => ActivityThread.IsTaskRoot(this);
         public Application Application => (Application)Application.Context;
 
@@ -122,9 +121,6 @@ namespace Android.App
         // ---- starting and finishing ----
         public override void StartActivity(Intent intent) => ActivityThread.StartActivity(this, intent, -1, null);
         public virtual void StartActivityForResult(Intent intent, int requestCode) => ActivityThread.StartActivity(this, intent, requestCode, this);
-
-        public void SetResult(Result resultCode) { ResultCode = resultCode; ResultData = null; }
-        public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
 
         public virtual void Finish()
         {

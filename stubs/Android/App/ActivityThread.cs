@@ -69,12 +69,13 @@ namespace Android.App
         }
 
         // ---- resolving intents ----
-        private static bool Matches(IntentFilterAttribute f, Intent i, bool activity)
+        // An activity started by the app itself with an implicit intent must take the DEFAULT
+        // category; the system's own deliveries (a link, a notification) name the filter directly.
+        private static bool Matches(IntentFilterAttribute f, Intent i, bool requireDefault)
         {
             if (f.Actions == null || !f.Actions.Contains(i.Action)) return false;
             var cats = new List<string>(i.Categories);
-            if (activity && !cats.Contains(Intent.CategoryDefault) && !(i.Action == Intent.ActionMain && cats.Contains(Intent.CategoryLauncher)))
-                cats.Add(Intent.CategoryDefault);
+            if (requireDefault && !cats.Contains(Intent.CategoryDefault)) cats.Add(Intent.CategoryDefault);
             foreach (var c in cats)
                 if (f.Categories == null || !f.Categories.Contains(c)) return false;
             var scheme = SchemeOf(i.Data);
@@ -100,7 +101,7 @@ namespace Android.App
                 if (!t.IsSubclassOf(typeof(Activity))) continue;
                 var a = t.GetCustomAttribute<ActivityAttribute>();
                 if (a == null || (fromOutside && !a.Exported)) continue;
-                if (t.GetCustomAttributes<IntentFilterAttribute>().Any(f => Matches(f, i, true))) return t;
+                if (t.GetCustomAttributes<IntentFilterAttribute>().Any(f => Matches(f, i, !fromOutside))) return t;
             }
             return null;
         }
@@ -175,17 +176,17 @@ namespace Android.App
                 activity.RequestCode = requestCode;
             }
             stack.Add(activity);
-            activity.PerformCreate(null);
             activity.LifecycleState = Activity.State.Created;
+            activity.PerformCreate(null);
             if (!activity.IsFinishing)
             {
-                activity.PerformStart();
                 activity.LifecycleState = Activity.State.Started;
+                activity.PerformStart();
             }
             if (!activity.IsFinishing)
             {
-                activity.PerformResume();
                 activity.LifecycleState = Activity.State.Resumed;
+                activity.PerformResume();
             }
             // Activities below that are finishing go; the one under stops once this one shows.
             foreach (var a in stack.ToArray())
@@ -214,14 +215,14 @@ namespace Android.App
 
         private static void Pause(Activity a)
         {
-            a.PerformPause();
             a.LifecycleState = Activity.State.Paused;
+            a.PerformPause();
         }
 
         private static void Stop(Activity a)
         {
-            a.PerformStop();
             a.LifecycleState = Activity.State.Stopped;
+            a.PerformStop();
         }
 
         private static void Destroy(Activity a)
@@ -231,8 +232,8 @@ namespace Android.App
             stack.Remove(a);
             if (a.LifecycleState != Activity.State.Destroyed)
             {
-                a.PerformDestroy();
                 a.LifecycleState = Activity.State.Destroyed;
+                a.PerformDestroy();
             }
             Dialog.CloseAll(a);
         }
@@ -242,14 +243,14 @@ namespace Android.App
         {
             if (a.LifecycleState == Activity.State.Stopped)
             {
+                a.LifecycleState = Activity.State.Started;
                 a.PerformRestart();
                 a.PerformStart();
-                a.LifecycleState = Activity.State.Started;
             }
             if (a.LifecycleState != Activity.State.Resumed && !a.IsFinishing)
             {
-                a.PerformResume();
                 a.LifecycleState = Activity.State.Resumed;
+                a.PerformResume();
             }
         }
 
@@ -335,11 +336,6 @@ namespace Android.App
         internal static void RegisterReceiver(BroadcastReceiver r, IntentFilter f)
         {
             lock (receivers) receivers.Add((r, f));
-        }
-
-        internal static void UnregisterReceiver(BroadcastReceiver r)
-        {
-            lock (receivers) receivers.RemoveAll(e => e.Receiver == r);
         }
 
         // Delivers a broadcast on the UI thread: to the receiver class it names, or to the

@@ -83,14 +83,8 @@ namespace Android.App
             }
         }
 
-        public void Set(AlarmType type, long triggerAtMillis, PendingIntent operation) =>
-            Put(new Alarm { Type = type, Trigger = triggerAtMillis, Operation = operation });
-
-        public void SetRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation) =>
-            Put(new Alarm { Type = type, Trigger = triggerAtMillis, Interval = intervalMillis, Operation = operation });
-
         public void SetInexactRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation) =>
-            SetRepeating(type, triggerAtMillis, intervalMillis, operation);
+            Put(new Alarm { Type = type, Trigger = triggerAtMillis, Interval = intervalMillis, Operation = operation });
 
         public void Cancel(PendingIntent operation)
         {

@@ -32,7 +32,6 @@ namespace Android.App
 
         public virtual void SetTitle(string title) { Title = title; OnTitleChanged(); }
         public void SetCancelable(bool flag) { Cancelable = flag; }
-        public void SetCanceledOnTouchOutside(bool cancel) { }
         public virtual void SetContentView(View view) => Window.SetContentView(view);
         public View FindViewById(int id) { EnsureCreated(); return Window.DecorView.FindViewById(id); }
 

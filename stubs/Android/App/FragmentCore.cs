@@ -70,6 +70,7 @@ namespace Android.App
                     case Activity.State.Created: return State.ViewCreated;
                     case Activity.State.Started: case Activity.State.Paused: return State.Started;
                     case Activity.State.Resumed: return State.Resumed;
+                    case Activity.State.Stopped: return State.ViewCreated;
                     default: return State.Created;
                 }
             }

@@ -33,14 +33,12 @@ namespace Android.Content
     {
         internal ClipboardManager() { }
         public ClipData PrimaryClip { get; set; }
-        public bool HasPrimaryClip => PrimaryClip != null;
     }
 
     public sealed partial class ContentValues : Java.Lang.Object
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void Put(string key, string value) { values[key] = value; }
-        public string GetAsString(string key) => values.TryGetValue(key, out var v) ? v?.ToString() : null;
     }
 
     // Content URIs on this device:

@@ -33,7 +33,6 @@ namespace Android.Content
         public virtual Resources Resources => Resources.Instance;
         public virtual AssetManager Assets => AssetManager.Instance;
         public virtual ContentResolver ContentResolver => ContentResolver.Instance;
-        public virtual PackageManager PackageManager => PackageManager.Instance;
 
         // The app's private folders on the device: <device>/data/data/<package>/files and cache.
         private static Java.IO.File DataFolder(string name)
@@ -60,15 +59,11 @@ namespace Android.Content
 
         public virtual void StartActivity(Intent intent) => ActivityThread.StartActivity(this, intent, -1, null);
 
-        public virtual void SendBroadcast(Intent intent) => ActivityThread.SendBroadcast(this, intent);
-
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
         {
             ActivityThread.RegisterReceiver(receiver, filter);
             return null;
         }
-
-        public virtual void UnregisterReceiver(BroadcastReceiver receiver) => ActivityThread.UnregisterReceiver(receiver);
 
         public virtual Java.Lang.Object GetSystemService(string name) => SystemServices.Get(name, this);
     }

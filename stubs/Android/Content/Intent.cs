@@ -72,21 +72,14 @@ namespace Android.Content
         public Intent SetType(string type) { Type = type; Data = null; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; Type = null; return this; }
         public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
-        public Intent SetClass(Context packageContext, Type type) { Component = type; return this; }
 
         private Bundle Put() => extras ??= new Bundle();
         public Intent PutExtra(string name, string value) { Put().PutString(name, value); return this; }
         public Intent PutExtra(string name, string[] value) { Put().PutStringArray(name, value); return this; }
         public Intent PutExtra(string name, bool value) { Put().PutBoolean(name, value); return this; }
         public Intent PutExtra(string name, int value) { Put().PutInt(name, value); return this; }
-        public Intent PutExtra(string name, long value) { Put().PutLong(name, value); return this; }
         public Intent PutExtra(string name, IParcelable value) { Put().PutParcelable(name, value); return this; }
-        public Intent PutExtras(Bundle values) { Put().PutAll(values); return this; }
 
-        public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
-        public string GetStringExtra(string name) => extras?.GetString(name);
-        public bool GetBooleanExtra(string name, bool defaultValue) => extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
-        public int GetIntExtra(string name, int defaultValue) => extras == null ? defaultValue : extras.GetInt(name, defaultValue);
         public Java.Lang.Object GetParcelableExtra(string name) => extras?.GetParcelable(name);
 
         // The system's chooser: the user picks one app for the target intent.

@@ -52,11 +52,6 @@ namespace Android.Graphics
             DrawBitmap(bitmap, src, ToSK(dst), paint);
         }
 
-        public void DrawBitmap(Bitmap bitmap, Rect src, RectF dst, Paint paint)
-        {
-            DrawBitmap(bitmap, src, ToSK(dst), paint);
-        }
-
         private void DrawBitmap(Bitmap bitmap, Rect src, SKRect dst, Paint paint)
         {
             using (var image = SKImage.FromBitmap(bitmap.Native))

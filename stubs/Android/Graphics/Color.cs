@@ -3,7 +3,7 @@ using System;
 
 namespace Android.Graphics
 {
-    public partial struct Color : IEquatable<Color>
+    public partial struct Color
     {
         private readonly uint argb;
 
@@ -58,7 +58,6 @@ namespace Android.Graphics
         public static implicit operator int(Color c) { return c.ToArgb(); }
         public static bool operator ==(Color a, Color b) { return a.argb == b.argb; }
         public static bool operator !=(Color a, Color b) { return a.argb != b.argb; }
-        public bool Equals(Color other) { return argb == other.argb; }
         public override bool Equals(object obj) { return obj is Color c && c.argb == argb; }
         public override int GetHashCode() { return (int)argb; }
         public override string ToString() { return "#" + argb.ToString("X8"); }
@@ -68,7 +67,6 @@ namespace Android.Graphics
         public static Color White { get { return new Color(unchecked((int)0xFFFFFFFF)); } }
         public static Color Gray { get { return new Color(unchecked((int)0xFF808080)); } }
         public static Color DarkGray { get { return new Color(unchecked((int)0xFFA9A9A9)); } }
-        public static Color LightGray { get { return new Color(unchecked((int)0xFFD3D3D3)); } }
         public static Color Red { get { return new Color(unchecked((int)0xFFFF0000)); } }
         public static Color Green { get { return new Color(unchecked((int)0xFF008000)); } }
         public static Color LightGreen { get { return new Color(unchecked((int)0xFF90EE90)); } }

@@ -9,7 +9,6 @@ namespace Android.Graphics
     {
         AntiAlias = 1,
         FilterBitmap = 2,
-        Dither = 4,
         LinearText = 64,
     }
 
@@ -31,7 +30,6 @@ namespace Android.Graphics
             private Cap(SKStrokeCap native) { Native = native; }
             public static readonly Cap Butt = new Cap(SKStrokeCap.Butt);
             public static readonly Cap Round = new Cap(SKStrokeCap.Round);
-            public static readonly Cap Square = new Cap(SKStrokeCap.Square);
         }
 
         public sealed class Join
@@ -40,13 +38,12 @@ namespace Android.Graphics
             private Join(SKStrokeJoin native) { Native = native; }
             public static readonly Join Miter = new Join(SKStrokeJoin.Miter);
             public static readonly Join Round = new Join(SKStrokeJoin.Round);
-            public static readonly Join Bevel = new Join(SKStrokeJoin.Bevel);
         }
 
-        /// <summary>Font metrics in pixels: ascent and top are negative (above the baseline).</summary>
+        /// <summary>Font metrics in pixels: the ascent is negative (above the baseline).</summary>
         public partial class FontMetrics : Java.Lang.Object
         {
-            public float Top, Ascent, Descent, Bottom, Leading;
+            public float Ascent, Descent, Leading;
         }
 
         public partial class FontMetricsInt : Java.Lang.Object
@@ -67,7 +64,6 @@ namespace Android.Graphics
         public Paint(PaintFlags flags) : this()
         {
             Native.IsAntialias = (flags & PaintFlags.AntiAlias) != 0;
-            Native.IsDither = (flags & PaintFlags.Dither) != 0;
             FilterBitmap = (flags & PaintFlags.FilterBitmap) != 0;
         }
 
@@ -162,7 +158,7 @@ namespace Android.Graphics
             using (var font = CreateFont())
             {
                 font.GetFontMetrics(out SKFontMetrics m);
-                return new FontMetrics { Top = m.Top, Ascent = m.Ascent, Descent = m.Descent, Bottom = m.Bottom, Leading = m.Leading };
+                return new FontMetrics { Ascent = m.Ascent, Descent = m.Descent, Leading = m.Leading };
             }
         }
 

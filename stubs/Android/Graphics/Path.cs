@@ -23,6 +23,8 @@ namespace Android.Graphics
     {
         internal SKMatrix Native = SKMatrix.Identity;
 
+        public bool IsIdentity { get { return Native.IsIdentity; } }
+
         /// <summary>M = M * R(degrees): rotation applied before this matrix.</summary>
         public bool PostRotate(float degrees) { Native = Native.PostConcat(SKMatrix.CreateRotationDegrees(degrees)); return true; }
         /// <summary>M = T(dx, dy) * M: translation applied after this matrix.</summary>

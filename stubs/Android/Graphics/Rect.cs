@@ -15,16 +15,13 @@ namespace Android.Graphics
         public int Height() { return Bottom - Top; }
         public int CenterX() { return (Left + Right) >> 1; }
         public int CenterY() { return (Top + Bottom) >> 1; }
-        public bool IsEmpty { get { return Left >= Right || Top >= Bottom; } }
 
         public void Set(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
-        public void Set(Rect src) { Set(src.Left, src.Top, src.Right, src.Bottom); }
         public void Offset(int dx, int dy) { Left += dx; Right += dx; Top += dy; Bottom += dy; }
         public void OffsetTo(int newLeft, int newTop) { Right += newLeft - Left; Bottom += newTop - Top; Left = newLeft; Top = newTop; }
         public void Inset(int dx, int dy) { Left += dx; Top += dy; Right -= dx; Bottom -= dy; }
 
         public bool Contains(int x, int y) { return Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom; }
-        public bool Contains(Rect r) { return Left < Right && Top < Bottom && Left <= r.Left && Top <= r.Top && Right >= r.Right && Bottom >= r.Bottom; }
 
         /// <summary>Sets this to its overlap with r and answers true, or leaves it and answers false when they don't overlap.</summary>
         public bool Intersect(Rect r)
@@ -38,17 +35,6 @@ namespace Android.Graphics
             return false;
         }
 
-        public void Union(Rect r)
-        {
-            if (r.Left >= r.Right || r.Top >= r.Bottom) return;
-            if (Left < Right && Top < Bottom)
-            {
-                Left = Math.Min(Left, r.Left); Top = Math.Min(Top, r.Top);
-                Right = Math.Max(Right, r.Right); Bottom = Math.Max(Bottom, r.Bottom);
-            }
-            else Set(r);
-        }
-
         public override bool Equals(object obj) { return obj is Rect r && r.Left == Left && r.Top == Top && r.Right == Right && r.Bottom == Bottom; }
         public override int GetHashCode() { return HashCode.Combine(Left, Top, Right, Bottom); }
         public override string ToString() { return "Rect(" + Left + ", " + Top + " - " + Right + ", " + Bottom + ")"; }
@@ -58,17 +44,13 @@ namespace Android.Graphics
     {
         public float Left, Top, Right, Bottom;
 
-        public RectF() { }
         public RectF(float left, float top, float right, float bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
         public RectF(Rect r) { Left = r.Left; Top = r.Top; Right = r.Right; Bottom = r.Bottom; }
         public RectF(RectF r) { Left = r.Left; Top = r.Top; Right = r.Right; Bottom = r.Bottom; }
 
         public float Width() { return Right - Left; }
         public float Height() { return Bottom - Top; }
-        public float CenterX() { return (Left + Right) * 0.5f; }
-        public float CenterY() { return (Top + Bottom) * 0.5f; }
 
-        public void Set(float left, float top, float right, float bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
         public void Offset(float dx, float dy) { Left += dx; Right += dx; Top += dy; Bottom += dy; }
         public void Inset(float dx, float dy) { Left += dx; Top += dy; Right -= dx; Bottom -= dy; }
 
@@ -83,7 +65,6 @@ namespace Android.Graphics
         public Point(int x, int y) { X = x; Y = y; }
         public Point(Point src) { X = src.X; Y = src.Y; }
 
-        public void Set(int x, int y) { X = x; Y = y; }
         public void Offset(int dx, int dy) { X += dx; Y += dy; }
 
         public override bool Equals(object obj) { return obj is Point p && p.X == X && p.Y == Y; }
@@ -95,7 +76,6 @@ namespace Android.Graphics
     {
         public float X, Y;
 
-        public PointF() { }
         public PointF(float x, float y) { X = x; Y = y; }
 
         public override string ToString() { return "PointF(" + X + ", " + Y + ")"; }
@@ -104,7 +84,6 @@ namespace Android.Graphics
     /// <summary>PixelFormat values, as a drawable's Opacity reports them.</summary>
     public enum Format
     {
-        Unknown = 0,
         Translucent = -3,
         Transparent = -2,
         Opaque = -1,

@@ -10,9 +10,7 @@ namespace Android.Graphics
         {
             internal readonly SKShaderTileMode Native;
             private TileMode(SKShaderTileMode native) { Native = native; }
-            public static readonly TileMode Clamp = new TileMode(SKShaderTileMode.Clamp);
             public static readonly TileMode Repeat = new TileMode(SKShaderTileMode.Repeat);
-            public static readonly TileMode Mirror = new TileMode(SKShaderTileMode.Mirror);
         }
 
         internal SKShader Native { get; set; }

@@ -5,8 +5,6 @@ namespace Android.Graphics
 {
     public enum ImageFormatType
     {
-        Unknown = 0,
-        Nv21 = 17,
         Jpeg = 256,
     }
 

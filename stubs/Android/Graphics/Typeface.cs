@@ -20,11 +20,6 @@ namespace Android.Graphics
 
         private Typeface(SKTypeface native, bool fakeBold) { Native = native ?? SKTypeface.Default; FakeBold = fakeBold; }
 
-        public TypefaceStyle Style
-        {
-            get { return (TypefaceStyle)((Native.IsBold || FakeBold ? 1 : 0) | (Native.IsItalic ? 2 : 0)); }
-        }
-
         private static Typeface _Default, _DefaultBold;
         public static Typeface Default { get { return _Default ??= FromFamily(null, TypefaceStyle.Normal); } }
         public static Typeface DefaultBold { get { return _DefaultBold ??= FromFamily(null, TypefaceStyle.Bold); } }

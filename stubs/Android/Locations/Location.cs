@@ -25,9 +25,8 @@ namespace Android.Locations
     {
         private float accuracy;
 
-        public Location(string provider) { Provider = provider; }
+        public Location(string provider) { }
 
-        public string Provider { get; set; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         public bool HasAccuracy { get; private set; }

@@ -8,11 +8,6 @@ namespace Android.Media
     /// <summary>The audio streams a sound can go to.</summary>
     public enum Stream
     {
-        VoiceCall = 0,
-        System = 1,
-        Ring = 2,
-        Music = 3,
-        Alarm = 4,
         Notification = 5,
     }
 

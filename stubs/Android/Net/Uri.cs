@@ -24,11 +24,8 @@ namespace Android.Net
             return string.Join("/", parts);
         }
 
-        public abstract string Scheme { get; }
         /// <summary>The host of a hierarchical URI ("host" in "scheme://user@host:port/path"), or null.</summary>
         public abstract string Host { get; }
-        /// <summary>The decoded path, or null for an opaque URI such as "mailto:x".</summary>
-        public abstract string Path { get; }
         /// <summary>The decoded query (after '?', before '#'), or null.</summary>
         public abstract string Query { get; }
         /// <summary>The decoded last segment of the path, or null.</summary>
@@ -73,8 +70,6 @@ namespace Android.Net
                 path = rest;
             }
 
-            public override string Scheme { get { return scheme; } }
-
             public override string Host
             {
                 get
@@ -89,7 +84,6 @@ namespace Android.Net
                 }
             }
 
-            public override string Path { get { return path == null ? null : Decode(path); } }
             public override string Query { get { return query == null ? null : Decode(query); } }
 
             public override string LastPathSegment

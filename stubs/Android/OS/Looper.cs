@@ -159,15 +159,10 @@ namespace Android.OS
         public bool PostDelayed(Action action, long delayMillis) { Looper.Enqueue(this, null, action, delayMillis); return true; }
         public bool PostDelayed(Java.Lang.IRunnable r, long delayMillis) { Looper.Enqueue(this, null, r.Run, delayMillis); return true; }
         public void RemoveCallbacks(Action action) { Looper.Remove(this, action, null); }
-        public void RemoveMessages(int what) { Looper.Remove(this, null, what); }
 
         public bool SendMessage(Message msg) { msg.Target = this; Looper.Enqueue(this, msg, null, 0); return true; }
-        public bool SendMessageDelayed(Message msg, long delayMillis) { msg.Target = this; Looper.Enqueue(this, msg, null, delayMillis); return true; }
-        public bool SendEmptyMessage(int what) => SendMessage(ObtainMessage(what));
 
-        public Message ObtainMessage() => new Message { Target = this };
         public Message ObtainMessage(int what) => new Message { Target = this, What = what };
-        public Message ObtainMessage(int what, Java.Lang.Object obj) => new Message { Target = this, What = what, Obj = obj };
         public Message ObtainMessage(int what, int arg1, int arg2) => new Message { Target = this, What = what, Arg1 = arg1, Arg2 = arg2 };
         public Message ObtainMessage(int what, int arg1, int arg2, Java.Lang.Object obj) => new Message { Target = this, What = what, Arg1 = arg1, Arg2 = arg2, Obj = obj };
     }
@@ -182,12 +177,6 @@ namespace Android.OS
         public Handler Target { get; set; }
         public Java.Lang.IRunnable Callback { get; set; }
         public Bundle Data { get => data ??= new Bundle(); set => data = value; }
-
-        public static Message Obtain() => new Message();
-        public static Message Obtain(Handler h, int what) => new Message { Target = h, What = what };
-        public static Message Obtain(Handler h, int what, Java.Lang.Object obj) => new Message { Target = h, What = what, Obj = obj };
-        public static Message Obtain(Handler h, int what, int arg1, int arg2) => new Message { Target = h, What = what, Arg1 = arg1, Arg2 = arg2 };
-        public static Message Obtain(Handler h, int what, int arg1, int arg2, Java.Lang.Object obj) => new Message { Target = h, What = what, Arg1 = arg1, Arg2 = arg2, Obj = obj };
 
         public void SendToTarget() => Target.SendMessage(this);
     }

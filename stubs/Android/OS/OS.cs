@@ -16,53 +16,15 @@ namespace Android.OS
         public Bundle() { }
         public Bundle(Bundle b) { if (b != null) foreach (var kv in b.values) values[kv.Key] = kv.Value; }
 
-        public ICollection<string> KeySet() => values.Keys;
-        public bool ContainsKey(string key) => values.ContainsKey(key);
-        public bool IsEmpty => values.Count == 0;
-        public int Size() => values.Count;
-        public void Remove(string key) => values.Remove(key);
-        public void Clear() => values.Clear();
-        public void PutAll(Bundle b) { foreach (var kv in b.values) values[kv.Key] = kv.Value; }
-
-        // Any value by key, as Java's get(key).
-        public object GetValue(string key) => values.TryGetValue(key, out var v) ? v : null;
-        public Java.Lang.Object Get(string key) => GetValue(key) switch
-        {
-            null => null,
-            Java.Lang.Object o => o,
-            bool b => new Java.Lang.Boolean(b),
-            int i => new Java.Lang.Integer(i),
-            var v => new Java.Lang.String(v.ToString()),
-        };
-
         private T Value<T>(string key, T defaultValue) => key != null && values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
 
         public void PutString(string key, string value) => values[key] = value;
         public string GetString(string key) => Value<string>(key, null);
-        public string GetString(string key, string defaultValue) => Value(key, defaultValue);
         public void PutInt(string key, int value) => values[key] = value;
-        public int GetInt(string key) => Value(key, 0);
-        public int GetInt(string key, int defaultValue) => Value(key, defaultValue);
-        public void PutLong(string key, long value) => values[key] = value;
-        public long GetLong(string key) => Value(key, 0L);
-        public long GetLong(string key, long defaultValue) => Value(key, defaultValue);
         public void PutBoolean(string key, bool value) => values[key] = value;
-        public bool GetBoolean(string key) => Value(key, false);
-        public bool GetBoolean(string key, bool defaultValue) => Value(key, defaultValue);
-        public void PutDouble(string key, double value) => values[key] = value;
-        public double GetDouble(string key) => Value(key, 0d);
-        public void PutFloat(string key, float value) => values[key] = value;
-        public float GetFloat(string key) => Value(key, 0f);
         public void PutStringArray(string key, string[] value) => values[key] = value;
-        public string[] GetStringArray(string key) => Value<string[]>(key, null);
-        public void PutByteArray(string key, byte[] value) => values[key] = value;
-        public byte[] GetByteArray(string key) => Value<byte[]>(key, null);
         public void PutParcelable(string key, IParcelable value) => values[key] = value;
         public Java.Lang.Object GetParcelable(string key) => Value<object>(key, null) as Java.Lang.Object;
-        public void PutBundle(string key, Bundle value) => values[key] = value;
-        public Bundle GetBundle(string key) => Value<Bundle>(key, null);
-
-        internal void PutValue(string key, object value) => values[key] = value;
 
         public override string ToString()
         {
@@ -150,12 +112,9 @@ namespace Android.OS
 
         public partial class WakeLock : Java.Lang.Object
         {
-            internal WakeLock(WakeLockFlags flags, string tag) { Flags = flags; Tag = tag; }
-            public WakeLockFlags Flags { get; }
-            public string Tag { get; }
-            public bool IsHeld { get; private set; }
-            public void Acquire() { IsHeld = true; }
-            public void Release() { IsHeld = false; }
+            internal WakeLock(WakeLockFlags flags, string tag) { }
+            public void Acquire() { }
+            public void Release() { }
         }
     }
 }

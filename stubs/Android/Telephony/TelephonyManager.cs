@@ -8,8 +8,6 @@ namespace Android.Telephony
     {
         None = 0,
         Gsm = 1,
-        Cdma = 2,
-        Sip = 3,
     }
 
     public partial class TelephonyManager : Java.Lang.Object

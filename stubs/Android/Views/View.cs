@@ -44,7 +44,7 @@ namespace Android.Views
             {
                 if (_Visibility == value) return;
                 _Visibility = value;
-                if (value != ViewStates.Visible && IsFocused) ClearFocus();
+                if (value != ViewStates.Visible && HasFocus) ClearFocus();
                 RequestLayout();
             }
         }
@@ -291,6 +291,18 @@ namespace Android.Views
 
         public bool RequestFocus()
         {
+            return Visibility == ViewStates.Visible && RequestFocusInTree();
+        }
+
+        // A group may hand the focus on to its children (ViewGroup).
+        internal virtual bool RequestFocusInTree()
+        {
+            return TakeFocus();
+        }
+
+        // The view takes the focus from whichever view of its window has it.
+        internal bool TakeFocus()
+        {
             var direction = FocusSearchDirection.Down;
             if (!Focusable || !Enabled || Visibility != ViewStates.Visible) return false;
             if (IsFocused) return true;
@@ -410,7 +422,8 @@ namespace Android.Views
             if (!Enabled) return Clickable || LongClickable;
             if (Clickable || LongClickable || HasOnClickListeners)
             {
-                if (e.Action == MotionEventActions.Up) PerformClick();
+                // The first tap on a view that takes the focus by touch only focuses it.
+                if (e.Action == MotionEventActions.Up && !(FocusableInTouchMode && !IsFocused && RequestFocus())) PerformClick();
                 return true;
             }
             return false;

@@ -147,6 +147,27 @@ namespace Android.Views
 
         public override bool HasFocus => IsFocused || FocusedChild != null;
 
+        // Before or after its children by its descendant focusability; blocked: only itself.
+        internal override bool RequestFocusInTree()
+        {
+            switch (DescendantFocusability)
+            {
+                case DescendantFocusability.BlockDescendants:
+                    return TakeFocus();
+                case DescendantFocusability.AfterDescendants:
+                    return ChildrenTakeFocus() || TakeFocus();
+                default:
+                    return TakeFocus() || ChildrenTakeFocus();
+            }
+        }
+
+        private bool ChildrenTakeFocus()
+        {
+            foreach (var c in _Children.ToArray())
+                if (c.Visibility == ViewStates.Visible && c.RequestFocusInTree()) return true;
+            return false;
+        }
+
         public View FocusedChild
         {
             get

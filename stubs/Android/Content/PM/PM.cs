@@ -1,5 +1,5 @@
-// Stand-in for Android.Content.PM: manifest enums, permission results and the package manager
-// (this device grants every permission).
+// Stand-in for Android.Content.PM: manifest enums and permission results (this device grants every
+// permission: Context.CheckSelfPermission).
 using System;
 
 namespace Android.Content.PM
@@ -15,11 +15,4 @@ namespace Android.Content.PM
     public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
 
     public enum Permission { Denied = -1, Granted = 0 }
-
-    public partial class PackageManager : Java.Lang.Object
-    {
-        internal static readonly PackageManager Instance = new PackageManager();
-        private PackageManager() { }
-        public Permission CheckPermission(string permName, string packageName) => Permission.Granted;
-    }
 }

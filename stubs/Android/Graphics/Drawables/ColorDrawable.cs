@@ -7,9 +7,9 @@ namespace Android.Graphics.Drawables
 {
     public partial class ColorDrawable : Drawable
     {
-        public ColorDrawable(Color color) { Color = color; }
+        private Color Color;
 
-        public Color Color { get; set; }
+        public ColorDrawable(Color color) { Color = color; }
 
         public override int Opacity { get { return Color.A == 255 ? (int)Format.Opaque : Color.A == 0 ? (int)Format.Transparent : (int)Format.Translucent; } }
 
@@ -26,9 +26,10 @@ namespace Android.Graphics.Drawables
     /// <summary>Draws its shape, sized to the bounds, with its paint.</summary>
     public partial class ShapeDrawable : Drawable
     {
+        private readonly Shape Shape;
+
         public ShapeDrawable(Shape s) { Shape = s; }
 
-        public Shape Shape { get; set; }
         public Paint Paint { get; } = new Paint();
 
         public override int Opacity { get { return (int)Format.Translucent; } }

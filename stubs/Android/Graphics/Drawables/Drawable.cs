@@ -43,7 +43,7 @@ namespace Android.Graphics.Drawables
     {
         public BitmapDrawable(Resources res, Bitmap bitmap) { Bitmap = bitmap; }
 
-        public Bitmap Bitmap { get; private set; }
+        internal Bitmap Bitmap { get; private set; }
         private Paint paint = new Paint(PaintFlags.FilterBitmap);
 
         public override int IntrinsicWidth { get { return Bitmap == null ? -1 : Bitmap.Width; } }

@@ -1,0 +1,268 @@
+// The user's actions the host takes as lines: screen, tap, longtap, type, back, swipe right, scan,
+// nfc, intent, push, alarm.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.App;
+using Android.Content;
+using Android.Views;
+using Android.Widget;
+
+namespace Host
+{
+    public static class Commands
+    {
+        // The words of a line; "double quotes" keep spaces in one word.
+        public static List<string> Words(string line)
+        {
+            var words = new List<string>();
+            var i = 0;
+            while (i < line.Length)
+            {
+                while (i < line.Length && char.IsWhiteSpace(line[i])) i++;
+                if (i >= line.Length) break;
+                if (line[i] == '"')
+                {
+                    var end = line.IndexOf('"', i + 1);
+                    if (end < 0) end = line.Length;
+                    words.Add(line.Substring(i + 1, end - i - 1));
+                    i = end + 1;
+                }
+                else
+                {
+                    var start = i;
+                    while (i < line.Length && !char.IsWhiteSpace(line[i])) i++;
+                    words.Add(line.Substring(start, i - start));
+                }
+            }
+            return words;
+        }
+
+        // The rest of a line after its first n words (for texts with spaces, unquoted).
+        private static string Rest(string line, List<string> words, int n)
+        {
+            if (words.Count == n + 1) return words[n];
+            var s = line.Trim();
+            for (var k = 0; k < n; k++)
+            {
+                s = s.Substring(s.StartsWith("\"") ? s.IndexOf('"', 1) + 1 : words[k].Length).TrimStart();
+            }
+            return s.Length > 1 && s.StartsWith("\"") && s.EndsWith("\"") ? s.Substring(1, s.Length - 2) : s;
+        }
+
+        public static string Run(string line)
+        {
+            var w = Words(line);
+            switch (w[0])
+            {
+                case "screen": return Screen.Describe(true);
+                case "tap": return Tap(Rest(line, w, 1), false);
+                case "longtap": return Tap(Rest(line, w, 1), true);
+                case "type":
+                    if (w.Count < 3) return "error: type FIELD VALUE";
+                    return Type(w[1], Rest(line, w, 2));
+                case "back":
+                    ActivityThread.Back();
+                    return "ok";
+                case "swipe":
+                    if (w.Count < 2 || w[1] != "right") return "error: swipe right";
+                    return SwipeRight();
+                case "scan":
+                    if (w.Count < 3) return "error: scan DEVICE CODE";
+                    return Devices.ScanDevices.Scan(w[1], Rest(line, w, 2)) ? "ok" : "no such device: " + w[1];
+                case "nfc":
+                    if (w.Count < 2) return "error: nfc TEXT";
+                    return Devices.ScanDevices.Nfc(Rest(line, w, 1)) ? "ok" : "no such device: nfc";
+                case "intent": return SendIntent(w);
+                case "push": return Push(w);
+                case "alarm": return Alarm();
+                default: return "error: unknown line (screen, tap, longtap, type, back, swipe right, scan, nfc, intent, push, alarm, quit)";
+            }
+        }
+
+        // ---- tapping ----
+        private static View ParentView(View v) => v.Parent as View;
+
+        private static readonly System.Reflection.PropertyInfo hasListeners =
+            typeof(View).GetProperty("HasOnClickListeners", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+
+        // Whether the app listens to the view's clicks.
+        private static bool Listened(View v) => hasListeners != null && (bool)hasListeners.GetValue(v);
+
+        // Tells the activity that the user touched the screen (its input-event hooks see it); the
+        // views get a cancelled gesture, which they ignore.
+        private static void Touched()
+        {
+            var top = ActivityThread.Top;
+            if (top == null) return;
+            var now = Android.OS.SystemClock.UptimeMillis();
+            top.DispatchTouchEvent(MotionEvent.Obtain(now, now, MotionEventActions.Cancel, 0, 0, 0));
+        }
+
+        private static string Tap(string text, bool longPress)
+        {
+            var top = ActivityThread.Top;
+            var modal = Dialog.Front != null || PopupWindow.Open.Any(p => p.IsShowing);
+            if (top != null && !modal)
+            {
+                var bar = top.ActionBar;
+                if (bar.IsShowing)
+                {
+                    if (bar.DisplayHomeAsUp && (text.Equals("up", StringComparison.OrdinalIgnoreCase) || text.Equals("home", StringComparison.OrdinalIgnoreCase)))
+                    {
+                        var m = new MenuBuilder();
+                        ActivityThread.SelectMenuItem(top, m.Add(0, Android.Resource.Id.Home, 0, "Up"));
+                        return "ok: up";
+                    }
+                    var menu = ActivityThread.OptionsMenu(top);
+                    var item = menu?.Items.FirstOrDefault(i => string.Equals(i.Title, text, StringComparison.OrdinalIgnoreCase));
+                    if (item != null)
+                    {
+                        Touched();
+                        ActivityThread.SelectMenuItem(top, item);
+                        return "ok: menu item " + item.Title;
+                    }
+                    if (bar.NavigationMode == ActionBarNavigationMode.Tabs)
+                    {
+                        var tab = bar.Tabs.FirstOrDefault(t => string.Equals(Screen.TabText(t), text, StringComparison.OrdinalIgnoreCase));
+                        if (tab != null)
+                        {
+                            Touched();
+                            tab.Select();
+                            return "ok: tab " + Screen.TabText(tab);
+                        }
+                    }
+                }
+            }
+            var view = Screen.Visible().FirstOrDefault(v => Screen.Names(v, text));
+            if (view == null) return "error: nothing on the screen is \"" + text + "\"";
+            if (!view.Enabled) return "error: \"" + text + "\" is disabled";
+            Touched();
+            return longPress ? LongPress(view) : Press(view);
+        }
+
+        // A press goes to the view or the nearest one above it that takes clicks; a list row is
+        // pressed through its list.
+        private static string Press(View view)
+        {
+            for (var v = view; v != null; v = ParentView(v))
+            {
+                if (ParentView(v) is AbsListView list)
+                {
+                    var rows = list.ShownRows();
+                    var pos = rows.IndexOf(v);
+                    if (v != view && (view.Clickable || Listened(view))) break;
+                    return list.ClickRow(pos) ? "ok: row " + pos : "error: row " + pos + " takes no press";
+                }
+                if (Listened(v) || v.Clickable)
+                {
+                    v.PerformClick();
+                    return "ok: " + v.GetType().Name;
+                }
+            }
+            if (view.Clickable || Listened(view))
+            {
+                view.PerformClick();
+                return "ok: " + view.GetType().Name;
+            }
+            // A view that follows touches itself (a gesture detector, a drawing pad).
+            var now = Android.OS.SystemClock.UptimeMillis();
+            var x = view.Width / 2f;
+            var y = view.Height / 2f;
+            view.DispatchTouchEvent(MotionEvent.Obtain(now, now, MotionEventActions.Down, x, y, 0));
+            view.DispatchTouchEvent(MotionEvent.Obtain(now, now + 80, MotionEventActions.Up, x, y, 0));
+            return "ok: touched " + view.GetType().Name;
+        }
+
+        private static string LongPress(View view)
+        {
+            for (var v = view; v != null; v = ParentView(v))
+                if (v.PerformLongClick()) return "ok: long press on " + v.GetType().Name;
+            return "error: nothing there takes a long press";
+        }
+
+        // ---- typing ----
+        private static string Type(string field, string value)
+        {
+            var visible = Screen.Visible().ToList();
+            var edit = visible.OfType<EditText>().FirstOrDefault(e =>
+                string.Equals(e.Hint, field, StringComparison.OrdinalIgnoreCase) || string.Equals(Screen.IdName(e), field, StringComparison.OrdinalIgnoreCase));
+            if (edit == null)
+            {
+                // The field after a label with that text.
+                var label = visible.FindIndex(v => v is not EditText && string.Equals(Screen.Text(v), field, StringComparison.OrdinalIgnoreCase));
+                if (label >= 0) edit = visible.Skip(label + 1).OfType<EditText>().FirstOrDefault();
+            }
+            if (edit == null) return "error: no field \"" + field + "\"";
+            if (!edit.Enabled) return "error: field \"" + field + "\" is disabled";
+            Touched();
+            edit.RequestFocus();
+            edit.Text = value;
+            return "ok";
+        }
+
+        // ---- a swipe from the left edge ----
+        private static string SwipeRight()
+        {
+            var top = ActivityThread.Top;
+            if (top == null) return "error: no activity";
+            var m = top.Resources.DisplayMetrics;
+            var decor = top.Window.DecorView;
+            decor.Measure(View.MeasureSpec.MakeMeasureSpec(m.WidthPixels, MeasureSpecMode.Exactly), View.MeasureSpec.MakeMeasureSpec(m.HeightPixels, MeasureSpecMode.Exactly));
+            decor.Layout(0, 0, m.WidthPixels, m.HeightPixels);
+            var y = m.HeightPixels / 2f;
+            var t = Android.OS.SystemClock.UptimeMillis();
+            top.DispatchTouchEvent(MotionEvent.Obtain(t, t, MotionEventActions.Down, 2, y, 0));
+            for (var k = 1; k <= 5; k++)
+                top.DispatchTouchEvent(MotionEvent.Obtain(t, t + 30 * k, MotionEventActions.Move, 2 + k * m.WidthPixels * 0.12f, y, 0));
+            top.DispatchTouchEvent(MotionEvent.Obtain(t, t + 180, MotionEventActions.Up, 2 + m.WidthPixels * 0.6f, y, 0));
+            return "ok";
+        }
+
+        // ---- the system's deliveries ----
+        private static string SendIntent(List<string> w)
+        {
+            if (w.Count < 2) return "error: intent ACTION [URI] [key=value ...]";
+            var intent = new Intent(w[1]);
+            var k = 2;
+            if (w.Count > 2 && !w[2].Contains('=') && w[2].Contains(':')) intent.SetData(Android.Net.Uri.Parse(w[k++]));
+            for (; k < w.Count; k++)
+            {
+                var eq = w[k].IndexOf('=');
+                if (eq <= 0) return "error: extra \"" + w[k] + "\" is not key=value";
+                intent.PutExtra(w[k].Substring(0, eq), w[k].Substring(eq + 1));
+            }
+            var target = ActivityThread.ResolveActivity(intent, true);
+            if (target != null)
+            {
+                ActivityThread.DeliverFromOutside(intent);
+                return "ok: to " + target.FullName;
+            }
+            ActivityThread.SendBroadcast(Application.Context, intent);
+            return "ok: broadcast";
+        }
+
+        private static string Push(List<string> w)
+        {
+            var service = ActivityThread.PushService;
+            if (service == null) return "no such device: push";
+            var data = new Dictionary<string, string>();
+            foreach (var kv in w.Skip(1))
+            {
+                var eq = kv.IndexOf('=');
+                if (eq <= 0) return "error: \"" + kv + "\" is not key=value";
+                data[kv.Substring(0, eq)] = kv.Substring(eq + 1);
+            }
+            service(data);
+            return "ok";
+        }
+
+        private static string Alarm()
+        {
+            var alarms = (AlarmManager)SystemServices.Get(Context.AlarmService, Application.Context);
+            var n = alarms.FireDue(true);
+            var left = alarms.Describe();
+            return "ok: " + n + " alarm(s) fired" + (left.Count > 0 ? "; set: " + string.Join("; ", left) : "");
+        }
+    }
+}
