@@ -377,7 +377,7 @@ namespace Common
 			}
 		}
 
-		public void Save(bool flush_unused)
+		public void Save(bool flush_unused = false)
 		{
 			// Device-management values are applied again first, so no user edit to a locked value
 			// reaches the file.

@@ -44,7 +44,7 @@ namespace Common
 				BackgroundColor = background_color;
 			}
 
-			public Image(Setup parent, XmlNode xml, Image old_obj)
+			public Image(Setup parent, XmlNode xml, Image old_obj = null)
 			{
 				Filename = xml.Str(Tags.AttrFilename);
 
@@ -121,6 +121,12 @@ namespace Common
 
 				return obj.PlatformObject;
 			}
+
+			/// <summary>
+			/// The height in pixels of the decoded bitmap, as the lock and licence pages size their
+			/// bottom spacer by it.
+			/// </summary>
+			public int Height => ((Android.Graphics.Bitmap)this).Height;
 
 			/// <summary>
 			/// Returns null until the bitmap has been loaded through the Bitmap conversion.

@@ -115,7 +115,7 @@ namespace Functions
 		public FunctionList() { }
 
 		//creates a function list from an xml node list. name should be 'ACTION', 'ONACTIVE' or similar
-		public FunctionList(XmlNode xml, string name, Recview.RScript.RecviewObj control, Recview.RScript recview, Listview.LScript.ListviewObj listview_obj, Listview.LScript listview)
+		public FunctionList(XmlNode xml, string name, Recview.RScript.RecviewObj control = null, Recview.RScript recview = null, Listview.LScript.ListviewObj listview_obj = null, Listview.LScript listview = null)
 		{
 			// Only direct children whose element name matches exactly are taken, in document
 			// order; other children are skipped.
@@ -141,7 +141,7 @@ namespace Functions
 		/// <summary>Execute the function list, with the record parameters.</summary>
 		public void Execute(Recordset rset, IRecord rec, IRecord other_rec) { Execute(rset, rec, null, other_rec); }
 		/// <summary>Execute the function list, with the record parameters.</summary>
-		public void Execute(Recordset rset, IRecord rec) { Execute(rset, rec, null, null); }
+		public void Execute(Recordset rset, IRecord rec = null) { Execute(rset, rec, null, null); }
 	}
 
 }

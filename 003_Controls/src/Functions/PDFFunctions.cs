@@ -7,7 +7,7 @@ using Cache;
 using Common;
 using Global;
 using static Listview.LScript;
-using static Recview.RScript;
+using RecviewObj = Recview.RScript.RecviewObj;
 using XmlLib;
 
 using Syncfusion.Drawing;

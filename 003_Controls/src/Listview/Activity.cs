@@ -2,6 +2,7 @@ using Android.App;
 using System;
 using UI;
 using Lanlavo;
+using Locale = Lanlavo.Locale;
 
 namespace Listview
 {

@@ -68,7 +68,7 @@ namespace Preference
 
         public void Register()
         {
-            Window.GeneralPage.Register();
+            Preference.Window.GeneralPage.Register();
         }
 
 
@@ -119,7 +119,7 @@ namespace Preference
             {
                 try
                 {
-                    Window.NetworkPage.TestConnection(_Parent, "",
+                    Preference.Window.NetworkPage.TestConnection(_Parent, "",
                         delegate()
                         {
                             _Parent.Save();//Save and close the login screen
@@ -170,7 +170,7 @@ namespace Preference
 
         public void Register()
         {
-            Window.GeneralPage.Register();
+            Preference.Window.GeneralPage.Register();
         }
 
         public class LocationLockPage : TabPage

@@ -16,6 +16,7 @@ using UI;
 using Lanlavo.Locale;
 using Lanlavo.Honeywell;
 using Locale = Lanlavo.Locale;
+using Path = System.IO.Path;
 
 namespace Preference
 {
@@ -462,7 +463,7 @@ namespace Preference
         {
             //*****************************************************
             public Page(UI.DrabelioActivity activity, string name, Controls.GroupBox section) :
-            base(activity, name)
+            base(activity, name, null)
             {
                 TopControl.AddControl(section);
             }

@@ -1015,12 +1015,12 @@ namespace UI
 			// Add back the edit mode we were using last
 			switch (tabPage.LastKnownEditModeState) {
 				case EditLeftMenuId: {
-						var left_item = new MenuItem(tabPage.EditModeLabels().Item1, onclick: (s, item) => tabPage.EditModeClickHandler(), id: EditLeftMenuId);
+						var left_item = new MenuItem(tabPage.EditModeLabels().Item1, 0, (s, item) => tabPage.EditModeClickHandler(), EditLeftMenuId);
 						activity.AddMenuItem(left_item);
 						break;
 					}
 				case EditRightMenuId: {
-						var right_item = new MenuItem(tabPage.EditModeLabels().Item2, onclick: (s, item) => tabPage.EditModeClickHandler(), id: EditRightMenuId);
+						var right_item = new MenuItem(tabPage.EditModeLabels().Item2, 0, (s, item) => tabPage.EditModeClickHandler(), EditRightMenuId);
 						activity.AddMenuItem(right_item);
 						break;
 					}
@@ -1101,7 +1101,7 @@ namespace UI
 		}
 
 		// Pass a barcode in
-		public virtual void BarcodeScan(string barcode, bool drop_keyboard)
+		public virtual void BarcodeScan(string barcode, bool drop_keyboard = true)
 		{
 
 		}

@@ -3,6 +3,7 @@ using Android.OS;
 using Common;
 using Lanlavo;
 using Lanlavo.Locale;
+using Locale = Lanlavo.Locale;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,7 +4,7 @@ using Android.Graphics;
 
 namespace UI
 {
-    using Image = Common.Setup.Image;
+    using PositionType = Common.Setup.Image.PositionType;
 
     using Math = Java.Lang.Math;
 
@@ -12,7 +12,7 @@ namespace UI
     {
         // Fits a rectangle inside another one, by scaling it. 
         // Can also scale to fill the rectangle, specify 'position' to determine justification
-        public static Rect FindPosition(this Rect src, Rect bounds, bool fit = true, bool fill = false, Image.PositionType position = Image.PositionType.Center)
+        public static Rect FindPosition(this Rect src, Rect bounds, bool fit = true, bool fill = false, PositionType position = PositionType.Center)
         {
             int width = src.Width();
             int height = src.Height();
@@ -33,39 +33,39 @@ namespace UI
             int left = 0, top = 0;
             switch (position)
             {
-                case Image.PositionType.TopLeft:
+                case PositionType.TopLeft:
                     left = bounds.Left;
                     top = bounds.Top;
                     break;
-                case Image.PositionType.Left:
+                case PositionType.Left:
                     left = bounds.Left;
                     top = bounds.Top + (bounds.Height() - height) / 2;
                     break;
-                case Image.PositionType.BottomLeft:
+                case PositionType.BottomLeft:
                     left = bounds.Left;
                     top = bounds.Top + (bounds.Height() - height);
                     break;
-                case Image.PositionType.Top:
+                case PositionType.Top:
                     left = bounds.Left + (bounds.Width() - width) / 2;
                     top = bounds.Top;
                     break;
-                case Image.PositionType.Center:
+                case PositionType.Center:
                     left = bounds.Left + (bounds.Width() - width) / 2;
                     top = bounds.Top + (bounds.Height() - height) / 2;
                     break;
-                case Image.PositionType.Bottom:
+                case PositionType.Bottom:
                     left = bounds.Left + (bounds.Width() - width) / 2;
                     top = bounds.Top + (bounds.Height() - height);
                     break;
-                case Image.PositionType.TopRight:
+                case PositionType.TopRight:
                     left = bounds.Left + (bounds.Width() - width);
                     top = bounds.Top;
                     break;
-                case Image.PositionType.Right:
+                case PositionType.Right:
                     left = bounds.Left + (bounds.Width() - width);
                     top = bounds.Top + (bounds.Height() - height) / 2;
                     break;
-                case Image.PositionType.BottomRight:
+                case PositionType.BottomRight:
                     left = bounds.Left + (bounds.Width() - width);
                     top = bounds.Top + (bounds.Height() - height);
                     break;

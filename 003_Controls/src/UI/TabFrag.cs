@@ -11,6 +11,7 @@ using Android.Util;
 using Global;
 using Common;
 using Cache;
+using Range = Common.Range;
 
 namespace UI
 {

@@ -2,6 +2,7 @@ using Common;
 using Java.Interop;
 using System;
 using System.Collections.Generic;
+using Range = Common.Range;
 
 namespace UI
 {
