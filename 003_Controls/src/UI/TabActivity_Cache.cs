@@ -3,6 +3,7 @@ using Android.Graphics;
 using System.Collections.Generic;
 
 using Common;
+using Controls;
 using Inputs;
 using Lanlavo.Locale;
 using Locale = Lanlavo.Locale;
