@@ -1,11 +1,13 @@
 // Stand-in for Firebase Cloud Messaging (Firebase.Messaging, Firebase.Iid): no push server can be
 // reached, so this device's push token is made here, and a message comes when the host runner's
-// `push key=value …` line (or a test) hands its data to FirebaseMessagingService.DeliverMessage,
-// which passes it to the app's push service as the system would.
+// `push key=value …` line (through ActivityThread.PushService, set when this assembly loads) or a
+// test hands its data to FirebaseMessagingService.DeliverMessage, which passes it to the app's
+// push service as the system would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Android.App;
 
 namespace Firebase.Messaging
@@ -19,6 +21,18 @@ namespace Firebase.Messaging
 
         /// <summary>The message's data payload.</summary>
         public IDictionary<string, string> Data { get; }
+    }
+
+    internal static class PushDelivery
+    {
+        // The host's push line needs the delivery in place before the app touches Firebase.
+#pragma warning disable CA2255
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Register()
+        {
+            ActivityThread.PushService = data => FirebaseMessagingService.DeliverMessage(data);
+        }
     }
 
     public partial class FirebaseMessagingService : Service

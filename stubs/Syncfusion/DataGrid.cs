@@ -304,7 +304,18 @@ namespace Syncfusion.SfDataGrid
             SortColumnDescriptions.CollectionChanged += DescriptionsChanged;
             GroupColumnDescriptions.CollectionChanged += DescriptionsChanged;
             SortComparers.CollectionChanged += DescriptionsChanged;
-            SelectedItems.CollectionChanged += (s, e) => Restyle();
+            SelectedItems.CollectionChanged += (s, e) =>
+            {
+                if (e.Action == NotifyCollectionChangedAction.Reset)
+                    Restyle(null);
+                else
+                {
+                    var changed = new HashSet<object>();
+                    if (e.NewItems != null) foreach (object item in e.NewItems) changed.Add(item);
+                    if (e.OldItems != null) foreach (object item in e.OldItems) changed.Add(item);
+                    Restyle(changed);
+                }
+            };
         }
 
         public event EventHandler<GridTappedEventArgs> GridTapped;
@@ -491,7 +502,7 @@ namespace Syncfusion.SfDataGrid
             AddItems(items, 0);
             if (_TopRowIndex >= _RowViews.Count)
                 _TopRowIndex = 1;
-            Restyle();
+            Restyle(null);
 
             if (!_Loaded)
             {
@@ -623,7 +634,7 @@ namespace Syncfusion.SfDataGrid
                 }
                 else
                 {
-                    var text = new TextView(Context);
+                    var text = new TextView(Context) { Text = data.CellValue == null ? "" : Convert.ToString(data.CellValue, CultureInfo.CurrentCulture) };
                     text.SetPadding((int)column.TextMargin.Left, (int)column.TextMargin.Top, (int)column.TextMargin.Right, (int)column.TextMargin.Bottom);
                     row.TextCells.Add(new KeyValuePair<RowColumnIndex, TextView>(index, text));
                     view = text;
@@ -644,8 +655,11 @@ namespace Syncfusion.SfDataGrid
             row.LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, (int)Math.Round(height));
         }
 
-        /// <summary>Colours the rows from the style; text cells are then dressed by the renderer.</summary>
-        private void Restyle()
+        /// <summary>
+        /// Colours the rows (all, or those of the given items) from the style; text cells are then
+        /// dressed by the renderer.
+        /// </summary>
+        private void Restyle(ISet<object> only)
         {
             var style = GridStyle ?? new DataGridStyle();
             var renderer = CellRenderers.Find("TextView") as GridCellTextViewRenderer;
@@ -667,6 +681,8 @@ namespace Syncfusion.SfDataGrid
                     caption.SetBackgroundColor(style.GetCaptionSummaryRowBackgroundColor());
                     caption.SetTextColor(style.GetCaptionSummaryRowForegroundColor());
                 }
+                else if (only != null && !only.Contains(row.RowData))
+                    record++;
                 else
                 {
                     bool selected = SelectedItems.Contains(row.RowData);

@@ -525,6 +525,45 @@ namespace AppManager
 			Title = Res.TitleAppManager;
 		}
 
+		/// <summary>
+		/// Lists the apps on the device at once, then asks the server for its list; AutoRun goes
+		/// on to update every app that is not ready, and NeedReset lets the server's preferences
+		/// replace the ones already set.
+		/// </summary>
+		protected override void OnCreate(Android.OS.Bundle savedInstanceState)
+		{
+			base.OnCreate(savedInstanceState);
+
+			AutoRun = Intent.GetBooleanExtra(ParamAutoRun, false);
+			NeedReset = Intent.GetBooleanExtra(ParamNeedReset, false);
+
+			// One icon per ScriptInfo.StatusEnum value, in its order.
+			StatusIcons = new Drawable[4]
+			{
+				Resources.GetDrawable(Resource.Drawable.status_white_empty),
+				Resources.GetDrawable(Resource.Drawable.status_green_up),
+				Resources.GetDrawable(Resource.Drawable.status_yellow_flag),
+				Resources.GetDrawable(Resource.Drawable.status_red_flag)
+			};
+
+			Menu.Add(new MenuItem(Res.ButtonRefresh, Resource.Drawable.refresh, Refresh));
+			Menu.Add(new MenuItem("Update All", Resource.Drawable.button_update, UpdateAll));
+			Menu.Add(new MenuItem(Res.DlgDeviceValues, Android.Resource.Drawable.IcMenuInfoDetails, InfoClicked));
+
+			Reload(null);
+			_Adapter = new Table.Info(this);
+			_Table = new Table(this, _Adapter);
+			_Top = new LinearLayout(this);
+			_Top.Orientation = Orientation.Vertical;
+			_Top.AddView(_Table, -1, -1);
+			Top = _Top;
+			SetContentView(_Top);
+
+			SetNavBarColors(true);
+
+			Refresh();
+		}
+
 		public void Done(bool clear_lock)
 		{
 			if (Manager.Check())

@@ -47,6 +47,18 @@ namespace Common
 		/// Create a dynamic class gernerator
 		/// </summary>
 		public DynamicCreator() : this ("") {}
+
+		/// <summary>
+		/// Create a dynamic class generator for the listed types only, keyed like the others by
+		/// lower-case class name
+		/// </summary>
+		public DynamicCreator(params Type[] types)
+		{
+			Prefix = "";
+			foreach (Type type in types)
+				if (!objects.ContainsKey(type.Name.ToLower()))
+					objects.Add(type.Name.ToLower(), type);
+		}
 		
 		/// <summary>
 		/// Create an object that matching the specified name

@@ -369,7 +369,7 @@ namespace Controls
         private LinearContainer Container;
         private Button OpenScannerButton;
 
-        public ComboBox(Context context, IFieldData data, bool droplist, bool add_clear, bool accept_scan, bool allow_2d, string barcode_format, bool auto_correct = true) : base(context, data)
+        public ComboBox(Context context, IFieldData data, bool droplist = true, bool add_clear = false, bool accept_scan = false, bool allow_2d = false, string barcode_format = null, bool auto_correct = true) : base(context, data)
         {
             AddClear = add_clear;
             AcceptScan = accept_scan;

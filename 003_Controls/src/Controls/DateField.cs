@@ -152,10 +152,9 @@ namespace Controls
         }
         public override string DisplayValue()
         {
-            // Reads the stored value and not TimeValue, so unsaved edits are not shown. The value
-            // is treated as Unix time even when the field is Julian.
+            // Reads the stored value and not TimeValue, so unsaved edits are not shown.
             int time = FieldData.Int();
-            DateTime dt = Common.DateTimeUtilities.UnixTimeToDateTime(time);
+            DateTime dt = Julian ? Common.DateTimeUtilities.ConvertFromJulian(time) : Common.DateTimeUtilities.UnixTimeToDateTime(time);
             string res = "";
             if (DurationCtrl != null)
             {

@@ -27,7 +27,7 @@ namespace Controls
         ImageView View;
         ScalingBitmapDrawable Image;
 
-        public StaticImageField(Context context, IControlData data, Setup.Image image, int height, bool nostretch)
+        public StaticImageField(Context context, IControlData data, Setup.Image image, int height, bool nostretch = false)
             : base(context, data)
         {
             ImageData = image;

@@ -316,6 +316,60 @@ namespace Launcher
 		private Color HeaderBackgroundColor;
 
 		/// <summary>
+		/// Reads the layout from the setup's launcher grid and grid fonts: icon sizes are in dp and
+		/// font sizes in sp, and both grow by the grid's tablet scale on a tablet. A hidden title
+		/// or subtitle counts as zero lines.
+		/// </summary>
+		public GridLauncher(Launcher launcher, UI.MenuItem[] items)
+			: base(launcher)
+		{
+			Setup.Grid grid = Setup.Instance.LauncherGrid;
+			TabletScale = grid.TabletScale;
+			float scale = DrabelioApplication.IsTablet ? TabletScale : 1.0f;
+
+			IconHeight = (int)(Math.Max(MinIconSize, grid.IconHeight) * scale * DrabelioApplication.DeviceDensity);
+			IconWidth = (int)(Math.Max(MinIconSize, grid.IconWidth) * scale * DrabelioApplication.DeviceDensity);
+
+			TitleLines = grid.HideTitle ? 0 : grid.TitleLines;
+			TitleAbove = grid.TitleAbove;
+			TitleAlign = grid.TitleAlign.ParseEnum<GravityFlags>(GravityFlags.Center);
+
+			SubtitleLines = grid.HideSubtitle ? 0 : grid.SubtitleLines;
+			SubtitleAbove = grid.SubtitleAbove;
+			SubtitleAlign = grid.SubtitleAlign.ParseEnum<GravityFlags>(GravityFlags.Center);
+
+			TitleFont = Setup.Instance.GridTitleFont;
+			SubtitleFont = Setup.Instance.GridSubtitleFont;
+			HeaderFont = Setup.Instance.GridHeaderFont;
+			BadgeFont = Setup.Instance.GridBadgeFont;
+
+			TitleFontSize = (int)(TitleFont.Size * scale);
+			SubtitleFontSize = (int)(SubtitleFont.Size * scale);
+			HeaderFontSize = (int)(HeaderFont.Size * scale);
+			BadgeFontSize = (int)(BadgeFont.Size * scale);
+
+			TitleHeight = TitleFont.TextViewHeight(TitleLines, TitleFontSize);
+			SubtitleHeight = SubtitleFont.TextViewHeight(SubtitleLines, SubtitleFontSize);
+			BadgeHeight = BadgeFont.TextViewHeight(1, BadgeFontSize);
+
+			// The badge overhangs the icon's top right corner by half its height.
+			Margin = Global.Constants.Margin;
+			BadgeOffset = BadgeHeight / 2;
+
+			TitleColor = TitleFont.Color ?? Setup.Color.Black;
+			SubtitleColor = SubtitleFont.Color ?? Setup.Color.Black;
+			HeaderColor = HeaderFont.Color ?? Setup.Color.Black;
+			BadgeColor = BadgeFont.Color ?? Setup.Color.White;
+
+			TableBackgroundColor = grid.TableBackgroundColor != null ? (Color)grid.TableBackgroundColor : Global.Constants.TableBackground;
+			CellBackgroundColor = grid.CellBackgroundColor ?? Setup.Color.White;
+			HeaderBackgroundColor = grid.HeaderBackgroundColor != null ? (Color)grid.HeaderBackgroundColor : Global.Constants.TableBarColor;
+
+			_Grid = new ScriptGrid(launcher, this, items, TabletScale, TableBackgroundColor, HeaderBackgroundColor);
+			AddView(_Grid, ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+		}
+
+		/// <summary>
 		/// Must match the space OnLayout stacks: margins top and bottom, the icon with its offset,
 		/// and each label that is shown.
 		/// </summary>

@@ -27,6 +27,17 @@ namespace Launcher
 		private ScriptTable.CellLayout _Layout;
 
 		/// <summary>
+		/// Every row shares one cell layout, which must exist before the table asks for it.
+		/// </summary>
+		public TableLauncher(Launcher launcher, UI.MenuItem[] items)
+			: base(launcher)
+		{
+			_Layout = new ScriptTable.CellLayout();
+			_table = new ScriptTable(launcher, this, items);
+			AddView(_table, ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+		}
+
+		/// <summary>
 		/// Rebuilds the rows from the script manager so group, name, icon and status changes show
 		/// up.
 		/// </summary>

@@ -21,6 +21,28 @@ namespace Listview
         Window _Window;
         public LScript Script;
 
+        /// <summary>
+        /// Loads the app named by the GroupName and Name extras and opens its list window in the
+        /// one fragment container; with Top set, as for the start-up app, this is the screen the
+        /// app is left from.
+        /// </summary>
+        protected override void OnCreate(Android.OS.Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+
+            TopActivity = Intent.GetBooleanExtra(ParamTop, false);
+            Script = new LScript(Common.ScriptManager.Instance.Get(Intent.GetStringExtra(ParamGroupName), Intent.GetStringExtra(ParamName)));
+
+            _Content = new Android.Widget.FrameLayout(this);
+            _Content.Id = 1;
+            Top = _Content;
+            FragmentContainers.Add(_Content);
+            SetContentView(Top);
+
+            _Window = new Window();
+            StartFragment(_Window);
+        }
+
         public override void BarcodeScan(string barcode ,bool drop_keyboard)
         {
             // Scans are routed through Top.SafeInvoke, and only the fragment currently open

@@ -557,7 +557,7 @@ namespace Listview
                     TopControl.AddControl(buttonrow);
                 }
             }
-            Wrapper.AddView(TopControl, LayoutParams.WrapContent, LayoutParams.WrapContent);
+            Wrapper.AddView(TopControl, ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
         }
 
         // Buttons that appear in the popup do a little extra when executing.
@@ -767,7 +767,7 @@ namespace Listview
             // Test the old field, then the others in order, to see if the value indicates a specific source
             if (set_field == -1 &&
                 Barcode.Fields[LastField].HasPatterns &&
-                Barcode.Fields[LastField].TestPatterns(text, out newtext))
+                Barcode.Fields[LastField].TestPatterns(text, ref newtext))
             {
                 set_field = LastField;
             }
@@ -778,7 +778,7 @@ namespace Listview
                 {
                     if (idx != LastField &&
                         Barcode.Fields[idx].HasPatterns &&
-                        Barcode.Fields[idx].TestPatterns(text, out newtext))
+                        Barcode.Fields[idx].TestPatterns(text, ref newtext))
                     {
                         set_field = idx;
                         break;
@@ -884,7 +884,7 @@ namespace Listview
                 if (rec.HasPatterns)
                 {
                     string newtext = null;
-                    if (rec.TestPatterns(value, out newtext))
+                    if (rec.TestPatterns(value, ref newtext))
                     {
                         valid.Add(rec);
                     }

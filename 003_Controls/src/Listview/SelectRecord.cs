@@ -62,7 +62,7 @@ namespace Listview
 			//-------------------------------------------------------------------------------
 			public delegate void CallbackFunc(TableNode node, int index);
 			//-------------------------------------------------------------------------------
-			public SelectRecord(Window window, string title, TableList items, CallbackFunc callback, Action cleanup_func) : base(window.Activity)
+			public SelectRecord(Window window, string title, TableList items, CallbackFunc callback, Action cleanup_func = null) : base(window.Activity)
 				{
 				_Window = window;
 				Title = title;

@@ -109,6 +109,20 @@ namespace Listview
             );           
         }
 
+        /// <summary>
+        /// Runs when Script.Init is over: a script that reached its ready state gets its tabs,
+        /// one that failed (the error has been shown) closes the window, and Cleanup then drops
+        /// the half-made cache.
+        /// </summary>
+        private void FinishLoad() {
+
+            if (Script.Ready)
+                ContinueFinishLoad();
+            else
+                Close(true);
+
+        }
+
         private void ContinueFinishLoad() {
 
             if (Script.Base.Secure)

@@ -56,6 +56,13 @@ namespace Preference
             // BuildPrefs reads Selection and Pages, so it has to run after the base has set up the
             // tab view.
             BuildPrefs();
+
+            // A section named by the caller (a network's tab after Change User) opens first.
+            string start = Intent.GetStringExtra(ParamStart);
+            if (!String.IsNullOrEmpty(start))
+            {
+                Select(Pages.FindIndex(p => p._Name.Equals(start)));
+            }
         }
 
         //*****************************************************

@@ -81,6 +81,12 @@ namespace Recview
                 Control = null;
             }
 
+            internal void HideLabel()
+            {
+                Label = null;
+                LabelFormat = null;
+            }
+
             public void SetControl(ControlBase control)
             {
                 Control = control;

@@ -474,19 +474,20 @@ namespace Recview
             }
 
             /// <summary>
-            /// A tap runs ONSELECT when there is one, else opens the record.
+            /// A tap runs ONSELECT when there is one, else opens the record; in edit mode
+            /// (showRecord false) the record is only marked.
             /// </summary>
             public bool SelectRow(int section, int row, bool showRecord)
             {
                 SelectedRecord = GetData(section, row);
                 if (SelectedRecord == null)
                     return false;
-                if (OnSelect.Count > 0)
-                    UI.MessageBox.Catch(() => OnSelect.Execute(BaseRecordset, SelectedRecord, Script.Rset, Script));
-                else if (showRecord)
-                    ShowRecord(SelectedRecord, false);
-                else
+                if (!showRecord)
                     SelectedRecord.Selected = true;
+                else if (OnSelect.Count > 0)
+                    UI.MessageBox.Catch(() => OnSelect.Execute(BaseRecordset, SelectedRecord, Script.Rset, Script));
+                else
+                    ShowRecord(SelectedRecord, false);
                 return true;
             }
 

@@ -101,6 +101,9 @@ namespace Recview
                 EditModeDeactivateLabel = xml.Str(LTags.AttrEditModeDeactivateLabel);
                 OnActivate = new Functions.FunctionList(xml, LTags.ElemOnActivate, null, script, null, script.Listview);
                 Top = new Col(xml, this, script);
+                // A RECVIEW without pages is the page; its label is the window's title.
+                if (xml == script.Xml)
+                    Top.HideLabel();
             }
 
             public void Dispose()

@@ -119,6 +119,23 @@ namespace UI
             }
         }
 
+        /// <summary>
+        /// Builds the fragment's view: a vertical frame holding the page content, between the
+        /// header and footer images that LoadHeaderFooter adds, with the gesture detector that
+        /// opens the sidebar watching the content.
+        /// </summary>
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+
+            _Frame = new LinearLayout(Activity);
+            _Frame.Orientation = Orientation.Vertical;
+            _Content = new Content(this);
+            _Frame.AddView(_Content, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, 0) { Weight = 1.0f });
+            Gestures = new GestureDetector(Activity, this);
+            Top = _Frame;
+        }
+
         public virtual void CheckLicense(Conn conn, Action success)
         {
             Activity.CheckLicense(conn, success);

@@ -33,6 +33,19 @@ namespace UI
         protected List<Android.App.ActionBar.Tab> Tabs = new List<Android.App.ActionBar.Tab>();
         protected List<T> Pages = new List<T>();
 
+        /// <summary>
+        /// The pages sit one above the other in a frame that is the whole content of the
+        /// activity; only the selected page is visible.
+        /// </summary>
+        protected override void OnCreate(Android.OS.Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+
+            _Content = new Android.Widget.FrameLayout(this);
+            Top = _Content;
+            SetContentView(Top);
+        }
+
         public override void Cleanup()
         {
             Clear();

@@ -109,14 +109,14 @@ namespace XmlLib
 		#region Attributes
 
 		/// <summary>
-		/// The attribute's value, or null when it is missing. Setting null removes it.
+		/// The attribute's value, or "" when it is missing. Setting null removes it.
 		/// </summary>
 		public string this[string name]
 		{
 			get
 			{
 				string value;
-				return Attrs.TryGetValue(name, out value) ? value : null;
+				return Attrs.TryGetValue(name, out value) ? value : "";
 			}
 			set
 			{
@@ -133,7 +133,8 @@ namespace XmlLib
 
 		public string Str(string name, string def = "")
 		{
-			return this[name] ?? def;
+			string value;
+			return Attrs.TryGetValue(name, out value) ? value : def;
 		}
 
 		public int Int(string name, int def = 0)

@@ -132,8 +132,9 @@ namespace Android.Widget
 
         public void SmoothScrollToPosition(int position) { }
 
-        public Drawable Selector { get; private set; }
-        public void SetSelector(Drawable sel) { Selector = sel; }
+        // The drawable resource that marks the pressed row (nothing is drawn).
+        private int _SelectorResource;
+        public void SetSelector(int resID) { _SelectorResource = resID; }
 
         // Builds one row view per item through the adapter, handing back the old row of the same
         // view type for reuse, and makes them the list's children.

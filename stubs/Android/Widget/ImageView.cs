@@ -17,9 +17,9 @@ namespace Android.Widget
 
         public sealed partial class ScaleType : Java.Lang.Object
         {
-            private ScaleType(string name) { Name = name; }
-            public string Name { get; }
-            public override string ToString() { return Name; }
+            private readonly string _Name;
+            private ScaleType(string name) { _Name = name; }
+            public override string ToString() { return _Name; }
             public static readonly ScaleType FitCenter = new ScaleType("FIT_CENTER");
             public static readonly ScaleType FitXy = new ScaleType("FIT_XY");
         }

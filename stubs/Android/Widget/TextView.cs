@@ -209,7 +209,6 @@ namespace Android.Widget
         protected EditText(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public void SetSelection(int index) { SelectionStart = SelectionEnd = index; }
-        public void SelectAll() { SelectionStart = 0; SelectionEnd = Text.Length; }
     }
 
     public partial class Button
