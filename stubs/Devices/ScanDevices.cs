@@ -14,7 +14,9 @@ namespace Devices
             switch (device.ToLowerInvariant())
             {
                 case "rfid":
-                    RfidReader.Instance.Press(code);
+                    // "double:" presses the trigger twice
+                    bool twice = code.StartsWith("double:", StringComparison.OrdinalIgnoreCase);
+                    RfidReader.Instance.Press(twice ? code.Substring(7) : code, twice);
                     return true;
                 case "galtetec":
                     return GalteTecScanner.Instance.Scan(code);

@@ -1,5 +1,5 @@
 // The user's actions the host takes as lines: screen, tap, longtap, type, back, swipe right, scan,
-// nfc, intent, push, alarm.
+// nfc, intent, push, alarm, location (the device's location service on or off), wait.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +76,15 @@ namespace Host
                 case "intent": return SendIntent(w);
                 case "push": return Push(w);
                 case "alarm": return Alarm();
-                default: return "error: unknown line (screen, tap, longtap, type, back, swipe right, scan, nfc, intent, push, alarm, quit)";
+                case "location":
+                    if (w.Count < 2 || (w[1] != "on" && w[1] != "off")) return "error: location on|off";
+                    Android.Locations.LocationManager.SetProviderEnabled(Android.Locations.LocationManager.GpsProvider, w[1] == "on");
+                    Android.Locations.LocationManager.SetProviderEnabled(Android.Locations.LocationManager.NetworkProvider, w[1] == "on");
+                    return "ok";
+                case "wait":
+                    if (w.Count < 2 || !int.TryParse(w[1], out int seconds) || seconds < 0) return "error: wait SECONDS";
+                    return Wait(seconds);
+                default: return "error: unknown line (screen, tap, longtap, type, back, swipe right, scan, nfc, intent, push, alarm, location, wait, quit)";
             }
         }
 
@@ -115,7 +123,8 @@ namespace Host
                         return "ok: up";
                     }
                     var menu = ActivityThread.OptionsMenu(top);
-                    var item = menu?.Items.FirstOrDefault(i => string.Equals(i.Title, text, StringComparison.OrdinalIgnoreCase));
+                    // As the user reads it: a title's leading or trailing spaces don't show.
+                    var item = menu?.Items.FirstOrDefault(i => string.Equals(i.Title?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (item != null)
                     {
                         Touched();
@@ -136,6 +145,9 @@ namespace Host
             }
             var view = Screen.Visible().FirstOrDefault(v => Screen.Names(v, text));
             if (view == null) return "error: nothing on the screen is \"" + text + "\"";
+            // A label names the switch after it, as `type` finds a field by the label before it.
+            if (view is TextView && view is not CompoundButton && !view.Clickable && !Listened(view))
+                view = Screen.Visible().SkipWhile(v => v != view).Skip(1).FirstOrDefault() as CompoundButton ?? view;
             if (!view.Enabled) return "error: \"" + text + "\" is disabled";
             Touched();
             return longPress ? LongPress(view) : Press(view);
@@ -225,7 +237,8 @@ namespace Host
             if (w.Count < 2) return "error: intent ACTION [URI] [key=value ...]";
             var intent = new Intent(w[1]);
             var k = 2;
-            if (w.Count > 2 && !w[2].Contains('=') && w[2].Contains(':')) intent.SetData(Android.Net.Uri.Parse(w[k++]));
+            // A URI has its ':' before any '=' of its query; an extra has none before its '='.
+            if (w.Count > 2 && w[2].Contains(':') && (!w[2].Contains('=') || w[2].IndexOf(':') < w[2].IndexOf('='))) intent.SetData(Android.Net.Uri.Parse(w[k++]));
             for (; k < w.Count; k++)
             {
                 var eq = w[k].IndexOf('=');
@@ -254,6 +267,23 @@ namespace Host
                 data[kv.Substring(0, eq)] = kv.Substring(eq + 1);
             }
             service(data);
+            return "ok";
+        }
+
+        // The user leaves the device alone: its clock runs on by the seconds given, of which up to 6
+        // pass in real time with the UI queue running (the app's own timers check every 5 s), and
+        // the rest at once.
+        private static string Wait(int seconds)
+        {
+            var real = System.Math.Min(seconds, 6);
+            Android.OS.SystemClock.Offset += (seconds - real) * 1000L;
+            var until = DateTime.UtcNow.AddSeconds(real);
+            do
+            {
+                Program.Idle();
+                System.Threading.Thread.Sleep(50);
+            }
+            while (DateTime.UtcNow < until);
             return "ok";
         }
 

@@ -1,6 +1,6 @@
 // What the host shows of the screen: the activity in front, its action bar (title, tabs, menu),
 // an open dialog or popup, toasts, and the visible view tree; and finding a view by its text,
-// id name or content description.
+// id name, content description or image resource name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,6 +56,7 @@ namespace Host
             var hint = Hint(v);
             if (!string.IsNullOrEmpty(hint)) sb.Append(" hint=\"").Append(hint).Append('"');
             if (!string.IsNullOrEmpty(v.ContentDescription)) sb.Append(" desc=\"").Append(v.ContentDescription).Append('"');
+            if (v is ImageView iv && iv.ImageName != null) sb.Append(" image=").Append(iv.ImageName);
             if (v is not TextView)
             {
                 var value = Prop(v, "Progress") ?? Prop(v, "Value");
@@ -155,6 +156,7 @@ namespace Host
         public static bool Names(View v, string text) =>
             string.Equals(Text(v), text, StringComparison.OrdinalIgnoreCase)
             || string.Equals(IdName(v), text, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(v.ContentDescription, text, StringComparison.OrdinalIgnoreCase);
+            || string.Equals(v.ContentDescription, text, StringComparison.OrdinalIgnoreCase)
+            || (v is ImageView iv && string.Equals(iv.ImageName, text, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -355,7 +355,7 @@ namespace Cache
                                     if (double.TryParse(new string(arr), out d))
                                         converted_obj = (float)d;
                                     else
-                                        converted_obj = 0.0d;
+                                        converted_obj = 0.0f;
                                 }
                             }
                         }
@@ -366,7 +366,7 @@ namespace Cache
                         else if (obj is double)
                             converted_obj = (float)(double)obj;
                         else if (obj is bool)
-                            converted_obj = ((bool)obj)?1.0d:0.0d;
+                            converted_obj = ((bool)obj)?1.0f:0.0f;
                         else
                             throw new InvalidCastException(String.Format("Can't convert {0} to {1}", obj.GetType().Name, newtype.Name));
                     }

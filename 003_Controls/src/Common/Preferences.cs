@@ -438,6 +438,7 @@ namespace Common
 						int pw_time = 0;
 						if (new_password) {
 							pw_time = DateTimeUtilities.DateTimeToUnixTime(DateTime.UtcNow);
+							Set(section_name, AttrPasswordTime, pw_time);
 						} else {
 							// An unchanged password keeps its stored time. Password time items are
 							// only written next to a password, so the time is lost when the
@@ -456,7 +457,7 @@ namespace Common
 				}
 
 				// if we didn't actually save any values delete the section
-				if ( section.Children.Count == 0 || ( section.Children.Count == 1 && section.Attrs.ContainsKey( AttrLockTime ) ) ) {
+				if ( section.Children.Count == 0 || ( section.Children.Count == 1 && section.Children[0][AttrName] == AttrLockTime ) ) {
 					// A section with nothing saved is removed again. It is the last child because
 					// it was just added.
 					pref.DeleteChild( pref.Children.Count - 1 );

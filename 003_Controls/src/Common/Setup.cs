@@ -227,8 +227,9 @@ namespace Common
 			LockBackgroundColor = Color.LanlavoBlue;
 			LicenseBackgroundColor = Color.LanlavoBlue;
 
-			// These read ButtonHighlightColor, ButtonNormalColor and ButtonFont before
-			// SetAppDefaults sets them below, so on a fresh setup they start out null.
+			// These copy ButtonHighlightColor, ButtonNormalColor and ButtonFont, so the app
+			// defaults come first.
+			SetAppDefaults();
 			LoginButtonColor = ButtonHighlightColor;
 			LockButtonColor = ButtonNormalColor;
 			LicenseButtonColor = ButtonNormalColor;
@@ -252,7 +253,6 @@ namespace Common
 
 			// SetPlatformDefaults runs last, so its TableLargeFont and TableSmallFont replace the
 			// ones from SetAppDefaults.
-			SetAppDefaults();
 			SetPlatformDefaults();
 		}
 

@@ -201,8 +201,7 @@ namespace Common
 				}
 				else
 				{
-					// Hue 1 gives sector 6, which no case handles, so the result is black; values
-					// below 1 stay in sectors 0 to 5.
+					// Hue 1 gives sector 6, the same as sector 0 (red).
 					float H = h / 60;
 					int I = (int)Math.Floor(H);
 					float F = H - I;
@@ -214,6 +213,7 @@ namespace Common
 					switch (I)
 					{
 						case 0:
+						case 6:
 							r = b;
 							g = T;
 							bl = P;

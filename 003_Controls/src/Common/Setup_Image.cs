@@ -243,7 +243,7 @@ namespace Common
 						break;
 
 					case PositionType.Bottom:
-						gravity = Android.Views.GravityFlags.Center;
+						gravity = Android.Views.GravityFlags.Bottom;
 						break;
 
 					case PositionType.TopRight:

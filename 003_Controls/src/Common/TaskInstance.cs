@@ -215,7 +215,7 @@ namespace Common
                 { 
                     Title = Title, 
                     Subtitle = Subtitle, 
-                    Suffix = Suffix,
+                    _Suffix = _Suffix,
                     Value = Value, 
                     Range = Range 
                 };
@@ -232,7 +232,7 @@ namespace Common
             {
                 Title = other.Title;
                 Subtitle = other.Subtitle;
-                Suffix = other.Suffix;
+                _Suffix = other._Suffix;
                 Value = other.Value;
                 Range = other.Range;
             }

@@ -111,6 +111,7 @@ namespace Common
                             throw e;
                         }
                     }
+                    return t;
                 }
             }
             else // Run "nested" function call in current background task - called from the background thread
@@ -133,8 +134,6 @@ namespace Common
                     active.RestoreProgress(stack.Pop());    // Restore progress bar status
                 }
             }
-            // For a queued task this returns the task that is currently active, not the new
-            // instance t.
             return active;
         }
 
@@ -189,6 +188,7 @@ namespace Common
                             throw e;
                         }
                     }
+                    return t;
                 }
             }
             else // Run "nested" function call in current background task - called from the background thread

@@ -284,7 +284,8 @@ namespace Controls
 				var record = AppointmentRecords.Find(obj => obj.Equals(appt));
 
 				var context = ParentView.Context;
-				appointmentView = LayoutInflater.From(context).Inflate(Resource.Layout.calendarview_inline_item, ParentView, false);
+				// A view of its own: the summary popup's field stays free, so a tap can still open one.
+				var appointmentView = LayoutInflater.From(context).Inflate(Resource.Layout.calendarview_inline_item, ParentView, false);
 				// The tag stores the appointment's index in AppointmentRecords.
 				// OnInlineAppointmentTouch uses it to find the appointment again, so it is only
 				// meaningful until the next Reload clears and refills the list.

@@ -26,7 +26,7 @@ using Android.OS;
 
 namespace Controls
 {
-    public class FileField: FieldBase, ITabNotify
+    public partial class FileField: FieldBase, ITabNotify
     {
         TabPage Tab;
         File FileData;
@@ -1174,7 +1174,7 @@ namespace Controls
         }
 
 
-        public class CameraWindow: DrabelioFragment, TextureView.ISurfaceTextureListener, Android.Hardware.Camera.IPictureCallback, Android.Hardware.Camera.IAutoFocusCallback
+        public partial class CameraWindow: DrabelioFragment, TextureView.ISurfaceTextureListener, Android.Hardware.Camera.IPictureCallback, Android.Hardware.Camera.IAutoFocusCallback
         {
             FileField _Parent;
             LinearLayout? _Frame;

@@ -837,6 +837,9 @@ namespace Controls
 
         public override void Cleanup()
         {
+            // Leaving the editor, saved or not, completes it, as the PDF editor does when its
+            // reader closes.
+            Complete();
             if (_Top != null) _Top.Dispose();
             _Top = null;
 

@@ -140,14 +140,15 @@ namespace Controls {
 						Data.SelectRow (section, row, false);
 						TableControl.SetRowSelection (section, row, true);
 					}
+				} else if (OnClick != null) {
+					// A subscribed handler replaces the row's own selection (as in DataGridTable),
+					// which would open the same record a second time.
+					OnClick (section, row, data);
+					// The table reloads only when a handler ran, because the handler may have
+					// changed the data.
+					TableControl.ReloadData ();
 				} else {
 					Data.SelectRow (section, row);
-					if (OnClick != null) {
-						OnClick (section, row, data);
-						// The table reloads only when a handler ran, because the handler may have
-						// changed the data.
-						TableControl.ReloadData ();
-					}
 				}
 			} else {
 				// A disabled table deselects the tapped row, so taps cannot leave a row selected.

@@ -112,9 +112,8 @@ namespace Functions
 
 			question = question.Replace("\\n", "\n");
 
-			// The substituted text is written back into the shared AnswerNode, so the original
-			// template is lost after the first run; later runs substitute the already-expanded
-			// label.
+			// The substituted labels go into copies, so each run starts from the templates.
+			var shown = new System.Collections.Generic.List<AnswerNode>();
 			foreach (AnswerNode node in Answers)
 			{
 				String text = node.Answer;
@@ -123,12 +122,12 @@ namespace Functions
 				else
 					text = conn.InsertValues(text, true, false, false);
 				text = conn.ConvertSpecial(null, text, false);
-				node.Answer = text;
+				shown.Add(new AnswerNode { Answer = text, UserInputRequired = node.UserInputRequired, OnSelect = node.OnSelect });
 			}
 
 			if (GetUserInput)
 			{
-				MessageBox.AskWithText(title, question, Answers, UserInputLabel, (answer, text) =>
+				MessageBox.AskWithText(title, question, shown, UserInputLabel, (answer, text) =>
 				{
 					// Indexes outside the answer list, for example from a cancelled dialog, run
 					// nothing.
@@ -156,7 +155,7 @@ namespace Functions
 			{
 				// The callback runs after the dialog closes, so Execute has already returned; code
 				// following this function in a list does not wait for the answer.
-				MessageBox.Ask(title, question, Answers.Select(n => n.Answer).ToArray(), (answer) =>
+				MessageBox.Ask(title, question, shown.Select(n => n.Answer).ToArray(), (answer) =>
 				{
 					if (answer >= 0 && answer < Answers.Count)
 					{

@@ -52,7 +52,7 @@ namespace Functions
                 if (conn == null)
                     throw new Exception("Foreach: Can't find database connection");
 
-                string list = cur_rec.InsertValues(ListFormat, true, false, false);
+                string list = cur_rec != null ? cur_rec.InsertValues(ListFormat, true, false, false) : conn.InsertValues(ListFormat, true, false, false);
                 list = conn.ConvertSpecial(null, list, false); // convert special characters
 
                 // Empty entries are dropped, so "a,,b" gives two values and an empty list runs

@@ -733,6 +733,12 @@ public class FileEdit : FunctionBase
         {
             editor = Lanlavo.Common.PlatformPdfEditorBuilder.Build(null, filename, OnEditComplete: new Controls.FileEditor.OnCompleteFunc(EditOnComplete));
         }
+        // An image opens in the markup editor, which saves back into the file.
+        else if (ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".gif")
+        {
+            editor = new Controls.ImageEditor(null, System.IO.Path.GetFileName(filename), System.IO.File.ReadAllBytes(filename),
+                data => System.IO.File.WriteAllBytes(filename, data), new Controls.FileEditor.OnCompleteFunc(EditOnComplete));
+        }
         else if (ext != ".jpg" && ext != ".jpeg" && ext != ".png" && ext != ".gif") throw new Exception("File '"+filename+"' is not supported for editing");
         if (editor != null) editor.Edit();
    }

@@ -25,11 +25,13 @@ namespace Global
         }
 
         /// <summary>
-        /// The app's cache folder, for camera captures, converted images and other temporary files.
+        /// The folder "Temp" of the home folder, for camera captures, converted images and other
+        /// temporary files: under the file provider's one root (the home folder), so that they can
+        /// be handed to other apps, and listed as "Temp/..." among the documents.
         /// </summary>
         public static string TempPath
         {
-            get { return Android.App.Application.Context.CacheDir.AbsolutePath; }
+            get { return System.IO.Directory.CreateDirectory(System.IO.Path.Combine(HomePath, "Temp")).FullName; }
         }
 
         /// <summary>

@@ -435,6 +435,8 @@ namespace Launcher
                         // GPS updates come every 30000 ms (30 s) at most, and only after a move of
                         // 5 metres.
                         this.locationManager.RequestLocationUpdates(LocationManager.GpsProvider, 30000, 5, this);
+                        // The listener hears only of later changes, so the state now is taken here.
+                        Security.Manager.Instance.LocationEnabled = this.locationManager.IsProviderEnabled(LocationManager.GpsProvider);
                     }
                     catch (Exception ex)
                     {

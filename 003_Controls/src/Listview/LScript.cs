@@ -871,8 +871,7 @@ namespace Listview
                     SortField = Table.Fields[sort];
                     ReverseSort = (reverse && SortField != null);
                 }
-                // reverse is not reset here, so a reverse flag from a saved sort value carries
-                // over into the group.
+                reverse = false;
                 sort = GetSavedName("", Tags.PrefixGroup, ref reverse);
                 if (!string.IsNullOrEmpty(sort))
                 {

@@ -122,10 +122,9 @@ namespace Preference
                     Preference.Window.NetworkPage.TestConnection(_Parent, "",
                         delegate()
                         {
+                            Lanlavo.Common.AuthenticationRepository.Instance.SetIsLoggedIn(true);
                             _Parent.Save();//Save and close the login screen
                         }, true);
-
-                    Lanlavo.Common.AuthenticationRepository.Instance.SetIsLoggedIn(true);
                 }
                 catch (Exception ex)
                 {

@@ -941,11 +941,11 @@ namespace Preference
                 string server = options["DRABELIOServer"];
                 options.Remove("DRABELIOServer");
 
-                // Script options may use the lower-case key instead.
+                // Options from GetConnOptions carry the key in lower case.
                 if (String.IsNullOrEmpty(server))
                 {
-                    server = options["mrtserver"];
-                    options.Remove("mrtserver");
+                    server = options["drabelioserver"];
+                    options.Remove("drabelioserver");
                 }
 
                 using (var comm = new XmlLib.XmlComm(false))
@@ -1334,12 +1334,13 @@ namespace Preference
             void PanmobilChanged(object sender, EventArgs e)
             {
                 // Scanner events can arrive on another thread, and Refresh touches views, so in
-                // that case it is posted to the UI thread.
+                // that case it is posted to the UI thread, where the page may be cleaned up by then.
                 if (DrabelioApplication.InvokeRequired)
                 {
                     Post(() =>
                         {
-                            Refresh();
+                            if (Controls != null)
+                                Refresh();
                         }
                     );
                 }

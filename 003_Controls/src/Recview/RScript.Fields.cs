@@ -46,7 +46,7 @@ namespace Recview
                     throw new Exception(Res.ErrField0NotFoundInTable1.Fmt(name, script.Table.TableName));
                 AcceptScan = xml.Bool(Tags.AttrAcceptScan);
                 ReadonlyDefined = xml.Bool(Tags.AttrReadonly);
-                if (xml[Tags.AttrRequired] != null)
+                if (xml.Attrs.ContainsKey(Tags.AttrRequired))
                     RequiredDefined = xml.Bool(Tags.AttrRequired);
                 MaxLengthDefined = xml.Int(Tags.AttrMaxLength);
                 Validate = new List<Validate>();
@@ -58,7 +58,7 @@ namespace Recview
 
             public override string GetLabel()
             {
-                if (Xml[LTags.AttrLabel] == null)
+                if (!Xml.Attrs.ContainsKey(LTags.AttrLabel))
                     return Field.Label;
                 return base.GetLabel();
             }
@@ -494,7 +494,7 @@ namespace Recview
                 Cache.Field lng = fields[xml.Str(LTags.AttrLong)];
                 Cache.Field accuracy = fields[xml.Str(Tags.AttrAccuracy)];
                 string format = xml.Str(LTags.AttrLatLongFormat);
-                List<Cache.Field> geocode = xml[Tags.AttrGeocode] != null ? fields.GetList(xml[Tags.AttrGeocode]) : null;
+                List<Cache.Field> geocode = xml.Attrs.ContainsKey(Tags.AttrGeocode) ? fields.GetList(xml[Tags.AttrGeocode]) : null;
                 string title = Script.Rec.InsertValues(xml.Str(LTags.AttrTitle));
                 string subtitle = Script.Rec.InsertValues(xml.Str(LTags.AttrSubtitle));
                 // The form itself is the record, so positions set on the map show in its fields.

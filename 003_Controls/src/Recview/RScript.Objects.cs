@@ -216,7 +216,7 @@ namespace Recview
                 }
                 foreach (XmlLib.XmlNode child in xml.GetChildren(LTags.ElemWidth))
                 {
-                    if (child[LTags.AttrPixelWidth] != null)
+                    if (child.Attrs.ContainsKey(LTags.AttrPixelWidth))
                         widths.Add(Math.Max(0, child.Int(LTags.AttrPixelWidth)));
                     else
                         widths.Add(-Math.Max(1, child.Int(LTags.AttrRelativeWidth, 1)));

@@ -320,12 +320,13 @@ namespace Recview
 
             public void SelectRecord(Record rec)
             {
+                // Redrawing the table clears its selection, so the record is marked after it.
+                Refresh();
                 if (SelectedRecord != null)
                     SelectedRecord.Selected = false;
                 SelectedRecord = rec;
                 if (rec != null)
                     rec.Selected = true;
-                Refresh();
             }
 
             /// <summary>

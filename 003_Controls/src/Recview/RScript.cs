@@ -436,6 +436,7 @@ namespace Recview
                 return false;
 
             target.SetObj(barcode);
+            Refresh(target.Field);      // SetObj shows the value in the field's other controls only
             target.OnScan.Execute(Rset, this);
 
             int next = fields.IndexOf(target) + 1;

@@ -156,7 +156,8 @@ namespace Recview
 
         /// <summary>
         /// Saves the record when every required field shown has a value, else throws and shows
-        /// the first field missing. The parent is told, and the form closes with close.
+        /// the first field missing (a QBE form requires none). The parent is told, and the form
+        /// closes with close.
         /// </summary>
         public void Save(bool close)
         {
@@ -165,7 +166,8 @@ namespace Recview
             string missed;
             int count;
             RScript.RecviewField first;
-            if (!Script.CheckRequired(out missed, out count, out first))
+            // A QBE form's record is a search pattern, not a record to keep: nothing is required.
+            if (Script.Cached && !Script.CheckRequired(out missed, out count, out first))
             {
                 ShowField(first);
                 throw new Exception(Res.ErrMissingRequiredValues, new Exception(missed));

@@ -18,7 +18,7 @@ namespace Lanlavo.Honeywell
         private string _Error;
 
         /// <summary>
-        /// The first use opens the scanner when the preference is set, since nothing else starts it.
+        /// The first use opens the scanner when the preference is set; each screen's resume applies it again.
         /// </summary>
         public static HoneywellScannerManager Instance
         {

@@ -10,14 +10,15 @@ namespace Security
     /// nothing used that network for longer than its lock time (in minutes), and the app then
     /// locks. Networks are known by the name of the preference section whose server they use, so
     /// a script network without a server of its own shares the default network's timer. Also
-    /// holds whether the device's location service is on.
+    /// holds whether the device's location service is on. Time is the device's elapsed realtime, so
+    /// changes of the wall clock don't unlock or lock.
     /// </summary>
     public class Manager
     {
         private static readonly Manager _Instance = new Manager();
         public static Manager Instance { get { return _Instance; } }
 
-        private readonly Dictionary<string, DateTime> LastActivity = new Dictionary<string, DateTime>();
+        private readonly Dictionary<string, long> LastActivity = new Dictionary<string, long>();
         private readonly Dictionary<string, int> LockTimes = new Dictionary<string, int>();
 
         /// <summary>Set by the launcher as the GPS provider is turned on or off.</summary>
@@ -37,7 +38,7 @@ namespace Security
         {
             string key = NetworkKey(network);
             lock (LastActivity)
-                LastActivity[key] = DateTime.UtcNow;
+                LastActivity[key] = Android.OS.SystemClock.ElapsedRealtime();
         }
 
         public void UpdateActivity(Cache.Conn conn)
@@ -60,10 +61,11 @@ namespace Security
                 if (lockTime > 0)
                     LockTimes[key] = lockTime;
 
-                DateTime last;
+                long now = Android.OS.SystemClock.ElapsedRealtime();
+                long last;
                 if (!LastActivity.TryGetValue(key, out last))
                 {
-                    LastActivity[key] = DateTime.UtcNow;
+                    LastActivity[key] = now;
                     return false;
                 }
 
@@ -73,7 +75,7 @@ namespace Security
                     int system = Preferences.Int(Preferences.AttrSystemInternal, Preferences.AttrLockTime, Preferences.DefaultLockTime);
                     minutes = Preferences.Int(Preferences.NetworkSectionName(key), Preferences.AttrLockTime, system);
                 }
-                return minutes > 0 && DateTime.UtcNow - last > TimeSpan.FromMinutes(minutes);
+                return minutes > 0 && now - last > minutes * 60000L;
             }
         }
 

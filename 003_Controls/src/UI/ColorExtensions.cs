@@ -28,6 +28,7 @@ namespace UI
                 switch (ig)
                 {
                     case 0:
+                    case 6:
                         rr = b;
                         rg = t;
                         rb = p;

@@ -211,6 +211,7 @@ namespace UI
 			DrabelioApplication.Instance.ResetEMDK(true);
 			DrabelioApplication.Instance.InitCynenia(false);
 			DrabelioApplication.Instance.GalteTecInit();
+			_ = Lanlavo.Honeywell.HoneywellScannerManager.Instance.Enable(Common.Preferences.Bool("Honeywell", "Enable"));
 
             try {
 				if (Nfc != null) {

@@ -451,7 +451,7 @@ namespace UI
         {
             const int BUTTONS = 3;
             if (options == null || options.Length == 0 || options.Length > BUTTONS)
-                throw new Exception("Only " + BUTTONS + " options allowed for MessageBox.Ask (" + string.Join(",", options) + ")");
+                throw new Exception("Only " + BUTTONS + " options allowed for MessageBox.Ask (" + string.Join(",", options ?? new string[0]) + ")");
 
             Msg(title, body, options.Length >= 1 ? options[0] : null, (s, e) => { Catch(() => func(0)); }, false,
                 options.Length >= 2 ? options[1] : null, (s, e) => { Catch(() => func(1)); }, false,

@@ -58,7 +58,7 @@ namespace UI
 			AlarmManager alarm = (AlarmManager)context.GetSystemService(Context.AlarmService);
 
             TimerIntent = new Intent(context, typeof (UpdateTimer));
-            TimerPendingIntent = PendingIntent.GetBroadcast(context, 0, TimerIntent, 0);
+            TimerPendingIntent = PendingIntent.GetBroadcast(context, 0, TimerIntent, PendingIntentFlags.Immutable);
 
 			// Inexact repeating lets the system batch wake-ups, so deliveries may drift; the first
 			// is due one full interval after setting.

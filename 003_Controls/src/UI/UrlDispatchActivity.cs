@@ -25,7 +25,7 @@ namespace UI
     /// and hands control to the launcher.
     /// </summary>
     [Activity(Theme = "@style/Theme.Normal",
-        Label = "UrlDispatch", Exported = false,
+        Label = "UrlDispatch", Exported = true,
         ConfigurationChanges = ConfigChanges.Mcc | ConfigChanges.Mnc | ConfigChanges.Locale | ConfigChanges.Touchscreen | ConfigChanges.Keyboard | ConfigChanges.KeyboardHidden | ConfigChanges.Navigation | ConfigChanges.Orientation | ConfigChanges.ScreenLayout | ConfigChanges.UiMode | ConfigChanges.ScreenSize | ConfigChanges.SmallestScreenSize | ConfigChanges.FontScale,
                       WindowSoftInputMode = SoftInput.StateHidden)]
     [IntentFilterAttribute(new[] { Intent.ActionView },
@@ -50,12 +50,12 @@ namespace UI
             Query = new StringMap();
             // Each pair is split on '=' and both parts are URL-decoded; "a=1&b" gives a="1" and
             // b="". Empty pairs are skipped, and a pair with nothing before '=' takes its value as
-            // the key.
+            // the key. A repeated key keeps its first value.
             foreach (var pair in (data.Query ?? "").Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var pair2 = pair.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries).Select(n => HttpUtility.UrlDecode(n)).ToArray();
-                if (pair2.Length == 1) Query.Add(pair2[0], "");
-                else if (pair2.Length > 1) Query.Add(pair2[0], pair2[1]);
+                if (pair2.Length == 1) Query.TryAdd(pair2[0], "");
+                else if (pair2.Length > 1) Query.TryAdd(pair2[0], pair2[1]);
             }
 
             Intent nextact = new Intent(this, typeof(Launcher.Launcher));

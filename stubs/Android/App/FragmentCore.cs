@@ -111,6 +111,8 @@ namespace Android.App
                 }
             }
             if (r.AddToBackStack) BackStack.Add(r);
+            // Other fragments may bring other menu items, so the options menu is made anew.
+            activity.InvalidateOptionsMenu();
         }
 
         // Undoes the last back stack entry; false when there is none.
@@ -142,6 +144,7 @@ namespace Android.App
                         break;
                 }
             }
+            activity.InvalidateOptionsMenu();
             return true;
         }
 

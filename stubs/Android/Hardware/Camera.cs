@@ -143,7 +143,7 @@ namespace Android.Hardware
             {
                 SupportedFocusModes = new List<string> { Parameters.FocusModeAuto, Parameters.FocusModeContinuousPicture },
                 FocusMode = Parameters.FocusModeAuto,
-                SupportedFlashModes = new List<string> { Parameters.FlashModeAuto },
+                SupportedFlashModes = new List<string> { Parameters.FlashModeAuto, Parameters.FlashModeOff, Parameters.FlashModeTorch },
                 FlashMode = Parameters.FlashModeAuto,
                 SupportedPreviewSizes = new List<Size> { size },
                 SupportedPictureSizes = new List<Size> { size },

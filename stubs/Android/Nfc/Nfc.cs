@@ -109,11 +109,19 @@ namespace Android.Nfc
         /// </summary>
         public static Tag WithText(string text)
         {
+            return WithMessage(new NdefMessage(new[] { NdefRecord.CreateTextRecord("en", text) }));
+        }
+
+        /// <summary>
+        /// A tag whose memory holds the NDEF message
+        /// </summary>
+        public static Tag WithMessage(NdefMessage ndef)
+        {
             var uid = new byte[7];
             new Random().NextBytes(uid);
             uid[0] = 0x04;
             var tag = new Tag(uid, new[] { Ndef.TechName, NfcA.TechName });
-            byte[] message = new NdefMessage(new[] { NdefRecord.CreateTextRecord("en", text) }).ToByteArray();
+            byte[] message = ndef.ToByteArray();
             var tlv = new List<byte> { 0x03, (byte)message.Length };
             tlv.AddRange(message);
             tlv.Add(0xFE);
@@ -121,9 +129,12 @@ namespace Android.Nfc
             return tag;
         }
 
+        /// <summary>
+        /// Ndef is listed only while the memory holds an NDEF message, as Android finds when the tag comes
+        /// </summary>
         public string[] GetTechList()
         {
-            return (string[])techList.Clone();
+            return techList.Where(t => t != Ndef.TechName || Ndef.Message(Memory) != null).ToArray();
         }
 
         public byte[] GetId()
@@ -295,8 +306,14 @@ namespace Android.Nfc.Tech
 
         private Ndef(Tag tag) : base(tag)
         {
-            // The message in the tag's NDEF TLV (type 3) when it was found
-            var memory = tag.Memory;
+            CachedNdefMessage = Message(tag.Memory);
+        }
+
+        /// <summary>
+        /// The message in the tag's NDEF TLV (type 3), or null
+        /// </summary>
+        internal static NdefMessage Message(byte[] memory)
+        {
             int at = 16;
             while (at + 1 < memory.Length && memory[at] != 0xFE)
             {
@@ -307,11 +324,11 @@ namespace Android.Nfc.Tech
                 }
                 if (memory[at] == 0x03)
                 {
-                    CachedNdefMessage = NdefMessage.Parse(memory, at + 2, Math.Min(memory[at + 1], memory.Length - at - 2));
-                    break;
+                    return NdefMessage.Parse(memory, at + 2, Math.Min(memory[at + 1], memory.Length - at - 2));
                 }
                 at += 2 + memory[at + 1];
             }
+            return null;
         }
 
         /// <summary>
@@ -327,7 +344,8 @@ namespace Android.Nfc.Tech
 
     /// <summary>
     /// ISO 14443-3A: the NTAG commands GET_VERSION (60), READ (30 page), FAST_READ (3A start end)
-    /// and WRITE (A2 page b0 b1 b2 b3)
+    /// and WRITE (A2 page b0 b1 b2 b3); a WRITE to page 2 ORs in the lock bytes (bits 3-7 of the
+    /// first lock pages 3-7, the second pages 8-15), and locked pages refuse writes
     /// </summary>
     public sealed partial class NfcA : BasicTagTechnology
     {
@@ -359,7 +377,14 @@ namespace Android.Nfc.Tech
                     }
                     return memory.Skip(data[1] * 4).Take((data[2] - data[1] + 1) * 4).ToArray();
                 case 0xA2:
-                    if (data[1] < 4 || data[1] >= Tag.Pages - 5)
+                    if (data[1] == 2)
+                    {
+                        memory[10] |= data[4];
+                        memory[11] |= data[5];
+                        return new byte[] { 0x0A };
+                    }
+                    int locks = memory[11] << 8 | memory[10];
+                    if (data[1] < 4 || data[1] >= Tag.Pages - 5 || (data[1] < 16 && (locks >> data[1] & 1) != 0))
                     {
                         return new byte[] { 0x00 };
                     }

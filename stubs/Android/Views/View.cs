@@ -138,8 +138,10 @@ namespace Android.Views
         public int MeasuredWidth { get; private set; }
         public int MeasuredHeight { get; private set; }
 
-        public virtual int MinimumHeight { get; private set; }
-        protected virtual int SuggestedMinimumHeight => MinimumHeight;
+        // As on Android, the suggested minimum reads the view's own field, not the overridable getter.
+        private int minHeight;
+        public virtual int MinimumHeight { get { return minHeight; } private set { minHeight = value; } }
+        protected virtual int SuggestedMinimumHeight => minHeight;
 
         // The offset of the text baseline from the view's top, or -1 for a view without text.
         public virtual int Baseline => -1;

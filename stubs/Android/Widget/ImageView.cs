@@ -1,5 +1,5 @@
-// Stand-in for Mono.Android's Android.Widget ImageView and ImageButton: the image, scale type and colour
-// filter are kept; the view measures to the image's own size.
+// Stand-in for Mono.Android's Android.Widget ImageView and ImageButton: the image (with its resource
+// name when it comes from the resources), scale type and colour filter are kept; the view measures to the image's own size.
 using System;
 using Android.Content;
 using Android.Graphics;
@@ -29,15 +29,20 @@ namespace Android.Widget
 
         public Drawable Drawable { get; private set; }
 
+        // The resource name of an image from the resources (the host runner shows it, as a user sees the icon).
+        public string ImageName { get; private set; }
+
         public virtual void SetImageDrawable(Drawable drawable)
         {
             Drawable = drawable;
+            ImageName = drawable?.ResourceName;
             RequestLayout();
         }
 
         public virtual void SetImageResource(int resId)
         {
             SetImageDrawable(Context.Resources.GetDrawable(resId));
+            ImageName = Context.Resources.GetResourceEntryName(resId);
         }
 
         public void SetAdjustViewBounds(bool adjustViewBounds) { }

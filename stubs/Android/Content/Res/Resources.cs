@@ -114,7 +114,9 @@ namespace Android.Content.Res
             var folder = App.Folder ?? Path.Combine(AppContext.BaseDirectory, "Resources");
             var dir = Path.Combine(folder, type);
             if (!Directory.Exists(dir)) return null;
-            return Directory.EnumerateFiles(dir, name + ".*").OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault();
+            // An id class may name a resource in another case than its file (Delete for delete.png).
+            return Directory.EnumerateFiles(dir, name + ".*").OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault()
+                ?? Directory.EnumerateFiles(dir, name + ".*", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault();
         }
 
         private (string Type, string Name) Entry(int id)
@@ -163,7 +165,7 @@ namespace Android.Content.Res
                 if (Framework.ById.ContainsKey(id)) return new ColorDrawable(Android.Graphics.Color.Transparent);
                 throw new NotFoundException("Resource ID #0x" + id.ToString("x") + " has no file");
             }
-            return new BitmapDrawable(this, Android.Graphics.BitmapFactory.DecodeFile(file));
+            return new BitmapDrawable(this, Android.Graphics.BitmapFactory.DecodeFile(file)) { ResourceName = GetResourceEntryName(id) };
         }
 
         public Stream OpenRawResource(int id)

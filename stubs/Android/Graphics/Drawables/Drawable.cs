@@ -28,6 +28,9 @@ namespace Android.Graphics.Drawables
         /// <summary>Asks for a redraw. Views aren't drawn on a screen here, so nothing waits for it.</summary>
         public void InvalidateSelf() { }
 
+        // The resource name of a drawable from the resources, which an image view shows it by.
+        internal string ResourceName { get; set; }
+
         /// <summary>A BitmapDrawable of the image the stream holds, or null when it can't be decoded.</summary>
         public static Drawable CreateFromResourceStream(Resources res, Android.Util.TypedValue value, Stream @is, string srcName, BitmapFactory.Options opts)
         {

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Devices;
+using ObleMex.Rfid.AsciiProtocol;
+using Tests.Support;
+using Xunit;
+using static Tests.Support.ScanningApp;
+
+namespace Tests.Scanning
+{
+    /// <summary>The RFID reader (Scanner.Cynenia): configured from Scanner 2, trigger reads, the script actions.</summary>
+    [Collection(InProcessApp.Name)]
+    public class RfidTests : IDisposable
+    {
+        private const string Near = "3000E2005678", Far = "3000E2001234";
+        private readonly SampleServer server = new SampleServer();
+        private readonly RecordsApp app = RecordsApp.Instance;
+        private readonly RfidReader reader = RfidReader.Instance;
+
+        public RfidTests()
+        {
+            reader.Find(Near).Rssi = -40;
+            reader.Find(Far).Rssi = -60;
+        }
+
+        public void Dispose()
+        {
+            SetPrefs(app, ("Cynenia/Enable", 0), ("Cynenia/MaxSize", 0), ("Cynenia/PowerLevel", 29), ("Cynenia/Buzzer", "Off"), ("Cynenia/Vibration", 0), ("Cynenia/Duration", "Short"));
+            server.Dispose();
+        }
+
+        /// <summary>
+        /// The reader connected again (off and on, as the Scanner 2 page's Enable does) with these
+        /// settings; done when the reader holds the expected setting.
+        /// </summary>
+        private void Connect(string command, string parameter, string value, params (string, object)[] prefs)
+        {
+            SetPrefs(app, ("Cynenia/Enable", 0));
+            app.Ui(() => UI.DrabelioApplication.Instance.InitCynenia(false));
+            SetPrefs(app, prefs);
+            SetPrefs(app, ("Cynenia/Enable", 1));
+            app.Ui(() => UI.DrabelioApplication.Instance.InitCynenia(false));
+            Assert.True(SpinWait.SpinUntil(() => reader.Setting(command, parameter) == value, 10000));
+        }
+
+        /// <summary>Waits until the screen shows the text.</summary>
+        private string Until(string text)
+        {
+            string screen = null;
+            SpinWait.SpinUntil(() => (screen = app.Screen()).Contains(text), 10000);
+            return screen;
+        }
+
+        private Recview.RScript Form(string buttons = "") =>
+            Forms.Open(app, "Open", "WO000001", new XmlLib.XmlNode(("<RECVIEW><ONMULTISCAN activate='ModifyFields'><FIELD name='Notes' data='{%barcode}'/></ONMULTISCAN>"
+                + "<PAGE name='Details'><TEXTBOX name='Summary' acceptscan='true'/><TEXTBOX name='Notes'/>" + buttons + "</PAGE></RECVIEW>").Replace('\'', '"'), null, false));
+
+        [Fact]
+        public void ReaderTakesTheScanner2SettingsAndReportsTriggerReads()
+        {
+            RecordsApp.Open(server);
+            Connect(".al", "d", "long", ("Cynenia/MaxSize", 0), ("Cynenia/PowerLevel", 20), ("Cynenia/Buzzer", "High"), ("Cynenia/Vibration", 1), ("Cynenia/Duration", "Long"));
+            Assert.Equal(new[] { "on", ".iv", ".rd", "20", "on", "high", "on", "long" }, new[] {
+                reader.Setting(".sa", "a"), reader.Setting(".sa", "s"), reader.Setting(".sa", "d"), reader.Setting(".iv", "o"),
+                reader.Setting(".al", "b"), reader.Setting(".al", "t"), reader.Setting(".al", "v"), reader.Setting(".al", "d") });
+            Assert.Contains("CYNENIA Reader - 00:07:80:3C:21:0A", app.Ui(() => UI.DrabelioApplication.Instance.CyneniaStatus));
+
+            Form();
+            app.Do("scan rfid " + Far + "," + Near);                 // inventory: the tags, strongest first
+            Assert.Contains("EditText \"" + Near + "," + Far + "\"", Until(Near + "," + Far));
+
+            Connect(".rd", "dl", "4", ("Cynenia/MaxSize", 8));        // barcode on a press, user memory on a double press
+            Assert.Equal(".bc", reader.Setting(".sa", "s"));
+            app.Do("scan rfid BC-77");
+            Assert.Contains("EditText \"BC-77\"", Until("BC-77"));
+        }
+
+        [Fact]
+        public void CyneniaWriteIsReadBackAndCyneniaFindShowsTheSignal()
+        {
+            RecordsApp.Open(server);
+            Connect(".rd", "dl", "8", ("Cynenia/MaxSize", 16));
+            Form("<BUTTON label='Write'><ONCLICK activate='CyneniaWrite' tag='" + Near + "' msg='{Request ID}'><ONSUCCESS activate='ModifyFields'><FIELD name='Summary' data='written'/></ONSUCCESS></ONCLICK></BUTTON>"
+                + "<BUTTON label='Find'><ONCLICK activate='CyneniaFind' tag='" + Near + "' timeout='2'/></BUTTON>");
+            reader.SetField(new[] { Near, Far });                    // the tags before the reader
+            app.Do("tap Write");
+            Assert.Contains("EditText \"written\"", Until("EditText \"written\""));
+            app.Do("scan rfid double:" + Near);                      // a double press reads the user memory
+            Assert.Contains("EditText \"" + Near + "-WO000001\"", Until(Near + "-WO000001"));
+
+            string seen = null;
+            var watch = Task.Run(() => SpinWait.SpinUntil(() => (seen = Progress()) == "Rssi = -40", 15000));
+            app.Do("tap Find");
+            Assert.True(watch.Result, seen);
+        }
+
+        private sealed class Reads : Scanner.Cynenia.ICallback
+        {
+            public readonly List<string> Got = new List<string>();
+            public void CyneniaBarcodeScan(string barcode) => Got.Add("scan " + barcode);
+            public void CyneniaMultiScan(string[] barcodes) => Got.Add(string.Join(",", barcodes));
+            public void CyneniaStatusChanged() { }
+        }
+
+        /// <summary>The reader's mode as ConnectComplete sets it: 0 words for inventory, else user memory words.</summary>
+        private sealed class Cynenia : Scanner.Cynenia
+        {
+            public Cynenia(ICallback parent, int words) : base(parent) { _MaxSize = words; }
+
+            public void Lines(params string[] lines)
+            {
+                foreach (string line in lines)
+                    ProcessReceivedLine(new AsciiResponseLine(line), false);
+            }
+        }
+
+        [Fact]
+        public void TriggerOutputGivesTheTagsOnceReleasedAndComplete()
+        {
+            var reads = new Reads();
+            app.Ui(() =>
+            {
+                var inventory = new Cynenia(reads, 0);
+                inventory.Lines("CS: .iv", "EP: 0A", "OK:");                                       // tags count only while the trigger is down
+                inventory.Lines("SW: single", "CS: .iv", "EP: 0A", "RI: -70", "EP: 0B", "EP: 0A", "RI: -50", "OK:");
+                Assert.Empty(reads.Got);                                                            // complete, still pressed
+                inventory.Lines("SW: off");
+                inventory.Lines("SW: double", "CS: .iv", "EP: 0C", "EP: 0C", "SW: off");            // released, not complete
+                Assert.Equal(new[] { "0A,0B" }, reads.Got);                                        // the stronger read kept; no RSSI is weakest
+                inventory.Lines("OK:", "CS: .bc", "BC: 42", "OK:");
+                new Cynenia(reads, 2).Lines("SW: double", "CS: .rd", "EP: 0D", "RI: -45", "RD: 48690000", "OK:", "SW: off");
+            });
+            Assert.Equal(new[] { "0A,0B", "0C", "scan 42", "0D-Hi" }, reads.Got);
+        }
+
+        private static string Progress()
+        {
+            try { return UI.DrabelioActivity._Progress?.Subtitle; }
+            catch (NullReferenceException) { return null; }
+        }
+    }
+}
