@@ -99,7 +99,7 @@ namespace Host
         }
 
         // Runs the UI queue until nothing is due and no background task runs (a task that waits
-        // for an answer in a dialog counts as idle), at most a minute.
+        // for an answer in a dialog counts as idle), at most a minute; then lays out the screen.
         public static void Idle()
         {
             var start = DateTime.UtcNow;
@@ -111,6 +111,23 @@ namespace Host
                     e => Crash(e, "the UI thread"));
             }
             while (alarms != null && alarms.FireDue(false) > 0);
+
+            // Then the screen in front is laid out, as before Android draws a frame (views that
+            // wait for their size, such as a map or a data grid, go on then), and what that posts runs.
+            var top = ActivityThread.Top;
+            if (top?.Window?.DecorView != null)
+            {
+                Run(() =>
+                {
+                    var m = top.Resources.DisplayMetrics;
+                    top.Window.DecorView.Measure(Android.Views.View.MeasureSpec.MakeMeasureSpec(m.WidthPixels, Android.Views.MeasureSpecMode.Exactly),
+                        Android.Views.View.MeasureSpec.MakeMeasureSpec(m.HeightPixels, Android.Views.MeasureSpecMode.Exactly));
+                    top.Window.DecorView.Layout(0, 0, m.WidthPixels, m.HeightPixels);
+                }, "the layout");
+                Looper.MainLooper.RunUntilIdle(200,
+                    () => TaskActive() && !Android.App.Dialog.Open.Any(d => !(d is ProgressDialog)) && DateTime.UtcNow - start < TimeSpan.FromMinutes(1),
+                    e => Crash(e, "the UI thread"));
+            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Tests.Support;
 using Xunit;
 using static Tests.Support.ScanningApp;

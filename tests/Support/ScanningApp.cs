@@ -32,7 +32,7 @@ namespace Tests.Support
             return answer;
         }
 
-        /// <summary>The screen in front leaves and comes back (the home key, then the app again), as the system pauses and resumes it.</summary>
+        /// <summary>The screen in front pauses ("Pause", as the home key leaves it) or resumes ("Resume", back to the app), as the system calls it.</summary>
         public static void Lifecycle(RecordsApp app, string step) => app.Ui(() =>
             typeof(Activity).GetMethod("Perform" + step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ActivityThread.Top, null));
     }

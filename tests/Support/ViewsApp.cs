@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using Android.Graphics;
+using Android.Views;
+using Android.Widget;
+
+namespace Tests.Support
+{
+    /// <summary>
+    /// Steps of the view tests: the sample's Visits tab and its form, a frame drawn as Android's
+    /// draw pass draws it (the stand-in views draw only when asked), and finger strokes.
+    /// </summary>
+    public static class ViewSteps
+    {
+        /// <summary>The sample app opened on a fresh store (changed by prepare first), with the Visits tab laid out.</summary>
+        public static RecordsApp Visits(SampleServer server, Action<BackEnd.Form> prepare = null)
+        {
+            prepare?.Invoke(server.Server.Store.GetForm("WorkOrder"));
+            var app = RecordsApp.Open(server);
+            app.Do("tap Visits");
+            app.Layout();
+            return app;
+        }
+
+        /// <summary>A work order opened in the Visits form (behind the licence check) on one of its pages, laid out.</summary>
+        public static Recview.RScript Form(RecordsApp app, string key, string page, XmlLib.XmlNode recview = null)
+        {
+            var form = Forms.Open(app, "Visits", key, recview);
+            app.Do("tap " + page);
+            app.Layout();
+            return form;
+        }
+
+        /// <summary>
+        /// Lets the app run until the screen shows the text (or 20 s pass), for work the app does
+        /// on threads of its own (geocoding, routes), which the idle wait doesn't see; the screen.
+        /// </summary>
+        public static string Until(RecordsApp app, string text)
+        {
+            var until = DateTime.UtcNow.AddSeconds(20);
+            string screen;
+            while (!(screen = app.Screen()).Contains(text) && DateTime.UtcNow < until)
+                System.Threading.Thread.Sleep(100);
+            return screen;
+        }
+
+        /// <summary>A record field as text.</summary>
+        public static string Field(RecordsApp app, Recview.RScript form, string field) =>
+            app.Ui(() => form.Rec.Str(form.Rec.Table.Fields[field]));
+
+        /// <summary>The visible views of a type, in screen order.</summary>
+        public static T[] Find<T>(RecordsApp app) where T : View => app.Ui(() => Host.Screen.Visible().OfType<T>().ToArray());
+
+        /// <summary>
+        /// One frame: a layout pass, then every visible view draws into a canvas of its own size,
+        /// and a frame layout its foreground over its children, as Android's renderer records them.
+        /// </summary>
+        public static void Frame(RecordsApp app)
+        {
+            app.Layout();
+            app.Ui(() =>
+            {
+                foreach (View v in Host.Screen.Visible().ToArray())
+                    using (Draw(v)) { }
+            });
+        }
+
+        /// <summary>A view drawn into a bitmap of its size.</summary>
+        public static Bitmap Draw(View v)
+        {
+            var bitmap = Bitmap.CreateBitmap(Math.Max(1, v.Width), Math.Max(1, v.Height), Bitmap.Config.Argb8888);
+            using (var canvas = new Canvas(bitmap))
+            {
+                v.Draw(canvas);
+                if (v is FrameLayout f && f.Foreground != null)
+                    f.Foreground.Draw(canvas);
+            }
+            return bitmap;
+        }
+
+        /// <summary>A finger put down on the view at the first point, moved through the others and lifted at the last (one point: a tap).</summary>
+        public static void Stroke(RecordsApp app, View v, params (float X, float Y)[] points) => app.Ui(() =>
+        {
+            long t = Android.OS.SystemClock.UptimeMillis();
+            var path = points.Length == 1 ? new[] { points[0], points[0] } : points;      // a tap: down and up at one point
+            for (int i = 0; i < path.Length; i++)
+            {
+                var action = i == 0 ? MotionEventActions.Down : i == path.Length - 1 ? MotionEventActions.Up : MotionEventActions.Move;
+                v.DispatchTouchEvent(MotionEvent.Obtain(t, t + i * 20, action, path[i].X, path[i].Y, 0));
+            }
+        });
+
+        /// <summary>The box of the pixels darker than mid grey (the ink), or an empty one.</summary>
+        public static Rect Ink(Bitmap bitmap)
+        {
+            int w = bitmap.Width, h = bitmap.Height;
+            var px = new int[w * h];
+            bitmap.GetPixels(px, 0, w, 0, 0, w, h);
+            int left = w, top = h, right = -1, bottom = -1;
+            for (int i = 0; i < px.Length; i++)
+            {
+                var c = new Color(px[i]);
+                if (c.A > 128 && c.R + c.G + c.B < 3 * 128)
+                {
+                    left = Math.Min(left, i % w); right = Math.Max(right, i % w);
+                    top = Math.Min(top, i / w); bottom = Math.Max(bottom, i / w);
+                }
+            }
+            return right < 0 ? new Rect() : new Rect(left, top, right + 1, bottom + 1);
+        }
+    }
+}
