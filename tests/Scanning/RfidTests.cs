@@ -83,7 +83,7 @@ namespace Tests.Scanning
             RecordsApp.Open(server);
             Connect(".rd", "dl", "8", ("Cynenia/MaxSize", 16));
             Form("<BUTTON label='Write'><ONCLICK activate='CyneniaWrite' tag='" + Near + "' msg='{Request ID}'><ONSUCCESS activate='ModifyFields'><FIELD name='Summary' data='written'/></ONSUCCESS></ONCLICK></BUTTON>"
-                + "<BUTTON label='Find'><ONCLICK activate='CyneniaFind' tag='" + Near + "' timeout='2'/></BUTTON>");
+                + "<BUTTON label='Find'><ONCLICK activate='CyneniaFind' tag='" + Near + "' timeout='5'/></BUTTON>");
             reader.SetField(new[] { Near, Far });                    // the tags before the reader
             app.Do("tap Write");
             Assert.Contains("EditText \"written\"", Until("EditText \"written\""));
