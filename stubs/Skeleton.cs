@@ -11,7 +11,6 @@ namespace Java.Lang
     public partial interface IRunnable { }
     public partial class Thread : Object, IRunnable { }
     public partial interface ICharSequence { }
-    public partial class String : Object, ICharSequence { }
 }
 
 namespace Android.Content
@@ -20,7 +19,6 @@ namespace Android.Content
     public partial class ContextWrapper : Context { }
     public partial class Intent : Java.Lang.Object { }
     public partial interface IDialogInterface { }
-    public partial interface ISharedPreferences { }
     public partial class BroadcastReceiver : Java.Lang.Object { }
 }
 

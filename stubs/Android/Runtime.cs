@@ -15,7 +15,6 @@ namespace Android.Runtime
         public string Signature { get; }
         public string Connector { get; }
         public bool DoNotGenerateAcw { get; set; }
-        public int ApiSince { get; set; }
     }
 
     public interface IJavaObject : IDisposable
@@ -35,8 +34,6 @@ namespace Android.Runtime
     [AttributeUsage(AttributeTargets.All, AllowMultiple = false)]
     public sealed class PreserveAttribute : Attribute
     {
-        public bool AllMembers { get; set; }
-        public bool Conditional { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.Property)]
@@ -46,7 +43,6 @@ namespace Android.Runtime
     {
         public RaiseThrowableEventArgs(Exception e) { Exception = e; }
         public Exception Exception { get; }
-        public bool Handled { get; set; }
     }
 
     public static class AndroidEnvironment
@@ -80,7 +76,7 @@ namespace Android.Runtime
         public static IntPtr RegisterPeer(object peer)
         {
             var h = NextHandle();
-            lock (gate) peers[h] = new WeakReference<object>(peer);
+            BindPeer(h, peer);
             return h;
         }
 
@@ -148,11 +144,7 @@ namespace Android.Runtime
             return (System.Array)a?.Clone();
         }
 
-        public static IntPtr ToLocalJniHandle(IJavaObject value)
-        {
-            if (value == null) return IntPtr.Zero;
-            return NewLocalRef(value);
-        }
+        public static IntPtr ToLocalJniHandle(IJavaObject value) => NewLocalRef(value);
     }
 
     public static partial class JavaObjectExtensions
@@ -165,11 +157,10 @@ namespace Android.Runtime
         }
     }
 
-    // A Java array wrapped as a Java object.
-    public partial class JavaArray<T> : Java.Lang.Object, IList<T>
+    // A Java array wrapped as a Java object: a list of its elements.
+    public partial class JavaArray<T> : JavaList<T>
     {
-        private readonly List<T> items;
-        public JavaArray(IEnumerable<T> values) { items = new List<T>(values ?? new T[0]); }
+        public JavaArray(IEnumerable<T> values) : base(values) { }
 
         public static JavaArray<T> FromJniHandle(IntPtr handle, JniHandleOwnership transfer)
         {
@@ -179,26 +170,19 @@ namespace Android.Runtime
             return v as JavaArray<T> ?? new JavaArray<T>((IEnumerable<T>)v);
         }
 
-        public T[] ToArray() => items.ToArray();
-        public T this[int index] { get => items[index]; set => items[index] = value; }
-        public int Count => items.Count;
-        public bool IsReadOnly => false;
-        public void Add(T item) => items.Add(item);
-        public void Clear() => items.Clear();
-        public bool Contains(T item) => items.Contains(item);
-        public void CopyTo(T[] array, int arrayIndex) => items.CopyTo(array, arrayIndex);
-        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
-        public int IndexOf(T item) => items.IndexOf(item);
-        public void Insert(int index, T item) => items.Insert(index, item);
-        public bool Remove(T item) => items.Remove(item);
-        public void RemoveAt(int index) => items.RemoveAt(index);
+        public T[] ToArray()
+        {
+            var a = new T[Count];
+            CopyTo(a, 0);
+            return a;
+        }
     }
 
     public partial class JavaList<T> : Java.Lang.Object, IList<T>
     {
-        private readonly List<T> items = new List<T>();
-        public JavaList() { }
+        private readonly List<T> items;
+        public JavaList() : this(null) { }
+        protected JavaList(IEnumerable<T> values) { items = new List<T>(values ?? new T[0]); }
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public int Count => items.Count;
         public bool IsReadOnly => false;

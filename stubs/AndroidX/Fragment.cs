@@ -11,7 +11,6 @@ namespace AndroidX.Fragment.App
     public partial class FragmentActivity
     {
         public FragmentActivity() { }
-        protected FragmentActivity(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         private FragmentManager supportFragmentManager;
         public FragmentManager SupportFragmentManager => supportFragmentManager ??= new FragmentManager(this);
@@ -26,12 +25,10 @@ namespace AndroidX.Fragment.App
     public partial class Fragment : IFragmentPeer
     {
         public Fragment() { }
-        protected Fragment(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public FragmentActivity Activity { get; private set; }
         public View View { get; private set; }
         public bool HasOptionsMenu { get; set; }
-        internal bool IsHidden { get; private set; }
 
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
@@ -44,23 +41,8 @@ namespace AndroidX.Fragment.App
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public virtual bool OnContextItemSelected(IMenuItem item) => false;
 
-        private int containerId;
-        private string tag;
-        FragmentCore.State IFragmentPeer.State { get; set; }
-        int IFragmentPeer.ContainerId { get => containerId; set => containerId = value; }
-        string IFragmentPeer.Tag { get => tag; set => tag = value; }
-        bool IFragmentPeer.Hidden { get => IsHidden; set => IsHidden = value; }
-        void IFragmentPeer.PerformAttach(Activity activity, FragmentCore manager) { Activity = (FragmentActivity)activity; }
-        void IFragmentPeer.PerformCreate() => OnCreate(null);
-        View IFragmentPeer.PerformCreateView(ViewGroup container) => View = OnCreateView(LayoutInflater.From(Activity), container, null);
-        void IFragmentPeer.PerformActivityCreated() { }
-        void IFragmentPeer.PerformStart() => OnStart();
-        void IFragmentPeer.PerformResume() => OnResume();
-        void IFragmentPeer.PerformPause() => OnPause();
-        void IFragmentPeer.PerformStop() => OnStop();
-        void IFragmentPeer.PerformDestroyView() { View = null; }
-        void IFragmentPeer.PerformDestroy() => OnDestroy();
-        void IFragmentPeer.PerformDetach() { Activity = null; }
+        void IFragmentPeer.Attach(Activity activity) { Activity = (FragmentActivity)activity; }
+        void IFragmentPeer.SetView(View view) { View = view; }
     }
 
     public partial class FragmentManager
@@ -83,14 +65,14 @@ namespace AndroidX.Fragment.App
     {
         internal readonly FragmentCore.Record Record = new FragmentCore.Record();
 
-        private FragmentTransaction Op(FragmentCore.OpKind kind, int containerId, Fragment f, string tag)
+        private FragmentTransaction Op(FragmentCore.OpKind kind, int containerId, Fragment f)
         {
-            Record.Ops.Add(new FragmentCore.Op { Kind = kind, ContainerId = containerId, Fragment = f, Tag = tag });
+            Record.Ops.Add(new FragmentCore.Op { Kind = kind, ContainerId = containerId, Fragment = f });
             return this;
         }
 
-        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment, null);
-        public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Replace, containerViewId, fragment, null);
+        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment);
+        public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Replace, containerViewId, fragment);
         public FragmentTransaction AddToBackStack(string name) { Record.AddToBackStack = true; Record.Name = name; return this; }
         public abstract int Commit();
     }

@@ -23,21 +23,18 @@ namespace Android.Gms.Common.Apis
     /// <summary>One of the Play services APIs a client can be built with.</summary>
     public partial class Api : Java.Lang.Object
     {
-        internal Api(string name) { Name = name; }
-        internal string Name { get; }
+        internal Api() { }
     }
 
     public partial class GoogleApiClient : Java.Lang.Object
     {
         private readonly IConnectionCallbacks _Callbacks;
-        private readonly IOnConnectionFailedListener _FailedListener;
         private bool _Connecting;
 
-        private GoogleApiClient(Context context, IConnectionCallbacks callbacks, IOnConnectionFailedListener failed)
+        private GoogleApiClient(Context context, IConnectionCallbacks callbacks)
         {
             Context = context;
             _Callbacks = callbacks;
-            _FailedListener = failed;
         }
 
         internal Context Context { get; }
@@ -81,13 +78,12 @@ namespace Android.Gms.Common.Apis
         {
             private readonly Context _Context;
             private readonly IConnectionCallbacks _Callbacks;
-            private readonly IOnConnectionFailedListener _FailedListener;
 
+            /// <summary>The client always connects, so the failure listener is never called.</summary>
             public Builder(Context context, IConnectionCallbacks connectedListener, IOnConnectionFailedListener connectionFailedListener)
             {
                 _Context = context ?? throw new ArgumentNullException(nameof(context));
                 _Callbacks = connectedListener;
-                _FailedListener = connectionFailedListener;
             }
 
             public Builder AddApi(Api api)
@@ -97,7 +93,7 @@ namespace Android.Gms.Common.Apis
                 return this;
             }
 
-            public GoogleApiClient Build() { return new GoogleApiClient(_Context, _Callbacks, _FailedListener); }
+            public GoogleApiClient Build() { return new GoogleApiClient(_Context, _Callbacks); }
         }
     }
 }

@@ -22,11 +22,11 @@ namespace Android.Gms.Location
         public LocationRequest() { }
 
         internal int Priority { get; private set; } = PriorityBalancedPowerAccuracy;
-        internal long Interval { get; private set; } = 3600000;
         internal long FastestInterval { get; private set; } = 600000;
 
         public LocationRequest SetPriority(int priority) { Priority = priority; return this; }
-        public LocationRequest SetInterval(long millis) { Interval = millis; return this; }
+        /// <summary>Updates come as often as the fastest interval allows, so this one changes nothing.</summary>
+        public LocationRequest SetInterval(long millis) { return this; }
         public LocationRequest SetFastestInterval(long millis) { FastestInterval = millis; return this; }
     }
 
@@ -38,7 +38,7 @@ namespace Android.Gms.Location
 
     public static partial class LocationServices
     {
-        public static readonly Api API = new Api("LocationServices.API");
+        public static readonly Api API = new Api();
 
         public static readonly IFusedLocationProviderApi FusedLocationApi = new FusedLocationProvider();
 

@@ -91,11 +91,8 @@ namespace Host
         // ---- tapping ----
         private static View ParentView(View v) => v.Parent as View;
 
-        private static readonly System.Reflection.PropertyInfo hasListeners =
-            typeof(View).GetProperty("HasOnClickListeners", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-
         // Whether the app listens to the view's clicks.
-        private static bool Listened(View v) => hasListeners != null && (bool)hasListeners.GetValue(v);
+        private static bool Listened(View v) => v.HasOnClickListeners;
 
         // Tells the activity that the user touched the screen (its input-event hooks see it); the
         // views get a cancelled gesture, which they ignore.
@@ -218,10 +215,8 @@ namespace Host
         {
             var top = ActivityThread.Top;
             if (top == null) return "error: no activity";
+            Program.LayOut(top);
             var m = top.Resources.DisplayMetrics;
-            var decor = top.Window.DecorView;
-            decor.Measure(View.MeasureSpec.MakeMeasureSpec(m.WidthPixels, MeasureSpecMode.Exactly), View.MeasureSpec.MakeMeasureSpec(m.HeightPixels, MeasureSpecMode.Exactly));
-            decor.Layout(0, 0, m.WidthPixels, m.HeightPixels);
             var y = m.HeightPixels / 2f;
             var t = Android.OS.SystemClock.UptimeMillis();
             top.DispatchTouchEvent(MotionEvent.Obtain(t, t, MotionEventActions.Down, 2, y, 0));

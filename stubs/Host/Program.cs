@@ -103,13 +103,11 @@ namespace Host
         public static void Idle()
         {
             var start = DateTime.UtcNow;
+            void RunQueue() => Looper.MainLooper.RunUntilIdle(200,
+                () => TaskActive() && !Android.App.Dialog.Open.Any(d => !(d is ProgressDialog)) && DateTime.UtcNow - start < TimeSpan.FromMinutes(1),
+                e => Crash(e, "the UI thread"));
             var alarms = (AlarmManager)SystemServices.Get(Context.AlarmService, Application.Context);
-            do
-            {
-                Looper.MainLooper.RunUntilIdle(200,
-                    () => TaskActive() && !Android.App.Dialog.Open.Any(d => !(d is ProgressDialog)) && DateTime.UtcNow - start < TimeSpan.FromMinutes(1),
-                    e => Crash(e, "the UI thread"));
-            }
+            do RunQueue();
             while (alarms != null && alarms.FireDue(false) > 0);
 
             // Then the screen in front is laid out, as before Android draws a frame (views that
@@ -117,17 +115,18 @@ namespace Host
             var top = ActivityThread.Top;
             if (top?.Window?.DecorView != null)
             {
-                Run(() =>
-                {
-                    var m = top.Resources.DisplayMetrics;
-                    top.Window.DecorView.Measure(Android.Views.View.MeasureSpec.MakeMeasureSpec(m.WidthPixels, Android.Views.MeasureSpecMode.Exactly),
-                        Android.Views.View.MeasureSpec.MakeMeasureSpec(m.HeightPixels, Android.Views.MeasureSpecMode.Exactly));
-                    top.Window.DecorView.Layout(0, 0, m.WidthPixels, m.HeightPixels);
-                }, "the layout");
-                Looper.MainLooper.RunUntilIdle(200,
-                    () => TaskActive() && !Android.App.Dialog.Open.Any(d => !(d is ProgressDialog)) && DateTime.UtcNow - start < TimeSpan.FromMinutes(1),
-                    e => Crash(e, "the UI thread"));
+                Run(() => LayOut(top), "the layout");
+                RunQueue();
             }
+        }
+
+        // Measures and lays out the activity's window at the screen's size.
+        public static void LayOut(Activity top)
+        {
+            var m = top.Resources.DisplayMetrics;
+            top.Window.DecorView.Measure(Android.Views.View.MeasureSpec.MakeMeasureSpec(m.WidthPixels, Android.Views.MeasureSpecMode.Exactly),
+                Android.Views.View.MeasureSpec.MakeMeasureSpec(m.HeightPixels, Android.Views.MeasureSpecMode.Exactly));
+            top.Window.DecorView.Layout(0, 0, m.WidthPixels, m.HeightPixels);
         }
     }
 }

@@ -125,7 +125,7 @@ namespace Host
             return sb.ToString();
         }
 
-        public static string TabText(ActionBar.Tab t) => t.Text ?? (t.CustomView is TextView tv ? tv.Text : "tab " + t.Position);
+        public static string TabText(ActionBar.Tab t) => t.CustomView is TextView tv ? tv.Text : "tab " + t.Position;
 
         public static string Toasts()
         {

@@ -6,12 +6,9 @@ namespace Java.IO
     public partial class File : Java.Lang.Object
     {
         public File(string pathname) { Path = pathname ?? ""; }
-        public File(File parent, string child) { Path = parent == null ? child : System.IO.Path.Combine(parent.Path, child); }
-        public File(string parent, string child) { Path = parent == null ? child : System.IO.Path.Combine(parent, child); }
 
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string Name => System.IO.Path.GetFileName(Path);
         public override string ToString() => Path;
     }
 

@@ -115,19 +115,8 @@ namespace Java.Lang
         public virtual void Run() { }
     }
 
-    public partial interface ICharSequence : IJavaObject, IEnumerable<char>
+    public partial interface ICharSequence : IJavaObject
     {
-    }
-
-    public partial class String
-    {
-        private readonly string value;
-        public String(string value) { this.value = value ?? ""; }
-        public IEnumerator<char> GetEnumerator() => value.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => value.GetEnumerator();
-        public override string ToString() => value;
-        public override bool Equals(object obj) => obj is String s && s.value == value;
-        public override int GetHashCode() => value.GetHashCode();
     }
 
     public partial class Integer : Object
@@ -235,7 +224,7 @@ namespace Java.Lang.Reflect
             for (var i = 0; i < ps.Length && args != null && i < args.Length; i++)
             {
                 var a = args[i];
-                values[i] = a is Java.Lang.Boolean b ? (bool)b : a is Java.Lang.Integer n ? (int)n : a is Java.Lang.String s ? s.ToString() : (object)a;
+                values[i] = a is Java.Lang.Boolean b ? (bool)b : a is Java.Lang.Integer n ? (int)n : (object)a;
             }
             var target = obj is JavaObjectBox box ? box.Value : obj;
             var r = method.Invoke(method.IsStatic ? null : target, values);

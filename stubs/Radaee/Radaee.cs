@@ -14,10 +14,9 @@ namespace Com.Radaee.Pdf.Page
 
 namespace Com.Radaee.Reader
 {
-    /// <summary>The reader's fragment: an empty view over the document it was opened with.</summary>
+    /// <summary>The reader's fragment; never made here, as no document opens without a licence.</summary>
     public partial class PDFViewFragment : Fragment
     {
-        internal string Path;
     }
 }
 
@@ -47,17 +46,13 @@ namespace Com.Radaee.Util
 
     public partial class RadaeePDFManager : Java.Lang.Object
     {
-        private readonly RadaeePluginCallback.IPDFReaderListener _Listener;
-        private bool _Activated;
-        private PDFViewFragment _Open;
-
-        public RadaeePDFManager(RadaeePluginCallback.IPDFReaderListener listener) { _Listener = listener; }
+        /// <summary>The listener hears of open documents only, and none ever opens here.</summary>
+        public RadaeePDFManager(RadaeePluginCallback.IPDFReaderListener listener) { }
 
         /// <summary>Never succeeds: no licence can be activated here.</summary>
         public bool ActivateLicense(Activity activity, int licenseType, string company, string email, string key)
         {
-            _Activated = false;
-            return _Activated;
+            return false;
         }
 
         public void SetReaderViewMode(int mode) { }
@@ -68,32 +63,17 @@ namespace Com.Radaee.Util
         public void SetTitleBGColor(int color) { }
         public void SetIconsBGColor(int color) { }
 
-        /// <summary>Opens a document, which needs an activated licence.</summary>
+        /// <summary>Opening a document needs an activated licence, which is never had here.</summary>
         public PDFViewFragment OpenFromPath(Activity activity, string path, string password)
         {
-            if (!_Activated)
-                throw new InvalidOperationException("The PDF reader's licence is not activated.");
-            _Open = new PDFViewFragment { Path = path };
-            return _Open;
+            throw new InvalidOperationException("The PDF reader's licence is not activated.");
         }
 
-        /// <summary>Nothing is edited without a renderer, so an open document is never modified.</summary>
+        /// <summary>No document is ever open, so none is modified, saved or closed.</summary>
         public bool IsModified { get { return false; } }
 
-        public void SaveDocument()
-        {
-            if (_Open != null)
-                _Listener.DidSaveDocument();
-        }
+        public void SaveDocument() { }
 
-        public void CloseDocument()
-        {
-            if (_Open != null)
-            {
-                _Listener.WillCloseReader();
-                _Open = null;
-                _Listener.DidCloseReader();
-            }
-        }
+        public void CloseDocument() { }
     }
 }

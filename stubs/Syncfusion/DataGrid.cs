@@ -28,7 +28,6 @@ namespace Syncfusion.SfDataGrid.Android
         public static partial class Drawable
         {
             public const int Ascending = 0x7f0a0001;
-            internal const int Descending = 0x7f0a0002;
         }
     }
 }
@@ -79,18 +78,14 @@ namespace Syncfusion.SfDataGrid
     /// <summary>The data of one cell: the row's item and the column's value in it.</summary>
     public partial class DataColumnBase
     {
-        internal DataColumnBase(object rowData, object cellValue, GridColumn column, RowColumnIndex index)
+        internal DataColumnBase(object rowData, object cellValue)
         {
             RowData = rowData;
             CellValue = cellValue;
-            GridColumn = column;
-            RowColumnIndex = index;
         }
 
         public object RowData { get; }
         public object CellValue { get; }
-        internal GridColumn GridColumn { get; }
-        internal RowColumnIndex RowColumnIndex { get; }
     }
 
     public partial class GridCellRendererBase
@@ -237,14 +232,9 @@ namespace Syncfusion.SfDataGrid
 
     public partial class DataGridSortColumnsChangedEventArgs : EventArgs
     {
-        internal DataGridSortColumnsChangedEventArgs(IList<SortColumnDescription> added, IList<SortColumnDescription> removed)
-        {
-            AddedItems = added;
-            RemovedItems = removed;
-        }
+        internal DataGridSortColumnsChangedEventArgs(IList<SortColumnDescription> added) { AddedItems = added; }
 
         public IList<SortColumnDescription> AddedItems { get; }
-        internal IList<SortColumnDescription> RemovedItems { get; }
     }
 
     public static partial class GridIndexResolver
@@ -624,7 +614,7 @@ namespace Syncfusion.SfDataGrid
             {
                 var column = Columns[c];
                 var index = new RowColumnIndex(row.RowIndex, c);
-                var data = new DataColumnBase(item, Resolve(item, column.MappingName), column, index);
+                var data = new DataColumnBase(item, Resolve(item, column.MappingName));
                 global::Android.Views.View view;
                 if (column.UserCellType != null)
                 {
@@ -694,7 +684,7 @@ namespace Syncfusion.SfDataGrid
                         cell.Value.SetBackgroundColor(back);
                         cell.Value.SetTextColor(fore);
                         var column = Columns[cell.Key.ColumnIndex];
-                        var data = new DataColumnBase(row.RowData, Resolve(row.RowData, column.MappingName), column, cell.Key);
+                        var data = new DataColumnBase(row.RowData, Resolve(row.RowData, column.MappingName));
                         if (renderer != null)
                             renderer.OnInitializeDisplayView(data, cell.Value);
                         else
@@ -738,7 +728,6 @@ namespace Syncfusion.SfDataGrid
                 return;
             string name = column.MappingName;
             var added = new List<SortColumnDescription>();
-            var removed = new List<SortColumnDescription>();
             SortColumnDescription current = null;
             foreach (var sort in SortColumnDescriptions)
             {
@@ -751,10 +740,7 @@ namespace Syncfusion.SfDataGrid
                 foreach (var sort in new List<SortColumnDescription>(SortColumnDescriptions))
                 {
                     if (sort != current)
-                    {
-                        removed.Add(sort);
                         SortColumnDescriptions.Remove(sort);
-                    }
                 }
             }
             if (current == null)
@@ -767,7 +753,6 @@ namespace Syncfusion.SfDataGrid
             {
                 int at = SortColumnDescriptions.IndexOf(current);
                 SortColumnDescriptions.Remove(current);
-                removed.Add(current);
                 if (current.SortDirection == ListSortDirection.Ascending || !AllowTriStateSorting)
                 {
                     var sort = new SortColumnDescription
@@ -781,7 +766,7 @@ namespace Syncfusion.SfDataGrid
             }
             View?.EndInit();
             RefreshRows();
-            SortColumnsChanged?.Invoke(this, new DataGridSortColumnsChangedEventArgs(added, removed));
+            SortColumnsChanged?.Invoke(this, new DataGridSortColumnsChangedEventArgs(added));
         }
 
         // ---- values by mapping name: "Name", "Name.Inner", "Name[key]" ----

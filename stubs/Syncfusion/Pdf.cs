@@ -398,9 +398,8 @@ namespace Syncfusion.Pdf.Graphics
 
     public partial class PdfStringFormat
     {
-        public PdfStringFormat(PdfTextAlignment alignment) { Alignment = alignment; }
-
-        internal PdfTextAlignment Alignment { get; }
+        /// <summary>The alignment does not change where the lines break, so the layouter needs none of it.</summary>
+        public PdfStringFormat(PdfTextAlignment alignment) { }
     }
 
     public partial class PdfStringLayoutResult

@@ -65,14 +65,9 @@ namespace Com.Syncfusion.Schedule
 
     public partial class CellTappedEventArgs : EventArgs
     {
-        internal CellTappedEventArgs(ScheduleAppointment appointment, Calendar date)
-        {
-            ScheduleAppointment = appointment;
-            Calendar = date;
-        }
+        internal CellTappedEventArgs(ScheduleAppointment appointment) { ScheduleAppointment = appointment; }
 
         public ScheduleAppointment ScheduleAppointment { get; }
-        internal Calendar Calendar { get; }
     }
 
     public partial class AppointmentLoadedEventArgs : EventArgs
@@ -271,21 +266,19 @@ namespace Com.Syncfusion.Schedule
             var button = new Button(Context) { Text = appt.Subject ?? "" };
             button.Click += (s, e) =>
             {
-                var args = new CellTappedEventArgs(appt, appt.StartTime);
+                var args = new CellTappedEventArgs(appt);
                 if (_Taps.IsDoubleTap(appt))
                     CellDoubleTapped?.Invoke(this, args);
                 else
                     CellTapped?.Invoke(this, args);
             };
-            button.LongClick += (s, e) => CellLongPressed?.Invoke(this, new CellTappedEventArgs(appt, appt.StartTime));
+            button.LongClick += (s, e) => CellLongPressed?.Invoke(this, new CellTappedEventArgs(appt));
             return button;
         }
 
         private void DayTapped(DateTime day)
         {
-            var date = Calendar.Instance;
-            date.TimeInMillis = new DateTimeOffset(day).ToUnixTimeMilliseconds();
-            var args = new CellTappedEventArgs(null, date);
+            var args = new CellTappedEventArgs(null);
             _SelectedDay = day;
             if (_Taps.IsDoubleTap(day))
                 CellDoubleTapped?.Invoke(this, args);

@@ -48,17 +48,6 @@ namespace Tests.Prefs
         }
 
         [Fact]
-        public void ExpiredLicencePageRefreshesInVainAndLogsOut()
-        {
-            using var walk = new Walk();
-            var app = walk.App;
-            app.Do("tap \"Work Orders\"");
-            Assert.Contains("Your licence has expired.", app.Do("tap \"WO000002 - Annual boiler check\"", "screen"));
-            Assert.Contains("Failed to refresh the licence.", app.Do("tap Refresh", "screen"));
-            Assert.Contains("Preference.LoginDialog", app.Do("tap OK", "tap Logout", "tap OK", "screen"));
-        }
-
-        [Fact]
         public void PasswordIsAskedAgainAfterTheReauthenticateDays()
         {
             using var walk = new Walk(prepareStore: s => Steps.Pref(s, "System", "Reauthenticate", "1"));

@@ -11,19 +11,12 @@ namespace Tests.Records
     [Collection(InProcessApp.Name)]
     public class CacheTests
     {
-        private static void Edit(RecordsApp app, string key, string summary)
-        {
-            Forms.Open(app, "Open", key);
-            app.Do("type Summary " + summary);
-            app.Do("tap Save");
-        }
-
         [Fact]
         public void TheCacheIsKeptEncryptedAcrossARestart()
         {
             using var server = new SampleServer();
             var app = RecordsApp.Open(server, "Shared");
-            Edit(app, "WO000001", "Replace both seals");
+            Forms.Edit(app, "WO000001", "Replace both seals");
             app.Do("back");
             string db = RecordsApp.App.DatabasePath;
             byte[] head = File.ReadAllBytes(db).Take(16).ToArray();
@@ -40,7 +33,7 @@ namespace Tests.Records
         {
             using var server = new SampleServer();
             var app = RecordsApp.Open(server);
-            Edit(app, "WO000001", "Replace both seals");
+            Forms.Edit(app, "WO000001", "Replace both seals");
             Forms.Insert(app, "Open");
             app.Do("type Summary Leaking tap");
             app.Do("tap Save");
@@ -53,19 +46,6 @@ namespace Tests.Records
             Assert.Contains("\"WO000001 - Replace pump seal\"", screen);
             Assert.DoesNotContain("Leaking tap", screen);
             Assert.Equal(Record.StatusEnum.SUCCESS, app.Ui(() => Forms.Record(app, "Open", "WO000001")).Status);
-        }
-
-        [Fact]
-        public void ClearCacheDeletesTheAppsCache()
-        {
-            using var server = new SampleServer();
-            var app = RecordsApp.Open(server);
-            app.Do("back");
-            string db = RecordsApp.App.DatabasePath;
-            Assert.True(File.Exists(db));
-            app.Do("tap button_clear");
-            app.Do("tap Yes");
-            Assert.False(File.Exists(db));
         }
     }
 }

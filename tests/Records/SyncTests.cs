@@ -20,19 +20,12 @@ namespace Tests.Records
         private static string ServerValue(SampleServer server, string key, int field) =>
             server.Server.Store.GetForm("WorkOrder").Records[key].Get(field);
 
-        private static void Edit(RecordsApp app, string key, string summary)
-        {
-            Forms.Open(app, "Open", key);
-            app.Do("type Summary " + summary);
-            app.Do("tap Save");
-        }
-
         [Fact]
         public void ChangesGoUpAndServerChangesComeDown()
         {
             using var server = new SampleServer();
             var app = RecordsApp.Open(server);
-            Edit(app, "WO000001", "Replace both seals");
+            Forms.Edit(app, "WO000001", "Replace both seals");
             ServerSets(server, "WO000002", 2, "Boiler check and flue test");
             app.Do("tap Update");
             Assert.Equal("Replace both seals", ServerValue(server, "WO000001", 2));
@@ -89,7 +82,7 @@ namespace Tests.Records
             using var server = new SampleServer();
             var app = RecordsApp.Open(server);
             ServerSets(server, "WO000001", 2, "Changed in the office");
-            Edit(app, "WO000001", "Changed on site");
+            Forms.Edit(app, "WO000001", "Changed on site");
             Record nosummary = app.Ui(() =>
             {
                 var tab = Forms.Tab(app, "Open");
@@ -123,13 +116,13 @@ namespace Tests.Records
         {
             using var server = new SampleServer();
             var app = RecordsApp.Open(server);
-            Edit(app, "WO000001", "Replace both seals");
+            Forms.Edit(app, "WO000001", "Replace both seals");
             app.Do("back");
             app.Do("tap button_update");                     // the launcher's Update All
             Assert.Equal("Replace both seals", ServerValue(server, "WO000001", 2));
 
             app.Do("tap Work Orders");
-            Edit(app, "WO000002", "Boiler and flue");
+            Forms.Edit(app, "WO000002", "Boiler and flue");
             app.Do("back");
             app.Ui(() =>
             {

@@ -45,14 +45,6 @@ namespace Tests.Scanning
             Assert.True(SpinWait.SpinUntil(() => reader.Setting(command, parameter) == value, 10000));
         }
 
-        /// <summary>Waits until the screen shows the text.</summary>
-        private string Until(string text)
-        {
-            string screen = null;
-            SpinWait.SpinUntil(() => (screen = app.Screen()).Contains(text), 10000);
-            return screen;
-        }
-
         private Recview.RScript Form(string buttons = "") =>
             Forms.Open(app, "Open", "WO000001", new XmlLib.XmlNode(("<RECVIEW><ONMULTISCAN activate='ModifyFields'><FIELD name='Notes' data='{%barcode}'/></ONMULTISCAN>"
                 + "<PAGE name='Details'><TEXTBOX name='Summary' acceptscan='true'/><TEXTBOX name='Notes'/>" + buttons + "</PAGE></RECVIEW>").Replace('\'', '"'), null, false));
@@ -69,12 +61,12 @@ namespace Tests.Scanning
 
             Form();
             app.Do("scan rfid " + Far + "," + Near);                 // inventory: the tags, strongest first
-            Assert.Contains("EditText \"" + Near + "," + Far + "\"", Until(Near + "," + Far));
+            Assert.Contains("EditText \"" + Near + "," + Far + "\"", ViewSteps.Until(app, Near + "," + Far));
 
             Connect(".rd", "dl", "4", ("Cynenia/MaxSize", 8));        // barcode on a press, user memory on a double press
             Assert.Equal(".bc", reader.Setting(".sa", "s"));
             app.Do("scan rfid BC-77");
-            Assert.Contains("EditText \"BC-77\"", Until("BC-77"));
+            Assert.Contains("EditText \"BC-77\"", ViewSteps.Until(app, "BC-77"));
         }
 
         [Fact]
@@ -86,9 +78,9 @@ namespace Tests.Scanning
                 + "<BUTTON label='Find'><ONCLICK activate='CyneniaFind' tag='" + Near + "' timeout='5'/></BUTTON>");
             reader.SetField(new[] { Near, Far });                    // the tags before the reader
             app.Do("tap Write");
-            Assert.Contains("EditText \"written\"", Until("EditText \"written\""));
+            Assert.Contains("EditText \"written\"", ViewSteps.Until(app, "EditText \"written\""));
             app.Do("scan rfid double:" + Near);                      // a double press reads the user memory
-            Assert.Contains("EditText \"" + Near + "-WO000001\"", Until(Near + "-WO000001"));
+            Assert.Contains("EditText \"" + Near + "-WO000001\"", ViewSteps.Until(app, Near + "-WO000001"));
 
             string seen = null;
             var watch = Task.Run(() => SpinWait.SpinUntil(() => (seen = Progress()) == "Rssi = -40", 15000));

@@ -38,6 +38,7 @@ namespace Tests.Support
                     return App;
             }
             App = RecordsApp.Open(Server);
+            App.Ui(() => ActivityThread.OutsideIntents.Clear());   // other classes' apps may have left some
             return App;
         }
 

@@ -22,6 +22,14 @@ namespace Tests.Support
         public static Recview.RScript Open(RecordsApp app, string tab, string key, XmlLib.XmlNode recview = null) =>
             app.Ui(() => Show(app, Tab(app, tab), Record(app, tab, key), false, recview));
 
+        /// <summary>Opens a record of the Open tab, types a new summary and saves it.</summary>
+        public static void Edit(RecordsApp app, string key, string summary)
+        {
+            Open(app, "Open", key);
+            app.Do("type Summary " + summary);
+            app.Do("tap Save");
+        }
+
         /// <summary>Adds a record to a list tab as its Insert button does, and opens it.</summary>
         public static Recview.RScript Insert(RecordsApp app, string tab) => app.Ui(() =>
         {

@@ -286,7 +286,7 @@ namespace Common
             public Cache.Record Rec { get; private set; }
             public string Dependent { get; private set; }
 
-            public OptionValue(string d, string v, Cache.Record r, string dep) { this.Display = d; this.Value = v; this.Rec = r; this.Dependent = dep; }
+            public OptionValue(string d, string v, Cache.Record r = null, string dep = null) { this.Display = d; this.Value = v; this.Rec = r; this.Dependent = dep; }
             public override string ToString() { return "Option "+Display+" = "+Value; }
         }
 

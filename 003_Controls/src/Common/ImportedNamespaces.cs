@@ -1,6 +1,5 @@
 // Namespaces that files import with `using` but take nothing from; declared empty so the imports
 // resolve.
-namespace DataWedge { }
 namespace Dialogs { }
 namespace Discount { }
 namespace Inputs { }

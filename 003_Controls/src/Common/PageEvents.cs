@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Common
 {
     /// <summary>
@@ -29,10 +27,9 @@ namespace Common
     }
 
     /// <summary>
-    /// A script object that reacts to page events.
+    /// Marks a script object that reacts to page events.
     /// </summary>
     public interface IPageEventSubscriber
     {
-        List<PageEventDescriptor> PageEvents();
     }
 }

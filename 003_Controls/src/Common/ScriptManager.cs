@@ -340,11 +340,11 @@ namespace Common
                 {
                     foreach (XmlLib.XmlNode script in XmlLib.XmlNode.Restore(FilePath, false))
                     {
-                        ScriptMap map = info[script[AttrName] ?? ""];
+                        ScriptMap map = info[script[AttrName]];
                         foreach (XmlLib.XmlNode item in script)
                         {
                             if (!string.IsNullOrEmpty(item[AttrName]))
-                                map[item[AttrName]] = item.Text ?? "";
+                                map[item[AttrName]] = item.Text;
                         }
                     }
                 }

@@ -104,7 +104,7 @@ namespace Common
 			/// Measured height of one line plus one line height for each extra line; size 0 uses
 			/// this font's Size.
 			/// </summary>
-			public int TextViewHeight(int lines, int size)
+			public int TextViewHeight(int lines, int size = 0)
 			{
 				var dummy = new TextView(DrabelioActivity.CurrentActivity);
 				dummy.SetLines(1);

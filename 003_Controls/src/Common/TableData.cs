@@ -8,7 +8,7 @@ namespace Common
     }
 
     /// <summary>
-    /// The rows of a table control, in sections, with their cell layout, selection and reset.
+    /// The rows of a table control, in sections, with their cell layout and selection.
     /// </summary>
     public interface ITable<CellLayout, DataType> : IControlData
     {
@@ -25,9 +25,6 @@ namespace Common
         void DeselectRow(int section, int row);
         void ClearSelection();
         DataType GetSelection();
-        bool CanReset(int section, int row);
-        string ResetTitle(int section, int row);
-        bool ResetRow(int section, int row);
     }
 
     /// <summary>
@@ -77,16 +74,13 @@ namespace Common
     /// </summary>
     public interface IGridCell<DataType>
     {
-        void InitCell(object parent, object grid);
         void SetData(object parent, object grid, DataType data, int section, int row);
     }
 
     /// <summary>
-    /// The grid control an item view reports its taps to.
+    /// Marks the grid control an item view reports its taps to.
     /// </summary>
     public interface IGridCellParent<DataType>
     {
-        void DoOnClick(int section, int row, DataType data);
-        void DoOnLongClick(int section, int row, DataType data);
     }
 }

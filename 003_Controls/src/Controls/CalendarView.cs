@@ -111,7 +111,7 @@ namespace Controls
 			// Any value is saved at once, so the choice survives even if the app stops before the
 			// next save. An unmatched value leaves the view unchanged but is still stored.
 			Preferences.Set("Calendar", "LastUsedView", selectedCalendarView.ToString());
-			Preferences.Instance.Save(false);
+			Preferences.Instance.Save();
 		}
 
 

@@ -148,7 +148,7 @@ namespace Controls
                     var selection = _Parent.Items.FindDisplay(text);
                     if (selection == null)
                     {
-                        selection = new OptionList.OptionValue(text, text, null, null);
+                        selection = new OptionList.OptionValue(text, text);
                     }
 
                     return selection;
@@ -267,7 +267,7 @@ namespace Controls
                     var ret = _Parent.Items.FindDisplay(item);
                     if (ret == null)
                     {
-                        ret = new OptionList.OptionValue(item, item, null, null);
+                        ret = new OptionList.OptionValue(item, item);
                     }
 
                     return ret;
@@ -490,7 +490,7 @@ namespace Controls
             var val = FieldData.Str(true);
             if (string.IsNullOrEmpty(val))
             {
-                Selection = new OptionList.OptionValue("", "", null, null);
+                Selection = new OptionList.OptionValue("", "");
                 isnew = true;
             }
             else
@@ -508,11 +508,11 @@ namespace Controls
                     // than shown as custom text.
                     if (obj == null)
                     {
-                        Selection = new OptionList.OptionValue("", "", null, null);
+                        Selection = new OptionList.OptionValue("", "");
                     }
                     else
                     {
-                        Selection = new OptionList.OptionValue(val, val, null, null);
+                        Selection = new OptionList.OptionValue(val, val);
                     }
                     isnew = true;
                 }
@@ -553,7 +553,7 @@ namespace Controls
 
             if (Selection == null)
             {
-                Selection = new OptionList.OptionValue("", "", null, null);
+                Selection = new OptionList.OptionValue("", "");
             }
 
             if (selection.Display != Selection.Display)

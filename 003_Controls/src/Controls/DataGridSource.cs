@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using Cache;
+using Common;
 using DataGridCommon;
 using Syncfusion.Data;
 using Syncfusion.SfDataGrid;
@@ -117,7 +118,7 @@ namespace Controls
 				}
 				catch (Exception ex)
 				{
-					text = "(ERROR: " + ex.Message + ")";
+					text = "(ERROR: " + ex.GetMessage() + ")";
 				}
 				item.Columns[column.Header] = text;
 			}

@@ -28,10 +28,10 @@ namespace Controls
 		private Drawable IconBlank;
 
 		private Setup.Font TopFont = Setup.Instance.TableLargeFont;
-		private int TopFontHeight = Setup.Instance.TableLargeFont.TextViewHeight(1, 0);
+		private int TopFontHeight = Setup.Instance.TableLargeFont.TextViewHeight(1);
 
 		private Setup.Font DataFont = Setup.Instance.TableSmallFont;
-		private int DataFontHeight = Setup.Instance.TableSmallFont.TextViewHeight(1, 0);
+		private int DataFontHeight = Setup.Instance.TableSmallFont.TextViewHeight(1);
 
 		public RecordTable(Context context, IRecordTable data, MenuItem[] items, bool add_group_box = true)
 			: base(context, data, items, add_group_box)

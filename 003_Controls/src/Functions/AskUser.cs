@@ -113,7 +113,7 @@ namespace Functions
 			question = question.Replace("\\n", "\n");
 
 			// The substituted labels go into copies, so each run starts from the templates.
-			var shown = new System.Collections.Generic.List<AnswerNode>();
+			var shown = new List<AnswerNode>();
 			foreach (AnswerNode node in Answers)
 			{
 				String text = node.Answer;

@@ -30,7 +30,6 @@ namespace Recview
             public Cache.Table RelTable { get; private set; }
             public Recordset OfflineRecordset { get; private set; }
             public TestClause SearchClause { get; private set; }
-            public ColorList Colors { get; private set; }
             public CellDef Cell { get; private set; }
             public XmlLib.XmlNode RecviewXml { get; private set; }
             public Recordset BaseRecordset { get; private set; }
@@ -80,11 +79,10 @@ namespace Recview
                 if (search != null)
                     SearchClause = new TestClause(search, RelTable, null, !search.Bool(Tags.AttrNoBlankMatch), false);
 
-                Colors = new ColorList(xml.Child(LTags.ElemColorList));
                 XmlLib.XmlNode celldef = xml.Child(LTags.ElemCell) ?? xml.Child(LTags.ElemColumnSet) ?? xml.Child(LTags.ElemDataGrid);
                 if (celldef == null)
                     throw new Exception("Can't find CELL, COLUMNSET or DATAGRID for RELATEDLIST '" + Form + "'");
-                Cell = new CellDef(celldef, RelTable, Colors);
+                Cell = new CellDef(celldef, RelTable, new ColorList(xml.Child(LTags.ElemColorList)));
                 RecviewXml = xml.Child(LTags.ElemRecview);
 
                 NoUpdateButton = xml.Bool(Tags.AttrNoUpdate) || string.IsNullOrEmpty(OnlineOption) && SearchClause == null;

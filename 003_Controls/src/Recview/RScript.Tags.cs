@@ -111,7 +111,6 @@ namespace Recview
             public const string AttrDetails = "details";
             public const string AttrDelete = "delete";
             public const string AttrNoGroupBox = "nogroupbox";
-            public const string AttrAutoUpdate = "autoupdate";
             public const string AttrNoBlankMatch = "no_blank_match";
 
             // VALIDATE and PATTERN

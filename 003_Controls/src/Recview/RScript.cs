@@ -21,7 +21,6 @@ namespace Recview
         #region Attributes
 
         public Listview.LScript Listview { get; private set; }
-        public IRecviewParent Parent { get; private set; }
         public XmlLib.XmlNode Xml { get; private set; }
         public Cache.Conn Conn => Listview.Conn;
         public TaskManager Manager => Listview.Manager;
@@ -43,7 +42,7 @@ namespace Recview
         public bool ScannerAlwaysOn { get; private set; }         // attribute
         public bool ScannerAlwaysOff { get; private set; }        // attribute
 
-        public TabList Tabs { get; private set; }
+        public List<TabDef> Tabs { get; private set; }
         public Functions.FunctionList OnStart { get; private set; }
         public Functions.FunctionList OnInsert { get; private set; }
         public Functions.FunctionList OnScan { get; private set; }
@@ -58,19 +57,12 @@ namespace Recview
         /// </summary>
         public RecviewField ScanTarget { get; private set; }
 
-        public class TabList : List<TabDef>
-        {
-            public string[] Names() => this.Select(n => n.Name).ToArray();
-        }
-
         /// <summary>
         /// One page of the form. Its controls sit in a column built from the PAGE element, with
         /// ONACTIVATE run each time the page is shown.
         /// </summary>
         public class TabDef : IDisposable
         {
-            public XmlLib.XmlNode Xml { get; private set; }
-            public RScript Script { get; private set; }
             public string Name { get; private set; }
             public string TabLabel { get; private set; }
             public string TabName
@@ -90,8 +82,6 @@ namespace Recview
 
             public TabDef(XmlLib.XmlNode xml, RScript script, string default_name)
             {
-                Xml = xml;
-                Script = script;
                 Name = xml.Str(LTags.AttrName);
                 TabLabel = xml.Str(LTags.AttrTabLabel);
                 if (string.IsNullOrEmpty(Name))
@@ -112,7 +102,6 @@ namespace Recview
                     Top.Dispose();
                 Top = null;
                 OnActivate = null;
-                Script = null;
             }
         }
 
@@ -147,7 +136,6 @@ namespace Recview
             Cache.Recordset rset, Cache.Record rec, bool oninsert, bool cached)
         {
             Listview = listview;
-            Parent = parent;
             Xml = xml;
             Rset = rset;
             Rec = rec;
@@ -170,7 +158,7 @@ namespace Recview
             OnMultiScan = new Functions.FunctionList(xml, LTags.ElemOnMultiScan, null, this, null, listview);
 
             // Each PAGE is a tab; a RECVIEW without pages is a single tab named after its table.
-            Tabs = new TabList();
+            Tabs = new List<TabDef>();
             foreach (XmlLib.XmlNode child in xml.GetChildren(LTags.ElemPage))
                 Tabs.Add(new TabDef(child, this, Table.TableName));
             if (Tabs.Count == 0)
@@ -248,17 +236,6 @@ namespace Recview
             return FindAllFields(only_enabled).Where(n => n.Field == field);
         }
 
-        /// <summary>
-        /// The page that holds the object, or null.
-        /// </summary>
-        public TabDef FindTab(RecviewObj obj)
-        {
-            foreach (TabDef tab in Tabs)
-                if (Flatten(tab.Top).Contains(obj))
-                    return tab;
-            return null;
-        }
-
         #endregion
 
         #region State
@@ -307,12 +284,8 @@ namespace Recview
         internal void OnUI(Action action)
         {
             Window window = Window;
-            if (window == null)
-                return;
-            if (UI.DrabelioApplication.InvokeRequired)
+            if (window != null)
                 UI.ViewExtensions.BeginSafeInvoke(window, action);
-            else
-                action();
         }
 
         #endregion
@@ -381,12 +354,7 @@ namespace Recview
             CheckDisabled(true);
         }
 
-        public void Refresh(Cache.Field field)
-        {
-            Refresh(field, null);
-        }
-
-        private void Refresh(Cache.Field field, RecviewObj source)
+        public void Refresh(Cache.Field field, RecviewObj source = null)
         {
             OnUI(() =>
             {
@@ -431,7 +399,7 @@ namespace Recview
             if (target == null && ActiveField != null && fields.Contains(ActiveField))
                 target = ActiveField;
             if (target == null)
-                target = fields.FirstOrDefault(f => current == null || FindTab(f) == current);
+                target = fields.FirstOrDefault(f => current == null || f.Tab == current);
             if (target == null)
                 return false;
 
@@ -467,8 +435,7 @@ namespace Recview
             foreach (RecviewField field in FindFields(f, false))
             {
                 field.SetReadOnly(state);
-                RecviewField target = field;
-                OnUI(() => target.Control?.Refresh());
+                OnUI(() => field.Control?.Refresh());
             }
         }
 

@@ -281,8 +281,7 @@ namespace Recview
         {
             if (field == null)
                 return;
-            RScript.TabDef tabdef = Script.FindTab(field);
-            Tab page = Pages.FirstOrDefault(p => p.TabDef != null && p.TabDef == tabdef);
+            Tab page = Pages.FirstOrDefault(p => p.TabDef != null && p.TabDef == field.Tab);
             if (page == null)
                 return;
             if (page != Current)

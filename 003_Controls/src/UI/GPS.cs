@@ -49,7 +49,10 @@ namespace UI
         private LocationManager Manager;
 
         /// <summary>True while GetModal waits for a fix; no task may start meanwhile.</summary>
-        public bool ModalActive { get; private set; }
+        public bool ModalActive
+        {
+            get { return ModalListener != null; }
+        }
 
         /// <summary>
         /// Calls back with latitude, longitude and accuracy in metres (-1 when unknown) at each fix
@@ -84,7 +87,6 @@ namespace UI
             {
                 lock (Lock)
                 {
-                    ModalActive = true;
                     ModalListener = location =>
                     {
                         fix = location;
@@ -101,7 +103,6 @@ namespace UI
                     lock (Lock)
                     {
                         ModalListener = null;
-                        ModalActive = false;
                         if (Listener == null)
                             Unlisten();
                     }

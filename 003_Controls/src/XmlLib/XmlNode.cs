@@ -113,11 +113,7 @@ namespace XmlLib
 		/// </summary>
 		public string this[string name]
 		{
-			get
-			{
-				string value;
-				return Attrs.TryGetValue(name, out value) ? value : "";
-			}
+			get { return Str(name); }
 			set
 			{
 				if (value == null)

@@ -34,17 +34,11 @@ namespace ObleMex.Rfid.AsciiProtocol.Commands
         /// </summary>
         public bool IsSuccessful { get; private set; }
 
-        /// <summary>
-        /// The code of an "ER:" terminator, otherwise null
-        /// </summary>
-        public string ErrorCode { get; private set; }
-
         public void ClearLastResponse()
         {
             started = false;
             IsResponseFinished = false;
             IsSuccessful = false;
-            ErrorCode = null;
             command.ResponseStarted();
         }
 
@@ -68,22 +62,21 @@ namespace ObleMex.Rfid.AsciiProtocol.Commands
             switch (line.Header)
             {
                 case "OK":
-                    Finish(true, null);
+                    Finish(true);
                     return true;
                 case "ER":
-                    Finish(false, line.Value);
+                    Finish(false);
                     return true;
                 default:
                     return command.ProcessResponseLine(line);
             }
         }
 
-        private void Finish(bool successful, string errorCode)
+        private void Finish(bool successful)
         {
             command.ResponseFinished();
             started = false;
             IsSuccessful = successful;
-            ErrorCode = errorCode;
             IsResponseFinished = true;
             Raise(CommandComplete);
         }

@@ -116,10 +116,8 @@ namespace Android.App
 
             internal ITabListener Listener { get; private set; }
             public View CustomView { get; private set; }
-            public string Text { get; private set; }
             public int Position => bar.tabs.IndexOf(this);
 
-            public Tab SetText(string text) { Text = text; return this; }
             public Tab SetCustomView(View view) { CustomView = view; return this; }
             public Tab SetTabListener(ITabListener listener) { Listener = listener; return this; }
             public void Select() => bar.SelectTab(this);

@@ -12,7 +12,6 @@ namespace Android.App
     public partial class Activity
     {
         public Activity() { }
-        protected Activity(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         // Where the activity is in its lifecycle.
         public enum State { Initialized, Created, Started, Resumed, Paused, Stopped, Destroyed }
@@ -37,9 +36,8 @@ namespace Android.App
         public string Title
         {
             get => title ?? Label;
-            set { title = value; OnTitleChanged(value); }
+            set => title = value;
         }
-        protected virtual void OnTitleChanged(string title) { }
 
         // The label of the activity in the manifest.
         public string Label
@@ -82,9 +80,7 @@ namespace Android.App
 
         // ---- lifecycle: each base call marks that the override called it ----
         protected virtual void OnCreate(Bundle savedInstanceState) { called = true; }
-        protected virtual void OnPostCreate(Bundle savedInstanceState) { called = true; }
         protected virtual void OnStart() { called = true; }
-        protected virtual void OnRestart() { called = true; }
         protected virtual void OnResume() { called = true; }
         protected virtual void OnPostResume() { called = true; }
         protected virtual void OnPause() { called = true; }
@@ -92,13 +88,11 @@ namespace Android.App
         protected virtual void OnDestroy() { called = true; }
         protected virtual void OnNewIntent(Intent intent) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
-        protected virtual void OnSaveInstanceState(Bundle outState) { }
 
         // The lifecycle calls as the system makes them: an override that does not call its base
         // fails, as on Android.
-        internal void PerformCreate(Bundle state) { Run(() => OnCreate(state), "onCreate"); Run(() => OnPostCreate(state), "onPostCreate"); }
+        internal void PerformCreate(Bundle state) { Run(() => OnCreate(state), "onCreate"); }
         internal void PerformStart() { Run(OnStart, "onStart"); }
-        internal void PerformRestart() { Run(OnRestart, "onRestart"); }
         internal void PerformResume() { Run(OnResume, "onResume"); Run(OnPostResume, "onPostResume"); }
         internal void PerformPause() { Run(OnPause, "onPause"); }
         internal void PerformStop() { Run(OnStop, "onStop"); }
@@ -152,7 +146,6 @@ namespace Android.App
 
         // ---- options menu ----
         public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
-        public virtual bool OnPrepareOptionsMenu(IMenu menu) => true;
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public virtual bool OnContextItemSelected(IMenuItem item) => false;
         public virtual void InvalidateOptionsMenu() { OptionsMenuInvalid = true; }

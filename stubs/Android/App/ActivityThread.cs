@@ -244,7 +244,6 @@ namespace Android.App
             if (a.LifecycleState == Activity.State.Stopped)
             {
                 a.LifecycleState = Activity.State.Started;
-                a.PerformRestart();
                 a.PerformStart();
             }
             if (a.LifecycleState != Activity.State.Resumed && !a.IsFinishing)
@@ -312,8 +311,7 @@ namespace Android.App
             var show = a.OnCreateOptionsMenu(menu);
             if (a is AndroidX.Fragment.App.FragmentActivity fa)
                 foreach (var f in fa.SupportFragmentManager.Fragments)
-                    if (f.HasOptionsMenu && !f.IsHidden) f.OnCreateOptionsMenu(menu, a.MenuInflater);
-            show = a.OnPrepareOptionsMenu(menu) && show;
+                    if (f.HasOptionsMenu) f.OnCreateOptionsMenu(menu, a.MenuInflater);
             if (!show) menu = null;
             menus.AddOrUpdate(a, menu);
             return menu;
@@ -325,7 +323,7 @@ namespace Android.App
             if (a.OnOptionsItemSelected(item)) return true;
             if (a is AndroidX.Fragment.App.FragmentActivity fa)
                 foreach (var f in fa.SupportFragmentManager.Fragments)
-                    if (f.HasOptionsMenu && !f.IsHidden && f.OnOptionsItemSelected(item)) return true;
+                    if (f.HasOptionsMenu && f.OnOptionsItemSelected(item)) return true;
             return false;
         }
 

@@ -22,9 +22,7 @@ namespace Android.App
     public partial class Service
     {
         public Service() { }
-        public Service(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
         public virtual void OnCreate() { }
-        public virtual void OnDestroy() { }
     }
 
     public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
@@ -33,8 +31,6 @@ namespace Android.App
     public sealed partial class ApplicationAttribute : Attribute
     {
         public string Label { get; set; }
-        public string Icon { get; set; }
-        public string Theme { get; set; }
         public bool Debuggable { get; set; }
     }
 
@@ -59,23 +55,16 @@ namespace Android.App
         public string[] Actions { get; }
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
-        public string DataHost { get; set; }
-        public int Priority { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class BroadcastReceiverAttribute : Attribute
     {
-        public bool Enabled { get; set; } = true;
-        public bool Exported { get; set; }
-        public string Label { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class ServiceAttribute : Attribute
     {
-        public bool Enabled { get; set; } = true;
         public bool Exported { get; set; }
-        public string Label { get; set; }
     }
 }

@@ -21,8 +21,6 @@ namespace Android.App
         private bool created;
 
         public Dialog(Context context) { Context = context; }
-        public Dialog(Context context, int themeResId) : this(context) { }
-        protected Dialog(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Context Context { get; }
         public Window Window => window ??= new Window(Context);
@@ -101,7 +99,6 @@ namespace Android.App
         private static int Order(int which) => which == (int)DialogButtonType.Neutral ? 0 : which == (int)DialogButtonType.Negative ? 1 : 2;
 
         public AlertDialog(Context context) : base(context) { }
-        protected AlertDialog(Context context, int themeResId) : base(context, themeResId) { }
 
         public string Message => message;
 
@@ -202,9 +199,6 @@ namespace Android.App
             private readonly List<(int Which, string Text, EventHandler<DialogClickEventArgs> Handler)> buttons = new List<(int, string, EventHandler<DialogClickEventArgs>)>();
 
             public Builder(Context context) { this.context = context; }
-            public Builder(Context context, int themeResId) : this(context) { }
-
-            public Context Context => context;
 
             public Builder SetTitle(string title) { this.title = title; return this; }
             public Builder SetMessage(string message) { this.message = message; return this; }

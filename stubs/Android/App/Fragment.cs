@@ -10,7 +10,6 @@ namespace Android.App
     public partial class Fragment : Java.Lang.Object, IFragmentPeer
     {
         public Fragment() { }
-        protected Fragment(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Activity Activity { get; private set; }
         public View View { get; private set; }
@@ -23,24 +22,8 @@ namespace Android.App
         public virtual void OnStop() { }
         public virtual void OnDestroy() { }
 
-        private int containerId;
-        private string tag;
-        private bool hidden;
-        FragmentCore.State IFragmentPeer.State { get; set; }
-        int IFragmentPeer.ContainerId { get => containerId; set => containerId = value; }
-        string IFragmentPeer.Tag { get => tag; set => tag = value; }
-        bool IFragmentPeer.Hidden { get => hidden; set => hidden = value; }
-        void IFragmentPeer.PerformAttach(Activity activity, FragmentCore manager) { Activity = activity; }
-        void IFragmentPeer.PerformCreate() => OnCreate(null);
-        View IFragmentPeer.PerformCreateView(ViewGroup container) => View = OnCreateView(LayoutInflater.From(Activity), container, null);
-        void IFragmentPeer.PerformActivityCreated() { }
-        void IFragmentPeer.PerformStart() => OnStart();
-        void IFragmentPeer.PerformResume() => OnResume();
-        void IFragmentPeer.PerformPause() => OnPause();
-        void IFragmentPeer.PerformStop() => OnStop();
-        void IFragmentPeer.PerformDestroyView() { View = null; }
-        void IFragmentPeer.PerformDestroy() => OnDestroy();
-        void IFragmentPeer.PerformDetach() { Activity = null; }
+        void IFragmentPeer.Attach(Activity activity) { Activity = activity; }
+        void IFragmentPeer.SetView(View view) { View = view; }
     }
 
     public partial class FragmentManager : Java.Lang.Object
@@ -72,16 +55,17 @@ namespace Android.App
         private readonly FragmentCore.Record record = new FragmentCore.Record();
         internal FragmentTransaction(FragmentCore core) { this.core = core; }
 
-        private FragmentTransaction Op(FragmentCore.OpKind kind, int containerId, Fragment f, string tag)
+        private FragmentTransaction Op(FragmentCore.OpKind kind, int containerId, Fragment f)
         {
-            record.Ops.Add(new FragmentCore.Op { Kind = kind, ContainerId = containerId, Fragment = f, Tag = tag });
+            record.Ops.Add(new FragmentCore.Op { Kind = kind, ContainerId = containerId, Fragment = f });
             return this;
         }
 
         public bool IsEmpty => record.Ops.Count == 0;
-        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment, null);
-        public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Op(FragmentCore.OpKind.Add, containerViewId, fragment, tag);
-        public FragmentTransaction Show(Fragment fragment) => Op(FragmentCore.OpKind.Show, 0, fragment, null);
+        public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment);
+        // No caller looks a fragment up by its tag, so the tag is not kept.
+        public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Add(containerViewId, fragment);
+        public FragmentTransaction Show(Fragment fragment) => Op(FragmentCore.OpKind.Show, 0, fragment);
         public FragmentTransaction AddToBackStack(string name) { record.AddToBackStack = true; record.Name = name; return this; }
         public int Commit() { core.Commit(record); return 0; }
     }

@@ -4,43 +4,38 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Android.OS;
 using Android.Views;
 
 namespace Android.App
 {
-    // What the manager needs of a fragment.
+    // What the manager needs of a fragment: its lifecycle calls (the fragment's own virtual
+    // methods), its view, and its activity (null once it leaves).
     internal interface IFragmentPeer
     {
-        FragmentCore.State State { get; set; }
-        int ContainerId { get; set; }
-        string Tag { get; set; }
-        bool Hidden { get; set; }
         View View { get; }
-        void PerformAttach(Activity activity, FragmentCore manager);
-        void PerformCreate();
-        View PerformCreateView(ViewGroup container);
-        void PerformActivityCreated();
-        void PerformStart();
-        void PerformResume();
-        void PerformPause();
-        void PerformStop();
-        void PerformDestroyView();
-        void PerformDestroy();
-        void PerformDetach();
+        void Attach(Activity activity);
+        void SetView(View view);
+        void OnCreate(Bundle savedInstanceState);
+        View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState);
+        void OnStart();
+        void OnResume();
+        void OnPause();
+        void OnStop();
+        void OnDestroy();
     }
 
     internal sealed class FragmentCore
     {
         public enum State { Initialized, Created, ViewCreated, Started, Resumed }
-        public enum OpKind { Add, Replace, Remove, Show, Hide }
+        public enum OpKind { Add, Replace, Show }
 
         public sealed class Op
         {
             public OpKind Kind;
             public int ContainerId;
             public IFragmentPeer Fragment;
-            public string Tag;
             public List<IFragmentPeer> Removed = new List<IFragmentPeer>();
         }
 
@@ -51,6 +46,15 @@ namespace Android.App
             public string Name;
         }
 
+        // What the manager keeps of each fragment it has had.
+        private sealed class Slot
+        {
+            public State State;
+            public int ContainerId;
+            public bool Hidden;
+        }
+
+        private readonly ConditionalWeakTable<IFragmentPeer, Slot> slots = new ConditionalWeakTable<IFragmentPeer, Slot>();
         private readonly Activity activity;
         private readonly List<IFragmentPeer> added = new List<IFragmentPeer>();
         public readonly List<Record> BackStack = new List<Record>();
@@ -88,25 +92,19 @@ namespace Android.App
                 switch (op.Kind)
                 {
                     case OpKind.Add:
-                        AddFragment(op.Fragment, op.ContainerId, op.Tag);
+                        AddFragment(op.Fragment, op.ContainerId);
                         break;
                     case OpKind.Replace:
                         op.Removed.Clear();
-                        foreach (var f in added.Where(f => f.ContainerId == op.ContainerId && f != op.Fragment).ToList())
+                        foreach (var f in added.Where(f => slots.GetOrCreateValue(f).ContainerId == op.ContainerId && f != op.Fragment).ToList())
                         {
                             op.Removed.Add(f);
                             RemoveFragment(f, r.AddToBackStack);
                         }
-                        AddFragment(op.Fragment, op.ContainerId, op.Tag);
-                        break;
-                    case OpKind.Remove:
-                        RemoveFragment(op.Fragment, r.AddToBackStack);
+                        AddFragment(op.Fragment, op.ContainerId);
                         break;
                     case OpKind.Show:
                         SetHidden(op.Fragment, false);
-                        break;
-                    case OpKind.Hide:
-                        SetHidden(op.Fragment, true);
                         break;
                 }
             }
@@ -131,16 +129,10 @@ namespace Android.App
                         break;
                     case OpKind.Replace:
                         RemoveFragment(op.Fragment, false);
-                        foreach (var f in op.Removed) AddFragment(f, op.ContainerId, f.Tag);
-                        break;
-                    case OpKind.Remove:
-                        AddFragment(op.Fragment, op.Fragment.ContainerId, op.Fragment.Tag);
+                        foreach (var f in op.Removed) AddFragment(f, op.ContainerId);
                         break;
                     case OpKind.Show:
                         SetHidden(op.Fragment, true);
-                        break;
-                    case OpKind.Hide:
-                        SetHidden(op.Fragment, false);
                         break;
                 }
             }
@@ -158,11 +150,10 @@ namespace Android.App
             return v;
         }
 
-        private void AddFragment(IFragmentPeer f, int containerId, string tag)
+        private void AddFragment(IFragmentPeer f, int containerId)
         {
             if (added.Contains(f)) return;
-            f.ContainerId = containerId;
-            if (tag != null) f.Tag = tag;
+            slots.GetOrCreateValue(f).ContainerId = containerId;
             added.Add(f);
             MoveTo(f, Target);
         }
@@ -172,12 +163,12 @@ namespace Android.App
         {
             if (!added.Remove(f)) return;
             MoveTo(f, keep ? State.Created : State.Initialized);
-            if (!keep) f.PerformDetach();
+            if (!keep) f.Attach(null);
         }
 
         private void SetHidden(IFragmentPeer f, bool hidden)
         {
-            f.Hidden = hidden;
+            slots.GetOrCreateValue(f).Hidden = hidden;
             if (f.View != null) f.View.Visibility = hidden ? ViewStates.Gone : ViewStates.Visible;
         }
 
@@ -193,7 +184,7 @@ namespace Android.App
             foreach (var f in added.ToList())
             {
                 MoveTo(f, State.Initialized);
-                f.PerformDetach();
+                f.Attach(null);
             }
             added.Clear();
             BackStack.Clear();
@@ -201,58 +192,59 @@ namespace Android.App
 
         private void MoveTo(IFragmentPeer f, State target)
         {
-            while (f.State < target)
+            var slot = slots.GetOrCreateValue(f);
+            while (slot.State < target)
             {
-                switch (f.State)
+                switch (slot.State)
                 {
                     case State.Initialized:
-                        f.PerformAttach(activity, this);
-                        f.PerformCreate();
-                        f.State = State.Created;
+                        f.Attach(activity);
+                        f.OnCreate(null);
+                        slot.State = State.Created;
                         break;
                     case State.Created:
-                        var container = Container(f.ContainerId);
-                        var view = f.PerformCreateView(container);
+                        var container = Container(slot.ContainerId);
+                        var view = f.OnCreateView(LayoutInflater.From(activity), container, null);
+                        f.SetView(view);
                         if (view != null && container != null)
                         {
                             (view.Parent as ViewGroup)?.RemoveView(view);
                             container.AddView(view);
-                            if (f.Hidden) view.Visibility = ViewStates.Gone;
+                            if (slot.Hidden) view.Visibility = ViewStates.Gone;
                         }
-                        f.PerformActivityCreated();
-                        f.State = State.ViewCreated;
+                        slot.State = State.ViewCreated;
                         break;
                     case State.ViewCreated:
-                        f.PerformStart();
-                        f.State = State.Started;
+                        f.OnStart();
+                        slot.State = State.Started;
                         break;
                     case State.Started:
-                        f.PerformResume();
-                        f.State = State.Resumed;
+                        f.OnResume();
+                        slot.State = State.Resumed;
                         break;
                 }
             }
-            while (f.State > target)
+            while (slot.State > target)
             {
-                switch (f.State)
+                switch (slot.State)
                 {
                     case State.Resumed:
-                        f.PerformPause();
-                        f.State = State.Started;
+                        f.OnPause();
+                        slot.State = State.Started;
                         break;
                     case State.Started:
-                        f.PerformStop();
-                        f.State = State.ViewCreated;
+                        f.OnStop();
+                        slot.State = State.ViewCreated;
                         break;
                     case State.ViewCreated:
                         var view = f.View;
-                        f.PerformDestroyView();
+                        f.SetView(null);
                         (view?.Parent as ViewGroup)?.RemoveView(view);
-                        f.State = State.Created;
+                        slot.State = State.Created;
                         break;
                     case State.Created:
-                        f.PerformDestroy();
-                        f.State = State.Initialized;
+                        f.OnDestroy();
+                        slot.State = State.Initialized;
                         break;
                 }
             }

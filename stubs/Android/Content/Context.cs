@@ -34,7 +34,7 @@ namespace Android.Content
         public virtual AssetManager Assets => AssetManager.Instance;
         public virtual ContentResolver ContentResolver => ContentResolver.Instance;
 
-        // The app's private folders on the device: <device>/data/data/<package>/files and cache.
+        // The app's private folder on the device: <device>/data/data/<package>/files.
         private static Java.IO.File DataFolder(string name)
         {
             var path = System.IO.Path.Combine(Android.OS.Environment.DataDirectory.Path, "data", Package, name);
@@ -43,7 +43,6 @@ namespace Android.Content
         }
 
         public virtual Java.IO.File FilesDir => DataFolder("files");
-        public virtual Java.IO.File CacheDir => DataFolder("cache");
 
         // <device>/storage/emulated/0/Android/data/<package>/files[/type]
         public virtual Java.IO.File GetExternalFilesDir(string type)
@@ -71,10 +70,7 @@ namespace Android.Content
     public partial class ContextWrapper
     {
         public ContextWrapper() { }
-        public ContextWrapper(Context baseContext) { BaseContext = baseContext; }
         protected ContextWrapper(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public Context BaseContext { get; private set; }
-        protected virtual void AttachBaseContext(Context baseContext) { BaseContext = baseContext; }
     }
 
     // The system services, one per process. A service class is found by name in the stand-in

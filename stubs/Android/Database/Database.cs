@@ -9,7 +9,6 @@ namespace Android.Database
         int Count { get; }
         int GetColumnIndex(string columnName);
         bool MoveToFirst();
-        bool MoveToNext();
         string GetString(int columnIndex);
         void Close();
     }
@@ -25,7 +24,6 @@ namespace Android.Database
         public int Count => rows.Count;
         public int GetColumnIndex(string columnName) => Array.IndexOf(columns, columnName);
         public bool MoveToFirst() { position = 0; return rows.Count > 0; }
-        public bool MoveToNext() { position++; return position < rows.Count; }
         public string GetString(int columnIndex) => rows[position][columnIndex]?.ToString();
         public void Close() { }
     }
@@ -33,6 +31,5 @@ namespace Android.Database
     public abstract partial class DataSetObserver : Java.Lang.Object
     {
         public virtual void OnChanged() { }
-        public virtual void OnInvalidated() { }
     }
 }

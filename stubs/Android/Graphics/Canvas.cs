@@ -49,15 +49,10 @@ namespace Android.Graphics
 
         public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint)
         {
-            DrawBitmap(bitmap, src, ToSK(dst), paint);
-        }
-
-        private void DrawBitmap(Bitmap bitmap, Rect src, SKRect dst, Paint paint)
-        {
             using (var image = SKImage.FromBitmap(bitmap.Native))
             {
                 var from = src == null ? SKRect.Create(0, 0, bitmap.Width, bitmap.Height) : ToSK(src);
-                Native.DrawImage(image, from, dst, Bitmap.Sampling(paint != null && paint.FilterBitmap), paint?.Native);
+                Native.DrawImage(image, from, ToSK(dst), Bitmap.Sampling(paint != null && paint.FilterBitmap), paint?.Native);
             }
         }
 

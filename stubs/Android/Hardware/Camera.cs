@@ -93,14 +93,6 @@ namespace Android.Hardware
             previewing?.Stream();
         }
 
-        /// <summary>Puts the image encoded in bytes (PNG, JPEG, ...) in front of the camera.</summary>
-        public static void SetFrame(byte[] encodedImage)
-        {
-            var image = BitmapFactory.DecodeByteArray(encodedImage, 0, encodedImage.Length);
-            if (image == null) throw new ArgumentException("not an image the camera can show");
-            SetFrame(image);
-        }
-
         private static Bitmap Blank()
         {
             var bm = Bitmap.CreateBitmap(640, 480, Bitmap.Config.Argb8888);
@@ -134,7 +126,6 @@ namespace Android.Hardware
         private Parameters parameters;
         private SurfaceTexture texture;
         private bool previewing, released;
-        private int displayOrientation;
 
         private Camera()
         {
@@ -157,7 +148,8 @@ namespace Android.Hardware
         public Parameters GetParameters() { CheckOpen(); return parameters.Copy(); }
         public void SetParameters(Parameters p) { CheckOpen(); parameters = p.Copy(); }
         public void SetPreviewTexture(SurfaceTexture surfaceTexture) { CheckOpen(); texture = surfaceTexture; }
-        public void SetDisplayOrientation(int degrees) { CheckOpen(); displayOrientation = degrees; }
+        /// <summary>The preview is drawn on no screen here, so there is nothing to turn.</summary>
+        public void SetDisplayOrientation(int degrees) { CheckOpen(); }
 
         public void StartPreview()
         {

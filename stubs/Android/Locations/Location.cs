@@ -57,9 +57,6 @@ namespace Android.Locations
 
         internal LocationManager() { }
 
-        /// <summary>The position the device is at, or null (as at start) while it has no fix.</summary>
-        public static Location DeviceLocation { get { lock (sync) return device; } }
-
         /// <summary>Moves the device to a position (accuracy in metres, below 0 for unknown): each listener of an enabled provider hears of it.</summary>
         public static void SetDeviceLocation(double latitude, double longitude, float accuracy)
         {

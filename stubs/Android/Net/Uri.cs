@@ -38,7 +38,7 @@ namespace Android.Net
         private sealed class StringUri : Uri
         {
             private readonly string text;
-            private readonly string scheme, authority, path, query;
+            private readonly string authority, path, query;
 
             public StringUri(string text)
             {
@@ -50,7 +50,6 @@ namespace Android.Net
                 int firstSep = rest.IndexOfAny(new[] { '/', '?' });
                 if (colon > 0 && (firstSep < 0 || colon < firstSep))
                 {
-                    scheme = rest.Substring(0, colon);
                     rest = rest.Substring(colon + 1);
                     // An opaque URI ("mailto:a@b", "tel:123") has no authority, path or query.
                     if (!rest.StartsWith("/", StringComparison.Ordinal)) return;

@@ -223,14 +223,12 @@ namespace Android.Nfc
         public static readonly byte[] RtdText = { 0x54 };
 
         private readonly byte[] type;
-        private readonly byte[] id;
         private readonly byte[] payload;
 
         public NdefRecord(short tnf, byte[] type, byte[] id, byte[] payload)
         {
             Tnf = tnf;
             this.type = type;
-            this.id = id;
             this.payload = payload;
         }
 

@@ -43,8 +43,6 @@ namespace Android.OS
             MainLooper.Thread = System.Threading.Thread.CurrentThread;
         }
 
-        public static Looper MyLooper() => MainLooper.Thread == System.Threading.Thread.CurrentThread ? MainLooper : null;
-
         public bool IsCurrentThread => Thread == System.Threading.Thread.CurrentThread;
 
         internal void Enqueue(Handler target, Message message, Action action, long delayMillis)
@@ -94,7 +92,7 @@ namespace Android.OS
                 queue.RemoveAt(0);
             }
             if (e.Action != null) e.Action();
-            else e.Target?.DispatchMessage(e.Message);
+            else e.Target?.HandleMessage(e.Message);
             return true;
         }
 
@@ -148,16 +146,8 @@ namespace Android.OS
 
         public virtual void HandleMessage(Message msg) { }
 
-        public virtual void DispatchMessage(Message msg)
-        {
-            if (msg.Callback != null) msg.Callback.Run();
-            else HandleMessage(msg);
-        }
-
         public bool Post(Action action) { Looper.Enqueue(this, null, action, 0); return true; }
-        public bool Post(Java.Lang.IRunnable r) { Looper.Enqueue(this, null, r.Run, 0); return true; }
         public bool PostDelayed(Action action, long delayMillis) { Looper.Enqueue(this, null, action, delayMillis); return true; }
-        public bool PostDelayed(Java.Lang.IRunnable r, long delayMillis) { Looper.Enqueue(this, null, r.Run, delayMillis); return true; }
         public void RemoveCallbacks(Action action) { Looper.Remove(this, action, null); }
 
         public bool SendMessage(Message msg) { msg.Target = this; Looper.Enqueue(this, msg, null, 0); return true; }
@@ -175,7 +165,6 @@ namespace Android.OS
         public int Arg2 { get; set; }
         public Java.Lang.Object Obj { get; set; }
         public Handler Target { get; set; }
-        public Java.Lang.IRunnable Callback { get; set; }
         public Bundle Data { get => data ??= new Bundle(); set => data = value; }
 
         public void SendToTarget() => Target.SendMessage(this);

@@ -1,6 +1,4 @@
-// Stand-in for Mono.Android's Android.Util: display metrics, unit types, attribute sets and the log.
-using System;
-using System.Collections.Generic;
+// Stand-in for Mono.Android's Android.Util: display metrics and unit types.
 
 namespace Android.Util
 {
@@ -27,34 +25,4 @@ namespace Android.Util
             Ydpi = 320f;
         }
     }
-
-    // The attributes of one element of a layout file, as the inflater read them (namespace prefix dropped).
-    public partial interface IAttributeSet
-    {
-        int AttributeCount { get; }
-        string GetAttributeName(int index);
-        string GetAttributeValue(int index);
-        string GetAttributeValue(string ns, string name);
-    }
-
-    internal partial class AttributeSet : Java.Lang.Object, IAttributeSet
-    {
-        private readonly List<KeyValuePair<string, string>> _Items = new List<KeyValuePair<string, string>>();
-        public void Add(string name, string value) { _Items.Add(new KeyValuePair<string, string>(name, value)); }
-        public int AttributeCount => _Items.Count;
-        public string GetAttributeName(int index) { return _Items[index].Key; }
-        public string GetAttributeValue(int index) { return _Items[index].Value; }
-        public string GetAttributeValue(string ns, string name)
-        {
-            foreach (var item in _Items)
-                if (item.Key == name) return item.Value;
-            return null;
-        }
-    }
-}
-
-namespace Android.Util
-{
-    // A resource value as the resources hand it on (the drawable loading names it).
-    public partial class TypedValue : Java.Lang.Object { }
 }

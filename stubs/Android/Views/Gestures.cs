@@ -74,9 +74,8 @@ namespace Android.Views
             void OnScaleEnd(ScaleGestureDetector detector);
         }
 
-        private readonly IOnScaleGestureListener _Listener;
-
-        public ScaleGestureDetector(Context context, IOnScaleGestureListener listener) { _Listener = listener; }
+        // One finger never scales, so the listener is never called.
+        public ScaleGestureDetector(Context context, IOnScaleGestureListener listener) { }
 
         // The middle of the fingers and their distance; with one finger, where it is and no span.
         public float FocusX { get; private set; }

@@ -1,7 +1,6 @@
 // Stand-in for Mono.Android's Android.Views.LayoutInflater: reads a layout file of the app's resources and
 // builds its views (framework widgets by their short name, other classes by their full name) through their
-// (Context, IAttributeSet) or (Context) constructors, with their ids, texts, hints, orientation, visibility
-// and layout sizes.
+// (Context) constructors, with their ids, texts, hints, orientation, visibility and layout sizes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -78,20 +77,10 @@ namespace Android.Views
         // The view of one element, with the element's own attributes set.
         private View CreateView(XElement element)
         {
-            var attrs = new AttributeSet();
-            foreach (var a in element.Attributes())
-                if (!a.IsNamespaceDeclaration) attrs.Add(a.Name.LocalName, a.Value);
-
             var type = FindViewClass(element.Name.LocalName);
-            View view;
-            var ctor = type.GetConstructor(new[] { typeof(Context), typeof(IAttributeSet) });
-            if (ctor != null) view = (View)ctor.Invoke(new object[] { Context, attrs });
-            else
-            {
-                ctor = type.GetConstructor(new[] { typeof(Context) })
-                    ?? throw new InvalidOperationException("Binary XML: no (Context) or (Context, IAttributeSet) constructor for " + type.FullName);
-                view = (View)ctor.Invoke(new object[] { Context });
-            }
+            var ctor = type.GetConstructor(new[] { typeof(Context) })
+                ?? throw new InvalidOperationException("Binary XML: no (Context) constructor for " + type.FullName);
+            var view = (View)ctor.Invoke(new object[] { Context });
 
             foreach (var a in element.Attributes())
             {

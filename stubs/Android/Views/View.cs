@@ -188,6 +188,14 @@ namespace Android.Views
             MeasuredHeight = measuredHeight;
         }
 
+        // Takes a content of `w` x `h` with the padding around it, at least the minimum height, as the specs allow.
+        internal void SetMeasuredContent(int w, int h, int widthMeasureSpec, int heightMeasureSpec)
+        {
+            w += PaddingLeft + PaddingRight;
+            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
+            SetMeasuredDimension(Android.Widget.LayoutHelper.Resolve(w, widthMeasureSpec), Android.Widget.LayoutHelper.Resolve(h, heightMeasureSpec));
+        }
+
         public static int GetDefaultSize(int size, int measureSpec)
         {
             switch (MeasureSpec.GetMode(measureSpec))
@@ -364,7 +372,7 @@ namespace Android.Views
 
         public void SetOnLongClickListener(IOnLongClickListener l) { _OnLongClickListener = l; if (l != null) LongClickable = true; }
 
-        internal bool HasOnClickListeners => Click != null;
+        public bool HasOnClickListeners => Click != null;
 
         // Presses the view: raises its click listener and Click event; false if nothing listens.
         public virtual bool PerformClick()

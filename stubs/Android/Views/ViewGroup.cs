@@ -70,8 +70,6 @@ namespace Android.Views
             return index >= 0 && index < _Children.Count ? _Children[index] : null;
         }
 
-        internal int IndexOfChild(View child) { return _Children.IndexOf(child); }
-
         public void AddView(View child) { AddView(child, -1); }
 
         public void AddView(View child, int index)

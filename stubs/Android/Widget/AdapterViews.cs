@@ -23,48 +23,29 @@ namespace Android.Widget
         protected AdapterView(Context context) : base(context) { }
         protected AdapterView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        internal abstract IAdapter RawAdapter { get; }
-
         public partial class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
-            {
-                Parent = parent; View = view; Position = position; Id = id;
-            }
-            public AdapterView Parent { get; }
-            public View View { get; }
+            public ItemClickEventArgs(int position) { Position = position; }
             public int Position { get; }
-            public long Id { get; }
         }
 
-        public partial class ItemSelectedEventArgs : EventArgs
-        {
-            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id)
-            {
-                Parent = parent; View = view; Position = position; Id = id;
-            }
-            public AdapterView Parent { get; }
-            public View View { get; }
-            public int Position { get; }
-            public long Id { get; }
-        }
+        // The handlers ask the spinner for its selection.
+        public partial class ItemSelectedEventArgs : EventArgs { }
 
         public event EventHandler<ItemClickEventArgs> ItemClick;
         public event EventHandler<ItemSelectedEventArgs> ItemSelected;
 
         // An item was pressed: raises ItemClick; false if nothing listens.
-        public virtual bool PerformItemClick(View view, int position, long id)
+        internal bool PerformItemClick(int position)
         {
             if (ItemClick == null) return false;
-            ItemClick(this, new ItemClickEventArgs(this, view, position, id));
+            ItemClick(this, new ItemClickEventArgs(position));
             return true;
         }
 
-        internal void RaiseItemSelected(View view, int position)
+        internal void RaiseItemSelected()
         {
-            var a = RawAdapter;
-            long id = a != null && position >= 0 && position < a.Count ? a.GetItemId(position) : position;
-            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, view, position, id));
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs());
         }
 
         // The adapter's data changed: the rows are built anew when next shown.
@@ -73,7 +54,6 @@ namespace Android.Widget
             private readonly AdapterView _Owner;
             internal Observer(AdapterView owner) { _Owner = owner; }
             public override void OnChanged() { _Owner.OnDataChanged(); }
-            public override void OnInvalidated() { _Owner.OnDataChanged(); }
         }
 
         internal virtual void OnDataChanged() { RequestLayout(); }
@@ -87,7 +67,6 @@ namespace Android.Widget
         protected AdapterView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public abstract T Adapter { get; set; }
-        internal override IAdapter RawAdapter => Adapter;
     }
 
     public abstract partial class AbsListView : AdapterView<IListAdapter>
@@ -186,7 +165,7 @@ namespace Android.Widget
             if (row.HasOnClickListeners) return row.PerformClick();
             if (ChoiceMode == ChoiceMode.Multiple) SetItemChecked(position, !IsItemChecked(position));
             else if (ChoiceMode == ChoiceMode.Single) SetItemChecked(position, true);
-            return PerformItemClick(row, position, _Adapter.GetItemId(position));
+            return PerformItemClick(position);
         }
 
         // Measures the rows one under the other (unbounded height, as a list's content).
@@ -202,9 +181,7 @@ namespace Android.Widget
                 w = Math.Max(w, r.MeasuredWidth);
                 h += r.MeasuredHeight + DividerSpace;
             }
-            w += PaddingLeft + PaddingRight;
-            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
-            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+            SetMeasuredContent(w, h, widthMeasureSpec, heightMeasureSpec);
         }
 
         internal virtual int DividerSpace => 0;
@@ -297,7 +274,7 @@ namespace Android.Widget
             {
                 if (_Selected == _Reported || _Selected < 0) return;
                 _Reported = _Selected;
-                RaiseItemSelected(GetChildAt(0), _Selected);
+                RaiseItemSelected();
             });
         }
 
@@ -311,9 +288,7 @@ namespace Android.Widget
                 w = c.MeasuredWidth;
                 h = c.MeasuredHeight;
             }
-            w += PaddingLeft + PaddingRight;
-            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
-            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+            SetMeasuredContent(w, h, widthMeasureSpec, heightMeasureSpec);
         }
 
         protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
@@ -402,7 +377,7 @@ namespace Android.Widget
             {
                 Text = Adapter.GetItem(e.Position)?.ToString() ?? "";
                 DismissDropDown();
-                ItemClick?.Invoke(this, new AdapterView.ItemClickEventArgs(e.Parent, e.View, e.Position, e.Id));
+                ItemClick?.Invoke(this, e);
             };
             _DropDown.ShowAsDropDown(this);
         }

@@ -33,9 +33,7 @@ namespace Android.Widget
                 if (FillViewport && MeasureSpec.GetMode(heightMeasureSpec) != MeasureSpecMode.Unspecified && c.MeasuredHeight < room)
                     c.Measure(ws, MeasureSpec.MakeMeasureSpec(room, MeasureSpecMode.Exactly));
             }
-            w += PaddingLeft + PaddingRight;
-            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
-            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+            SetMeasuredContent(w, h, widthMeasureSpec, heightMeasureSpec);
         }
 
         protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
@@ -109,32 +107,13 @@ namespace Android.Widget
 
         protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
         {
-            int w = 0, h = 0;
-            for (int i = 0; i < ChildCount; i++)
-            {
-                var c = GetChildAt(i);
-                if (c.Visibility == ViewStates.Gone) continue;
-                var lp = c.LayoutParameters;
-                c.Measure(GetChildMeasureSpec(widthMeasureSpec, PaddingLeft + PaddingRight + LayoutHelper.MarginsH(lp), lp.Width),
-                          GetChildMeasureSpec(heightMeasureSpec, PaddingTop + PaddingBottom + LayoutHelper.MarginsV(lp), lp.Height));
-                w = Math.Max(w, c.MeasuredWidth + LayoutHelper.MarginsH(lp));
-                h = Math.Max(h, c.MeasuredHeight + LayoutHelper.MarginsV(lp));
-            }
-            w += PaddingLeft + PaddingRight;
-            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
-            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+            LayoutHelper.MeasureStacked(this, widthMeasureSpec, heightMeasureSpec, out int w, out int h);
+            SetMeasuredContent(w, h, widthMeasureSpec, heightMeasureSpec);
         }
 
         protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
         {
-            for (int i = 0; i < ChildCount; i++)
-            {
-                var c = GetChildAt(i);
-                if (c.Visibility == ViewStates.Gone) continue;
-                int x = PaddingLeft + LayoutHelper.Margin(c.LayoutParameters, true);
-                int y = PaddingTop + LayoutHelper.Margin(c.LayoutParameters, false);
-                c.Layout(x, y, x + c.MeasuredWidth, y + c.MeasuredHeight);
-            }
+            LayoutHelper.LayoutStacked(this, right - left, bottom - top);
         }
     }
 

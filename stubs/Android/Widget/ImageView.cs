@@ -57,9 +57,7 @@ namespace Android.Widget
         {
             int w = Drawable == null ? 0 : Math.Max(0, Drawable.IntrinsicWidth);
             int h = Drawable == null ? 0 : Math.Max(0, Drawable.IntrinsicHeight);
-            w += PaddingLeft + PaddingRight;
-            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
-            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+            SetMeasuredContent(w, h, widthMeasureSpec, heightMeasureSpec);
         }
     }
 

@@ -22,16 +22,12 @@ namespace Android.Widget
             {
                 if (_Checked == value) return;
                 _Checked = value;
-                CheckedChange?.Invoke(this, new CheckedChangeEventArgs(this, value));
+                CheckedChange?.Invoke(this, new CheckedChangeEventArgs());
             }
         }
 
-        public partial class CheckedChangeEventArgs : EventArgs
-        {
-            public CheckedChangeEventArgs(CompoundButton buttonView, bool isChecked) { ButtonView = buttonView; IsChecked = isChecked; }
-            public CompoundButton ButtonView { get; }
-            public bool IsChecked { get; }
-        }
+        // The handlers read the button's state.
+        public partial class CheckedChangeEventArgs : EventArgs { }
 
         public event EventHandler<CheckedChangeEventArgs> CheckedChange;
 
@@ -65,7 +61,7 @@ namespace Android.Widget
             set
             {
                 _Max = Math.Max(0, value);
-                if (_Progress > _Max) SetProgress(_Max, false);
+                if (_Progress > _Max) Progress = _Max;
             }
         }
 
@@ -73,18 +69,16 @@ namespace Android.Widget
         public int Progress
         {
             get { return _Progress; }
-            set { SetProgress(value, false); }
+            set
+            {
+                value = Math.Max(0, Math.Min(_Max, value));
+                if (value == _Progress) return;
+                _Progress = value;
+                OnProgressChanged();
+            }
         }
 
-        internal virtual void SetProgress(int progress, bool fromUser)
-        {
-            progress = Math.Max(0, Math.Min(_Max, progress));
-            if (progress == _Progress) return;
-            _Progress = progress;
-            OnProgressChanged(fromUser);
-        }
-
-        internal virtual void OnProgressChanged(bool fromUser) { }
+        internal virtual void OnProgressChanged() { }
     }
 
     public abstract partial class AbsSeekBar : ProgressBar
@@ -98,25 +92,14 @@ namespace Android.Widget
         public SeekBar(Context context) : base(context) { }
         protected SeekBar(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public partial class ProgressChangedEventArgs : EventArgs
-        {
-            public ProgressChangedEventArgs(SeekBar seekBar, int progress, bool fromUser) { SeekBar = seekBar; Progress = progress; FromUser = fromUser; }
-            public SeekBar SeekBar { get; }
-            public int Progress { get; }
-            public bool FromUser { get; }
-        }
+        // The handlers read the bar's progress.
+        public partial class ProgressChangedEventArgs : EventArgs { }
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-        internal override void OnProgressChanged(bool fromUser)
+        internal override void OnProgressChanged()
         {
-            ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, Progress, fromUser));
-        }
-
-        // The user drags the thumb to `progress` (the host runner's way to move the bar).
-        public void Drag(int progress)
-        {
-            if (Enabled) SetProgress(progress, true);
+            ProgressChanged?.Invoke(this, new ProgressChangedEventArgs());
         }
     }
 
@@ -181,16 +164,11 @@ namespace Android.Widget
             if (hour == _Hour && minute == _Minute) return;
             _Hour = hour;
             _Minute = minute;
-            TimeChanged?.Invoke(this, new TimeChangedEventArgs(this, hour, minute));
+            TimeChanged?.Invoke(this, new TimeChangedEventArgs());
         }
 
-        public partial class TimeChangedEventArgs : EventArgs
-        {
-            public TimeChangedEventArgs(TimePicker view, int hourOfDay, int minute) { View = view; HourOfDay = hourOfDay; Minute = minute; }
-            public TimePicker View { get; }
-            public int HourOfDay { get; }
-            public int Minute { get; }
-        }
+        // The handlers read the picker's time.
+        public partial class TimeChangedEventArgs : EventArgs { }
 
         public event EventHandler<TimeChangedEventArgs> TimeChanged;
     }
@@ -213,9 +191,7 @@ namespace Android.Widget
 
         public partial class ValueChangeEventArgs : EventArgs
         {
-            public ValueChangeEventArgs(NumberPicker picker, int oldVal, int newVal) { Picker = picker; OldVal = oldVal; NewVal = newVal; }
-            public NumberPicker Picker { get; }
-            public int OldVal { get; }
+            public ValueChangeEventArgs(int newVal) { NewVal = newVal; }
             public int NewVal { get; }
         }
 
@@ -226,7 +202,7 @@ namespace Android.Widget
         {
             int old = _Value;
             Value = value;
-            if (_Value != old) ValueChanged?.Invoke(this, new ValueChangeEventArgs(this, old, _Value));
+            if (_Value != old) ValueChanged?.Invoke(this, new ValueChangeEventArgs(_Value));
         }
     }
 }

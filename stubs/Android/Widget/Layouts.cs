@@ -43,7 +43,8 @@ namespace Android.Widget
             return size;
         }
 
-        // The offset of a child of `size` in `room` for the horizontal or vertical part of `gravity`.
+        // The offset of a child of `size` in `room` for the horizontal or vertical part of `gravity`
+        // (none, unset or fill: at the start).
         internal static int Place(GravityFlags gravity, int room, int size, bool horizontal)
         {
             int g = (int)gravity & (horizontal ? 0x07 : 0x70);
@@ -58,6 +59,40 @@ namespace Android.Widget
                 if (g == (int)GravityFlags.Bottom) return room - size;
             }
             return 0;
+        }
+
+        // Measures the visible children of `g` on top of each other, each within the padding and its
+        // margins; `w` and `h` are the largest child's size with its margins.
+        internal static void MeasureStacked(ViewGroup g, int widthMeasureSpec, int heightMeasureSpec, out int w, out int h)
+        {
+            w = h = 0;
+            for (int i = 0; i < g.ChildCount; i++)
+            {
+                var c = g.GetChildAt(i);
+                if (c.Visibility == ViewStates.Gone) continue;
+                var lp = c.LayoutParameters;
+                c.Measure(ViewGroup.GetChildMeasureSpec(widthMeasureSpec, g.PaddingLeft + g.PaddingRight + MarginsH(lp), lp.Width),
+                          ViewGroup.GetChildMeasureSpec(heightMeasureSpec, g.PaddingTop + g.PaddingBottom + MarginsV(lp), lp.Height));
+                w = Math.Max(w, c.MeasuredWidth + MarginsH(lp));
+                h = Math.Max(h, c.MeasuredHeight + MarginsV(lp));
+            }
+        }
+
+        // Places the visible children of `g` within its padding by their margins and (in a frame) their gravity.
+        internal static void LayoutStacked(ViewGroup g, int width, int height)
+        {
+            int roomW = width - g.PaddingLeft - g.PaddingRight;
+            int roomH = height - g.PaddingTop - g.PaddingBottom;
+            for (int i = 0; i < g.ChildCount; i++)
+            {
+                var c = g.GetChildAt(i);
+                if (c.Visibility == ViewStates.Gone) continue;
+                var lp = c.LayoutParameters;
+                var gravity = (lp as FrameLayout.LayoutParams)?.Gravity ?? GravityFlags.NoGravity;
+                int x = g.PaddingLeft + Margin(lp, true) + Place(gravity, roomW - MarginsH(lp), c.MeasuredWidth, true);
+                int y = g.PaddingTop + Margin(lp, false) + Place(gravity, roomH - MarginsV(lp), c.MeasuredHeight, false);
+                c.Layout(x, y, x + c.MeasuredWidth, y + c.MeasuredHeight);
+            }
         }
     }
 
@@ -94,37 +129,13 @@ namespace Android.Widget
 
         protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
         {
-            int w = 0, h = 0;
-            for (int i = 0; i < ChildCount; i++)
-            {
-                var c = GetChildAt(i);
-                if (c.Visibility == ViewStates.Gone) continue;
-                var lp = c.LayoutParameters;
-                c.Measure(GetChildMeasureSpec(widthMeasureSpec, PaddingLeft + PaddingRight + LayoutHelper.MarginsH(lp), lp.Width),
-                          GetChildMeasureSpec(heightMeasureSpec, PaddingTop + PaddingBottom + LayoutHelper.MarginsV(lp), lp.Height));
-                w = Math.Max(w, c.MeasuredWidth + LayoutHelper.MarginsH(lp));
-                h = Math.Max(h, c.MeasuredHeight + LayoutHelper.MarginsV(lp));
-            }
-            w += PaddingLeft + PaddingRight;
-            h = Math.Max(h + PaddingTop + PaddingBottom, SuggestedMinimumHeight);
-            SetMeasuredDimension(LayoutHelper.Resolve(w, widthMeasureSpec), LayoutHelper.Resolve(h, heightMeasureSpec));
+            LayoutHelper.MeasureStacked(this, widthMeasureSpec, heightMeasureSpec, out int w, out int h);
+            SetMeasuredContent(w, h, widthMeasureSpec, heightMeasureSpec);
         }
 
         protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
         {
-            int roomW = right - left - PaddingLeft - PaddingRight;
-            int roomH = bottom - top - PaddingTop - PaddingBottom;
-            for (int i = 0; i < ChildCount; i++)
-            {
-                var c = GetChildAt(i);
-                if (c.Visibility == ViewStates.Gone) continue;
-                var lp = c.LayoutParameters;
-                var g = (lp as LayoutParams)?.Gravity ?? (GravityFlags)(-1);
-                if ((int)g == -1) g = GravityFlags.Top | GravityFlags.Left;
-                int x = PaddingLeft + LayoutHelper.Margin(lp, true) + LayoutHelper.Place(g, roomW - LayoutHelper.MarginsH(lp), c.MeasuredWidth, true);
-                int y = PaddingTop + LayoutHelper.Margin(lp, false) + LayoutHelper.Place(g, roomH - LayoutHelper.MarginsV(lp), c.MeasuredHeight, false);
-                c.Layout(x, y, x + c.MeasuredWidth, y + c.MeasuredHeight);
-            }
+            LayoutHelper.LayoutStacked(this, right - left, bottom - top);
         }
     }
 
@@ -232,8 +243,7 @@ namespace Android.Widget
                 var c = GetChildAt(i);
                 if (c.Visibility == ViewStates.Gone) continue;
                 var lp = c.LayoutParameters;
-                var g = (lp as LayoutParams)?.Gravity ?? (GravityFlags)(-1);
-                if ((int)g == -1) g = GravityFlags.Top | GravityFlags.Left;
+                var g = (lp as LayoutParams)?.Gravity ?? GravityFlags.NoGravity;
                 if (vertical)
                 {
                     pos += LayoutHelper.Margin(lp, false);

@@ -54,8 +54,6 @@ namespace Android.Widget
         public int X { get; private set; }
         public int Y { get; private set; }
 
-        public event EventHandler DismissEvent;
-
         // Below the anchor (at its left edge), moved by the offsets.
         public void ShowAsDropDown(View anchor) { ShowAsDropDown(anchor, 0, 0); }
 
@@ -128,7 +126,6 @@ namespace Android.Widget
             Open.Remove(this);
             _Window.SetContentView(null);
             _Window = null;
-            DismissEvent?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -146,15 +146,10 @@ namespace Android.Widget
         protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
         {
             var lines = _Text.Split('\n');
-            float widest = 0;
-            foreach (var l in lines)
-                widest = Math.Max(widest, Paint.MeasureText(l));
+            float widest = Android.Text.Layout.GetDesiredWidth(_Text, Paint);
             if (_Text.Length == 0 && !string.IsNullOrEmpty(Hint)) widest = Paint.MeasureText(Hint);
             int width = _Width >= 0 ? _Width : (int)Math.Ceiling(widest) + PaddingLeft + PaddingRight;
-            if (MeasureSpec.GetMode(widthMeasureSpec) == MeasureSpecMode.Exactly)
-                width = MeasureSpec.GetSize(widthMeasureSpec);
-            else if (MeasureSpec.GetMode(widthMeasureSpec) == MeasureSpecMode.AtMost)
-                width = Math.Min(width, MeasureSpec.GetSize(widthMeasureSpec));
+            width = LayoutHelper.Resolve(width, widthMeasureSpec);
 
             // Lines wrap at the width, unless the text stays on one line.
             int count = 0;
@@ -164,11 +159,7 @@ namespace Android.Widget
             count = Math.Max(_MinLines, Math.Min(_MaxLines, count));
             int height = count * LineHeight + PaddingTop + PaddingBottom;
             height = Math.Max(height, SuggestedMinimumHeight);
-            if (MeasureSpec.GetMode(heightMeasureSpec) == MeasureSpecMode.Exactly)
-                height = MeasureSpec.GetSize(heightMeasureSpec);
-            else if (MeasureSpec.GetMode(heightMeasureSpec) == MeasureSpecMode.AtMost)
-                height = Math.Min(height, MeasureSpec.GetSize(heightMeasureSpec));
-            SetMeasuredDimension(width, height);
+            SetMeasuredDimension(width, LayoutHelper.Resolve(height, heightMeasureSpec));
         }
 
         // ---- the editor action (the keyboard's Done/Go key) ----

@@ -11,29 +11,14 @@ using Android.Runtime;
 
 namespace Java.Interop
 {
-    public enum JniObjectReferenceType
-    {
-        Invalid = 0,
-        Local = 1,
-        Global = 2
-    }
-
     public struct JniObjectReference
     {
-        public JniObjectReference(IntPtr handle, JniObjectReferenceType type = JniObjectReferenceType.Local)
+        public JniObjectReference(IntPtr handle)
         {
             Handle = handle;
-            Type = handle == IntPtr.Zero ? JniObjectReferenceType.Invalid : type;
         }
 
         public IntPtr Handle { get; private set; }
-
-        public JniObjectReferenceType Type { get; private set; }
-
-        public bool IsValid
-        {
-            get { return Handle != IntPtr.Zero; }
-        }
     }
 
     /// <summary>
@@ -77,13 +62,10 @@ namespace Java.Interop
     /// </summary>
     public sealed class JniType
     {
-        internal JniType(string name)
+        internal JniType()
         {
-            Name = name;
-            PeerReference = new JniObjectReference(JNIEnv.RegisterPeer(this), JniObjectReferenceType.Global);
+            PeerReference = new JniObjectReference(JNIEnv.RegisterPeer(this));
         }
-
-        public string Name { get; private set; }
 
         public JniObjectReference PeerReference { get; private set; }
     }
@@ -97,7 +79,7 @@ namespace Java.Interop
         {
             JniPeerTypeName = jniPeerTypeName;
             ManagedPeerType = managedPeerType;
-            JniPeerType = new JniType(jniPeerTypeName);
+            JniPeerType = new JniType();
             InstanceMethods = new JniInstanceMethods(this);
             StaticMethods = new JniStaticMethods(this);
             StaticFields = new JniStaticFields(this);

@@ -34,7 +34,7 @@ namespace Android.Content.Res
         {
             public readonly Dictionary<int, (string Type, string Name)> ById = new Dictionary<int, (string, string)>();
             public readonly Dictionary<(string Type, string Name), int> ByName = new Dictionary<(string, string), int>();
-            public string Folder;
+            public string Folder; // the app's output folder, beside its assembly
         }
 
         private static Table app, framework;
@@ -85,7 +85,7 @@ namespace Android.Content.Res
                         if (attr == null || !attr.IsApplication) continue;
                         var cls = asm.GetType(attr.FullName);
                         if (cls != null) Fill(t, cls, false);
-                        if (!string.IsNullOrEmpty(asm.Location)) t.Folder = Path.Combine(Path.GetDirectoryName(asm.Location), "Resources");
+                        if (!string.IsNullOrEmpty(asm.Location)) t.Folder = Path.GetDirectoryName(asm.Location);
                         break;
                     }
                     if (t.ById.Count == 0) return t; // the app's assembly is not loaded yet: look again next time
@@ -108,11 +108,13 @@ namespace Android.Content.Res
             }
         }
 
+        // The app's output folder, or this program's before the app is loaded.
+        internal static string AppFolder => App.Folder ?? AppContext.BaseDirectory;
+
         // The file of a resource of the app, or null.
         public static string FindFile(string type, string name)
         {
-            var folder = App.Folder ?? Path.Combine(AppContext.BaseDirectory, "Resources");
-            var dir = Path.Combine(folder, type);
+            var dir = Path.Combine(AppFolder, "Resources", type);
             if (!Directory.Exists(dir)) return null;
             // An id class may name a resource in another case than its file (Delete for delete.png).
             return Directory.EnumerateFiles(dir, name + ".*").OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault()
@@ -128,13 +130,6 @@ namespace Android.Content.Res
 
         public string GetResourceEntryName(int resid) => Entry(resid).Name;
         public string GetResourceTypeName(int resid) => Entry(resid).Type;
-
-        public string GetResourceName(int resid)
-        {
-            var e = Entry(resid);
-            var package = Framework.ById.ContainsKey(resid) && !App.ById.ContainsKey(resid) ? FrameworkPackage : Context.Package;
-            return package + ":" + e.Type + "/" + e.Name;
-        }
 
         // 0 when there is no such resource. The name may be "type/name" or "package:type/name".
         public int GetIdentifier(string name, string defType, string defPackage)
@@ -168,12 +163,6 @@ namespace Android.Content.Res
             return new BitmapDrawable(this, Android.Graphics.BitmapFactory.DecodeFile(file)) { ResourceName = GetResourceEntryName(id) };
         }
 
-        public Stream OpenRawResource(int id)
-        {
-            var file = FileOf(id) ?? throw new NotFoundException("Resource ID #0x" + id.ToString("x") + " has no file");
-            return File.OpenRead(file);
-        }
-
         public AssetFileDescriptor OpenRawResourceFd(int id)
         {
             var file = FileOf(id) ?? throw new NotFoundException("Resource ID #0x" + id.ToString("x") + " has no file");
@@ -202,8 +191,6 @@ namespace Android.Content.Res
         public Java.IO.FileDescriptor FileDescriptor { get; }
         public long StartOffset => 0;
         public long DeclaredLength { get; }
-        public long Length => DeclaredLength;
-        public void Close() { }
     }
 
     // The app's assets: the files of its Assets folder, copied to the app's output.
@@ -212,19 +199,7 @@ namespace Android.Content.Res
         internal static readonly AssetManager Instance = new AssetManager();
         private AssetManager() { }
 
-        private static string Root
-        {
-            get
-            {
-                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-                {
-                    var attr = asm.GetCustomAttribute<ResourceDesignerAttribute>();
-                    if (attr != null && attr.IsApplication && !string.IsNullOrEmpty(asm.Location))
-                        return Path.Combine(Path.GetDirectoryName(asm.Location), "Assets");
-                }
-                return Path.Combine(AppContext.BaseDirectory, "Assets");
-            }
-        }
+        private static string Root => Path.Combine(Resources.AppFolder, "Assets");
 
         // The names in an asset folder (empty when there is none).
         public string[] List(string path)

@@ -37,7 +37,7 @@ namespace Android.Graphics.Drawables
             if (@is == null) return null;
             var ms = new MemoryStream();
             @is.CopyTo(ms);
-            var bitmap = BitmapFactory.Decode(ms.ToArray(), opts ?? new BitmapFactory.Options());
+            var bitmap = BitmapFactory.Decode(ms.ToArray(), opts);
             return bitmap == null ? null : new BitmapDrawable(res, bitmap);
         }
     }
