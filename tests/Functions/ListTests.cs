@@ -95,6 +95,14 @@ namespace Tests.ScriptFunctions
         }
 
         [Fact]
+        public void SearchLeavesTheRelatedListItsOwnRows()
+        {
+            var form = f.Form(Tasks + FunctionsApp.Button("<ONCLICK activate='Search' form='Task' set='All tasks' auto='1'>" + Seal + "<CELL><LINE format='{Title}'/></CELL></ONCLICK>"));
+            f.App.Do("tap Go");
+            Assert.Contains("T000001", f.App.Ui(() => List(form).BaseRecordset.Keys));
+        }
+
+        [Fact]
         public void ChangeQueryGivesARecordsetANewQuery()
         {
             f.List("<ONCLICK activate='ChangeQuery' form='WorkOrder' name='Closed' option='&quot;Status&quot; = &apos;New&apos;'/>" +

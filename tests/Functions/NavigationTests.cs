@@ -31,6 +31,18 @@ namespace Tests.ScriptFunctions
         }
 
         [Fact]
+        public void MovingLeavesTheRecordMovedToAsItWas()
+        {
+            f.Form(FunctionsApp.Button("<ONCLICK activate='MoveToPreviousRecord'/>") + Summary);
+            f.App.Do("type Summary Edited");
+            f.App.Do("tap Go");
+            Assert.Contains("EditText \"Annual boiler check\"", f.App.Do("tap \"Don't Save\"") + f.App.Screen());
+            Assert.Equal("Annual boiler check", f.Field("Summary", "WO000002"));
+            Assert.Equal("Replace pump seal", f.Field("Summary"));
+            Assert.False(f.App.Ui(() => Forms.Record(f.App, "Open", "WO000002").HasChanged));
+        }
+
+        [Fact]
         public void JumpToFieldShowsTheFieldAndMakesItTheScanTarget()
         {
             var form = f.Form(FunctionsApp.Button("<ONCLICK activate='JumpToField' field='Cost'/>") + "</PAGE><PAGE name='More'><FLOAT name='Cost' acceptscan='1'/>");

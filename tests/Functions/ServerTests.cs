@@ -20,6 +20,12 @@ namespace Tests.ScriptFunctions
             Assert.Contains("\"Command received: notify WO000001\"", screen);
             Assert.Equal("yes", f.Var("%sent"));
             Assert.Contains("notify WO000001", File.ReadAllText(Path.Combine(f.Server.Store, "commands.log")));
+
+            // From a list button, inside its background task.
+            f.List("<ONCLICK activate='ServerCommand' command='notify all' title='Office'>" +
+                "<ONSUCCESS activate='ModifyFields'><FIELD name='%listsent' data='yes'/></ONSUCCESS></ONCLICK>");
+            Assert.Contains("\"Command received: notify all\"", f.App.Screen());
+            Assert.Equal("yes", f.Var("%listsent"));
         }
 
         [Fact]

@@ -13,7 +13,9 @@ namespace Tests.Prefs
             using var walk = new Walk();
             var app = walk.App;
             app.Do("tap button_preferences");
-            Assert.Contains("Launcher Type", app.Screen());
+            string general = app.Screen();
+            Assert.Contains("Launcher Type", general);
+            Assert.Contains(File.GetLastWriteTime(typeof(Lanlavo.Resource).Assembly.Location).ToString("d"), general);   // Build Date
             Assert.Contains("Gateway Server", app.Do("tap Network", "screen"));
             Assert.Contains("Update on a timer", app.Do("tap Update", "screen"));
             Assert.Contains("Zebra EMDK Scanner", app.Do("tap Scanner", "screen"));

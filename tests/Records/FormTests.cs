@@ -51,6 +51,7 @@ namespace Tests.Records
             app.Do("type Summary Replace both seals");
             app.Do("tap Signed off");
             app.Do("type Quantity 5");
+            app.Do("type Cost 250.75");             // over 100: the form's range holds it
             app.Do("tap Photo");                    // another tab, and back: the edits stay
             app.Do("tap Details");
             Assert.Contains("\"Replace both seals\"", app.Screen());
@@ -60,6 +61,7 @@ namespace Tests.Records
             Assert.Equal("Replace both seals", rec.Str(rec.Table.Fields["Summary"]));
             Assert.Equal("Yes", rec.Str(rec.Table.Fields["Signed Off"]));
             Assert.Equal(5, rec.Get(rec.Table.Fields["Quantity"], false, false));
+            Assert.Equal(250.75, rec.Get(rec.Table.Fields["Cost"], false, false));
         }
 
         [Fact]

@@ -86,6 +86,20 @@ namespace Tests.Records
         }
 
         [Fact]
+        public void DeleteOfASentRecordDeletesItOnTheServer()
+        {
+            using var server = new SampleServer();
+            var app = RecordsApp.Open(server);
+            var list = Tasks(app, "WO000001", out _);
+            app.Ui(() => list.SelectRecord(list.BaseRecordset.ToArray().Single(r => r.Key == "T000002")));
+            app.Do("tap Delete");
+            Assert.Contains("Delete the selected record?", app.Screen());
+            app.Do("tap Yes");
+            Assert.False(server.Server.Store.GetForm("Task").Records.ContainsKey("T000002"));
+            Assert.DoesNotContain("Fit the new seal", app.Screen());
+        }
+
+        [Fact]
         public void DetailsStopAtTheLicenceCheck()
         {
             using var server = new SampleServer();

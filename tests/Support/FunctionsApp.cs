@@ -59,7 +59,7 @@ namespace Tests.Support
 
         public static string Button(string onclick) => "<BUTTON label='Go'>" + onclick + "</BUTTON>";
 
-        /// <summary>Runs a BUTTON of a list tab with these ONCLICK functions, as the list's button bar runs it.</summary>
+        /// <summary>Runs a BUTTON of a list tab with these ONCLICK functions, as the list's button bar runs it (in a background task).</summary>
         public Listview.LScript.Button List(string onclick, string tab = "Open")
         {
             var app = Ready();
@@ -67,7 +67,7 @@ namespace Tests.Support
             {
                 Listview.Tab page = Forms.Tab(app, tab);
                 var button = new Listview.LScript.Button(new XmlLib.XmlNode(Button(onclick).Replace('\'', '"'), null, false), app.List.Script, page.TabDef.Table);
-                button.Execute(page.TabDef);
+                new Listview.Button(ActivityThread.Top, page, button, page.TabDef, false).Execute();
                 return button;
             });
         }

@@ -202,7 +202,10 @@ namespace Common
                 }
                 finally
                 {
-                    if (finished != null) (monitor??reporter).Finish(active, (o) => finished(active, (T)active.Result));    // Recall "Finish" method
+                    // The callback runs later on the UI thread: it takes this task and its result as they are now.
+                    TaskInstance task = active;
+                    object result = task.Result;
+                    if (finished != null) (monitor??reporter).Finish(task, (o) => finished(task, (T)result));    // Recall "Finish" method
                     active.RestoreProgress(stack.Pop());    // Restore progress bar status
                 }
             }

@@ -47,6 +47,8 @@ namespace Lanlavo.Locale
         public static string DlgDeleteAttachmentMsg => "Delete this attachment?";
         public static string DlgDeleteCacheFor0 => "Delete the local data of {0}? Changes not yet sent to the server are lost.";
         public static string DlgDeletedCacheFor => "Cache deleted for";
+        public static string DlgDeleteRecord => "Delete";
+        public static string DlgDeleteRecordMsg => "Delete the selected record?";
         public static string DlgDeviceValues => "Device Values";
         public static string DlgDiscardNewRecord => "Discard this new record?";
         public static string DlgDiscardRecordChanges => "Discard the changes to this record?";

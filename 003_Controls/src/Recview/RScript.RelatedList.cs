@@ -121,7 +121,7 @@ namespace Recview
             }
 
             /// <summary>
-            /// Searches the cached recordset for this record's related records.
+            /// Searches the cached recordset for this record's related records, into the list's own set.
             /// </summary>
             public void Search(bool allow_queue = false, Functions.FunctionList onComplete = null)
             {
@@ -133,7 +133,7 @@ namespace Recview
                     if (SearchClause == null)
                         BaseRecordset = OfflineRecordset;
                     else
-                        BaseRecordset = OfflineRecordset.Search(SearchClause, Script.Rec, false);
+                        BaseRecordset = OfflineRecordset.Search(SearchClause, Script.Rec, false, RecordsetName);
                 }, onComplete);
             }
 
@@ -328,7 +328,7 @@ namespace Recview
             }
 
             /// <summary>
-            /// Deletes the selected record from the list and the cache, after asking.
+            /// Deletes the selected record from the list, the cache and the server, after asking.
             /// </summary>
             public void DeleteRow()
             {
@@ -340,16 +340,24 @@ namespace Recview
                 }
                 if (!Script.Manager.Check())
                     return;
-                UI.MessageBox.Ask("Delete", "Delete the selected record?", new string[] { Res.DlgNo, Res.DlgYes }, button =>
+                UI.MessageBox.Ask(Res.DlgDeleteRecord, Res.DlgDeleteRecordMsg, new string[] { Res.DlgNo, Res.DlgYes }, button =>
                 {
                     if (button != 1)
                         return;
                     UI.MessageBox.Catch(() =>
-                    {
-                        Recordset rset = BaseRecordset;
-                        RemoveRecord(rec);
-                        ExecuteCellAction(Tags.ElemOnDelete, rec, rset);
-                    });
+                        Script.Manager.StartProc(task =>
+                        {
+                            // A record the server holds is deleted there first; one not yet sent is only dropped here.
+                            if (!rec.IsNew)
+                                RelTable.ServerDeleteKey(rec.Key);
+                        }, task =>
+                        {
+                            if (!task.Success)
+                                return;
+                            Recordset rset = BaseRecordset;
+                            RemoveRecord(rec);
+                            ExecuteCellAction(Tags.ElemOnDelete, rec, rset);
+                        }, false));
                 });
             }
 

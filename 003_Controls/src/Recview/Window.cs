@@ -240,7 +240,8 @@ namespace Recview
 
         /// <summary>
         /// Shows another record of the same list in this form. A record made for the form and
-        /// left unsaved is dropped.
+        /// left unsaved is dropped. The caller has saved or discarded the record's changes: the old
+        /// pages go first, and what their box with the focus commits on leaving is undone.
         /// </summary>
         public void MoveToRecord(Record rec)
         {
@@ -249,6 +250,8 @@ namespace Recview
                 Script.IsInsert = false;
                 _Parent?.RemoveRecord(Script.Rec);
             }
+            Clear();
+            Script.Rec.UndoChanges();
             Script.Bind(rec);
             Rebuild();
         }
