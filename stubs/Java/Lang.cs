@@ -23,6 +23,8 @@ namespace Java.Lang
         public static T GetObject<T>(IntPtr handle, JniHandleOwnership transfer) where T : class, IJavaObject
         {
             var o = JNIEnv.Resolve(handle);
+            // A stand-in's Java object without a peer gets one, as the runtime wraps it
+            if (o != null && !(o is T)) o = Java.Interop.JavaSide.Wrap(o, typeof(T));
             if (transfer == JniHandleOwnership.TransferLocalRef) JNIEnv.DeleteLocalRef(handle);
             return o as T;
         }

@@ -210,7 +210,9 @@ namespace Java.Interop
 
     /// <summary>
     /// Marks a C# class as the stand-in of the Java class named (e.g.
-    /// "com/example/Sample"): its constructors, methods and static fields carry the Java names.
+    /// "com/example/Sample"): its constructors, methods and static fields carry the Java names; a
+    /// static "object Call(string name, object[] arguments)" answers the static methods it has no
+    /// C# method for.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class JniClassAttribute : Attribute
@@ -297,6 +299,24 @@ namespace Java.Interop
         }
 
         /// <summary>
+        /// A managed peer for a stand-in's Java object that has none, made by the binding type's
+        /// (IntPtr, JniHandleOwnership) constructor as the runtime wraps a Java object; null when
+        /// the object is no stand-in's or the type has no such constructor
+        /// </summary>
+        public static object Wrap(object javaObject, Type peerType)
+        {
+            var constructor = peerType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(IntPtr), typeof(JniHandleOwnership) }, null);
+            if (constructor == null || javaObject.GetType().GetCustomAttribute<JniClassAttribute>() == null)
+            {
+                return null;
+            }
+            var peer = (Java.Lang.Object)constructor.Invoke(new object[] { JNIEnv.NewLocalRef(javaObject), JniHandleOwnership.TransferLocalRef });
+            javaObjects.AddOrUpdate(peer, javaObject);
+            peers.AddOrUpdate(javaObject, peer);
+            return peer;
+        }
+
+        /// <summary>
         /// A new local reference to what a Java method returned: its managed peer when it has one
         /// </summary>
         public static IntPtr ToHandle(object javaObject)
@@ -344,7 +364,13 @@ namespace Java.Interop
                 var method = type.GetMethods(flags).FirstOrDefault(m => m.Name == name && Matches(m.GetParameters(), descriptors));
                 if (method == null)
                 {
-                    throw new MissingMethodException("java.lang.NoSuchMethodError: " + type.Name + "." + encodedMember);
+                    // The static methods it has no C# method for go to its Call(name, arguments)
+                    var call = self == null ? type.GetMethod("Call", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static) : null;
+                    if (call == null)
+                    {
+                        throw new MissingMethodException("java.lang.NoSuchMethodError: " + type.Name + "." + encodedMember);
+                    }
+                    return call.Invoke(null, new object[] { name, Arguments(descriptors, parameters) });
                 }
                 return method.Invoke(self, Arguments(descriptors, parameters));
             }
