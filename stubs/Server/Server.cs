@@ -1,9 +1,11 @@
 // The replacement of the back-end server: the start command and the two transports on 127.0.0.1,
 // TCP (messages ended by "\r\n.\r\n", an announce on connect) and HTTP (POST .../Connect and
-// .../Command with the Session header).
+// .../Command with the Session header); after ENCRYPT, messages are encrypted blocks (in hex on HTTP).
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -21,6 +23,8 @@ namespace BackEnd
         /// <summary>The HTTP port, 0 for none.</summary>
         public int HttpPort { get; private set; }
         public bool Verbose { get; set; }
+        /// <summary>The encryption the announce offers: aes256, high, low or none.</summary>
+        public string Encryption { get; set; } = "none";
 
         private TcpListener Tcp;
         private HttpListener Http;
@@ -40,6 +44,7 @@ namespace BackEnd
             int http_port = -1;
             string store = null;
             bool verbose = false;
+            string encryption = "none";
             for (int i = 0; i < args.Length; i++)
             {
                 string next = i + 1 < args.Length ? args[i + 1] : null;
@@ -49,6 +54,7 @@ namespace BackEnd
                     case "--http-port": http_port = int.Parse(next); i++; break;
                     case "--store": store = next; i++; break;
                     case "--verbose": verbose = true; break;
+                    case "--encryption": encryption = next; i++; break;
                     default:
                         Console.Error.WriteLine("Unknown argument " + args[i]);
                         store = null;
@@ -56,14 +62,14 @@ namespace BackEnd
                         break;
                 }
             }
-            if (store == null)
+            if (store == null || !new[] { "aes256", "high", "low", "none" }.Contains(encryption))
             {
-                Console.Error.WriteLine("usage: Server --store DIR [--port 1211] [--http-port PORT+1, 0 for none] [--verbose]");
+                Console.Error.WriteLine("usage: Server --store DIR [--port 1211] [--http-port PORT+1, 0 for none] [--encryption aes256|high|low|none] [--verbose]");
                 return 2;
             }
-            var server = new Server(new Store(store), port, http_port >= 0 ? http_port : port > 0 ? port + 1 : 0) { Verbose = verbose };
+            var server = new Server(new Store(store), port, http_port >= 0 ? http_port : port > 0 ? port + 1 : 0) { Verbose = verbose, Encryption = encryption };
             server.Start();
-            Console.WriteLine("Store server on 127.0.0.1:" + server.Port + " (TCP)" + (server.HttpPort > 0 ? " and http://127.0.0.1:" + server.HttpPort + "/ (HTTP)" : "") + ", store " + server.Store.Root);
+            Console.WriteLine("Store server on 127.0.0.1:" + server.Port + " (TCP)" + (server.HttpPort > 0 ? " and http://127.0.0.1:" + server.HttpPort + "/ (HTTP)" : "") + ", encryption " + encryption + ", store " + server.Store.Root);
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
@@ -120,13 +126,13 @@ namespace BackEnd
         private void ServeTcp(TcpClient client)
         {
             int conn = Interlocked.Increment(ref Connections);
-            var session = new Session(Store);
+            var session = new Session(Store, Encryption);
             try
             {
                 using (client)
                 using (NetworkStream stream = client.GetStream())
                 {
-                    Send(stream, Session.Announce());
+                    Send(stream, session.Announce());
                     byte[] buffer = new byte[65536];
                     int used = 0;
                     while (!session.Closed)
@@ -137,23 +143,23 @@ namespace BackEnd
                         if (read == 0)
                             break;
                         used += read;
-                        if (buffer[0] == (byte)'X')
+                        if (buffer[0] == (byte)'X' && session.Cipher == null)
                         {
-                            // A compressed or encrypted block: only sent after ENCRYPT, which this server refuses.
+                            // A compressed or encrypted block: only sent after ENCRYPT.
                             Send(stream, "<ERROR>Encrypted messages are not accepted</ERROR>");
                             break;
                         }
-                        int end;
-                        while (used > 0 && !session.Closed && (end = Find(buffer, used, Terminator)) >= 0)
+                        string request;
+                        while (used > 0 && !session.Closed && (request = Take(session, buffer, ref used, out bool block)) != null)
                         {
-                            string request = Encoding.UTF8.GetString(buffer, 0, end).Trim();
-                            Array.Copy(buffer, end + Terminator.Length, buffer, 0, used - end - Terminator.Length);
-                            used -= end + Terminator.Length;
                             if (request.Length == 0)
                                 continue;
                             string reply = session.Handle(request, out string command);
                             Log("[" + conn + "] " + command + " -> " + reply.Substring(0, Math.Min(reply.Length, 200)));
-                            Send(stream, reply);
+                            if (block)
+                                stream.Write(session.Seal(reply));
+                            else
+                                Send(stream, reply);
                         }
                     }
                 }
@@ -164,6 +170,35 @@ namespace BackEnd
             catch (SocketException)
             {
             }
+        }
+
+        /// <summary>
+        /// Takes the first whole message off the buffer: a block (once the session has a key) or the
+        /// text before the terminator; null while it is not all there.
+        /// </summary>
+        private static string Take(Session session, byte[] buffer, ref int used, out bool block)
+        {
+            string request;
+            int taken;
+            block = session.Cipher != null && buffer[0] == (byte)'X';
+            if (block)
+            {
+                taken = used < 9 ? -1 : 9 + BinaryPrimitives.ReadInt32BigEndian(buffer.AsSpan(1));
+                if (taken < 0 || taken > used)
+                    return null;
+                request = session.Open(buffer, taken);
+            }
+            else
+            {
+                int end = Find(buffer, used, Terminator);
+                if (end < 0)
+                    return null;
+                request = Encoding.UTF8.GetString(buffer, 0, end).Trim();
+                taken = end + Terminator.Length;
+            }
+            Array.Copy(buffer, taken, buffer, 0, used - taken);
+            used -= taken;
+            return request;
         }
 
         /// <summary>Where the pattern starts in the buffer's first bytes, or -1.</summary>
@@ -208,7 +243,7 @@ namespace BackEnd
             }
         }
 
-        /// <summary>/Connect opens a session (its id in the Session header) and answers the announce; /Command answers a request of that session. Always 200 with XML.</summary>
+        /// <summary>/Connect opens a session (its id in the Session header) and answers the announce; /Command answers a request of that session, a block in hex for a block in hex. Always 200.</summary>
         private void ServeHttp(HttpListenerContext context)
         {
             string reply;
@@ -219,9 +254,9 @@ namespace BackEnd
             if (path.EndsWith("/Connect", StringComparison.OrdinalIgnoreCase))
             {
                 string id = Guid.NewGuid().ToString("N");
-                HttpSessions[id] = new Session(Store);
+                var session = HttpSessions[id] = new Session(Store, Encryption);
                 context.Response.Headers["Session"] = id;
-                reply = Session.Announce();
+                reply = session.Announce();
                 Log("[http " + id + "] connect");
             }
             else if (path.EndsWith("/Command", StringComparison.OrdinalIgnoreCase))
@@ -230,10 +265,18 @@ namespace BackEnd
                 if (HttpSessions.TryGetValue(id, out Session session))
                 {
                     context.Response.Headers["Session"] = id;
+                    bool block = session.Cipher != null && !body.StartsWith('<');
+                    if (block)
+                    {
+                        byte[] sealed_body = Convert.FromHexString(body.Trim());
+                        body = session.Open(sealed_body, sealed_body.Length);
+                    }
                     reply = session.Handle(body, out string command);
                     if (session.Closed)
                         HttpSessions.TryRemove(id, out _);
                     Log("[http " + id + "] " + command + " -> " + reply.Substring(0, Math.Min(reply.Length, 200)));
+                    if (block)
+                        reply = Convert.ToHexString(session.Seal(reply));
                 }
                 else
                     reply = "<ERROR>Unknown session</ERROR>";

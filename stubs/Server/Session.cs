@@ -1,11 +1,15 @@
 // The replacement of the back-end server: one client session, answering each request message
-// from the store (LOAD, LOGIN, REFRESH, QUIT, FIELDMAP, ENTRYLIST, GETENTRY, GETFILE, PUTFILE,
-// INSERT, UPDATE, DELETE, COMMAND, SCRIPTLIST, GETSCRIPT).
+// from the store (LOAD, ENCRYPT, LOGIN, REFRESH, QUIT, FIELDMAP, ENTRYLIST, GETENTRY, GETFILE,
+// PUTFILE, INSERT, UPDATE, DELETE, COMMAND, SCRIPTLIST, GETSCRIPT), and the encrypted blocks of
+// the messages after ENCRYPT.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -17,7 +21,8 @@ namespace BackEnd
     /// files sent with PUTFILE for the next INSERT or UPDATE.
     /// Replies: <c>SUCCESS</c>; <c>ERROR</c> with the message as text; for INSERT and UPDATE,
     /// <c>ERROR</c> or <c>CONFLICT</c> with <c>MESSAGE level="error"</c> children, which the client
-    /// reads as the record's error. Messages to show go in <c>MESSAGE</c> children.
+    /// reads as the record's error; <c>WARNING</c> with such a message when the record is stored
+    /// but not every value as sent. Messages to show go in <c>MESSAGE</c> children.
     /// </summary>
     public class Session
     {
@@ -25,6 +30,7 @@ namespace BackEnd
         public const int FileChunk = 2 * 1024 * 1024;
 
         private readonly Store Store;
+        private readonly string Offered;
         private string User;
         private string LicenseName;
         private string Device;
@@ -33,15 +39,48 @@ namespace BackEnd
         /// <summary>Set once QUIT has been answered.</summary>
         public bool Closed { get; private set; }
 
-        public Session(Store store)
+        /// <summary>The session key's cipher once ENCRYPT has been answered: every later message both ways is a block.</summary>
+        public SymmetricAlgorithm Cipher { get; private set; }
+
+        /// <param name="encryption">The encryption the announce offers: aes256, high (3DES), low (DES) or none.</param>
+        public Session(Store store, string encryption)
         {
             Store = store;
+            Offered = encryption;
         }
 
         /// <summary>The message sent unasked when a client connects (TCP), or as the reply to /Connect (HTTP).</summary>
-        public static string Announce()
+        public string Announce()
         {
-            return Write(new XElement("ANNOUNCE", new XAttribute("encryption", "none"), new XAttribute("server", "store server"), new XAttribute("version", "1")));
+            return Write(new XElement("ANNOUNCE", new XAttribute("encryption", Offered), new XAttribute("server", "store server"), new XAttribute("version", "1")));
+        }
+
+        /// <summary>
+        /// A reply as a block the client's Decrypt reads: 'X', the length after this 9-byte header and
+        /// the text's length (big-endian), then the zlib-compressed UTF-8 text encrypted with the
+        /// session key (CBC, zero IV, PKCS7).
+        /// </summary>
+        public byte[] Seal(string xml)
+        {
+            byte[] text = Encoding.UTF8.GetBytes(xml);
+            var zipped = new MemoryStream();
+            using (var z = new ZLibStream(zipped, CompressionLevel.Optimal))
+                z.Write(text);
+            byte[] body = Cipher.EncryptCbc(zipped.ToArray(), new byte[Cipher.BlockSize / 8]);
+            var block = new byte[9 + body.Length];
+            block[0] = (byte)'X';
+            BinaryPrimitives.WriteInt32BigEndian(block.AsSpan(1), body.Length);
+            BinaryPrimitives.WriteInt32BigEndian(block.AsSpan(5), text.Length);
+            body.CopyTo(block, 9);
+            return block;
+        }
+
+        /// <summary>The text of a block as the client's Encrypt writes it (the same form as <see cref="Seal"/>).</summary>
+        public string Open(byte[] block, int length)
+        {
+            byte[] zipped = Cipher.DecryptCbc(block.AsSpan(9, length - 9), new byte[Cipher.BlockSize / 8]);
+            using (var reader = new StreamReader(new ZLibStream(new MemoryStream(zipped), CompressionMode.Decompress), Encoding.UTF8))
+                return reader.ReadToEnd();
         }
 
         /// <summary>Answers one request message with one reply message.</summary>
@@ -84,7 +123,7 @@ namespace BackEnd
                     // Any dispatch module: every form answers queries in the generic dialect.
                     return Success();
                 case "ENCRYPT":
-                    return Error("This server offers no encryption");
+                    return Encrypt(req);
                 case "LOGIN":
                     return Login(req);
                 case "QUIT":
@@ -129,6 +168,19 @@ namespace BackEnd
         /// <summary>A failed INSERT or UPDATE: the client keeps the messages as the record's error.</summary>
         private static XElement Failure(string root, string text) => new XElement(root, Message("error", text));
 
+        /// <summary>A stored INSERT or UPDATE: SUCCESS, or WARNING (which the client keeps on the record) naming the texts cut.</summary>
+        private static XElement Stored(List<string> cut, XElement data) =>
+            cut.Count == 0 ? Success(data) : new XElement("WARNING", Message("warning", string.Join("; ", cut)), data);
+
+        /// <summary>A text value as stored: cut to its field's size, noted in cut.</summary>
+        private static string Fit(FieldDef f, string value, List<string> cut)
+        {
+            if (f.Size <= 0 || f.IsNumeric || value.Length <= f.Size)
+                return value;
+            cut.Add("'" + f.Label + "' was cut to " + f.Size + " characters");
+            return value.Substring(0, f.Size);
+        }
+
         private Form GetForm(XElement req)
         {
             string name = Attr(req, "form");
@@ -136,6 +188,39 @@ namespace BackEnd
         }
 
         // Session
+
+        /// <summary>
+        /// Makes a session key of the offered cipher's size and answers it as the client's
+        /// SetupEncryption reads DATA: a 12-byte header it skips (a CryptoAPI SIMPLEBLOB's: type 1,
+        /// version 2, the cipher's and RSA key exchange's algorithm ids), then the key encrypted with
+        /// the client's RSA public key (its CSP blob, PKCS#1 v1.5), bytes in reverse order.
+        /// </summary>
+        private XElement Encrypt(XElement req)
+        {
+            var (cipher, algid) = Offered switch
+            {
+                "aes256" => ((SymmetricAlgorithm)Aes.Create(), 0x6610),
+                "high" => (TripleDES.Create(), 0x6603),
+                "low" => (DES.Create(), 0x6601),
+                _ => (null, 0),
+            };
+            if (cipher == null)
+                return Error("This server offers no encryption");
+            byte[] key;
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.ImportCspBlob(Convert.FromHexString(req.Value.Trim()));
+                key = rsa.Encrypt(cipher.Key, false);
+            }
+            Array.Reverse(key);
+            var blob = new byte[12];
+            blob[0] = 1;
+            blob[1] = 2;
+            BinaryPrimitives.WriteInt32LittleEndian(blob.AsSpan(4), algid);
+            BinaryPrimitives.WriteInt32LittleEndian(blob.AsSpan(8), 0xA400);
+            Cipher = cipher;
+            return Success(new XElement("DATA", Convert.ToHexString(blob) + Convert.ToHexString(key)));
+        }
 
         private XElement Login(XElement req)
         {
@@ -296,6 +381,7 @@ namespace BackEnd
             Form form = GetForm(req);
             var rec = new Record();
             var files = new Dictionary<int, byte[]>();
+            var cut = new List<string>();
             foreach (XElement x in req.Elements())
             {
                 int id = Int(x, "id");
@@ -312,7 +398,7 @@ namespace BackEnd
                 else if (f.Diary)
                     AddDiary(rec, f, x.Value);
                 else
-                    rec.Values[id] = x.Value;
+                    rec.Values[id] = Fit(f, x.Value, cut);
             }
             FieldDef missing = form.Fields.FirstOrDefault(f => f.Required && !f.Diary && f.Id != form.KeyField && string.IsNullOrEmpty(rec.Get(f.Id)));
             if (missing != null)
@@ -325,7 +411,7 @@ namespace BackEnd
             foreach (var file in files)
                 form.WriteFile(rec.Key, file.Key, file.Value);
             form.Save();
-            return Success(new XElement("DATA", new XAttribute("modified", rec.Modified), new XElement("ENTRY", new XAttribute("id", rec.Key))));
+            return Stored(cut, new XElement("DATA", new XAttribute("modified", rec.Modified), new XElement("ENTRY", new XAttribute("id", rec.Key))));
         }
 
         /// <summary>Two field values as the same value: both empty, equal numbers for a numeric field, or equal text.</summary>
@@ -340,7 +426,7 @@ namespace BackEnd
             return a == b;
         }
 
-        /// <summary>Changes only the fields sent. Each FIELD's OLD (missing: empty) must still match the stored value, else nothing changes and a CONFLICT names the fields.</summary>
+        /// <summary>Changes only the fields sent (texts cut to their size, with a WARNING). Each FIELD's OLD (missing: empty) must still match the stored value, else nothing changes and a CONFLICT names the fields.</summary>
         private XElement Update(XElement req)
         {
             Form form = GetForm(req);
@@ -358,6 +444,7 @@ namespace BackEnd
             if (conflicts.Count > 0)
                 return Failure("CONFLICT", "Record " + rec.Key + " was changed on the server: " + string.Join(", ", conflicts));
 
+            var cut = new List<string>();
             foreach (XElement x in req.Elements())
             {
                 FieldDef f = form.Field(Int(x, "id"));
@@ -383,11 +470,11 @@ namespace BackEnd
                         AddDiary(rec, f, entry);
                 }
                 else
-                    rec.Values[f.Id] = (string)x.Element("NEW") ?? "";
+                    rec.Values[f.Id] = Fit(f, (string)x.Element("NEW") ?? "", cut);
             }
             rec.Modified = form.Touch();
             form.Save();
-            return Success(new XElement("DATA", new XAttribute("modified", rec.Modified)));
+            return Stored(cut, new XElement("DATA", new XAttribute("modified", rec.Modified)));
         }
 
         private XElement Delete(XElement req)

@@ -151,6 +151,8 @@ namespace BackEnd
         public string Name { get; private set; }
         public string Label { get; private set; }
         public int Datatype { get; private set; }
+        /// <summary>The longest text the field stores (0: no limit).</summary>
+        public int Size { get; private set; }
         public bool Diary { get; private set; }
         public bool Required { get; private set; }
         public List<(string Text, string Value)> Options { get; private set; }
@@ -161,6 +163,7 @@ namespace BackEnd
             Name = (string)xml.Attribute("name") ?? "";
             Label = (string)xml.Attribute("label") ?? Name;
             Datatype = (int?)xml.Attribute("datatype") ?? String;
+            Size = (int?)xml.Attribute("size") ?? 0;
             Diary = Form.Flag(xml, "diary");
             Required = Form.Flag(xml, "required");
             Options = xml.Elements().Select(o => (o.Value, (string)o.Attribute("value") ?? o.Value)).ToList();

@@ -6,7 +6,7 @@ using Record = Cache.Record;
 
 namespace Tests.Records
 {
-    /// <summary>Sync with the server replacement: the list's Update All, the launcher's and the timer's.</summary>
+    /// <summary>Sync with the server replacement: the list's Update All, the launcher's and the timer's; over an encrypted link.</summary>
     [Collection(InProcessApp.Name)]
     public class SyncTests
     {
@@ -109,6 +109,50 @@ namespace Tests.Records
             app.Do("tap Yes");
             app.Do("tap Update");
             Assert.Contains("\"WO000001 - Changed in the office\"", app.Screen());
+        }
+
+        [Fact]
+        public void ATextCutToItsSizeMarksTheRecordWithTheWarning()
+        {
+            // The form's text box keeps to the field's size; a value set by a script need not.
+            using var server = new SampleServer();
+            var app = RecordsApp.Open(server);
+            string summary = string.Concat(Enumerable.Repeat("0123456789", 12));     // Summary's size is 100
+            Record rec = app.Ui(() =>
+            {
+                Record r = Forms.Record(app, "Open", "WO000001");
+                r.Set("Summary", summary);
+                r.Save(true, false);
+                return r;
+            });
+            app.Do("tap Update");
+
+            Assert.Equal(summary.Substring(0, 100), ServerValue(server, "WO000001", 2));
+            Assert.Equal(Record.StatusEnum.WARNING, rec.Status);
+            Assert.Contains("image=status_yellow_flag", app.Screen());
+            Rows.TapFlag(app, "WO000001 - " + summary.Substring(0, 100));
+            Assert.Contains("'Summary' was cut to 100 characters", app.Screen());
+        }
+
+        [Theory]
+        [InlineData("aes256")]
+        [InlineData("high")]
+        [InlineData("low")]
+        public void LogsInAndDownloadsOverAnEncryptedLink(string cipher)
+        {
+            using var server = new SampleServer(encryption: cipher);
+            RecordsApp.Instance.Ui(() => Common.Preferences.Set("General", "CommLog", true));
+            var app = RecordsApp.Open(server);
+            Assert.Contains("\"WO000001 - Replace pump seal\"", app.Screen());
+            string log = app.Ui(() =>
+            {
+                Common.Preferences.Set("General", "CommLog", false);
+                using var comm = new XmlLib.XmlComm(true);
+                string text = System.Text.Encoding.UTF8.GetString(comm.GetLog());
+                comm.ClearLog();
+                return text;
+            });
+            Assert.Contains("<ENCRYPT encryption=\"" + cipher + "\"", log);
         }
 
         [Fact]

@@ -21,12 +21,13 @@ namespace Tests.Support
         public string Address => "127.0.0.1:" + Port;
 
         /// <param name="prepare">Changes the copied store before the server starts (e.g. writes prefs.xml).</param>
-        public SampleServer(Action<string> prepare = null)
+        /// <param name="encryption">The encryption the server offers (aes256, high, low, none).</param>
+        public SampleServer(Action<string> prepare = null, string encryption = "none")
         {
             Store = Folders.Fresh("store");
             Folders.Copy(Path.Combine(AppContext.BaseDirectory, "ServerSample"), Store);
             prepare?.Invoke(Store);
-            Server = new BackEnd.Server(new BackEnd.Store(Store), 0, 0);
+            Server = new BackEnd.Server(new BackEnd.Store(Store), 0, 0) { Encryption = encryption };
             Server.Start();
         }
 
