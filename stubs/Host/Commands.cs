@@ -1,8 +1,10 @@
 // The user's actions the host takes as lines: screen, tap, longtap, type, back, swipe right, scan,
-// nfc, intent, push, alarm, location (the device's location service on or off), wait.
+// nfc, intent, push, alarm, location (the device's location service on or off), wait, draw (a
+// finger's stroke on a view), pick (a file handed back by the system's picker).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Android.App;
 using Android.Content;
 using Android.Views;
@@ -84,7 +86,11 @@ namespace Host
                 case "wait":
                     if (w.Count < 2 || !int.TryParse(w[1], out int seconds) || seconds < 0) return "error: wait SECONDS";
                     return Wait(seconds);
-                default: return "error: unknown line (screen, tap, longtap, type, back, swipe right, scan, nfc, intent, push, alarm, location, wait, quit)";
+                case "draw": return Stroke(w);
+                case "pick":
+                    if (w.Count < 2) return "error: pick PATH";
+                    return Pick(Rest(line, w, 1));
+                default: return "error: unknown line (screen, tap, longtap, type, back, swipe right, scan, nfc, intent, push, alarm, location, wait, draw, pick, quit)";
             }
         }
 
@@ -104,8 +110,29 @@ namespace Host
             top.DispatchTouchEvent(MotionEvent.Obtain(now, now, MotionEventActions.Cancel, 0, 0, 0));
         }
 
-        private static string Tap(string text, bool longPress)
+        // A target's endings: " #N" picks the Nth match in screen order, "@X,Y" a point inside the view.
+        private static string Target(string text, out int nth, out (float X, float Y)? at)
         {
+            var m = Regex.Match(text, @"^(.*?)(?:\s+#(\d+))?(?:@(-?\d+),(-?\d+))?$", RegexOptions.Singleline);
+            nth = m.Groups[2].Success ? Math.Max(1, int.Parse(m.Groups[2].Value)) : 1;
+            at = m.Groups[3].Success ? (float.Parse(m.Groups[3].Value), float.Parse(m.Groups[4].Value)) : null;
+            var t = m.Groups[1].Value.Trim();
+            return t.Length > 1 && t.StartsWith("\"") && t.EndsWith("\"") ? t.Substring(1, t.Length - 2) : t;
+        }
+
+        // The Nth visible view (from 1, in screen order) that the text names, else the Nth whose
+        // type it names as `screen` lists it.
+        private static View Find(string text, int nth)
+        {
+            var named = Screen.Visible().Where(v => Screen.Names(v, text)).ToList();
+            if (named.Count == 0) named = Screen.Visible().Where(v => string.Equals(v.GetType().Name, text, StringComparison.OrdinalIgnoreCase)).ToList();
+            return named.Skip(nth - 1).FirstOrDefault();
+        }
+
+        private static string Tap(string target, bool longPress)
+        {
+            var text = Target(target, out int nth, out var at);
+            if (at != null && longPress) return "error: a long press takes no point";
             var top = ActivityThread.Top;
             var modal = Dialog.Front != null || PopupWindow.Open.Any(p => p.IsShowing);
             if (top != null && !modal)
@@ -121,33 +148,85 @@ namespace Host
                     }
                     var menu = ActivityThread.OptionsMenu(top);
                     // As the user reads it: a title's leading or trailing spaces don't show.
-                    var item = menu?.Items.FirstOrDefault(i => string.Equals(i.Title?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase));
-                    if (item != null)
+                    var items = menu?.Items.Where(i => string.Equals(i.Title?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase)).ToList() ?? new List<MenuItemImpl>();
+                    if (nth <= items.Count)
                     {
+                        var item = items[nth - 1];
                         Touched();
                         ActivityThread.SelectMenuItem(top, item);
                         return "ok: menu item " + item.Title;
                     }
+                    nth -= items.Count;
                     if (bar.NavigationMode == ActionBarNavigationMode.Tabs)
                     {
-                        var tab = bar.Tabs.FirstOrDefault(t => string.Equals(Screen.TabText(t), text, StringComparison.OrdinalIgnoreCase));
-                        if (tab != null)
+                        var tabs = bar.Tabs.Where(t => string.Equals(Screen.TabText(t), text, StringComparison.OrdinalIgnoreCase)).ToList();
+                        if (nth <= tabs.Count)
                         {
+                            var tab = tabs[nth - 1];
                             Touched();
                             tab.Select();
                             return "ok: tab " + Screen.TabText(tab);
                         }
+                        nth -= tabs.Count;
                     }
                 }
             }
-            var view = Screen.Visible().FirstOrDefault(v => Screen.Names(v, text));
-            if (view == null) return "error: nothing on the screen is \"" + text + "\"";
+            var view = Find(text, nth);
+            if (view == null) return "error: nothing on the screen is \"" + target + "\"";
+            if (at != null) return Touch(view, new List<(float, float)> { at.Value, at.Value });
             // A label names the switch after it, as `type` finds a field by the label before it.
             if (view is TextView && view is not CompoundButton && !view.Clickable && !Listened(view))
                 view = Screen.Visible().SkipWhile(v => v != view).Skip(1).FirstOrDefault() as CompoundButton ?? view;
             if (!view.Enabled) return "error: \"" + text + "\" is disabled";
             Touched();
             return longPress ? LongPress(view) : Press(view);
+        }
+
+        // A finger put down at the first point (in the view's coordinates), moved through the
+        // others and lifted at the last, delivered from the top of the view's window as Android
+        // delivers touches: the view, or a view above it that follows touches, takes them.
+        private static string Touch(View view, List<(float X, float Y)> points)
+        {
+            var size = view.GetType().Name + " (" + view.Width + "x" + view.Height + ")";
+            if (points.Any(p => p.X < 0 || p.Y < 0 || p.X >= view.Width || p.Y >= view.Height)) return "error: a point is outside " + size;
+            var top = ActivityThread.Top;
+            var popup = PopupWindow.Open.LastOrDefault(p => p.IsShowing && p.ContentView != null && p.ContentView.RootView == view.RootView);
+            View window = popup?.ContentView ?? view.RootView;
+            int x = 0, y = 0;
+            for (var v = view; v != window && v.Parent is View p; v = p)
+            {
+                x += v.Left - p.ScrollX;
+                y += v.Top - p.ScrollY;
+            }
+            var t = Android.OS.SystemClock.UptimeMillis();
+            for (var i = 0; i < points.Count; i++)
+            {
+                var action = i == 0 ? MotionEventActions.Down : i == points.Count - 1 ? MotionEventActions.Up : MotionEventActions.Move;
+                var e = MotionEvent.Obtain(t, t + 20 * i, action, x + points[i].X, y + points[i].Y, 0);
+                if (popup != null) popup.DispatchTouchEvent(e);
+                else if (top != null && window == top.Window.DecorView) top.DispatchTouchEvent(e);
+                else window.DispatchTouchEvent(e);
+            }
+            return "ok: touched " + size;
+        }
+
+        // draw TARGET [#N] X,Y X,Y ...: a stroke through the points on the view.
+        private static string Stroke(List<string> w)
+        {
+            var points = new List<(float X, float Y)>();
+            var k = w.Count;
+            Match m;
+            while (k > 2 && (m = Regex.Match(w[k - 1], @"^(-?\d+),(-?\d+)$")).Success)
+            {
+                points.Insert(0, (float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value)));
+                k--;
+            }
+            if (points.Count < 2) return "error: draw TARGET [#N] X,Y X,Y ...";
+            var target = string.Join(" ", w.Skip(1).Take(k - 1));
+            var text = Target(target, out int nth, out _);
+            var view = Find(text, nth);
+            if (view == null) return "error: nothing on the screen is \"" + target + "\"";
+            return Touch(view, points);
         }
 
         // A press goes to the view or the nearest one above it that takes clicks; a list row is
@@ -202,12 +281,73 @@ namespace Host
                 var label = visible.FindIndex(v => v is not EditText && string.Equals(Screen.Text(v), field, StringComparison.OrdinalIgnoreCase));
                 if (label >= 0) edit = visible.Skip(label + 1).OfType<EditText>().FirstOrDefault();
             }
-            if (edit == null) return "error: no field \"" + field + "\"";
+            if (edit == null) return SetPicker(visible, field, value);
             if (!edit.Enabled) return "error: field \"" + field + "\" is disabled";
             Touched();
             edit.RequestFocus();
             edit.Text = value;
             return "ok";
+        }
+
+        // A date or time picker or a seek bar, by its type or id name (the Nth with " #N"), or the
+        // title of the dialog holding it, set as the user sets it (its listeners hear of it): a date
+        // as yyyy-MM-dd, with " HH:mm" for the time picker after it, a time as HH:mm, a seek bar's
+        // position as a number.
+        private static string SetPicker(List<View> visible, string field, string value)
+        {
+            var pickers = visible.Where(v => v is DatePicker || v is TimePicker || v is SeekBar).ToList();
+            var name = Target(field, out int nth, out _);
+            var picker = pickers.Where(v => string.Equals(v.GetType().Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Screen.IdName(v), name, StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault()
+                ?? (string.Equals(Dialog.Front?.Title, field, StringComparison.OrdinalIgnoreCase) ? pickers.FirstOrDefault() : null);
+            if (picker == null) return "error: no field \"" + field + "\"";
+            if (!picker.Enabled) return "error: field \"" + field + "\" is disabled";
+            var m = Regex.Match(value, @"^(?:(\d{4})-(\d{1,2})-(\d{1,2}))?\s*(?:(\d{1,2}):(\d{2}))?$");
+            int N(int g) => int.Parse(m.Groups[g].Value);
+            Touched();
+            if (picker is SeekBar bar)
+            {
+                if (!int.TryParse(value, out int position)) return "error: a seek bar takes a number";
+                bar.Progress = position;
+                return "ok: " + bar.Progress;
+            }
+            if (!m.Success || (picker is DatePicker) != m.Groups[1].Success) return "error: a date as yyyy-MM-dd [HH:mm], a time as HH:mm";
+            if (picker is DatePicker date)
+            {
+                date.UpdateDate(N(1), N(2) - 1, N(3));
+                if (!m.Groups[4].Success) return "ok";
+                picker = pickers.SkipWhile(v => v != date).OfType<TimePicker>().FirstOrDefault();
+                if (picker == null) return "error: no time picker after the date";
+            }
+            var time = (TimePicker)picker;
+            time.CurrentHour = Java.Lang.Integer.ValueOf(N(4));
+            time.CurrentMinute = Java.Lang.Integer.ValueOf(N(5));
+            return "ok";
+        }
+
+        // ---- the system's picker ----
+        // Answers the picker in front (another app the app started for a result) with a file of
+        // this machine: a gallery gets it as a new picture of the media store and hands back its
+        // content URI; a file picker hands back the file's URI.
+        private static string Pick(string path)
+        {
+            var top = ActivityThread.Top;
+            var ask = top?.Intent;
+            if (ask == null || !ActivityThread.OutsideIntents.Contains(ask) || (ask.Action != Intent.ActionPick && ask.Action != Intent.ActionOpenDocument))
+                return "error: no picker in front";
+            if (!System.IO.File.Exists(path)) return "error: no file " + path;
+            Android.Net.Uri uri;
+            if (ask.Action == Intent.ActionPick && ask.Data != null)
+            {
+                var resolver = Application.Context.ContentResolver;
+                uri = resolver.Insert(ask.Data, new ContentValues());
+                using (var to = resolver.OpenOutputStream(uri))
+                using (var from = System.IO.File.OpenRead(path))
+                    from.CopyTo(to);
+            }
+            else uri = Android.Net.Uri.FromFile(new Java.IO.File(path));
+            top.SetResult(Result.Ok, new Intent().SetData(uri));
+            top.Finish();
+            return "ok: " + uri;
         }
 
         // ---- a swipe from the left edge ----

@@ -2,7 +2,8 @@
 // device storage, creates the [Application] class and starts the [Activity(MainLauncher = true)]
 // activity (both found from their attributes, as Android reads the manifest), then reads a user's
 // actions as lines from standard input, lets the UI queue and the background tasks run until idle
-// after each, and answers on standard output. Each answer ends with a line "---".
+// after each, lays out and draws the screen in front, and answers on standard output. Each answer
+// ends with a line "---".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -110,14 +111,27 @@ namespace Host
             do RunQueue();
             while (alarms != null && alarms.FireDue(false) > 0);
 
-            // Then the screen in front is laid out, as before Android draws a frame (views that
-            // wait for their size, such as a map or a data grid, go on then), and what that posts runs.
+            // Then the screen in front is laid out (views that wait for their size, such as a map
+            // or a data grid, go on then) and drawn, as Android draws a frame, and what that posts runs.
             var top = ActivityThread.Top;
             if (top?.Window?.DecorView != null)
             {
                 Run(() => LayOut(top), "the layout");
+                Run(() => Draw(top), "the drawing");
                 RunQueue();
             }
+        }
+
+        // Draws the screen in front: the activity's window onto a canvas of the screen's size, then
+        // each open popup's onto one of its own, so the views' own drawing runs as in a frame.
+        public static void Draw(Activity top)
+        {
+            var windows = new List<Android.Views.View> { top.Window.DecorView };
+            windows.AddRange(Android.Widget.PopupWindow.Open.Where(p => p.IsShowing && p.ContentView != null).Select(p => p.ContentView.RootView));
+            foreach (var root in windows.Where(r => r.Width > 0 && r.Height > 0))
+                using (var bitmap = Android.Graphics.Bitmap.CreateBitmap(root.Width, root.Height, Android.Graphics.Bitmap.Config.Argb8888))
+                using (var canvas = new Android.Graphics.Canvas(bitmap))
+                    root.Draw(canvas);
         }
 
         // Measures and lays out the activity's window at the screen's size.

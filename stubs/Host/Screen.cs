@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Android.App;
 using Android.Views;
@@ -63,6 +64,7 @@ namespace Host
                 if (value != null) sb.Append(" value=").Append(value);
             }
             if (Prop(v, "Checked") is bool c) sb.Append(c ? " [x]" : " [ ]");
+            else if (v.Activated || v.Selected) sb.Append(" [x]");         // a checked list row, a selected grid row
             if (!v.Enabled) sb.Append(" disabled");
             return sb.ToString();
         }
@@ -72,11 +74,15 @@ namespace Host
             if (v.Visibility != ViewStates.Visible) return;
             var line = Line(v);
             var kids = Children(v).ToList();
-            // Plain layouts with nothing of their own are folded into their children.
-            var plain = v is ViewGroup && v is not AdapterView && IdName(v) == null && line == v.GetType().Name;
+            // Plain layouts with nothing of their own are folded into their children (one that
+            // draws itself, as a signature pad does, is no plain layout).
+            var plain = v is ViewGroup && v is not AdapterView && IdName(v) == null && line == v.GetType().Name && !DrawsItself(v);
             if (!plain || kids.Count == 0) sb.Append(new string(' ', depth * 2)).Append(line).Append('\n');
             foreach (var k in kids) Tree(sb, k, plain ? depth : depth + 1);
         }
+
+        private static bool DrawsItself(View v) => new[] { "Draw", "OnDraw" }.Any(n =>
+            v.GetType().GetMethod(n, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Android.Graphics.Canvas) }, null)?.DeclaringType.Assembly != typeof(View).Assembly);
 
         public static string Describe(bool views)
         {

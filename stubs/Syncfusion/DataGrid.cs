@@ -1,7 +1,7 @@
 // Stand-in for Syncfusion's data grid for Android (Syncfusion.SfDataGrid, Syncfusion.SfDataGrid.Android):
 // a plain view, nothing is drawn. It keeps the columns, sort and group descriptions, comparers,
 // renderers, style and selection it is given, and shows its items as rows of cell views (a header
-// row, a caption row per group, a row per item), sorted and grouped. Tapping a header sorts by its
+// row, a caption row per group, a row per item, selected ones marked so), sorted and grouped. Tapping a header sorts by its
 // column; tapping, double tapping and long pressing a row raise the grid's events.
 using System;
 using System.Collections;
@@ -675,7 +675,7 @@ namespace Syncfusion.SfDataGrid
                     record++;
                 else
                 {
-                    bool selected = SelectedItems.Contains(row.RowData);
+                    bool selected = row.Selected = SelectedItems.Contains(row.RowData);
                     Color back = selected ? style.GetSelectionBackgroundColor() : (record % 2 == 1 ? style.GetAlternatingRowBackgroundColor() : style.GetRecordBackgroundColor());
                     Color fore = selected ? style.GetSelectionForegroundColor() : style.GetRecordForegroundColor();
                     row.SetBackgroundColor(back);

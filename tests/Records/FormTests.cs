@@ -62,6 +62,27 @@ namespace Tests.Records
             Assert.Equal(5, rec.Get(rec.Table.Fields["Quantity"], false, false));
         }
 
+        /// <summary>Dates, a time and a slider set in their pickers, as the user sets them; the page's own Save (not the menu's) saves and sends.</summary>
+        [Fact]
+        public void PickersSetTheDatesTimeAndSlider()
+        {
+            using var server = new SampleServer();
+            var app = RecordsApp.Open(server);
+            Forms.Open(app, "Open", "WO000001");
+            app.Do("tap CustomDateTimeControl");                        // Due Date: its date and time dialog
+            app.Do("type \"Set Date and Time\" 2025-03-01 14:30");
+            app.Do("tap Set");
+            app.Do("tap DateTimeControl");                              // Visit Date: the date picker dialog
+            app.Do("type DatePicker 2025-02-03");
+            app.Do("tap OK");
+            app.Do("type SeekBar 7");                                   // Quantity's slider
+            app.Do("tap Save #2");
+            Record rec = app.Ui(() => Forms.Record(app, "Open", "WO000001"));
+            Assert.Equal(("03/01/2025 14:30", "02/03/2025", "7"),
+                (rec.StrFormatted(rec.Table.Fields["Due Date"]), rec.StrFormatted(rec.Table.Fields["Visit Date"]), rec.Str(rec.Table.Fields["Quantity"])));
+            Assert.Equal("7", server.Server.Store.GetForm("WorkOrder").Records["WO000001"].Get(5));
+        }
+
         [Fact]
         public void AnEmptyRequiredFieldIsRefused()
         {

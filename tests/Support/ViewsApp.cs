@@ -7,8 +7,8 @@ using Android.Widget;
 namespace Tests.Support
 {
     /// <summary>
-    /// Steps of the view tests: the sample's Visits tab and its form, a frame drawn as Android's
-    /// draw pass draws it (the stand-in views draw only when asked), and finger strokes.
+    /// Steps of the view tests: the sample's Visits tab and its form, and a frame drawn as the
+    /// runner draws it after each line (in this process only when asked).
     /// </summary>
     public static class ViewSteps
     {
@@ -51,18 +51,11 @@ namespace Tests.Support
         /// <summary>The visible views of a type, in screen order.</summary>
         public static T[] Find<T>(RecordsApp app) where T : View => app.Ui(() => Host.Screen.Visible().OfType<T>().ToArray());
 
-        /// <summary>
-        /// One frame: a layout pass, then every visible view draws into a canvas of its own size,
-        /// and a frame layout its foreground over its children, as Android's renderer records them.
-        /// </summary>
+        /// <summary>One frame, as the runner makes one after each line: a layout pass, then the screen drawn.</summary>
         public static void Frame(RecordsApp app)
         {
             app.Layout();
-            app.Ui(() =>
-            {
-                foreach (View v in Host.Screen.Visible().ToArray())
-                    using (Draw(v)) { }
-            });
+            app.Ui(() => Host.Program.Draw(Android.App.ActivityThread.Top));
         }
 
         /// <summary>A view drawn into a bitmap of its size.</summary>
@@ -70,25 +63,9 @@ namespace Tests.Support
         {
             var bitmap = Bitmap.CreateBitmap(Math.Max(1, v.Width), Math.Max(1, v.Height), Bitmap.Config.Argb8888);
             using (var canvas = new Canvas(bitmap))
-            {
                 v.Draw(canvas);
-                if (v is FrameLayout f && f.Foreground != null)
-                    f.Foreground.Draw(canvas);
-            }
             return bitmap;
         }
-
-        /// <summary>A finger put down on the view at the first point, moved through the others and lifted at the last (one point: a tap).</summary>
-        public static void Stroke(RecordsApp app, View v, params (float X, float Y)[] points) => app.Ui(() =>
-        {
-            long t = Android.OS.SystemClock.UptimeMillis();
-            var path = points.Length == 1 ? new[] { points[0], points[0] } : points;      // a tap: down and up at one point
-            for (int i = 0; i < path.Length; i++)
-            {
-                var action = i == 0 ? MotionEventActions.Down : i == path.Length - 1 ? MotionEventActions.Up : MotionEventActions.Move;
-                v.DispatchTouchEvent(MotionEvent.Obtain(t, t + i * 20, action, path[i].X, path[i].Y, 0));
-            }
-        });
 
         /// <summary>The box of the pixels darker than mid grey (the ink), or an empty one.</summary>
         public static Rect Ink(Bitmap bitmap)

@@ -3,8 +3,6 @@ using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
-using Android.Widget;
-using Controls;
 using Tests.Support;
 using Xunit;
 
@@ -14,22 +12,22 @@ namespace Tests.Views
     [Collection(InProcessApp.Name)]
     public class AttachmentTests
     {
-        /// <summary>The built-in camera window: the shutter drawn over the preview is pressed and the picture kept.</summary>
-        private static byte[] Shoot(RecordsApp app, Recview.RScript form, FileField field, string name, string ext)
+        /// <summary>The built-in camera window: the shutter the overlay draws over the preview is tapped (a point of the preview) and the picture kept.</summary>
+        private static byte[] Shoot(RecordsApp app, Recview.RScript form, string camera, string name, string ext)
         {
-            app.Ui(field.OnCameraInternal);
-            app.Layout();                                                     // the preview's surface opens the camera
-            var wrapper = ViewSteps.Find<FrameLayout>(app).Single(f => f.Foreground is FileField.CameraWindow.CameraOverlay);
+            app.Do("tap " + camera);
+            ViewSteps.Frame(app);                                             // the preview's surface opens the camera
+            var preview = ViewSteps.Find<Android.Views.TextureView>(app).Single();
             var (x, y) = app.Ui(() =>
             {
-                using var overlay = ViewSteps.Draw(wrapper);
+                using var overlay = ViewSteps.Draw((Android.Views.View)preview.Parent);
                 int w = overlay.Width, h = overlay.Height;
                 var px = new int[w * h];
                 overlay.GetPixels(px, 0, w, 0, 0, w, h);
                 int[] red = Enumerable.Range(0, px.Length).Where(i => px[i] == unchecked((int)0xFFFF0000)).ToArray();
-                return (red.Average(i => i % w) + wrapper.Left, red.Average(i => i / w) + wrapper.Top);
+                return ((int)red.Average(i => i % w), (int)red.Average(i => i / w));
             });
-            ViewSteps.Stroke(app, (Android.Views.View)wrapper.Parent, ((float)x, (float)y));
+            app.Do("tap TextureView@" + x + "," + y);
             Assert.Contains("dialog AlertDialog \"Use this picture (", app.Screen());
             app.Do("tap Yes");
             Assert.Matches(@"^Camera_\d+\." + ext + "$", ViewSteps.Field(app, form, name));
@@ -46,12 +44,12 @@ namespace Tests.Views
             Android.Hardware.Camera.SetFrame(scene);
 
             var form = ViewSteps.Form(app, "WO000001", "Files");
-            byte[] pdf = Shoot(app, form, ViewSteps.Find<FileField>(app)[1], "Report", "pdf");     // Report: a document page as PDF
+            byte[] pdf = Shoot(app, form, "IconCamera #2", "Report", "pdf");                        // Report: a document page as PDF
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
 
             form = ViewSteps.Form(app, "WO000001", "Files", new XmlLib.XmlNode(
                 "<RECVIEW><PAGE name=\"Files\"><FILE name=\"Photo\" outputtype=\"PNG\" blackandwhite=\"true\"/></PAGE></RECVIEW>", null, false));
-            byte[] png = Shoot(app, form, ViewSteps.Find<FileField>(app).Single(), "Photo", "png");
+            byte[] png = Shoot(app, form, "IconCamera", "Photo", "png");
             using var photo = BitmapFactory.DecodeByteArray(png, 0, png.Length);
             var pixel = new int[1];
             photo.GetPixels(pixel, 0, 1, 160, 120, 1, 1);
@@ -66,17 +64,12 @@ namespace Tests.Views
             using var server = new SampleServer();
             var app = ViewSteps.Visits(server);
             var form = ViewSteps.Form(app, "WO000001", "Files");
-            var photo = ViewSteps.Find<FileField>(app)[0];
-            byte[] jpeg = File.ReadAllBytes(System.IO.Path.Combine(System.AppContext.BaseDirectory, "ServerSample", "scripts", "site-plan.jpg"));
+            string scripts = System.IO.Path.Combine(System.AppContext.BaseDirectory, "ServerSample", "scripts");
             var resolver = Application.Context.ContentResolver;
-            var picture = app.Ui(() => resolver.Insert(Android.Provider.MediaStore.Images.Media.ExternalContentUri, new ContentValues()));
-            using (var s = resolver.OpenOutputStream(picture)) s.Write(jpeg);
             byte[] Data(string field) => app.Ui(() => form.Rec.Attachment(form.Rec.Table.Fields[field]));
 
-            app.Do("tap IconGallery");
-            Assert.Equal(Intent.ActionPick, app.Ui(() => ActivityThread.OutsideIntents.Last().Action));
-            app.Do("back");                                                  // the gallery hands back the picture picked
-            app.Ui(() => photo.OnPhotoSelected(1, Result.Ok, new Intent().SetData(picture)));
+            app.Do("tap IconGallery");                                       // the gallery hands back the picture picked
+            var picture = Android.Net.Uri.Parse(app.Do("pick " + System.IO.Path.Combine(scripts, "site-plan.jpg")).Substring("ok: ".Length));
             string name = ViewSteps.Field(app, form, "Photo");
             Assert.Equal(picture.LastPathSegment + ".jpg", name);
             double lat = 0, lon = 0;
@@ -99,11 +92,8 @@ namespace Tests.Views
             app.Do("tap Yes");
             Assert.Equal("", ViewSteps.Field(app, form, "Photo"));
 
-            app.Do("tap IconFolderOpen");
-            Assert.Equal(Intent.ActionOpenDocument, app.Ui(() => ActivityThread.OutsideIntents.Last().Action));
-            app.Do("back");
-            var readme = Android.Net.Uri.Parse("content://" + Android.Content.Context.Package + ".fileprovider/Lanlavo/workorders-readme.txt");
-            app.Ui(() => photo.OnFileSelected(2, Result.Ok, new Intent().SetData(readme)));
+            app.Do("tap IconFolderOpen");                                   // the file picker hands back a file
+            app.Do("pick " + System.IO.Path.Combine(scripts, "workorders-readme.txt"));
             Assert.Equal("workorders-readme.txt", ViewSteps.Field(app, form, "Photo"));
             app.Do("tap IconSave");
             app.Do("tap Default App");

@@ -18,13 +18,13 @@ namespace Tests.Views
             selector.Popup.Hide();
         });
 
-        /// <summary>A finger drawn over the shown image between two points of the image, then a frame, which commits the shape.</summary>
+        /// <summary>A stroke (the runner's draw line) over the shown image between two points of the image, then a frame, which commits the shape.</summary>
         private static void Draw(RecordsApp app, (int X, int Y) from, (int X, int Y) to)
         {
             ViewSteps.Frame(app);
             var view = ViewSteps.Find<ImageEditor.ImageCtrl>(app).Single();
-            (float, float) At((int X, int Y) p) => (view.ImageOffset.X + p.X * view.ImageScale, view.ImageOffset.Y + p.Y * view.ImageScale);
-            ViewSteps.Stroke(app, view, At(from), At(((from.X + to.X) / 2, (from.Y + to.Y) / 2)), At(to));
+            string At((int X, int Y) p) => (int)(view.ImageOffset.X + p.X * view.ImageScale) + "," + (int)(view.ImageOffset.Y + p.Y * view.ImageScale);
+            Assert.StartsWith("ok", app.Do("draw ImageCtrl " + At(from) + " " + At(((from.X + to.X) / 2, (from.Y + to.Y) / 2)) + " " + At(to)));
             ViewSteps.Frame(app);
         }
 
@@ -50,7 +50,7 @@ namespace Tests.Views
             var app = ViewSteps.Visits(server);
             var form = ViewSteps.Form(app, "WO000002", "Files");
             ViewSteps.Frame(app);
-            ViewSteps.Stroke(app, ViewSteps.Find<FileField.ImageCtrl>(app)[0], (40, 40));   // a tap on it loads the photo from the server
+            app.Do("tap ImageCtrl");                            // a tap on the photo loads it from the server
             app.Do("tap IconEdit");
             ViewSteps.Frame(app);
             var editor = ViewSteps.Find<ImageEditor.EditorView>(app).Single();

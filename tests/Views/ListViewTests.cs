@@ -110,6 +110,7 @@ namespace Tests.Views
             Assert.True(Index(screen, "Annual boiler") < Index(screen, "Fix door") && Index(screen, "Fix door") < Index(screen, "Replace pump"));
             Assert.DoesNotContain("(1)", screen);
             Assert.Contains("\"Select All\"", screen);
+            Assert.Equal(3, screen.Split("VirtualizingCellsControl [x]").Length - 1);    // the selected rows are marked
             Assert.Equal(Syncfusion.SfDataGrid.SelectionMode.Multiple, ViewSteps.Find<Syncfusion.SfDataGrid.SfDataGrid>(app).Single().SelectionMode);
             app.Ui(() =>                                                        // a double tap opens the record in edit mode
             {

@@ -9,22 +9,25 @@ namespace Tests.Views
     [Collection(InProcessApp.Name)]
     public class SignatureTests
     {
+        /// <summary>Strokes drawn on the pad (the runner's draw line) are kept, cleared, saved, synced and drawn again.</summary>
         [Fact]
-        public void StrokesAreSavedClearedAndRedrawn()
+        public void StrokesAreSavedClearedSyncedAndRedrawn()
         {
             using var server = new SampleServer();
             var app = ViewSteps.Visits(server);
             var form = ViewSteps.Form(app, "WO000001", "Files");
-            var pad = ViewSteps.Find<SignatureField.SignatureCtrl>(app).Single();
-            ViewSteps.Stroke(app, pad, (20, 20), (40, 30), (60, 20));
+            app.Do("draw SignatureCtrl 20,20 40,30 60,20");
             Assert.Matches(@"^SIG1;\d+;20,20 40,30 60,20$", ViewSteps.Field(app, form, "Signature"));
             app.Do("tap Clear");
             Assert.Equal("", ViewSteps.Field(app, form, "Signature"));
-            ViewSteps.Stroke(app, pad, (10, 10), (30, 10));
-            ViewSteps.Stroke(app, pad, (20, 5), (20, 25));
-            Assert.Matches(@"^SIG1;\d+;10,10 30,10;20,5 20,25$", ViewSteps.Field(app, form, "Signature"));
-            app.Do("tap Save");                                         // saved and closed; opened again, it is drawn from the record
-            ViewSteps.Form(app, "WO000001", "Files");
+            app.Do("draw SignatureCtrl 10,10 30,10");
+            app.Do("draw SignatureCtrl 20,5 20,25");
+            string signature = ViewSteps.Field(app, form, "Signature");
+            Assert.Matches(@"^SIG1;\d+;10,10 30,10;20,5 20,25$", signature);
+            app.Do("tap Save");                                         // saved and closed, then synced
+            app.Do("tap Update");
+            Assert.Equal(signature, server.Server.Store.GetForm("WorkOrder").Records["WO000001"].Get(14));
+            ViewSteps.Form(app, "WO000001", "Files");                   // opened again, it is drawn from the record
             using var ink = app.Ui(() => ViewSteps.Draw(ViewSteps.Find<SignatureField.SignatureCtrl>(app).Single()));
             Assert.True(ViewSteps.Ink(ink).Width() > 100);
         }
@@ -37,7 +40,7 @@ namespace Tests.Views
             var app = ViewSteps.Visits(server);
             var form = ViewSteps.Form(app, "WO000001", "Files");
             var pad = ViewSteps.Find<SignatureField.SignatureCtrl>(app).Single();
-            ViewSteps.Stroke(app, pad, (10, 10), (30, 20), (50, 10));
+            app.Do("draw SignatureCtrl 10,10 30,20 50,10");
             app.Do("tap Fit");
             var (width, height, ink) = app.Ui(() =>
             {

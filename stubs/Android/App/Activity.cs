@@ -116,6 +116,13 @@ namespace Android.App
         public override void StartActivity(Intent intent) => ActivityThread.StartActivity(this, intent, -1, null);
         public virtual void StartActivityForResult(Intent intent, int requestCode) => ActivityThread.StartActivity(this, intent, requestCode, this);
 
+        // The result handed back to the activity that started this one for a result, when it finishes.
+        public void SetResult(Result resultCode, Intent data)
+        {
+            ResultCode = resultCode;
+            ResultData = data;
+        }
+
         public virtual void Finish()
         {
             if (IsFinishing) return;

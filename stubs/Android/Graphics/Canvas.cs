@@ -15,8 +15,10 @@ namespace Android.Graphics
             Native = new SKCanvas(bitmap.Native);
         }
 
-        public int Width { get { return bitmap.Width; } }
-        public int Height { get { return bitmap.Height; } }
+        // A view drawing on the canvas reads its own size, as on the canvas Android records each view into.
+        internal (int Width, int Height)? ViewSize { get; set; }
+        public int Width { get { return ViewSize?.Width ?? bitmap.Width; } }
+        public int Height { get { return ViewSize?.Height ?? bitmap.Height; } }
 
         public int Save() { return Native.Save(); }
         public void Restore() { Native.Restore(); }

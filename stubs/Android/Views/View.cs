@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.Views.View: a view keeps its state, parent, layout parameters and
-// listeners; nothing is drawn. Measure/Layout give plain sizes, PerformClick/PerformLongClick raise the listeners.
+// listeners. Measure/Layout give plain sizes, Draw runs the view's own drawing and its children's,
+// PerformClick/PerformLongClick raise the listeners.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -242,12 +243,26 @@ namespace Android.Views
             public int OldBottom { get; }
         }
 
-        // ---- drawing: nothing reaches a screen ----
+        // ---- drawing: the host draws each frame onto a canvas that reaches no screen ----
         public virtual void Invalidate() { }
         public void PostInvalidate() { Invalidate(); }
-        public virtual void Draw(Canvas canvas) { OnDraw(canvas); }
+
+        // As Android's draw pass: the view's own drawing, then its children, then its foreground
+        // (widgets draw no pixels of their own).
+        public virtual void Draw(Canvas canvas)
+        {
+            OnDraw(canvas);
+            DispatchDraw(canvas);
+            OnDrawForeground(canvas);
+        }
         protected virtual void OnDraw(Canvas canvas) { }
+        protected virtual void DispatchDraw(Canvas canvas) { }
+        public virtual void OnDrawForeground(Canvas canvas) { }
         public virtual void RefreshDrawableState() { }
+
+        // A list marks its checked rows activated; a selected view is marked by its widget.
+        public bool Activated { get; set; }
+        public bool Selected { get; set; }
 
         // ---- tree ----
         public View RootView

@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.Views.ViewGroup: keeps its children in order with their layout
-// parameters, measures them with Android's child-spec rule, hands touches to the child under the finger.
+// parameters, measures them with Android's child-spec rule, draws them in their places, hands touches to the
+// child under the finger.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -215,6 +216,28 @@ namespace Android.Views
         }
 
         protected abstract override void OnLayout(bool changed, int l, int t, int r, int b);
+
+        // ---- drawing ----
+        // Each visible child draws at its place, clipped to its bounds and scrolled by its own
+        // scrolling, on the canvas sized to it (as each view records into a canvas of its size).
+        protected override void DispatchDraw(Android.Graphics.Canvas canvas)
+        {
+            foreach (var c in _Children.ToArray())
+                if (c.Visibility == ViewStates.Visible) DrawChild(canvas, c, Android.OS.SystemClock.UptimeMillis());
+        }
+
+        protected virtual bool DrawChild(Android.Graphics.Canvas canvas, View child, long drawingTime)
+        {
+            canvas.Save();
+            canvas.Translate(child.Left - child.ScrollX, child.Top - child.ScrollY);
+            canvas.ClipRect(new Android.Graphics.RectF(child.ScrollX, child.ScrollY, child.ScrollX + child.Width, child.ScrollY + child.Height));
+            var size = canvas.ViewSize;
+            canvas.ViewSize = (child.Width, child.Height);
+            child.Draw(canvas);
+            canvas.ViewSize = size;
+            canvas.Restore();
+            return false;
+        }
 
         // ---- touches ----
         public virtual bool OnInterceptTouchEvent(MotionEvent ev) { return false; }

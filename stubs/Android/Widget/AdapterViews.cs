@@ -105,9 +105,12 @@ namespace Android.Widget
             if (ChoiceMode == ChoiceMode.None) return;
             if (ChoiceMode == ChoiceMode.Single && value) _Checked.Clear();
             _Checked[position] = value;
+            if (!_RowsDirty)
+                for (int i = 0; i < ChildCount; i++) GetChildAt(i).Activated = IsItemChecked(i);
         }
 
-        internal bool IsItemChecked(int position) { return _Checked.TryGetValue(position, out var v) && v; }
+        // A checked row shows activated, as the list marks rows that aren't checkable themselves.
+        public bool IsItemChecked(int position) { return _Checked.TryGetValue(position, out var v) && v; }
 
         public void SmoothScrollToPosition(int position) { }
 
@@ -140,6 +143,7 @@ namespace Android.Widget
                 if (row == null) continue;
                 (row.Parent as ViewGroup)?.RemoveView(row);
                 RowTypes[row] = type;
+                row.Activated = ChoiceMode != ChoiceMode.None && IsItemChecked(i);
                 AddView(row, -1, row.LayoutParameters ?? new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent));
             }
         }

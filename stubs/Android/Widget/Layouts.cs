@@ -1,7 +1,9 @@
 // Stand-in for Mono.Android's Android.Widget FrameLayout and LinearLayout: children stacked on each other or
-// in a row/column, measured and placed by their layout parameters (margins, weight, gravity); nothing is drawn.
+// in a row/column, measured and placed by their layout parameters (margins, weight, gravity); a frame draws its
+// foreground over its children.
 using System;
 using Android.Content;
+using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Runtime;
 using Android.Util;
@@ -124,8 +126,15 @@ namespace Android.Widget
         // Whether gone children count when measuring; they are left out either way here.
         public void SetMeasureAllChildren(bool measureAll) { }
 
-        // Drawn over the children; kept as given.
+        // Drawn over the children, in the frame's bounds.
         public Drawable Foreground { get; set; }
+
+        public override void OnDrawForeground(Canvas canvas)
+        {
+            if (Foreground == null) return;
+            Foreground.Bounds = new Rect(0, 0, Width, Height);
+            Foreground.Draw(canvas);
+        }
 
         protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
         {
