@@ -116,7 +116,7 @@ namespace Host
             var m = Regex.Match(text, @"^(.*?)(?:\s+#(\d+))?(?:@(-?\d+),(-?\d+))?$", RegexOptions.Singleline);
             nth = m.Groups[2].Success ? Math.Max(1, int.Parse(m.Groups[2].Value)) : 1;
             at = m.Groups[3].Success ? (float.Parse(m.Groups[3].Value), float.Parse(m.Groups[4].Value)) : null;
-            var t = m.Groups[1].Value.Trim();
+            var t = m.Groups[1].Value;
             return t.Length > 1 && t.StartsWith("\"") && t.EndsWith("\"") ? t.Substring(1, t.Length - 2) : t;
         }
 
