@@ -1,5 +1,5 @@
 // Stand-in for AndroidX.Core: the file provider (content URIs for the app's files) and the
-// fingerprint manager (this device has no fingerprint reader).
+// fingerprint manager (this device has a fingerprint sensor).
 using System;
 using Android.Content;
 
@@ -37,6 +37,7 @@ namespace AndroidX.Core.Hardware.Fingerprint
     {
         private FingerprintManagerCompat() { }
         public static FingerprintManagerCompat From(Context context) => new FingerprintManagerCompat();
-        public bool IsHardwareDetected => false;
+        // The device has a fingerprint sensor (stubs/Plugins/Fingerprint.cs).
+        public bool IsHardwareDetected => true;
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in part: the host runner's "scan DEVICE CODE" and "nfc TEXT" lines, handed to the device
-// stand-ins.
+// Stand-in part: the host runner's "scan DEVICE CODE", "nfc TEXT" and "usb attach|detach DEVICE"
+// lines, handed to the device stand-ins.
 using System;
 
 namespace Devices
@@ -34,6 +34,26 @@ namespace Devices
                 default:
                     return false;
             }
+        }
+
+        /// <summary>
+        /// The named device plugged into (or pulled out of) the USB port; false when the device has no USB link
+        /// </summary>
+        public static bool Usb(string device, bool attach)
+        {
+            if (!string.Equals(device, "rfid", StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            if (attach)
+            {
+                Android.Hardware.Usb.UsbManager.Attach(RfidReader.Instance.Usb);
+            }
+            else
+            {
+                Android.Hardware.Usb.UsbManager.Detach(RfidReader.Instance.Usb);
+            }
+            return true;
         }
 
         /// <summary>

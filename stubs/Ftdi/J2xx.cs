@@ -130,11 +130,13 @@ namespace Com.Ftdi.J2xx
             }
         }
 
+        // The link to the device ends first, so the device ends its side and the pump's read
+        // returns (a pipe can't be closed under a blocked read).
         public void Close()
         {
             IsOpen = false;
-            input.Dispose();
             output.Dispose();
+            input.Dispose();
         }
 
         private void Pump()

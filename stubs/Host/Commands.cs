@@ -77,10 +77,24 @@ namespace Host
                 case "push": return Push(w);
                 case "alarm": return Alarm();
                 case "location":
-                    if (w.Count < 2 || (w[1] != "on" && w[1] != "off")) return "error: location on|off";
+                    if (w.Count >= 3) return Locate(w);
+                    if (w.Count < 2 || (w[1] != "on" && w[1] != "off")) return "error: location on|off|LATITUDE LONGITUDE [ACCURACY]";
                     Android.Locations.LocationManager.SetProviderEnabled(Android.Locations.LocationManager.GpsProvider, w[1] == "on");
                     Android.Locations.LocationManager.SetProviderEnabled(Android.Locations.LocationManager.NetworkProvider, w[1] == "on");
                     return "ok";
+                case "place":
+                    if (w.Count != 4 || !Number(w[2], out double lat) || !Number(w[3], out double lon)) return "error: place NAME LATITUDE LONGITUDE";
+                    lock (Android.Locations.Geocoder.Places)
+                        Android.Locations.Geocoder.Places[w[1].Trim()] = new Android.Locations.Address { Latitude = lat, Longitude = lon };
+                    return "ok";
+                case "usb":
+                    if (w.Count != 3 || (w[1] != "attach" && w[1] != "detach")) return "error: usb attach|detach DEVICE";
+                    return Devices.ScanDevices.Usb(w[2], w[1] == "attach") ? "ok" : "no such device: " + w[2];
+                case "bluetooth":
+                    if (w.Count != 2 || (w[1] != "on" && w[1] != "off")) return "error: bluetooth on|off";
+                    Android.Bluetooth.BluetoothAdapter.SetEnabled(w[1] == "on");
+                    return "ok";
+                case "finger": return Finger(w);
                 case "wait":
                     if (w.Count < 2 || !int.TryParse(w[1], out int seconds) || seconds < 0) return "error: wait SECONDS";
                     return Wait(seconds);
@@ -280,6 +294,34 @@ namespace Host
             }
             while (DateTime.UtcNow < until);
             return "ok";
+        }
+
+        // ---- the device's position and fingerprint sensor ----
+        private static bool Number(string s, out double d) =>
+            double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d);
+
+        // The device is at LATITUDE LONGITUDE, with the fix's accuracy in metres when given.
+        private static string Locate(List<string> w)
+        {
+            double accuracy = -1;
+            if (w.Count > 4 || !Number(w[1], out double lat) || !Number(w[2], out double lon) || (w.Count == 4 && !Number(w[3], out accuracy)))
+                return "error: location LATITUDE LONGITUDE [ACCURACY]";
+            Android.Locations.LocationManager.SetDeviceLocation(lat, lon, (float)accuracy);
+            return "ok";
+        }
+
+        // "finger enroll" enrolls a fingerprint; "finger touch match|other" puts the enrolled or
+        // another finger on the sensor.
+        private static string Finger(List<string> w)
+        {
+            if (w.Count == 2 && w[1] == "enroll")
+            {
+                Plugin.Fingerprint.CrossFingerprint.Enrolled = true;
+                return "ok";
+            }
+            if (w.Count != 3 || w[1] != "touch" || (w[2] != "match" && w[2] != "other")) return "error: finger enroll|touch match|other";
+            Plugin.Fingerprint.CrossFingerprint.Matches = w[2] == "match";
+            return Plugin.Fingerprint.CrossFingerprint.Touch() ? "ok" : "ok: nothing asks for a fingerprint";
         }
 
         private static string Alarm()

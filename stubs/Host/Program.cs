@@ -98,13 +98,31 @@ namespace Host
             return manager != null && (bool)(manager.GetType().GetProperty("IsActive")?.GetValue(manager) ?? false);
         }
 
+        // The text of the progress dialog in front (its title and message), and since when it shows.
+        private static string progressText;
+        private static DateTime progressSince;
+
+        // True once the progress dialog in front has shown the same text for 5 s: its task goes
+        // on while the user watches it, and may press its Cancel.
+        private static bool ProgressStill()
+        {
+            var text = Android.App.Dialog.Front is ProgressDialog p ? p.Title + "\n" + p.Message : null;
+            if (text != progressText)
+            {
+                progressText = text;
+                progressSince = DateTime.UtcNow;
+            }
+            return text != null && DateTime.UtcNow - progressSince >= TimeSpan.FromSeconds(5);
+        }
+
         // Runs the UI queue until nothing is due and no background task runs (a task that waits
-        // for an answer in a dialog counts as idle), at most a minute; then lays out the screen.
+        // for an answer in a dialog, or whose progress dialog shows no change, counts as idle), at
+        // most a minute; then lays out the screen.
         public static void Idle()
         {
             var start = DateTime.UtcNow;
             void RunQueue() => Looper.MainLooper.RunUntilIdle(200,
-                () => TaskActive() && !Android.App.Dialog.Open.Any(d => !(d is ProgressDialog)) && DateTime.UtcNow - start < TimeSpan.FromMinutes(1),
+                () => TaskActive() && !Android.App.Dialog.Open.Any(d => !(d is ProgressDialog)) && !ProgressStill() && DateTime.UtcNow - start < TimeSpan.FromMinutes(1),
                 e => Crash(e, "the UI thread"));
             var alarms = (AlarmManager)SystemServices.Get(Context.AlarmService, Application.Context);
             do RunQueue();

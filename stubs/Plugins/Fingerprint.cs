@@ -1,6 +1,7 @@
 // Stand-in for the Xamarin fingerprint plugin (Plugin.Fingerprint.CrossFingerprint): this device has
-// no fingerprint enrolled, so it is unavailable and never authenticates, unless a test enrols one
-// (Enrolled) and says whether the next touch matches (Matches).
+// no fingerprint enrolled, so it is unavailable, until the host runner ("finger enroll") or a test
+// enrols one (Enrolled). An authentication waits for a finger on the sensor (Touch, the runner's
+// "finger touch match|other"), which succeeds when the finger matches (Matches).
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -50,6 +51,26 @@ namespace Plugin.Fingerprint
         /// <summary>The next touch matches the enrolled fingerprint (no at start).</summary>
         public static bool Matches { get; set; }
 
+        // The authentication waiting for a finger, if any.
+        private static TaskCompletionSource<FingerprintAuthenticationResult> waiting;
+
+        /// <summary>
+        /// A finger on the sensor: a matching one ends the waiting authentication as authenticated;
+        /// another is not recognised and the sensor goes on waiting, as Android's does. False when
+        /// nothing waits for a finger.
+        /// </summary>
+        public static bool Touch()
+        {
+            var w = waiting;
+            if (w == null) return false;
+            if (Enrolled && Matches)
+            {
+                waiting = null;
+                w.TrySetResult(new FingerprintAuthenticationResult { Authenticated = true });
+            }
+            return true;
+        }
+
         public static void SetCurrentActivityResolver(Func<Android.App.Activity> resolver) { activityResolver = resolver; }
 
         private sealed class DeviceFingerprint : IFingerprint
@@ -65,7 +86,8 @@ namespace Plugin.Fingerprint
                     throw new ArgumentNullException(nameof(authRequestConfig));
                 if (activityResolver == null || activityResolver() == null)
                     throw new InvalidOperationException("No current activity to show the fingerprint dialog in.");
-                return Task.FromResult(new FingerprintAuthenticationResult { Authenticated = Enrolled && Matches });
+                waiting = new TaskCompletionSource<FingerprintAuthenticationResult>();
+                return waiting.Task;
             }
         }
     }

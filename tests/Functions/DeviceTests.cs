@@ -21,9 +21,9 @@ namespace Tests.ScriptFunctions
         [Fact]
         public void GetLocationWritesTheDevicesPosition()
         {
-            LocationManager.SetDeviceLocation(51.9225, 4.47917, 20);
             var form = f.Form(FunctionsApp.Button("<ONCLICK activate='GetLocation' latitude='Latitude' longitude='Longitude' accuracy='Distance'>" +
                 "<SUCCESS activate='ModifyFields'><FIELD name='%gps' data='fix'/></SUCCESS></ONCLICK>"));
+            f.App.Do("location 51.9225 4.47917 20");                                 // the runner's line
             f.App.Do("tap Go");
             Assert.Equal(new[] { "51.9225", "4.47917", "20", "fix" }, new[] { Field(form, "Latitude"), Field(form, "Longitude"), Field(form, "Distance"), f.Var("%gps") });
         }

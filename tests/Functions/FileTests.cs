@@ -73,6 +73,18 @@ namespace Tests.ScriptFunctions
         }
 
         [Fact]
+        public void SendEmailHandsTheMailToTheMailAppWithItsAttachment()
+        {
+            string screen = f.Go("<ONCLICK activate='SendEmail' to='office@contoso.example:{Assigned To}@contoso.example' subject='Work order {Request ID}' " +
+                "message='{Summary} is done.' attachedfile='workorders-readme.txt'/>");
+            Assert.Contains("TextView \"android.intent.extra.INTENT: Intent { act=android.intent.action.SEND typ=text/plain", screen);   // the other app's screen
+            Assert.Contains("TextView \"  android.intent.extra.EMAIL: office@contoso.example, demo@contoso.example\"", screen);
+            Assert.Contains("TextView \"  android.intent.extra.SUBJECT: Work order WO000001\"", screen);
+            Assert.Contains("TextView \"  android.intent.extra.TEXT: Replace pump seal is done.\"", screen);
+            Assert.Contains("/Lanlavo/workorders-readme.txt (file " + Home("workorders-readme.txt") + ")\"", screen);
+        }
+
+        [Fact]
         public void ImageAddTextStampsTheImage()
         {
             f.Go("<ONCLICK activate='ImageAddText' inputfile='workorders.png' outputfile='stamped.png' outputtype='png' text='{Request ID}' position='Center' bgcolor='#000000'>" +

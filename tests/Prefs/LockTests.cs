@@ -24,6 +24,17 @@ namespace Tests.Prefs
         }
 
         [Fact]
+        public void EnrolledFingerUnlocksAndAnotherDoesNot()
+        {
+            using var walk = new Walk(prepareStore: s => Steps.App(s, "secure=\"true\""));
+            var app = walk.App;
+            app.Do("finger enroll", "tap button_preferences", "tap Network", "tap \"Use Fingerprints\"", "tap Save", "tap \"Work Orders\"", "wait 3000", "wait 700");
+            Assert.Contains("You can also unlock with your fingerprint.", Steps.Until(app, "The network is locked"));
+            Assert.Contains("The network is locked", app.Do("finger touch other", "screen"));
+            Assert.Contains("tabs: [Open]", app.Do("finger touch match", "screen"));
+        }
+
+        [Fact]
         public void ChangeUserClearsTheCredentialsAndLogsIn()
         {
             using var walk = new Walk(prepareStore: s => Steps.App(s, "secure=\"true\""));

@@ -133,4 +133,42 @@ namespace Tests.Scanning
             catch (NullReferenceException) { return null; }
         }
     }
+
+    /// <summary>The RFID reader as the start command reaches it: enabled by the server's preferences, over USB, and a find's progress.</summary>
+    public class RfidRunnerTests
+    {
+        // The sample store with the reader enabled, and a Find button on the list finding a tag.
+        private static void Store(string store)
+        {
+            Tests.Prefs.Steps.Pref(store, "Cynenia", "Enable", "1");
+            string script = System.IO.Path.Combine(store, "scripts", "workorders.xml");
+            System.IO.File.WriteAllText(script, System.IO.File.ReadAllText(script).Replace("<BUTTON label=\"Sync\">",
+                "<BUTTON label=\"Find\"><ONCLICK activate=\"CyneniaFind\" tag=\"3000E2005678\"/></BUTTON><BUTTON label=\"Sync\">"));
+        }
+
+        [Fact]
+        public void ReaderOnUsbReadsTagsAndAPulledCableDisconnectsIt()
+        {
+            using var walk = new Walk(false, Store);
+            var app = walk.App;
+            app.Do("bluetooth off", "usb attach rfid");                          // the paired reader can't be reached, its cable is in
+            Assert.Contains("changed to Connected", Walk.LogIn(app, walk.Server.Address));
+            Assert.Contains("EditText \"CYNENIA Reader - connected via USB\"", app.Do("tap button_preferences", "tap \"Scanner 2\"", "screen"));
+            app.Do("scan rfid 3000E2005678");
+            Assert.Contains("Barcode: 3000E2005678", Tests.Prefs.Steps.Until(app, "Barcode:"));  // the page's scan test
+            Assert.Contains("changed to Disconnected", app.Do("usb detach rfid"));
+        }
+
+        [Fact]
+        public void FindShowsItsProgressAndIsCancelled()
+        {
+            using var walk = new Walk(prepareStore: Store);
+            var app = walk.App;
+            app.Do("tap \"Work Orders\"", "tap Find");                           // answers while the find goes on
+            string screen = app.Screen();
+            Assert.Contains("dialog ProgressDialog \"Finding tag 3000E2005678\"", screen);
+            Assert.Contains("TextView #message \"Rssi = Not found\"", screen);
+            Assert.Contains("The operation was cancelled.", app.Do("tap Cancel", "screen"));
+        }
+    }
 }

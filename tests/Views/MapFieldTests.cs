@@ -1,4 +1,3 @@
-using Android.Locations;
 using Tests.Support;
 using Xunit;
 
@@ -13,11 +12,8 @@ namespace Tests.Views
         {
             using var server = new SampleServer();
             var app = ViewSteps.Visits(server);
-            app.Ui(() =>
-            {
-                Geocoder.Places["Grote Markt 2, Haarlem"] = new Address { Latitude = 52.3813, Longitude = 4.6369 };
-                LocationManager.SetDeviceLocation(52.37, 4.89, 5);
-            });
+            app.Do("place \"Grote Markt 2, Haarlem\" 52.3813 4.6369");             // the runner's lines: a place the geocoder knows, the device's position
+            app.Do("location 52.37 4.89 5");
             var form = ViewSteps.Form(app, "WO000003", "Site");                // no position yet, only an address
             ViewSteps.Until(app, "EditText \"17.2 km\"");
             Assert.Contains("Button \"WO000003\" desc=\"52.3813,4.6369\"", app.Screen());

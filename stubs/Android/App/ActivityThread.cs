@@ -363,14 +363,37 @@ namespace Android.App
             });
         }
 
-        // Another app's activity in front of the app's own (a browser, a mail app, a chooser):
-        // nothing of it is shown; back returns to the app with no result.
+        // Another app's activity in front of the app's own (a browser, a mail app, a chooser): it
+        // shows what the intent hands it, an extra a line (a list of texts joined, a content URI
+        // with the file it names, a wrapped intent with its extras); back returns to the app with
+        // no result.
         internal sealed class OutsideActivity : Activity
         {
             protected override void OnCreate(Bundle savedInstanceState)
             {
                 base.OnCreate(savedInstanceState);
                 Title = "Outside the app: " + Intent;
+                var lines = new Android.Widget.LinearLayout(this) { Orientation = Android.Widget.Orientation.Vertical };
+                Extras(lines, Intent, "");
+                SetContentView(lines);
+            }
+
+            private void Extras(Android.Widget.LinearLayout lines, Intent intent, string indent)
+            {
+                var extras = intent.Extras;
+                if (extras == null) return;
+                foreach (var key in extras.Keys)
+                {
+                    var value = extras.Get(key);
+                    var text = value switch
+                    {
+                        string[] texts => string.Join(", ", texts),
+                        Android.Net.Uri uri when ContentResolver.FileOf(uri) is string file => uri + " (file " + file + ")",
+                        _ => value?.ToString().Replace("\r\n", "\n"),
+                    };
+                    lines.AddView(new Android.Widget.TextView(this) { Text = indent + key + ": " + text });
+                    if (value is Intent inner) Extras(lines, inner, indent + "  ");
+                }
             }
         }
     }

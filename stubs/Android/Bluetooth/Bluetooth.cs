@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.Bluetooth: the adapter's paired devices are device stand-ins
-// (stubs/Devices), and an RFCOMM socket's streams are a serial link to that device.
+// (stubs/Devices), and an RFCOMM socket's streams are a serial link to that device. Bluetooth is on
+// until the host turns it off (SetEnabled): then no device is listed or reached, and links end.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,8 @@ namespace Android.Bluetooth
     {
         private static readonly BluetoothAdapter defaultAdapter = new BluetoothAdapter();
         private readonly List<BluetoothDevice> paired = new List<BluetoothDevice>();
+        private static readonly List<BluetoothSocket> connected = new List<BluetoothSocket>();
+        private static bool enabled = true;
 
         private BluetoothAdapter()
         {
@@ -31,13 +34,52 @@ namespace Android.Bluetooth
             get { return defaultAdapter; }
         }
 
+        /// <summary>
+        /// Turns Bluetooth on or off in the device's settings; off ends the open links
+        /// </summary>
+        public static void SetEnabled(bool on)
+        {
+            BluetoothSocket[] open;
+            lock (connected)
+            {
+                enabled = on;
+                open = on ? new BluetoothSocket[0] : connected.ToArray();
+                if (!on)
+                {
+                    connected.Clear();
+                }
+            }
+            foreach (var socket in open)
+            {
+                socket.Close();
+            }
+        }
+
+        /// <summary>
+        /// Keeps a connected socket, or refuses it while Bluetooth is off
+        /// </summary>
+        internal static bool Connected(BluetoothSocket socket)
+        {
+            lock (connected)
+            {
+                if (enabled)
+                {
+                    connected.Add(socket);
+                }
+                return enabled;
+            }
+        }
+
+        /// <summary>
+        /// The paired devices; none while Bluetooth is off
+        /// </summary>
         public ICollection<BluetoothDevice> BondedDevices
         {
             get
             {
                 lock (paired)
                 {
-                    return paired.ToArray();
+                    return enabled ? paired.ToArray() : new BluetoothDevice[0];
                 }
             }
         }
@@ -93,7 +135,7 @@ namespace Android.Bluetooth
             return Task.Run(() =>
             {
                 Stream input, output;
-                if (!peer.Accept(serviceUuid, out input, out output))
+                if (!BluetoothAdapter.Connected(this) || !peer.Accept(serviceUuid, out input, out output))
                 {
                     throw new IOException("read failed, socket might closed or timeout: service " + serviceUuid + " not found on " + peer.Address);
                 }

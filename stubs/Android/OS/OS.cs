@@ -26,6 +26,10 @@ namespace Android.OS
         public void PutParcelable(string key, IParcelable value) => values[key] = value;
         public Java.Lang.Object GetParcelable(string key) => Value<object>(key, null) as Java.Lang.Object;
 
+        // The keys and the values as put, for the system's own reading (another app's activity).
+        internal ICollection<string> Keys => values.Keys;
+        internal object Get(string key) => Value<object>(key, null);
+
         public override string ToString()
         {
             var parts = new List<string>();

@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.Hardware.Usb: the device's USB host port, with nothing attached
-// unless a device stand-in is plugged in (Attach).
+// unless a device stand-in is plugged in (Attach) and until it is pulled out (Detach); the system
+// broadcasts each (USB_DEVICE_ATTACHED, USB_DEVICE_DETACHED, the device in ExtraDevice).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,8 +21,36 @@ namespace Android.Hardware.Usb
         {
             lock (attached)
             {
+                if (attached.Contains(device))
+                {
+                    return;
+                }
                 attached.Add(device);
             }
+            Broadcast("android.hardware.usb.action.USB_DEVICE_ATTACHED", device);
+        }
+
+        /// <summary>
+        /// Pulls a device out of the USB port: its serial link ends
+        /// </summary>
+        public static void Detach(UsbDevice device)
+        {
+            lock (attached)
+            {
+                if (!attached.Remove(device))
+                {
+                    return;
+                }
+            }
+            device.Unplug();
+            Broadcast("android.hardware.usb.action.USB_DEVICE_DETACHED", device);
+        }
+
+        private static void Broadcast(string action, UsbDevice device)
+        {
+            var intent = new Android.Content.Intent(action);
+            intent.PutExtra(ExtraDevice, device);
+            Android.App.ActivityThread.SendBroadcast(Android.App.Application.Context, intent);
         }
 
         /// <summary>
@@ -50,9 +79,10 @@ namespace Android.Hardware.Usb
         }
     }
 
-    public partial class UsbDevice : Java.Lang.Object
+    public partial class UsbDevice : Java.Lang.Object, Android.OS.IParcelable
     {
         private readonly Func<Tuple<Stream, Stream>> open;
+        private Tuple<Stream, Stream> link;
 
         /// <summary>
         /// A device whose serial link <paramref name="open"/> gives (what it sends, what it
@@ -71,7 +101,19 @@ namespace Android.Hardware.Usb
 
         internal Tuple<Stream, Stream> Open()
         {
-            return open();
+            return link = open();
+        }
+
+        // The cable is pulled: the open link ends, the way to the device first (as FT_Device.Close).
+        internal void Unplug()
+        {
+            var l = link;
+            link = null;
+            if (l != null)
+            {
+                l.Item2.Dispose();
+                l.Item1.Dispose();
+            }
         }
     }
 }
