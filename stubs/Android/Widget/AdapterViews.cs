@@ -105,12 +105,12 @@ namespace Android.Widget
             if (ChoiceMode == ChoiceMode.None) return;
             if (ChoiceMode == ChoiceMode.Single && value) _Checked.Clear();
             _Checked[position] = value;
+            // A checked row shows activated, as the list marks rows that aren't checkable themselves.
             if (!_RowsDirty)
                 for (int i = 0; i < ChildCount; i++) GetChildAt(i).Activated = IsItemChecked(i);
         }
 
-        // A checked row shows activated, as the list marks rows that aren't checkable themselves.
-        public bool IsItemChecked(int position) { return _Checked.TryGetValue(position, out var v) && v; }
+        internal bool IsItemChecked(int position) { return _Checked.TryGetValue(position, out var v) && v; }
 
         public void SmoothScrollToPosition(int position) { }
 
