@@ -179,6 +179,7 @@ namespace Devices
         private static Android.Content.Context mContext;
         private static bool mACKEnable;
         private static int ProtocolResult;
+        private static char[] hexArray = "0123456789ABCDEF".ToCharArray();
 
         public static void SendCommandInit(GalteTecChatService service, Handler handler)
         {

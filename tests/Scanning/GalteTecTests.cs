@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using Com.GalteTec.PMSyncService;
 using Tests.Support;
@@ -48,6 +49,13 @@ namespace Tests.Scanning
             app.Ui(() => SendCommand.NotiASCII(Encoding.ASCII.GetBytes("WO42\r\n")));
             Assert.Contains("Barcode: WO42", app.Screen());
             app.Do("tap OK");
+            Assert.Equal("0123456789ABCDEF", new string(Command.Digits.ToArray()));
+        }
+
+        // A subclass of the binding, as its protected static field is meant for.
+        private class Command : SendCommand
+        {
+            public static System.Collections.Generic.IList<char> Digits => HexArray;
         }
     }
 }

@@ -22,10 +22,10 @@ namespace Tests.Support
             return app;
         }
 
-        /// <summary>A work order opened in the Visits form (behind the licence check) on one of its pages, laid out.</summary>
-        public static Recview.RScript Form(RecordsApp app, string key, string page, XmlLib.XmlNode recview = null)
+        /// <summary>A work order opened in the Visits form, or a tab's (behind the licence check), on one of its pages, laid out.</summary>
+        public static Recview.RScript Form(RecordsApp app, string key, string page, XmlLib.XmlNode recview = null, string tab = "Visits")
         {
-            var form = Forms.Open(app, "Visits", key, recview);
+            var form = Forms.Open(app, tab, key, recview);
             app.Do("tap " + page);
             app.Layout();
             return form;

@@ -5,17 +5,17 @@ using Xunit;
 
 namespace Tests.Views
 {
-    /// <summary>The signature field of the Visits form.</summary>
+    /// <summary>The signature field of the Work Orders and Visits forms.</summary>
     [Collection(InProcessApp.Name)]
     public class SignatureTests
     {
-        /// <summary>Strokes drawn on the pad (the runner's draw line) are kept, cleared, saved, synced and drawn again.</summary>
+        /// <summary>Strokes drawn on the pad below the Work Orders form's photo (the runner's draw line) are kept, cleared, saved, synced and drawn again.</summary>
         [Fact]
         public void StrokesAreSavedClearedSyncedAndRedrawn()
         {
             using var server = new SampleServer();
-            var app = ViewSteps.Visits(server);
-            var form = ViewSteps.Form(app, "WO000001", "Files");
+            var app = RecordsApp.Open(server);
+            var form = ViewSteps.Form(app, "WO000001", "Photo", tab: "Open");
             app.Do("draw SignatureCtrl 20,20 40,30 60,20");
             Assert.Matches(@"^SIG1;\d+;20,20 40,30 60,20$", ViewSteps.Field(app, form, "Signature"));
             app.Do("tap Clear");
@@ -27,7 +27,7 @@ namespace Tests.Views
             app.Do("tap Save");                                         // saved and closed, then synced
             app.Do("tap Update");
             Assert.Equal(signature, server.Server.Store.GetForm("WorkOrder").Records["WO000001"].Get(14));
-            ViewSteps.Form(app, "WO000001", "Files");                   // opened again, it is drawn from the record
+            ViewSteps.Form(app, "WO000001", "Photo", tab: "Open");      // opened again, it is drawn from the record
             using var ink = app.Ui(() => ViewSteps.Draw(ViewSteps.Find<SignatureField.SignatureCtrl>(app).Single()));
             Assert.True(ViewSteps.Ink(ink).Width() > 100);
         }

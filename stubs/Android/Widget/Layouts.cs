@@ -186,7 +186,9 @@ namespace Android.Widget
             return p as LayoutParams ?? new LayoutParams(p);
         }
 
-        // Children one after the other along the orientation; the room left goes to the weighted ones.
+        // Children one after the other along the orientation, each in the room the ones before it
+        // left until a weighted one comes, the rest in the whole room; then what the layout's size
+        // leaves over (more or less than nothing) is shared among the weighted ones.
         protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
         {
             bool vertical = _Orientation == Orientation.Vertical;
@@ -194,9 +196,11 @@ namespace Android.Widget
             int crossSpec = vertical ? widthMeasureSpec : heightMeasureSpec;
             int mainPad = vertical ? PaddingTop + PaddingBottom : PaddingLeft + PaddingRight;
             int crossPad = vertical ? PaddingLeft + PaddingRight : PaddingTop + PaddingBottom;
+            var mainMode = View.MeasureSpec.GetMode(mainSpec);
 
-            int used = 0, cross = 0;
+            int used = 0, cross = 0, excessUsed = 0;
             float totalWeight = 0;
+            bool skipped = false;
             for (int i = 0; i < ChildCount; i++)
             {
                 var c = GetChildAt(i);
@@ -206,39 +210,51 @@ namespace Android.Widget
                 int crossMargins = vertical ? LayoutHelper.MarginsH(lp) : LayoutHelper.MarginsV(lp);
                 int mainWish = vertical ? lp.Height : lp.Width;
                 int crossWish = vertical ? lp.Width : lp.Height;
+                bool excessOnly = mainWish == 0 && lp.Weight > 0;
                 totalWeight += lp.Weight;
-                int ms = GetChildMeasureSpec(View.MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified), 0, mainWish);
-                if (mainWish == ViewGroup.LayoutParams.MatchParent || View.MeasureSpec.GetMode(mainSpec) != MeasureSpecMode.Unspecified && mainWish < 0)
-                    ms = GetChildMeasureSpec(mainSpec, mainPad + mainMargins + used, mainWish);
+                if (excessOnly && mainMode == MeasureSpecMode.Exactly)
+                {
+                    used += mainMargins;                                // measured when the room is shared
+                    skipped = true;
+                    continue;
+                }
+                int ms = GetChildMeasureSpec(mainSpec, mainPad + mainMargins + (totalWeight == 0 ? used : 0), excessOnly ? ViewGroup.LayoutParams.WrapContent : mainWish);
                 int cs = GetChildMeasureSpec(crossSpec, crossPad + crossMargins, crossWish);
                 if (vertical) c.Measure(cs, ms); else c.Measure(ms, cs);
-                used += (vertical ? c.MeasuredHeight : c.MeasuredWidth) + mainMargins;
+                int measured = vertical ? c.MeasuredHeight : c.MeasuredWidth;
+                if (excessOnly) excessUsed += measured;
+                used += measured + mainMargins;
                 cross = Math.Max(cross, (vertical ? c.MeasuredWidth : c.MeasuredHeight) + crossMargins);
             }
 
-            var mainMode = View.MeasureSpec.GetMode(mainSpec);
-            int mainSize = LayoutHelper.Resolve(used + mainPad, mainSpec);
-            if (totalWeight > 0 && mainMode != MeasureSpecMode.Unspecified)
+            int mainSize = LayoutHelper.Resolve(Math.Max(used + mainPad, vertical ? SuggestedMinimumHeight : 0), mainSpec);
+            int extra = mainSize - mainPad - used + excessUsed;
+            if (skipped || extra != 0 && totalWeight > 0)
             {
-                int extra = View.MeasureSpec.GetSize(mainSpec) - mainPad - used;
-                float weightSum = WeightSum > 0 ? WeightSum : totalWeight;
-                for (int i = 0; i < ChildCount && extra != 0; i++)
+                float weightLeft = WeightSum > 0 ? WeightSum : totalWeight;
+                cross = 0;
+                for (int i = 0; i < ChildCount; i++)
                 {
                     var c = GetChildAt(i);
-                    var lp = c.LayoutParameters as LayoutParams;
-                    if (c.Visibility == ViewStates.Gone || lp == null || lp.Weight <= 0) continue;
-                    int share = (int)(extra * lp.Weight / weightSum);
-                    int size = Math.Max(0, (vertical ? c.MeasuredHeight : c.MeasuredWidth) + share);
+                    if (c.Visibility == ViewStates.Gone) continue;
+                    var lp = c.LayoutParameters as LayoutParams ?? new LayoutParams(c.LayoutParameters);
                     int crossMargins = vertical ? LayoutHelper.MarginsH(lp) : LayoutHelper.MarginsV(lp);
-                    int cs = GetChildMeasureSpec(crossSpec, crossPad + crossMargins, vertical ? lp.Width : lp.Height);
-                    int ms = View.MeasureSpec.MakeMeasureSpec(size, MeasureSpecMode.Exactly);
-                    if (vertical) c.Measure(cs, ms); else c.Measure(ms, cs);
+                    if (lp.Weight > 0)
+                    {
+                        int share = (int)(lp.Weight * extra / weightLeft);
+                        extra -= share;
+                        weightLeft -= lp.Weight;
+                        int size = Math.Max(0, ((vertical ? lp.Height : lp.Width) == 0 ? 0 : vertical ? c.MeasuredHeight : c.MeasuredWidth) + share);
+                        int cs = GetChildMeasureSpec(crossSpec, crossPad + crossMargins, vertical ? lp.Width : lp.Height);
+                        int ms = View.MeasureSpec.MakeMeasureSpec(size, MeasureSpecMode.Exactly);
+                        if (vertical) c.Measure(cs, ms); else c.Measure(ms, cs);
+                    }
+                    cross = Math.Max(cross, (vertical ? c.MeasuredWidth : c.MeasuredHeight) + crossMargins);
                 }
-                mainSize = View.MeasureSpec.GetSize(mainSpec);
             }
 
             int crossSize = LayoutHelper.Resolve(cross + crossPad, crossSpec);
-            if (vertical) SetMeasuredDimension(crossSize, Math.Max(mainSize, SuggestedMinimumHeight));
+            if (vertical) SetMeasuredDimension(crossSize, mainSize);
             else SetMeasuredDimension(mainSize, LayoutHelper.Resolve(Math.Max(cross + crossPad, SuggestedMinimumHeight), crossSpec));
         }
 
