@@ -114,7 +114,7 @@ namespace Tests.Records
         [Fact]
         public void ATextCutToItsSizeMarksTheRecordWithTheWarning()
         {
-            // The form's text box keeps to the field's size; a value set by a script need not.
+            // An open form's text box keeps to the field's size; a value set on the record with no form open need not.
             using var server = new SampleServer();
             var app = RecordsApp.Open(server);
             string summary = string.Concat(Enumerable.Repeat("0123456789", 12));     // Summary's size is 100
