@@ -137,10 +137,11 @@ namespace Host
 
         // The Nth visible view (from 1, in screen order) that the text names, else the Nth whose
         // type it names as `screen` lists it.
-        private static View Find(string text, int nth)
+        private static View Find(string text, int nth, IEnumerable<View> views = null)
         {
-            var named = Screen.Visible().Where(v => Screen.Names(v, text)).ToList();
-            if (named.Count == 0) named = Screen.Visible().Where(v => string.Equals(v.GetType().Name, text, StringComparison.OrdinalIgnoreCase)).ToList();
+            views ??= Screen.Visible();
+            var named = views.Where(v => Screen.Names(v, text)).ToList();
+            if (named.Count == 0) named = views.Where(v => string.Equals(v.GetType().Name, text, StringComparison.OrdinalIgnoreCase)).ToList();
             return named.Skip(nth - 1).FirstOrDefault();
         }
 
@@ -187,6 +188,9 @@ namespace Host
                 }
             }
             var view = Find(text, nth);
+            var front = PopupWindow.Open.LastOrDefault(p => p.IsShowing);
+            if (view == null && front != null && front.Focusable && (view = Find(text, nth, Screen.Behind())) != null)
+                return Outside(front, view, at);
             if (view == null) return "error: nothing on the screen is \"" + target + "\"";
             if (at != null) return Touch(view, new List<(float, float)> { at.Value, at.Value });
             // A label names the switch after it, as `type` finds a field by the label before it.
@@ -223,6 +227,31 @@ namespace Host
                 else window.DispatchTouchEvent(e);
             }
             return "ok: touched " + size;
+        }
+
+        // A focusable popup takes every touch while it shows: a tap on a view behind it reaches the
+        // popup, in its coordinates, at the point (else the middle of the part of the view it leaves
+        // uncovered).
+        private static string Outside(PopupWindow popup, View view, (float X, float Y)? at)
+        {
+            var on = new int[2];
+            view.GetLocationOnScreen(on);
+            var content = popup.ContentView;
+            float left = on[0], top = on[1], right = left + view.Width, bottom = top + view.Height;
+            if (at == null)
+            {
+                if (right > popup.X + content.Width) left = Math.Max(left, popup.X + content.Width);
+                else if (left < popup.X) right = Math.Min(right, popup.X);
+                else if (bottom > popup.Y + content.Height) top = Math.Max(top, popup.Y + content.Height);
+                else if (top < popup.Y) bottom = Math.Min(bottom, popup.Y);
+                else return "error: the popup covers " + view.GetType().Name;
+            }
+            var x = (at == null ? (left + right) / 2 : left + at.Value.X) - popup.X;
+            var y = (at == null ? (top + bottom) / 2 : top + at.Value.Y) - popup.Y;
+            var t = Android.OS.SystemClock.UptimeMillis();
+            popup.DispatchTouchEvent(MotionEvent.Obtain(t, t, MotionEventActions.Down, x, y, 0));
+            popup.DispatchTouchEvent(MotionEvent.Obtain(t, t + 80, MotionEventActions.Up, x, y, 0));
+            return "ok: touched the popup at " + x + "," + y;
         }
 
         // draw TARGET [#N] X,Y X,Y ...: a stroke through the points on the view.

@@ -1,6 +1,6 @@
 // What the host shows of the screen: the activity in front, its action bar (title, tabs, menu),
-// an open dialog or popup, toasts, and the visible view tree; and finding a view by its text,
-// id name, content description or image resource name.
+// an open dialog or popup, toasts, and the visible view tree; and finding a view by its text (an
+// empty field by its hint), id name, content description or image resource name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -151,6 +151,13 @@ namespace Host
                 foreach (var v in Walk(r)) yield return v;
         }
 
+        // The visible views of the window behind the popups (the front dialog, else the activity's).
+        public static IEnumerable<View> Behind()
+        {
+            var window = Dialog.Front?.Window.DecorView ?? ActivityThread.Top?.Window.DecorView;
+            return window == null ? Enumerable.Empty<View>() : Walk(window);
+        }
+
         private static IEnumerable<View> Walk(View v)
         {
             if (v.Visibility != ViewStates.Visible) yield break;
@@ -162,6 +169,7 @@ namespace Host
         public static bool Names(View v, string text) =>
             string.Equals(Text(v), text, StringComparison.OrdinalIgnoreCase)
             || string.Equals(IdName(v), text, StringComparison.OrdinalIgnoreCase)
+            || (string.IsNullOrEmpty(Text(v)) && string.Equals(Hint(v), text, StringComparison.OrdinalIgnoreCase))
             || string.Equals(v.ContentDescription, text, StringComparison.OrdinalIgnoreCase)
             || (v is ImageView iv && string.Equals(iv.ImageName, text, StringComparison.OrdinalIgnoreCase));
     }

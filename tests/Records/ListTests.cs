@@ -1,4 +1,5 @@
 using System.Linq;
+using Android.Widget;
 using Tests.Support;
 using Xunit;
 
@@ -51,6 +52,29 @@ namespace Tests.Records
             Assert.Equal("ok", app.Do("scan emdk WO000002"));
             Assert.Equal("WO000002", Selected(app));
             RecordsApp.Instance.Ui(() => Common.Preferences.Set("EMDK", "Enable", false));
+        }
+
+        [Fact]
+        public void BackAndATapOutsideCloseTheSidebarAndTheCameraPopup()
+        {
+            using var server = new SampleServer();
+            RecordsApp.Instance.Ui(() => Common.Preferences.Set("Camera", "Mode", "Always Available"));
+            var app = RecordsApp.Open(server);
+            app.Lines("swipe right", "back");
+            string screen = app.Screen();
+            Assert.Contains("activity Listview.Activity", screen);
+            Assert.DoesNotContain("popup", screen);
+            app.Lines("swipe right", "tap \"Scan work order\"");
+            Assert.DoesNotContain("popup", app.Screen());
+
+            app.Lines("tap target", "back");
+            Assert.Empty(app.Ui(() => PopupWindow.Open.ToArray()));
+            Assert.Contains("activity Listview.Activity", app.Screen());
+            app.Do("tap target");                                                       // ScannerClosed was reported: a new one opens, and the camera was freed
+            Assert.True(app.Ui(() => PopupWindow.Open.OfType<UI.ScannerPopup>().Single().HasCamera));
+            app.Do("tap Sync");
+            Assert.Empty(app.Ui(() => PopupWindow.Open.ToArray()));
+            RecordsApp.Instance.Ui(() => Common.Preferences.Set("Camera", "Mode", "App Controlled"));
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace Lanlavo.Scanning
     /// <summary>
     /// The camera popup's preview: opens the back camera, decodes the frames it streams into the
     /// preview texture with ZXing in the formats the popup allows, and reports the first barcode
-    /// found once, then releases the camera.
+    /// found once, then releases the camera (as it does when the popup closes).
     /// </summary>
     public class ScannerPreviewView : View
     {
@@ -116,6 +116,13 @@ namespace Lanlavo.Scanning
             if (disposing)
                 ReleaseCamera();
             base.Dispose(disposing);
+        }
+
+        // The popup closed: the camera goes with its window.
+        protected override void OnDetachedFromWindow()
+        {
+            ReleaseCamera();
+            base.OnDetachedFromWindow();
         }
 
         private void ReleaseCamera()

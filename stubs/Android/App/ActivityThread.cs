@@ -280,9 +280,16 @@ namespace Android.App
             Destroy(activity);
         }
 
-        // The back key: to the open dialog, else to the activity in front.
+        // The back key: a focusable popup in front dismisses itself, else to the open dialog, else to
+        // the activity in front.
         public static void Back()
         {
+            var popup = Android.Widget.PopupWindow.Open.LastOrDefault(p => p.IsShowing);
+            if (popup != null && popup.Focusable)
+            {
+                popup.Dismiss();
+                return;
+            }
             var d = Dialog.Front;
             if (d != null)
             {

@@ -359,6 +359,8 @@ namespace Android.Views
             FocusChange?.Invoke(this, new FocusChangeEventArgs(gained));
         }
 
+        // A view taken out of the tree (its window closed, or removed from its parent).
+        protected internal virtual void OnDetachedFromWindow() { }
         protected virtual void OnFocusChanged(bool gainFocus, FocusSearchDirection direction, Rect previouslyFocusedRect) { }
 
         // ---- animation ----

@@ -118,6 +118,15 @@ namespace Android.Views
             if (view.HasFocus) view.ClearFocus();
             view.Parent = null;
             RequestLayout();
+            Detached(view);
+        }
+
+        // The view and the views under it are told they left the window.
+        private static void Detached(View view)
+        {
+            if (view is ViewGroup g)
+                foreach (var c in g._Children) Detached(c);
+            view.OnDetachedFromWindow();
         }
 
         public void SetClipChildren(bool clipChildren) { }

@@ -111,11 +111,18 @@ namespace Android.Widget
             return View.MeasureSpec.MakeMeasureSpec(screen, MeasureSpecMode.AtMost);
         }
 
-        // A touch on the popup (coordinates of its content): the interceptor sees it first.
+        // A touch on the popup (coordinates of its content): the interceptor sees it first; a finger
+        // put down outside the popup dismisses it.
         public bool DispatchTouchEvent(MotionEvent e)
         {
             if (!IsShowing || !Touchable) return false;
             if (_TouchInterceptor != null && _TouchInterceptor.OnTouch(_ContentView, e)) return true;
+            var decor = _Window.DecorView;
+            if (e.Action == MotionEventActions.Down && (e.GetX() < 0 || e.GetY() < 0 || e.GetX() >= decor.Width || e.GetY() >= decor.Height))
+            {
+                Dismiss();
+                return true;
+            }
             return _ContentView.DispatchTouchEvent(e);
         }
 
