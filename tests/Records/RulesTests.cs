@@ -133,6 +133,10 @@ namespace Tests.Records
             Conn conn = Orders.Conn;
             Assert.Equal("WO000001 - Replace pump seal, High, 01/20/2025 17:00", rec.InsertValues("{Request ID} - {Summary}, {Priority}, {Due Date}"));
             Assert.Equal("2 1737392400", rec.InsertValues("{Priority} {Due Date}", false));
+            // A brace after a backslash is plain text.
+            var escaped = System.Threading.Tasks.Task.Run(() => rec.InsertValues("\\{Priority} {Priority}"));
+            Assert.True(escaped.Wait(10000));
+            Assert.Equal("{Priority} High", escaped.Result);
             Assert.Equal("demo DEMO 3", rules.App.Ui(() => conn.ConvertSpecial(null, "$USER$ $UPPER:demo$ $ADD:1,2$")));
             Assert.Equal("$USER$", conn.ConvertSpecial(null, "$USER$", true));
             Assert.Equal("demo $PREF:Network,password$", conn.ConvertSpecial(null, "$PREF:Network,username$ $PREF:Network,password$"));

@@ -835,7 +835,7 @@ namespace Cache {
 			foreach (Field f in copy_fields) {
 				Set(f, source.Get(f, false));
 				if (f.IsAttachment && source.HasAttachment(f)) {
-					SetAttachment(f, null, source.Attachment(f));
+					SetAttachment(f, source.Str(f), source.Attachment(f));
 				}
 				if (f.IsDiary) {
 					// Diary text is copied without change tracking.
@@ -1799,6 +1799,7 @@ namespace Cache {
 				if (pos > 0 && input[pos - 1] == '\\') {
 					ret.Add(input.Substring(index, pos - index - 1) + "{");
 					index = pos + 1;
+					pos = index;
 				} else {
 					char[] braces = {'{', '}'};
 					int brace_count = 1;
