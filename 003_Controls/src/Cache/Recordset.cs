@@ -669,7 +669,7 @@ namespace Cache
                     {
                         Record rec = GetRecord(badkey, Table.HeaderMap);
 
-                        if (rec.Status == Record.StatusEnum.SUCCESS || rec.Status == Record.StatusEnum.WARNING)
+                        if (rec != null && (rec.Status == Record.StatusEnum.SUCCESS || rec.Status == Record.StatusEnum.WARNING))
                         {
                             Records.Remove(badkey);
 
@@ -1235,9 +1235,12 @@ namespace Cache
 
             Load(null);
 
-            foreach (KeyValuePair<string, Record> kvp in Records.ToArray())
-                if (kvp.Value.IsActive)
-                    matches.Add(kvp.Value);
+            foreach (string key in Records.Keys.ToArray())
+            {
+                Record rec = GetRecord(key, Table.HeaderMap);
+                if (rec != null && rec.IsActive)
+                    matches.Add(rec);
+            }
 
             return matches;
         }
