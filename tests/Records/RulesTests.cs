@@ -55,6 +55,10 @@ namespace Tests.Records
             args.Clear();
             Clause("<AND><FIELD name='Request ID' test='starts' data='{Request ID}'/></AND>").BuildWhereClause(rules.Order("WO000001"), ref args);
             Assert.Equal(new object[] { "WO000001%" }, args);
+            // A one-of list on a number field binds each number.
+            args.Clear();
+            Assert.Equal("F4 in (?,?)", Clause("<AND><FIELD name='Priority' test='one of' data='1,2'/></AND>").BuildWhereClause(null, ref args));
+            Assert.Equal(new object[] { "1", "2" }, args);
         }
 
         [Fact]

@@ -177,7 +177,7 @@ namespace Cache
         public override void AddXml(XmlLib.XmlNode xml)
         {
             XmlLib.XmlNode child = xml.AddChild("FIELD");
-            child.Set("name", Field.Name);
+            child.Set("name", Field != null ? Field.Name : null);
             child.Set("source", SourceValue);
             child.Set("test", TestType(Test));
             child.Set("data", TestValue);
@@ -357,7 +357,7 @@ namespace Cache
                     FieldMap map2 = ((TestClause)element).GetFieldMap();
                     if (map == null)
                         map = map2;
-                    else
+                    else if (map2 != null)
                         foreach (Field f in map2)
                         {
                             if (f.FieldMap.Table != map.Table)
@@ -391,7 +391,7 @@ namespace Cache
                         val = rec.Table.Conn.ConvertSpecial(tf.Field, val);
                     }
 
-                    if (tf.Field != null)
+                    if (tf.Field != null && tf.Test != TestEnum.OneOf && tf.Test != TestEnum.NotOneOf && !(string.IsNullOrEmpty(val) && BlankMatch))
                         if (tf.Field.Datatype != Field.DatatypeEnum.DATATYPE_STRING)
                             val = tf.Field.Convert(val, true).ToString();
 
