@@ -52,9 +52,12 @@ namespace Common
         /// </summary>
         public void Close()
         {
-            Closed = true;
-            is_not_empty.Set();    // release waiters on empty
-            is_not_full.Set();     // release waiters on full
+            lock (queue) //sync
+            {
+                Closed = true;
+                is_not_empty.Set();    // release waiters on empty
+                is_not_full.Set();     // release waiters on full
+            }
         }
 
         public void Add(T obj)
@@ -75,22 +78,27 @@ namespace Common
 
         public T Get()
         {
-            is_not_empty.WaitOne(); // Wait for data
             T item = default(T);
-
-            lock (queue) //sync
+            bool done = false;
+            while (!done)
             {
-                if (queue.Count > 0) 
-                    item = queue.Dequeue(); // remove object from front.
+                is_not_empty.WaitOne(); // Wait for data
 
-                // The event stays set after Close so that consumers never block again.
-                if (!Closed && queue.Count == 0) 
-                    is_not_empty.Reset(); // if no data, don't let consumers read.
+                lock (queue) //sync
+                {
+                    done = queue.Count > 0 || Closed;
+                    if (queue.Count > 0) 
+                        item = queue.Dequeue(); // remove object from front.
 
-                // Hysteresis: with Limit 10, producers resume only once the count drops below 5,
-                // not at 9.
-                if (queue.Count < Limit / 2) 
-                    is_not_full.Set();   // not full enough for producer to wait.
+                    // The event stays set after Close so that consumers never block again.
+                    if (!Closed && queue.Count == 0) 
+                        is_not_empty.Reset(); // if no data, don't let consumers read.
+
+                    // Hysteresis: with Limit 10, producers resume only once the count drops below 5,
+                    // not at 9.
+                    if (queue.Count < Limit / 2 || queue.Count == 0) 
+                        is_not_full.Set();   // not full enough for producer to wait.
+                }
             }
 
             return item;
