@@ -307,6 +307,7 @@ namespace Common
         public OptionList(OptionList other)
         { 
 			foreach (OptionValue item in other.Items) this.Add(item); 
+			this.RawItems = new List<OptionValue>(other.RawItems);
 		}
 
         public void Clear() { this.Items.Clear(); this.RawItems.Clear(); this.DisplayMap.Clear(); this.ValueMap.Clear(); }
@@ -345,8 +346,8 @@ namespace Common
         { 
             this.Items.Remove(option);
             this.RawItems.Remove(option);
-            this.DisplayMap.Remove(option.Display);
-            this.ValueMap.Remove(option.Value);
+            if (this.DisplayMap.ContainsKey(option.Display) && this.DisplayMap[option.Display] == option) this.DisplayMap.Remove(option.Display);
+            if (this.ValueMap.ContainsKey(option.Value) && this.ValueMap[option.Value] == option) this.ValueMap.Remove(option.Value);
         }
         public int IndexOf(OptionValue option) { return Items.IndexOf(option); }
         /// <summary>
