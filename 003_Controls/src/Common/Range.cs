@@ -73,6 +73,7 @@ namespace Common
 		public IEnumerator<int> GetEnumerator()
 		{
 			// make an educated guess about the step
+			var step = this.step;
 			if (step == 0)
 				step = start <= stop ? 1 : -1;
 			
