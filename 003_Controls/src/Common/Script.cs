@@ -348,12 +348,12 @@ namespace Common
 							// table's first known recordset, and only when the table has at least
 							// one.
 							if ((allset != null) && (allset.Length > 0) && (beforeList.Count > 0))
-								beforeFunctions.Add(allset.First(), beforeList);
+								beforeFunctions[allset.First()] = beforeList;
 
 							// checking the <AFTER> function
 							FunctionList afterList = new FunctionList(node, Tags.ElemAfter);
 							if ((allset != null) && (allset.Length > 0) && (afterList.Count > 0))
-								afterFunctions.Add(allset.First(), afterList);
+								afterFunctions[allset.First()] = afterList;
 						}
 					}
 					else if (node.Name.Equals(Tags.ElemRecordset))
@@ -374,12 +374,12 @@ namespace Common
 								// checking the <BEFORE> function
 								FunctionList list = new FunctionList(node, Tags.ElemBefore);
 								if (list.Count > 0)
-									beforeFunctions.Add(set, list);
+									beforeFunctions[set] = list;
 
 								// checking the <AFTER> function
 								list = new FunctionList(node, Tags.ElemAfter);
 								if (list.Count > 0)
-									afterFunctions.Add(set, list);
+									afterFunctions[set] = list;
 							}
 						}
 					}
@@ -403,7 +403,7 @@ namespace Common
 								String form = node.Str(Tags.AttrForm);
 								if (!String.IsNullOrEmpty(form))
 								{
-									foreach (var set in db.GetTable(form).KnownRecordsets)
+									foreach (var set in db.GetTable(form).KnownRecordsets ?? new Cache.Recordset[0])
 									{
 										if (!recordsets.Contains(set))
 											recordsets.Add(set);
