@@ -227,12 +227,16 @@ namespace Common
 
             if (IsUIThread)
             {
-                if (IsActive)
+                TaskInstance t;
+                lock (this)
                 {
-                    throw (new InvalidOperationException(Res.DlgBackgroundTaskRunning, new Exception(Res.DlgBackgroundTaskRunningMsg)));
+                    if (IsActive || IsFinishing)
+                    {
+                        throw (new InvalidOperationException(Res.DlgBackgroundTaskRunning, new Exception(Res.DlgBackgroundTaskRunningMsg)));
+                    }
+                    t = new TaskInstance(this, reporter, true, function, null);
+                    active = t;
                 }
-                TaskInstance t = new TaskInstance(this, reporter, true, function, null);
-                active = t;
                 try
                 {
                     t.Start();
