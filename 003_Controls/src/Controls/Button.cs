@@ -269,6 +269,12 @@ namespace Controls
 
                 // Abide by the constraint of the image (the image can't be larger than the image itself.
                 obj = FitRect(obj, new System.Drawing.Rectangle(0, 0, _Parent._Image.IntrinsicWidth, _Parent._Image.IntrinsicHeight));
+                // FitRect also scales up, so a result larger than the image is brought back to the
+                // image's own size, centered.
+                if (obj.Width > _Parent._Image.IntrinsicWidth || obj.Height > _Parent._Image.IntrinsicHeight)
+                {
+                    obj = new System.Drawing.Rectangle(obj.X + (obj.Width - _Parent._Image.IntrinsicWidth) / 2, obj.Y + (obj.Height - _Parent._Image.IntrinsicHeight) / 2, _Parent._Image.IntrinsicWidth, _Parent._Image.IntrinsicHeight);
+                }
 
                 _Parent._ImageButton.Layout(obj.Left, obj.Top, obj.Right, obj.Bottom);
             }
