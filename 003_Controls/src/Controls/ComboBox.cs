@@ -172,7 +172,7 @@ namespace Controls
                 }
             }
 
-            public bool IsEnabled { get; set; }
+            public bool IsEnabled { get { return Enabled; } set { Enabled = value; } }
 
             public DropdownCtrl(Context context, ComboBox parent, bool auto_correct) : base(context)
             {
