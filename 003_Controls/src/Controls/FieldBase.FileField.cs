@@ -1147,12 +1147,12 @@ namespace Controls
             }
             public bool OnSingleTapUp(MotionEvent e)
             {
-                // Returning false keeps the tap from also opening the file while it is still being
-                // loaded.
+                // Returning true consumes the tap, so the touch handler does not start a second
+                // load while the file is still being loaded.
                 if (_Parent.NeedsServerLoad)
                 {
                     _Parent.ServerLoad();
-                    return false;
+                    return true;
                 }
                 else
                 {
@@ -1839,7 +1839,7 @@ namespace Controls
                     if (_CameraID != -1)
                     {
                         // The camera is opened only when at least one camera exists.
-                        _Camera = Android.Hardware.Camera.Open();
+                        _Camera = Android.Hardware.Camera.Open(_CameraID);
                         if (_Camera != null)
                         {
                             _Camera.SetPreviewTexture(_Preview!.SurfaceTexture);

@@ -111,6 +111,12 @@ namespace Android.Hardware
             cameraInfo.Orientation = 0;
         }
 
+        public static Camera Open(int cameraId)
+        {
+            if (cameraId != 0) throw new Java.Lang.RuntimeException("Unknown camera ID");
+            return Open();
+        }
+
         /// <summary>Opens the back camera; it can be open once at a time.</summary>
         public static Camera Open()
         {
