@@ -113,7 +113,7 @@ namespace Controls
       get
       {
         // Max throws if no control has been added yet.
-        int height = Views.Max(n => n.MinimumHeight);
+        int height = Views.Count > 0 ? Views.Max(n => n.MinimumHeight) : 0;
         return height;
       }
     }
