@@ -374,7 +374,7 @@ namespace Controls
 				
 				Text = label;
 				SetTextColor(parent.HeaderTextColor);
-				SetTextSize(Android.Util.ComplexUnitType.Sp, parent.HeaderTextFont.Size);
+				SetTextSize(Android.Util.ComplexUnitType.Sp, parent.HeaderTextSize);
 				SetTypeface(parent.HeaderTextFont, parent.HeaderTextFont);
 				Gravity = GravityFlags.Center;
 			}
