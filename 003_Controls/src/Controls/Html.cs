@@ -250,7 +250,7 @@ namespace Controls
 				public override bool ShouldOverrideUrlLoading(WebView view, string url)
 				{
 					// A disabled control blocks all navigation.
-					if (!_Parent._Parent.IsEnabled)
+					if (_Parent._Parent == null || !_Parent._Parent.IsEnabled)
 						return true;
 					
 					// Links outside the loaded address open externally unless NoExternal is set;
@@ -265,9 +265,12 @@ namespace Controls
 	            
 				public override void OnReceivedError(WebView view, ClientError errorCode, string description, string failingUrl)
 				{
+					if (_Parent._Parent == null)
+						return;
 					MessageBox.Show("Failed to open url", failingUrl + "\r\n" + description);
-					// After an error the content is loaded again from the data.
-					_Parent._Parent.Reload();
+					// After an error on another address the content is loaded again from the data.
+					if (failingUrl != _Parent.LoadedUrl)
+						_Parent._Parent.Reload();
 				}
 	        }			
 		}
