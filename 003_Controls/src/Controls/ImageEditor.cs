@@ -884,8 +884,9 @@ namespace Controls
                 Dictionary<string, string> exif = new Dictionary<string, string>();
 
                 // Save image to a temp location so we can extract exif data
-                string path = System.IO.Path.Combine(Constants.TempPath, Filename);
-                File.WriteAllBytes(path, Input);
+                string path = System.IO.Path.Combine(Constants.TempPath, System.IO.Path.GetFileName(Filename));
+                if (Input != null) File.WriteAllBytes(path, Input);
+                else if (FileName != null) File.Copy(FileName, path, true);
                 try
                 {
                     // Read the exif off the image so we can preserve the location, etc
@@ -954,7 +955,7 @@ namespace Controls
                 // Reinject the exif data
                 if (exif.Count > 0)
                 {
-                    path = System.IO.Path.Combine(Constants.TempPath, Filename);
+                    path = System.IO.Path.Combine(Constants.TempPath, System.IO.Path.GetFileName(Filename));
                     try
                     {
                         File.WriteAllBytes(path, Output);
