@@ -34,13 +34,19 @@ namespace Controls
                 {
                     // An index of -1 or one past the last child falls back to the last child; with
                     // no children the layout's own baseline is kept.
+                    View child;
                     if (Index >= 0 && Index < ChildCount)
                     {
-                        baseline = GetChildAt(Index).Baseline;
+                        child = GetChildAt(Index);
                     }
                     else
                     {
-                        baseline = GetChildAt(ChildCount - 1).Baseline;
+                        child = GetChildAt(ChildCount - 1);
+                    }
+                    baseline = child.Baseline;
+                    if (baseline != -1)
+                    {
+                        baseline += child.Top;
                     }
                 }
                 return baseline;
