@@ -345,7 +345,10 @@ namespace Controls
         ResetMap(true);
       }));
       if (getcoordinateflag)
-        Page.Refresh();
+        Post(new Action(() =>
+        {
+          Page.Refresh();
+        }));
     }
 
     public void CenterMap() {
@@ -444,6 +447,10 @@ namespace Controls
         return;
       if (!IsEnabled)
         return;
+      if (!TouchToSet) {
+        MessageBox.Show(Res.DlgPinsCannotBeSetManually);
+        return;
+      }
       if (DrabelioActivity.CurrentActivity.HasPermissionFor(Android.Manifest.Permission.AccessFineLocation)) {
         if (MyLocation != null) {
           Coordinate val = new Coordinate(Trim(MyLocation.Latitude), Trim(MyLocation.Longitude));
@@ -500,8 +507,11 @@ namespace Controls
 
       protected override void Dispose(bool disposing) {
         if (disposing) {
-          if (Map != null)
+          if (Map != null) {
+            if (Map.FragmentManager != null)
+              Map.FragmentManager.BeginTransaction().Remove(Map).CommitAllowingStateLoss();
             Map.Dispose();
+          }
           Map = null;
           GMap = null;
         }

@@ -13,6 +13,8 @@ namespace Android.App
 
         public Activity Activity { get; private set; }
         public View View { get; private set; }
+        // The manager of the activity the fragment is added to; null when it is not added.
+        public FragmentManager FragmentManager => Activity?.FragmentManager;
 
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
@@ -66,7 +68,10 @@ namespace Android.App
         // No caller looks a fragment up by its tag, so the tag is not kept.
         public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) => Add(containerViewId, fragment);
         public FragmentTransaction Show(Fragment fragment) => Op(FragmentCore.OpKind.Show, 0, fragment);
+        public FragmentTransaction Remove(Fragment fragment) => Op(FragmentCore.OpKind.Remove, 0, fragment);
         public FragmentTransaction AddToBackStack(string name) { record.AddToBackStack = true; record.Name = name; return this; }
         public int Commit() { core.Commit(record); return 0; }
+        // No state is saved, so there is no state to lose.
+        public int CommitAllowingStateLoss() => Commit();
     }
 }

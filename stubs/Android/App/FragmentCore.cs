@@ -29,7 +29,7 @@ namespace Android.App
     internal sealed class FragmentCore
     {
         public enum State { Initialized, Created, ViewCreated, Started, Resumed }
-        public enum OpKind { Add, Replace, Show }
+        public enum OpKind { Add, Replace, Show, Remove }
 
         public sealed class Op
         {
@@ -105,6 +105,9 @@ namespace Android.App
                         break;
                     case OpKind.Show:
                         SetHidden(op.Fragment, false);
+                        break;
+                    case OpKind.Remove:
+                        RemoveFragment(op.Fragment, false);
                         break;
                 }
             }
