@@ -181,13 +181,13 @@ namespace Controls
             var view = DrabelioActivity.CurrentActivity.CurrentFocus;
             if (view != null)
             {
-                // With a focused view the keyboard is hidden for its window; without one, a toggle
-                // is the only option available.
+                // With a focused view the keyboard is hidden for its window; without one, it is
+                // hidden for the activity's decor view window.
                 inputManager.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.ImplicitOnly);
             }
             else
             {
-                inputManager.ToggleSoftInput(ShowFlags.Implicit, HideSoftInputFlags.ImplicitOnly);
+                inputManager.HideSoftInputFromWindow(DrabelioActivity.CurrentActivity.Window.DecorView.WindowToken, HideSoftInputFlags.ImplicitOnly);
             }
         }
 
