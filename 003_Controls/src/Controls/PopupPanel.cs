@@ -165,14 +165,13 @@ namespace Controls
 			for ( int s = 0; s < sectcount; s++ )
 				{
 				// Spreads the items evenly over those rows, so 7 items in 2 rows use 4 columns
-				// instead of 5 and 2. A section with 0 items gives 0 rows, and this line then
-				// divides by zero.
-				columns.Add((itemcounts[s] + rows[s] - 1) / rows[s]);
+				// instead of 5 and 2. A section with 0 items gives 0 rows and 0 columns.
+				columns.Add(rows[s] == 0 ? 0 : (itemcounts[s] + rows[s] - 1) / rows[s]);
 				}
 
-			// The widest section sets the width of the whole panel. This throws when there are no
-			// sections.
-			Columns = columns.Max();
+			// The widest section sets the width of the whole panel, and is never less than one
+			// column.
+			Columns = Math.Max(1, columns.DefaultIfEmpty(0).Max());
 
 			// Get desired size
 			Size panel = new Size((EdgeMargin * 2) + (Columns * (item.Width + Margin)) - Margin, (EdgeMargin * 2) + ArrowHeight);
