@@ -92,8 +92,8 @@ namespace Controls
                         // px image at x=-50 in a 200 px view gives left 50, width 200.
                         var left = where.Left < display.Left ? display.Left - where.Left : 0;
                         var top = where.Top < display.Top ? display.Top - where.Top: 0;
-                        var width = (image.Width() - left) > display.Width() ? display.Width() : image.Width() - left;
-                        var height = (image.Height() - top) > display.Height() ? display.Height() : image.Height() - top;
+                        var width = (image.Width() - left) > (display.Right - where.Left - left) ? display.Right - where.Left - left : image.Width() - left;
+                        var height = (image.Height() - top) > (display.Bottom - where.Top - top) ? display.Bottom - where.Top - top : image.Height() - top;
                         if (DisplayBitmap == null || DisplayBitmap.Width != width || DisplayBitmap.Height != height)
                         {
                             if (DisplayDifferent)
