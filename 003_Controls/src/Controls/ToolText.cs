@@ -49,6 +49,7 @@ namespace Controls
                     // skipped.
                     if ((rect.Width() < 1) || (rect.Height() < 1))
                     {
+                        canvas.Restore();
                         return;
                     }
 
