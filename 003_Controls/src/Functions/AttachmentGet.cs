@@ -96,7 +96,7 @@ namespace Functions
                     // The download runs as a background task; the file is only written in the
                     // completion callback and only if the task succeeded, so a failed download
                     // runs no ONCOMPLETE steps.
-                    Recview.Manager.StartProc(t =>
+                    (Recview != null ? Recview.Manager : Listview.Manager).StartProc(t =>
                     {
                         attach_rec.GetAttachmentFromServer(attach_field);
                     }, t =>
