@@ -30,7 +30,7 @@ namespace Functions
 		{
 			if (other_rec == null)
 			{
-                // This fallback is never read again below; the values come from rec.
+                // Fall back to the main record when no other record is given.
                 other_rec = rec;
 			}
 			if (!Listview.Conn.HasTable(Form))
@@ -44,9 +44,9 @@ namespace Functions
 			}
 			Recordset rs = table.GetRecordset(Name);
 			String query = Option;
-			if (rec != null)
+			if (other_rec != null)
 			{
-				query = rec.GetRecord().InsertValues(query, true, false, false);
+				query = other_rec.GetRecord().InsertValues(query, true, false, false);
 			}
 			// Special tokens are converted after the field values are put in.
 			query = Listview.Conn.ConvertSpecial(null, query, false);
