@@ -37,7 +37,7 @@ namespace Functions
                 if (!Listview.Manager.Check())
                     return;
             }
-            else if (Listview == null)
+            else
             {
                 if (!Recview.Manager.Check())
                     return;
