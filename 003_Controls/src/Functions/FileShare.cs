@@ -35,6 +35,7 @@ namespace Functions
                 file = cur_rec.InsertValues(file, false, false, false);
                 // File name values are inserted without the flag used for the title.
                 file = cur_rec.Table.Conn.ConvertSpecial(null, file, false); // convert special characters
+                file = System.IO.Path.GetFileName(file); // keep only the file name part of the result
                 title = cur_rec.InsertValues(title, true, false, false);
                 title = cur_rec.Table.Conn.ConvertSpecial(null, title, false); // convert special characters
             }
