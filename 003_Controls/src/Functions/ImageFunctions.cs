@@ -1,6 +1,7 @@
 using Cache;
 using System;
 using System.Threading.Tasks;
+using System.Globalization;
 using UI;
 using Common;
 using XmlLib;
@@ -194,10 +195,10 @@ namespace Functions
 						throw new Exception("Invalid GPS location value '" + location + "'");
 					}
 
-					// double.Parse uses the current culture, so a comma used as the decimal
-					// separator would break the split above.
-					double latitude = double.Parse(parts[0]);
-					double longitude = double.Parse(parts[1]);
+					// The values are parsed with the invariant culture, so a dot is the decimal
+					// separator whatever the device locale.
+					double latitude = double.Parse(parts[0], CultureInfo.InvariantCulture);
+					double longitude = double.Parse(parts[1], CultureInfo.InvariantCulture);
 
 					SetGPS(rec, image_field, filename, filedata, latitude, longitude);
 				}
@@ -210,8 +211,8 @@ namespace Functions
 						throw new Exception("Invalid GPS location value '" + location + "'");
 					}
 
-					double latitude = double.Parse(parts[0]);
-					double longitude = double.Parse(parts[1]);
+					double latitude = double.Parse(parts[0], CultureInfo.InvariantCulture);
+					double longitude = double.Parse(parts[1], CultureInfo.InvariantCulture);
 
 					SetGPS(rec, image_field, filename, filedata, latitude, longitude);
 				}
