@@ -360,8 +360,8 @@ namespace Functions
 
 						// The conversion goes from PDF points (72 per inch) to pixels at 300 dpi,
 						// so a box of 144 x 36 points becomes 600 x 150 pixels.
-						var width = (int) Math.Ceiling((right - left) * 300 / 72);
-						var height = (int) Math.Ceiling((bottom - top) * 300 / 72);
+						var width = (int) Math.Ceiling(Math.Abs(right - left) * 300 / 72);
+						var height = (int) Math.Ceiling(Math.Abs(bottom - top) * 300 / 72);
 						var img = Image.SigToImage(data, width, height);
 
 						// The image is drawn into the original bounds that were not swapped, so
