@@ -60,15 +60,19 @@ namespace Functions
                     }
 
                     // The reachability check runs on a background task, so THEN or ELSE run after
-                    // Execute has returned and off the calling thread.
+                    // Execute has returned; they run on the UI thread, where an error is shown.
                     new Task(async () =>
                     {
                         // The check waits up to 2000 ms before counting the gateway as
                         // unreachable.
-                        if (await CrossConnectivity.Current.IsRemoteReachable(host, port, 2000))
-                            OnThen.Execute(rset, rec, other_set, other_rec);
-                        else
-                            OnElse.Execute(rset, rec, other_set, other_rec);
+                        bool reachable = await CrossConnectivity.Current.IsRemoteReachable(host, port, 2000);
+                        UI.ViewExtensions.BeginSafeInvoke(UI.DrabelioActivity.CurrentActivity, () =>
+                        {
+                            if (reachable)
+                                OnThen.Execute(rset, rec, other_set, other_rec);
+                            else
+                                OnElse.Execute(rset, rec, other_set, other_rec);
+                        });
                     }).Start();
                 }
                 else
