@@ -27,10 +27,6 @@ namespace Functions
 			{
 				throw new System.Exception("No recview found");
 			}
-			if (Listview == null)
-			{
-				throw new System.Exception("No listview found");
-			}
 			List<RelatedList> flds = Recview.FindObjects<RelatedList>(false);
 			RelatedList found_fld = null;
 			foreach (RelatedList f in flds)
