@@ -459,6 +459,12 @@ namespace Launcher
                 }
 
                 _LocationRequest = null;
+
+                if (locationManager is not null)
+                {
+                    locationManager.RemoveUpdates(this);
+                    locationManager = null;
+                }
             }
         }
 
@@ -536,6 +542,11 @@ namespace Launcher
 
         protected override void OnDestroy()
         {
+            if (locationManager is not null)
+            {
+                locationManager.RemoveUpdates(this);
+                locationManager = null;
+            }
             Instance = null;
             base.OnDestroy();
         }
