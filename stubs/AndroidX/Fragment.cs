@@ -73,8 +73,11 @@ namespace AndroidX.Fragment.App
 
         public FragmentTransaction Add(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Add, containerViewId, fragment);
         public FragmentTransaction Replace(int containerViewId, Fragment fragment) => Op(FragmentCore.OpKind.Replace, containerViewId, fragment);
+        public FragmentTransaction Remove(Fragment fragment) => Op(FragmentCore.OpKind.Remove, 0, fragment);
         public FragmentTransaction AddToBackStack(string name) { Record.AddToBackStack = true; Record.Name = name; return this; }
         public abstract int Commit();
+        // No state is saved, so there is no state to lose.
+        public int CommitAllowingStateLoss() => Commit();
     }
 
     internal sealed class BackStackRecord : FragmentTransaction

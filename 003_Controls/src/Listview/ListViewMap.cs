@@ -160,6 +160,12 @@ namespace Listview
         {
             if (Map != null)
             {
+                if (Map.Map != null)
+                {
+                    AndroidX.Fragment.App.FragmentTransaction trans = DrabelioActivity.CurrentActivity.SupportFragmentManager.BeginTransaction();
+                    trans.Remove(Map.Map);
+                    trans.CommitAllowingStateLoss();
+                }
                 Map.Dispose();
             }
 
@@ -473,7 +479,10 @@ namespace Listview
             if (Map != null && Map.GMap != null)
             {
                 RouteDirections = route;
-                TabParent.UpdateMapRoute(RouteDirections.Distance, RouteDirections.Time, RouteDirections.DirectionText);
+                if (RouteDirections != null)
+                {
+                    TabParent.UpdateMapRoute(RouteDirections.Distance, RouteDirections.Time, RouteDirections.DirectionText);
+                }
 
                 if (RouteDirections != null && RouteDirections.Points != null && RouteDirections.Points.Count > 0)
                 {
