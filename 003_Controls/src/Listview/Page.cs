@@ -99,10 +99,9 @@ namespace Listview
 						{
 							foreach (XmlLib.XmlNode n in d.TestConditions)
 							{
-								// Each test clause overwrites the previous result, so only the
-								// last condition in the list decides whether the action runs.
+								// Every test clause must pass for the action to run.
 								TestClause test = new TestClause(n, this.TabDef.Recordset.Table, null, false, false, true);
-								execute_action = Record.Test(_Parent.Script.Conn, test);
+								execute_action = Record.Test(_Parent.Script.Conn, test) && execute_action;
 							}
 						}
 						switch (d.EventAction)
