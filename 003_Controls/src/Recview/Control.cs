@@ -148,7 +148,7 @@ namespace Recview
             foreach (XmlLib.XmlNode test_node in ped.TestConditions)
             {
               Cache.TestClause test = new Cache.TestClause(test_node, rt);
-              process = rec.Test(test, rec);
+              process = process && rec.Test(test, rec);
             }
           switch (ped.EventAction)
           {
