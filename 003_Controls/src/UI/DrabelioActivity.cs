@@ -192,9 +192,9 @@ namespace UI
 			Nfc = NfcAdapter.GetDefaultAdapter(this);
 			if (Nfc != null) {
 				PendingIntent pending = null;
-				if ((int)Android.OS.Build.VERSION.SdkInt >= 23) // pending intent method canged in API-23
+				if ((int)Android.OS.Build.VERSION.SdkInt >= 31) // pending intent mutability must be explicit from API-31
 				{
-					pending = PendingIntent.GetActivity(this, 0, new Intent(this, GetType()).AddFlags(ActivityFlags.SingleTop), PendingIntentFlags.Immutable);
+					pending = PendingIntent.GetActivity(this, 0, new Intent(this, GetType()).AddFlags(ActivityFlags.SingleTop), PendingIntentFlags.Mutable);
 				} else {
 					pending = PendingIntent.GetActivity(this, 0, new Intent(this, GetType()).AddFlags(ActivityFlags.SingleTop), 0);
 				}
