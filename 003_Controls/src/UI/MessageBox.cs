@@ -348,6 +348,8 @@ namespace UI
                 AssetFileDescriptor afd = Application.Context.Resources.OpenRawResourceFd(res_id);
                 // create the media player and start playing the sound
                 Player = new MediaPlayer();
+                var current = Player;
+                bool released = false;
                 Player.Reset();
                 Player.SetAudioStreamType(Android.Media.Stream.Notification);
                 Player.SetDataSource(afd.FileDescriptor, afd.StartOffset, afd.DeclaredLength);
@@ -358,21 +360,23 @@ namespace UI
                 // playback failure.
                 Player.Completion += (sender, e) =>
                 {
-                    if (Player != null)
+                    if (!released)
                     {
-                        Player.Release();
-                        Player.Dispose();
-                        Player = null;
+                        released = true;
+                        current.Release();
+                        current.Dispose();
+                        if (Player == current) Player = null;
                     }
                     done?.Invoke();
                 };
                 Player.Error += (sender, e) =>
                 {
-                    if (Player != null)
+                    if (!released)
                     {
-                        Player.Release();
-                        Player.Dispose();
-                        Player = null;
+                        released = true;
+                        current.Release();
+                        current.Dispose();
+                        if (Player == current) Player = null;
                     }
                     done?.Invoke();
                 };
