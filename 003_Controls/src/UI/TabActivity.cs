@@ -256,7 +256,7 @@ namespace UI
             if (LocationAvailableTimer == null)
                 LocationAvailableTimer = new System.Threading.Timer(s =>
                     {
-                        CheckLocationAvailibility();
+                        RunOnUiThread(() => CheckLocationAvailibility());
                     }, null, SecurityTimerInterval * 1000, SecurityTimerInterval * 1000);
         }
 
