@@ -309,6 +309,7 @@ namespace UI
             _Content.RemoveAllViews();
             foreach(T page in Pages) page.Dispose();
             Pages.Clear();
+            ActivePage = null;
             _Selection = -1;
         }
 
