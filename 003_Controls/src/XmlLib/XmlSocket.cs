@@ -64,6 +64,7 @@ namespace XmlLib
             try
             {
                 Close(true);
+                socket_cancelled = false;
 
                 // break out host name and port number (syntax: [host:port], or "IPv6:port"
                 string hostname = remote_host;
