@@ -21,6 +21,11 @@ namespace Tests.Rfid
             Add("K:\r\n");
             Assert.Equal("OK:", buffer.ReadLine());
             Assert.Equal(0, buffer.NumberOfLines);
+            // A carriage return that no line feed follows ends no line; one that does, does.
+            Add("ER:\r\r\n");
+            Assert.Equal("ER:\r", buffer.ReadLine());
+            Add("\rX\n");
+            Assert.Equal(0, buffer.NumberOfLines);
         }
     }
 }

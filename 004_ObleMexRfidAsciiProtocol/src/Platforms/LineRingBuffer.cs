@@ -131,6 +131,10 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
                             LinesAdded = true;
                         }
                     }
+                    else
+                    {
+                        this.linePatternIndexIn = newLinePattern[0] == source[offset + i] ? 1 : 0;
+                    }
                 }
             }
             return enqueued;
@@ -186,7 +190,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
 
                     if (linePatternIndex > 0)
                     {
-                        linePatternIndex = 0; // newlinePattern not match, so re-start
+                        linePatternIndex = newLinePattern[0] == this.Peek(i) ? 1 : 0; // newlinePattern not match, so re-start
                     }
                 }
             }
@@ -211,6 +215,10 @@ namespace ObleMex.Rfid.AsciiProtocol.Platforms
                         lineCount++;
                         this.linePatternIndexOut = 0;
                     }
+                }
+                else
+                {
+                    this.linePatternIndexOut = newLinePattern[0] == buffer[offset + i] ? 1 : 0;
                 }
             }
             return lineCount;
