@@ -115,8 +115,11 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
             get
             {
                 // receivedLines is a plain Queue filled by ReceiveLoop on another thread, so
-                // callers should read it from a single consumer.
-                return receivedLines.Count > 0;
+                // every access to it is made under a lock on the queue.
+                lock (receivedLines)
+                {
+                    return receivedLines.Count > 0;
+                }
             }
         }
 
@@ -144,11 +147,14 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         public string ReadLine()
         {
             // Unlike the USB transport, reading with no line available throws.
-            if (false == IsLineAvailable)
+            lock (receivedLines)
             {
-                throw new InvalidOperationException("no lines to read");
+                if (false == IsLineAvailable)
+                {
+                    throw new InvalidOperationException("no lines to read");
+                }
+                return receivedLines.Dequeue();
             }
-            return receivedLines.Dequeue();
         }
         #endregion
 
@@ -186,6 +192,7 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
         {
             if (false == disposed)
             {
+                disposed = true;
                 if (disposing)
                 {
                     // Clean up managed objects
@@ -250,7 +257,10 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                     string line = await dataReader.ReadLineAsync();
                     if (line != null)
                     {
-                        receivedLines.Enqueue(line);
+                        lock (receivedLines)
+                        {
+                            receivedLines.Enqueue(line);
+                        }
                         OnReceived();
 
                         // Restarted on every received line, which lets SendLoop tell whether the
