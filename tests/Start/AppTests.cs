@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Tests.Start
 {
-    // Issue 11, steps 3 to 5: the App Manager installs the sample app, the launcher shows it, the
-    // app opens on its first download, and a record meets the licence check.
+    // The App Manager installs the sample app, the launcher shows it, the app opens on its first
+    // download, and a record meets the licence check.
     public class InstallTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests.Start
 {
-    // Issue 11, steps 1 and 2: the start, the crash report, the login and its refusals.
+    // The start, the crash report, the login and its refusals.
     public class LaunchTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests.Start
 {
-    // Issue 11, step 6: the launcher's menu (its toolbar icons and the Logout item).
+    // The launcher's menu (its toolbar icons and the Logout item).
     public class MenuTests
     {
         [Fact]
