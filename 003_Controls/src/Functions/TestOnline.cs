@@ -43,7 +43,7 @@ namespace Functions
                 {
                     string host = Preferences.Str("Network", "DRABELIOServer");
                     // Port used when the server preference carries no port of its own.
-                    int port = 1211;
+                    int port = XmlLib.XmlSocket.DEFAULT_PORT;
 
                     StringComparison comp = StringComparison.InvariantCulture;
                     if (host.StartsWith("http://", comp))
