@@ -1,5 +1,6 @@
-// Example of part 001's command API: connect to the scanner, init the SDK, send a few settings,
-// read the device's values and a presented tag's block, and print what came back.
+// Example of the Com.GalteTec.PMSyncService command API: connect to the scanner, init the SDK,
+// send a few settings, read the device's values and a presented tag's block, and print what came
+// back.
 using System;
 using System.Linq;
 using System.Threading;

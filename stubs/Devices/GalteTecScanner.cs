@@ -1,6 +1,6 @@
 // Stand-in for the GalteTec Bluetooth barcode and NFC scanner and for the Java classes of its SDK
-// (com.GalteTec.PMSyncService SendCommand and BluetoothChatService), which the binding in part 001
-// reaches through the Java.Interop stand-in. The host runner's "scan galtetec CODE" reads a
+// (com.GalteTec.PMSyncService SendCommand and BluetoothChatService), which the binding
+// (Com.GalteTec.PMSyncService/) reaches through the Java.Interop stand-in. The host runner's "scan galtetec CODE" reads a
 // barcode; "scan galtetec nfc:HEX" presents an NFC tag with that id and reads it. The scanner keeps
 // the settings it is sent, the barcodes it read, and the presented tag's memory.
 using System;

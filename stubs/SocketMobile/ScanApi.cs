@@ -1,4 +1,4 @@
-// Stand-in for the Socket Mobile ScanAPI binding's types that part 002 names but does not hold.
+// Stand-in for the Socket Mobile ScanAPI binding's types that Com.ElriZo.ScanAPI names but does not hold.
 using Android.Runtime;
 
 namespace Com.ElriZo.ScanAPI

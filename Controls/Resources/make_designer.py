@@ -8,7 +8,7 @@ ids are written out as the C# class Lanlavo.Resource, with the file names' own c
 values/public.xml fixes the ids of the drawables Listview/Tab.cs names by number. Run it after
 adding, removing or renaming a resource:
 
-    python3 003_Controls/Resources/make_designer.py [path/to/framework-res.apk]
+    python3 Controls/Resources/make_designer.py [path/to/framework-res.apk]
 """
 import os
 import re
