@@ -213,7 +213,6 @@ namespace ObleMex.Rfid.AsciiProtocol.Transport
                         connection.Dispose();
                     }
                 }
-                disposed = true;
             }
         }
 
