@@ -144,6 +144,8 @@ namespace Tests.Records
             Assert.Equal("demo DEMO 3", rules.App.Ui(() => conn.ConvertSpecial(null, "$USER$ $UPPER:demo$ $ADD:1,2$")));
             Assert.Equal("$USER$", conn.ConvertSpecial(null, "$USER$", true));
             Assert.Equal("demo $PREF:Network,password$", conn.ConvertSpecial(null, "$PREF:Network,username$ $PREF:Network,password$"));
+            // From Wednesday 2025-01-15 (45672) to Monday: back with "t", else forward.
+            Assert.Equal("45670 45677", conn.ConvertSpecial(null, "$WEEKDAY:45672,1,t$ $WEEKDAY:45672,1$"));
             conn.SetVariable("%site", "North");
             Assert.Equal("North", conn.InsertValues("{%site}"));
         }

@@ -650,14 +650,13 @@ namespace Cache {
 								if (previous) {
 									// Moving back to the previous matching weekday: from Wednesday
 									// (3) to Monday (1) the offset is -2, and from Monday (1) to
-									// Wednesday (3) it is 2 + 7... no, 2; the +7 applies only when
-									// the target is earlier in the week.
-									offset = (dow - current_dow) + (dow < current_dow ? 7 : 0);
+									// Wednesday (3) it is 2 - 7 = -5.
+									offset = (dow - current_dow) - (dow > current_dow ? 7 : 0);
 								}
 								else {
-									// Without "t" the offset is never positive once a week wraps:
-									// from Monday (1) to Wednesday (3) gives 2 - 7 = -5.
-									offset = (dow - current_dow) - (dow > current_dow ? 7 : 0);
+									// Without "t" the date moves forward to the next matching
+									// weekday: from Wednesday (3) to Monday (1) gives -2 + 7 = 5.
+									offset = (dow - current_dow) + (dow < current_dow ? 7 : 0);
 								}
 								date += new TimeSpan(offset, 0, 0, 0);
 							}
