@@ -26,6 +26,14 @@ namespace Tests.Records
             app.Do("tap Status");                               // in the order of the options
             screen = app.Screen();
             Assert.True(screen.IndexOf("HeaderView \"New\"") < screen.IndexOf("HeaderView \"Assigned\""));
+            // A parent that allows a row at most 10 pixels gets a row of that height.
+            Assert.Equal(10, app.Ui(() =>
+            {
+                var cell = Host.Screen.Visible().OfType<Controls.RecordTable.RecordCell>().First();
+                cell.Measure(Android.Views.View.MeasureSpec.MakeMeasureSpec(720, Android.Views.MeasureSpecMode.AtMost),
+                             Android.Views.View.MeasureSpec.MakeMeasureSpec(10, Android.Views.MeasureSpecMode.AtMost));
+                return cell.MeasuredHeight;
+            }));
         }
 
         [Fact]

@@ -386,14 +386,8 @@ namespace Controls
 
 			protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
 			{
-				// The top-level try/catch below logs layout failures and swallows them, so one bad
-				// cell does not stop the list from drawing.
-				if (widthMeasureSpec < 0 || heightMeasureSpec < 0)
-					return;
-
 				// Decodes the MeasureSpec by hand: the low 30 bits hold the size and the top two
-				// bits hold the mode. A negative spec has its top bit set, so the guard above
-				// returns early and never calls SetMeasuredDimension.
+				// bits hold the mode. An AtMost spec has its top bit set, so it is negative.
 				int widthSize = widthMeasureSpec & (1 << 30) - 1;
 				var widthMode = (MeasureSpecMode)(widthMeasureSpec & -1 << 30);
 
